@@ -1,0 +1,17 @@
+namespace MiraLin.Entity.Rule
+{
+    /// <summary>
+    /// Initiative is 0 and Passive 1 by declaration order.
+    /// </summary>
+    public enum ExecuteMode 
+    {
+        /// <summary>
+        /// Timer
+        /// </summary>
+        Initiative,
+        /// <summary>
+        /// Callable
+        /// </summary>
+        Passive
+    }
+}

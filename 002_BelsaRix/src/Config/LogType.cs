@@ -1,0 +1,10 @@
+namespace BelsaRix.Config
+{
+    public enum LogType
+    {
+        INFO = 0,
+        DEBUG,
+        WARN,
+        ERROR
+    }
+}

@@ -1,0 +1,12 @@
+namespace BelsaRix.MountManagement.Pbx
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    public class PbxManager
+    {
+        public PbxManager() {
+
+        }
+    }
+}
