@@ -35,7 +35,7 @@ namespace RenviraUpdater.Utils
             {
                 // The trailing separator makes the prefix test below match whole folder names, so
                 // a destination of "C:\out" does not accept "C:\outer\a.txt".
-                string baseFolder = Path.GetFullPath(zipedFolder).TrimEnd('\\', '/') + "\\";
+                string baseFolder = Path.GetFullPath(zipedFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 zipStream = new ZipInputStream(File.OpenRead(zipFile));
                 if (!string.IsNullOrEmpty(password))
                 {

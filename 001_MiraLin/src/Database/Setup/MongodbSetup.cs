@@ -124,6 +124,9 @@ namespace Database.Setup
                     return true;
                 }
             }
+            // No service control manager on this platform: the file-backed stand-in
+            // (stubs/MongoDB.Driver) is the server, and it is always running.
+            catch (NotImplementedException) { return true; }
             catch { }
 
             return false;

@@ -1,4 +1,3 @@
-using LtsDbEntity;
 
 namespace MiraLin.Entity.Account
 {

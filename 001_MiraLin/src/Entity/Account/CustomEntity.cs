@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using MiraLin.Data;
 using MongoDB.Driver.Builders;
 using MongoDB.Bson;
-using MiraLin.Entity.Permission;
 
 namespace MiraLin.Entity.Account
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using LtsDbEntity;
 using MongoDB.Bson;
 
 namespace MiraLin.Entity.Account

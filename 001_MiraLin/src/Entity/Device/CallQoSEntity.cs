@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using MongoDB.Entities;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using MongoDB.Entities;
 using MongoDB.Bson;
 using MiraLin.Data;
 using System.Linq.Expressions;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
-using MongoDB.Driver.Util;
 using System.Text.RegularExpressions;
 
 namespace MiraLin.Entity.Location

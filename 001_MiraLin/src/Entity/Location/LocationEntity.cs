@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using MongoDB.Entities;
 using MongoDB.Bson;
 using MiraLin.Data;
 using MongoDB.Driver;

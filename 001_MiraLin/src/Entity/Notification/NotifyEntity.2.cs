@@ -4,7 +4,7 @@ using MongoDB.Bson;
 
 namespace MiraLin.Entity.Notification
 {
-    public class NotifyEntity : MongoEntity
+    public partial class NotifyEntity : MongoEntity
     {
         public string OwnerId { get; set; }     // owner's username
         public string Topic { get; set; }
