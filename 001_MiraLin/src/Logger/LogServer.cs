@@ -75,7 +75,6 @@ namespace MiraLin.Logger
             Running = false;
             if (_procThd != null)
             {
-                _procThd.DisableComObjectEagerCleanup();
                 _procThd.Abort();
                 _procThd = null;
             }

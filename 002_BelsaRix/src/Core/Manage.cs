@@ -814,7 +814,6 @@ namespace BelsaRix.Core
 
             if (_udpHandleThread != null)
             {
-                _udpHandleThread.DisableComObjectEagerCleanup();
                 _udpHandleThread.Abort();
                 _udpHandleThread = null;
             }

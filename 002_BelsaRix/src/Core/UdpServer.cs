@@ -266,12 +266,10 @@ namespace BelsaRix.Core
             // blocked in Receive or Sleep.
             _isRunning = false;
             if (_receiveThread != null) {
-                _receiveThread.DisableComObjectEagerCleanup();
                 _receiveThread.Abort();
                 _receiveThread = null;
             }
             if (_processThread != null) {
-                _processThread.DisableComObjectEagerCleanup();
                 _processThread.Abort();
                 _processThread = null;
             }

@@ -57,8 +57,6 @@ namespace SolmeRo.Log
             Running = false;
             if (_procThd != null)
             {
-                //回收COM对象
-                _procThd.DisableComObjectEagerCleanup();
                 //终止线程的执行
                 _procThd.Abort();
                 _procThd = null;

@@ -253,13 +253,11 @@ namespace SolmeRo.Log
 
             if (recvTr != null)
             {
-                recvTr.DisableComObjectEagerCleanup();
                 recvTr.Abort();
             }
 
             if (parseTr != null)
             {
-                parseTr.DisableComObjectEagerCleanup();
                 parseTr.Abort();
             }
 

@@ -67,14 +67,12 @@ namespace SolmeRo.NORVEVO
         {
             if (recvThread != null)
             {
-                recvThread.DisableComObjectEagerCleanup();
                 recvThread.Abort();
                 recvThread = null;
             }
 
             if (procThread != null)
             {
-                procThread.DisableComObjectEagerCleanup();
                 procThread.Abort();
                 procThread = null;
             }

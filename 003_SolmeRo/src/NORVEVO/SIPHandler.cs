@@ -117,7 +117,6 @@ namespace SolmeRo.NORVEVO
             multicastRcvr.Teardown();
             if (notifyProcess != null)
             {
-                notifyProcess.DisableComObjectEagerCleanup();
                 // Abort ends the endless sender loop, which has no other exit.
                 notifyProcess.Abort();
             }

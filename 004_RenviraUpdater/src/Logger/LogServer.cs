@@ -84,7 +84,6 @@ namespace RenviraUpdater.Logger
 
             if (_procThd != null)
             {
-                _procThd.DisableComObjectEagerCleanup();
                 // Aborting the worker can interrupt an entry that is being written at that moment.
                 _procThd.Abort();
                 _procThd = null;

@@ -59,7 +59,7 @@ namespace OverdueTracker.DataTransfer
 
         public string GetArchiveFileName(string type, string owner = "")
         {
-            string appRootPath = _backupRoot + type;
+            string appRootPath = Path.Combine(_backupRoot, type);
             string endDate, fileName;
             var enday = DateTime.Parse(Today);
             // The file is stamped with Today minus 8 days, the first day of the window that

@@ -120,7 +120,6 @@ namespace OverdueTracker.DataTransfer
 
             if (_transferThd != null)
             {
-                _transferThd.DisableComObjectEagerCleanup();
 
                 // Abort raises ThreadAbortException inside Transfer, which may be in the middle of
                 // archiving or deleting.

@@ -50,7 +50,7 @@ namespace OverdueTracker.Logger
         {
             // One file per owner per day, named "<owner>_<yyyy-MM-dd>.txt". The file is opened,
             // appended to and closed on every call.
-            string temp = GetLogPath() + "\\" + owner + "_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+            string temp = GetLogPath() + "/" + owner + "_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
             using (FileStream fs = new FileStream(temp, FileMode.Append))
             {
                 using (StreamWriter writer = new StreamWriter(fs))
@@ -155,7 +155,6 @@ namespace OverdueTracker.Logger
             Running = false;
             if (_procThd != null)
             {
-                _procThd.DisableComObjectEagerCleanup();
                 // Abort ends HandleLog even while it is sleeping.
                 _procThd.Abort();
                 _procThd = null;

@@ -150,24 +150,41 @@ namespace OverdueTracker.Utils
             if (!File.Exists(fileName))
                 return null;
 
-            System.Data.OleDb.OleDbConnection conn = null;
-            System.Data.OleDb.OleDbDataAdapter da = null;
             DataSet ds = null;
 
-            // HDR=YES makes the first row the column names, so skipHeader keeps the header out of
-            // the data. IMEX=1 reads mixed columns as text. The Jet 4.0 provider reads only the
-            // older .xls format.
-            string conStr = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + fileName + ";;Extended Properties=\"Excel 8.0;HDR=" + (skipHeader ? "YES" : "NO") + ";IMEX=1\"";
+            // Read with NPOI, as the Jet OLEDB provider does: with skipHeader the first row gives
+            // the column names and stays out of the data, otherwise the columns are F1, F2, ...;
+            // every cell is read as text.
             try
             {
-                conn = new System.Data.OleDb.OleDbConnection(conStr);
-                conn.Open();
-                // Closing brackets in the sheet name are doubled so the name stays inside the
-                // brackets. The "$" suffix addresses a worksheet. The adapter opens its own
-                // connection from conStr.
-                da = new System.Data.OleDb.OleDbDataAdapter("SELECT * FROM [" + (sheet ?? "").Replace("]", "]]") + "$]", conStr);
+                IWorkbook workbook;
+                using (FileStream fs = File.OpenRead(fileName))
+                    workbook = WorkbookFactory.Create(fs);
+                ISheet ws = workbook.GetSheet(sheet);
+                DataTable table = new DataTable(sheet);
+                DataFormatter formatter = new DataFormatter();
+                int columns = 0;
+                for (int r = 0; r <= ws.LastRowNum; r++)
+                    if (ws.GetRow(r) != null)
+                        columns = Math.Max(columns, ws.GetRow(r).LastCellNum);
+                IRow header = skipHeader ? ws.GetRow(0) : null;
+                for (int c = 0; c < columns; c++)
+                {
+                    string name = header == null ? "" : formatter.FormatCellValue(header.GetCell(c));
+                    table.Columns.Add(name.Length == 0 || table.Columns.Contains(name) ? "F" + (c + 1) : name, typeof(string));
+                }
                 ds = new DataSet();
-                da.Fill(ds);
+                ds.Tables.Add(table);
+                for (int r = skipHeader ? 1 : 0; r <= ws.LastRowNum; r++)
+                {
+                    IRow row = ws.GetRow(r);
+                    if (row == null)
+                        continue;
+                    DataRow dataRow = table.NewRow();
+                    for (int c = 0; c < columns; c++)
+                        dataRow[c] = formatter.FormatCellValue(row.GetCell(c));
+                    table.Rows.Add(dataRow);
+                }
             }
             catch (Exception ex)
             {
@@ -178,17 +195,7 @@ namespace OverdueTracker.Utils
                                                             "［TargetSite］" + ex.TargetSite + Environment.NewLine +
                                                             "［StackTrace］" + ex.StackTrace);
             }
-            finally
-            {
-                if (conn != null && conn.State == ConnectionState.Open)
-                {
-                    conn.Close();
-                    da.Dispose();
-                    conn.Dispose();
-                }
-            }
-            // If the open fails, null is returned. If Fill fails, an empty or partly filled
-            // DataSet comes back.
+            // If the file cannot be read as a workbook with that sheet, null is returned.
             return ds;
         }
 

@@ -158,7 +158,6 @@ namespace BelsaRix.Modules.EventHandle
             _isRunning = false;
             if (_eventHdlThd != null)
             {
-                _eventHdlThd.DisableComObjectEagerCleanup();
                 _eventHdlThd.Abort();
                 _eventHdlThd = null;
             }

@@ -102,14 +102,12 @@ namespace BelsaRix.Modules.Log
             Running = false;
             if (_procThd != null)
             {
-                _procThd.DisableComObjectEagerCleanup();
                 _procThd.Abort();
                 _procThd = null;
             }
 
             if (_updateThd != null)
             {
-                _updateThd.DisableComObjectEagerCleanup();
                 _updateThd.Abort();
                 _updateThd = null;
             }

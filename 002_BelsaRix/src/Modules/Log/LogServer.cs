@@ -143,7 +143,6 @@ namespace BelsaRix.Modules.Log
 
             try
             {
-                _procThd.DisableComObjectEagerCleanup();
                 _procThd.Abort();
 
             }

@@ -181,7 +181,6 @@ namespace BelsaRix.Modules.Log
             {
                 try
                 {
-                    _procThd.DisableComObjectEagerCleanup();
                     // Thread.Abort can interrupt a batch write, and any entries collected but not
                     // yet recorded are lost.
                     _procThd.Abort();

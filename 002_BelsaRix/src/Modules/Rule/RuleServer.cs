@@ -190,7 +190,6 @@ namespace BelsaRix.Modules.Rule
             {
                 try
                 {
-                    _procThd.DisableComObjectEagerCleanup();
                     // Thread.Abort can stop the loop in the middle of a rule run.
                     _procThd.Abort();
                 }
