@@ -13,5 +13,6 @@ namespace MiraLin.Entity.Location
         /// 手机 可产生于Wifi范围所在位置, 优先级低于EGS单点
         /// </summary>
         PHONE, 
+        TYPE_EGS = EGS
     }
 }

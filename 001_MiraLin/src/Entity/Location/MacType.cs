@@ -6,6 +6,8 @@ namespace MiraLin.Entity.Location
         /// RANGE is 0 and MESSY 1 by declaration order.
         /// </summary>
         RANGE,//范围
-        MESSY//散乱
+        MESSY,//散乱
+        Range = RANGE,
+        MAC = MESSY
     }
 }

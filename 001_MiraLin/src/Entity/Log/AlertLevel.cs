@@ -7,6 +7,13 @@ namespace MiraLin.Entity.Log
         /// </summary>
         LOW = 0, 
         NORMAL = 1, 
-        HIGH = 2
+        HIGH = 2,
+        // The web app's names for the same levels.
+        INFO = LOW,
+        LEVEL_LOW = LOW,
+        WARNING = NORMAL,
+        WARN = NORMAL,
+        ERROR = HIGH,
+        CRITICAL = HIGH
     }
 }

@@ -20,6 +20,10 @@ namespace MiraLin.Entity.Log
         /// <summary>
         /// Transfer call
         /// </summary>
-        TRANSFER
+        TRANSFER,
+        /// <summary>
+        /// Call ended
+        /// </summary>
+        TERMINATE
     }
 }

@@ -16,6 +16,7 @@ namespace MiraLin.Entity.Notification
         /// <summary>
         /// General or below.
         /// </summary>
-        LOW = 2
+        LOW = 2,
+        Normal = NORMAL
     }
 }

@@ -12,6 +12,10 @@ namespace MiraLin.Entity.Rule
         /// <summary>
         /// Callable
         /// </summary>
-        Passive
+        Passive,
+        // The web app's names: Sync rules run on time, Async ones when the device next informs.
+        Sync = Initiative,
+        Settime = Initiative,
+        Async = Passive
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Web;
+using MiraLin.Entity.Log;
 
 namespace BelsaRix.Modules.EventHandle
 {
@@ -10,7 +11,7 @@ namespace BelsaRix.Modules.EventHandle
     {
         public string CallId { get; set; }
         public string Mac { get; set; }
-        public CallEventType Type { get; set; }
+        public CallType Type { get; set; }
         public string LocalNumber { get; set; }
         public string LocalDispName { get; set; }
         public string RemoteNumber { get; set; }

@@ -51,7 +51,7 @@ namespace BelsaRix.Modules.EventHandle
                 var device = Core.Manage.Instance?.GetDeviceByMac(callEvent.Mac);
                 if (device == null)
                     return;
-                CallEventType type = (CallEventType)Enum.Parse(typeof(CallEventType), actionEvent.EventType);
+                CallType type = (CallType)Enum.Parse(typeof(CallType), actionEvent.EventType);
                 CallLogEntity log = new CallLogEntity()
                 {
                     Mac = callEvent.Mac,
@@ -61,7 +61,7 @@ namespace BelsaRix.Modules.EventHandle
                     RemoteDispName = callEvent.RemoteDispName,
                     CallTime = callEvent.Duration,
                     Duration = actionEvent.Params[DURATION],
-                    Type = type == CallEventType.TERMINATE ? callEvent.Type: type,
+                    Type = type == CallType.TERMINATE ? callEvent.Type: type,
                     CreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 };
                 CallLogProxy proxy = new CallLogProxy(device.OwnerId);
@@ -73,10 +73,10 @@ namespace BelsaRix.Modules.EventHandle
         {
             if (actionEvent == null)
                 return false;
-            return Enum.TryParse<CallEventType>(actionEvent.EventType, out CallEventType type);
+            return Enum.TryParse<CallType>(actionEvent.EventType, out CallType type);
         }
 
-        public static string GetCallEventUrl(CallEventType type)
+        public static string GetCallEventUrl(CallType type)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("?");
@@ -84,20 +84,20 @@ namespace BelsaRix.Modules.EventHandle
             sb.Append("&mac=$mac");
             switch (type)
             {
-                case CallEventType.INCOMING:
-                case CallEventType.OUTGOING:
+                case CallType.INCOMING:
+                case CallType.OUTGOING:
                     sb.Append("&call_id=$call_id");
                     sb.Append("&local_number=$local_number");
                     sb.Append("&local_displayname=$local_displayname");
                     sb.Append("&remote_number=$remote_number");
                     sb.Append("&remote_displayname=$remote_displayname");
                     break;
-                case CallEventType.TRANSFER:
-                case CallEventType.TERMINATE:
+                case CallType.TRANSFER:
+                case CallType.TERMINATE:
                     sb.Append("&call_id=$call_id");
                     sb.Append("&duration=$duration");
                     break;
-                case CallEventType.MISSED:
+                case CallType.MISSED:
                     sb.Append("&remote_number=$remote_number");
                     sb.Append("&duration=$duration");
                     break;
@@ -115,15 +115,15 @@ namespace BelsaRix.Modules.EventHandle
             if (list == null || list.Count == 0)
                 return null;
             CallEvent cur = null;
-            CallEventType eventType = (CallEventType)Enum.Parse(typeof(CallEventType), actionEvent.EventType);
+            CallType eventType = (CallType)Enum.Parse(typeof(CallType), actionEvent.EventType);
             switch (eventType)
             {
-                case CallEventType.TRANSFER:
-                case CallEventType.TERMINATE:
+                case CallType.TRANSFER:
+                case CallType.TERMINATE:
                     cur = list.FirstOrDefault(x => { return x.CallId == actionEvent.Params[CALL_ID]; });
                     break;
-                case CallEventType.MISSED:
-                    cur = list.FirstOrDefault(x => { return x.RemoteNumber == actionEvent.Params[REMOTE_NUMBER] && x.Type == CallEventType.INCOMING; });
+                case CallType.MISSED:
+                    cur = list.FirstOrDefault(x => { return x.RemoteNumber == actionEvent.Params[REMOTE_NUMBER] && x.Type == CallType.INCOMING; });
                     break;
             }
             list.Remove(cur);
@@ -136,7 +136,7 @@ namespace BelsaRix.Modules.EventHandle
                 return null;
             CallEvent callEvent = new CallEvent();
             callEvent.Mac = actionEvent.Mac;
-            callEvent.Type = (CallEventType)Enum.Parse(typeof(CallEventType), actionEvent.EventType);
+            callEvent.Type = (CallType)Enum.Parse(typeof(CallType), actionEvent.EventType);
             callEvent.Duration = actionEvent.CreateTime;
             foreach (KeyValuePair<string, string> pair in actionEvent.Params)
             {
@@ -166,9 +166,9 @@ namespace BelsaRix.Modules.EventHandle
         {
             if (actionEvent == null)
                 return false;
-            if (Enum.TryParse<CallEventType>(actionEvent.EventType, out CallEventType type))
+            if (Enum.TryParse<CallType>(actionEvent.EventType, out CallType type))
             {
-                return type == CallEventType.INCOMING || type == CallEventType.OUTGOING;
+                return type == CallType.INCOMING || type == CallType.OUTGOING;
             }
             return false;
         }

@@ -10,6 +10,7 @@ using BelsaRix.MountManagement.PhonebookServer;
 using BelsaRix.Utils;
 using BelsaRix.Filters;
 using MiraLin.Entity.Account;
+using MiraLin.Entity.Log;
 
 namespace BelsaRix.Modules.Provision
 {
@@ -65,15 +66,15 @@ namespace BelsaRix.Modules.Provision
             // handler, e.g. ".../Event/ActionEvent" plus the incoming-call suffix.
             string eventDomain = "http://"+domain + ":" + NetworkUtil.GetServerPort()+"/zh-CN/Event/ActionEvent";
             _replaceParams.Add(INCOMING_CALL,eventDomain+
-                                             CallLogHandler.GetCallEventUrl(CallEventType.INCOMING));
+                                             CallLogHandler.GetCallEventUrl(CallType.INCOMING));
             _replaceParams.Add(OUTGOING_CALL, eventDomain +
-                                              CallLogHandler.GetCallEventUrl(CallEventType.OUTGOING));
+                                              CallLogHandler.GetCallEventUrl(CallType.OUTGOING));
             _replaceParams.Add(CALL_TERMINATED, eventDomain +
-                                                CallLogHandler.GetCallEventUrl(CallEventType.TERMINATE));
+                                                CallLogHandler.GetCallEventUrl(CallType.TERMINATE));
             _replaceParams.Add(CALL_TRANSFER, eventDomain +
-                                              CallLogHandler.GetCallEventUrl(CallEventType.TRANSFER));
+                                              CallLogHandler.GetCallEventUrl(CallType.TRANSFER));
             _replaceParams.Add(CALL_MISSED, eventDomain +
-                                            CallLogHandler.GetCallEventUrl(CallEventType.MISSED));
+                                            CallLogHandler.GetCallEventUrl(CallType.MISSED));
             _replaceParams.Add(IP_CHANGE,eventDomain+
                                          NetworkHandler.GetIpChangeEventUrl());
 
