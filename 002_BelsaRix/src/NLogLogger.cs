@@ -29,6 +29,18 @@ namespace BelsaRix
         }
 
         /// <summary>
+        /// Writes message for owner into the folder logPath (NLog.config's "owner" target names
+        /// the file after the owner and the day).
+        /// </summary>
+        public static void LogRecord(string owner, string message, string logPath)
+        {
+            LogEventInfo logEvent = new LogEventInfo(LogLevel.Info, Instance.Name, message);
+            logEvent.Properties["owner"] = owner;
+            logEvent.Properties["logPath"] = logPath;
+            Instance.Log(logEvent);
+        }
+
+        /// <summary>
         /// Flushes and closes all targets. Call this at application end.
         /// </summary>
         public static void Disposed()

@@ -1,4 +1,3 @@
-using BelsaRix.Entity.MQTT;
 
 namespace BelsaRix.Config
 {

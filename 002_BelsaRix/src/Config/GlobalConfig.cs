@@ -1,5 +1,4 @@
 using MiraLin.Entity.Account;
-using BelsaRix.Modules.Caches;
 using BelsaRix.Modules.I18n;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using BelsaRix.Modules.I18n;
-using BelsaRix.Utils.Logger;
 using BelsaRix.Utils;
 using System.Web.Script.Serialization;
 using BelsaRix.Modules.FileIO;

@@ -20,7 +20,6 @@ using System.Diagnostics;
 using BelsaRix.Config;
 using BelsaRix.AcsServer.Struct;
 using BelsaRix.Core;
-using BelsaRix.Core.Resend;
 using BelsaRix.Models;
 
 namespace BelsaRix.Controllers

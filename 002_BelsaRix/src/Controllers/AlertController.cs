@@ -65,7 +65,7 @@ namespace BelsaRix.Controllers
             }
             catch
             {
-                Response.Write(LangHelper.GetLangByKey("DV_MSG_LOSS_ARGS"));
+                Response.Write(LangHelper.GetLangByKey(null, "DV_MSG_LOSS_ARGS"));
                 return null;
             }
             url = HttpUtility.UrlDecode(url);
@@ -79,7 +79,7 @@ namespace BelsaRix.Controllers
             }
             else
             {
-                Response.Write(LangHelper.GetLangByKey("ST_MSG_NOT_FOUND_FILE") + url);
+                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE") + url);
                 return null;
             }
         }
@@ -94,7 +94,7 @@ namespace BelsaRix.Controllers
             OverdueLogModel overdue = new OverdueLogModel(Session["User"] as string, Session["UserId"] as string, OverdueLogType.ALERT);
             overdue.DeleteFile(fileUrl);
             ajax.StatusCode = 200;
-            ajax.Message = LangHelper.GetLangByKey("DV_MSG_DONE_OP");
+            ajax.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             Response.Write(ajax.String2Json());
         }
 
@@ -154,12 +154,12 @@ namespace BelsaRix.Controllers
                 ap.DeleteAlerts(alertIds.ToList());
                 OperateRecorder.AddLog(Session["UserId"] as string,Session["User"] as string, "AT_MSG_DEL", alertIds.Length + "");
                 ajax.StatusCode = 200;
-                ajax.Message = LangHelper.GetLangByKey("DV_MSG_DONE_OP");
+                ajax.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             }
             else
             {
                 ajax.StatusCode = 500;
-                ajax.Message = LangHelper.GetLangByKey("AT_MSG_EMPTY_ALERT");
+                ajax.Message = LangHelper.GetLangByKey(null, "AT_MSG_EMPTY_ALERT");
             }
             Response.Write(ajax.String2Json());
         }
@@ -194,12 +194,12 @@ namespace BelsaRix.Controllers
                 //操作记录
                 OperateRecorder.AddLog(Session["UserId"] as string,Session["User"] as string, "AT_MSG_UNBIND", alertIds.Length + "");
                 ajax.StatusCode = 200;
-                ajax.Message = LangHelper.GetLangByKey("DV_MSG_DONE_OP");
+                ajax.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             }
             else
             {
                 ajax.StatusCode = 500;
-                ajax.Message = LangHelper.GetLangByKey("AT_MSG_EMPTY_ALERT");
+                ajax.Message = LangHelper.GetLangByKey(null, "AT_MSG_EMPTY_ALERT");
             }
             Response.Write(ajax.String2Json());
         }
@@ -295,7 +295,7 @@ namespace BelsaRix.Controllers
             //输出结果
             AjaxResponse ajax = new AjaxResponse();
             ajax.StatusCode = 200;
-            ajax.Message = LangHelper.GetLangByKey("DV_MSG_DONE_OP");
+            ajax.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             Response.Write(ajax.String2Json());
         }
     }

@@ -12,7 +12,6 @@ using System.Web.Mvc;
 using BelsaRix.AcsServer;
 using BelsaRix.AcsServer.Task;
 using BelsaRix.AcsServer.Task.Card;
-using BelsaRix.Models.Enums;
 using Newtonsoft.Json;
 using System.IO;
 using System.Web.Script.Serialization;

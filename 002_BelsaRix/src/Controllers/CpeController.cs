@@ -12,7 +12,6 @@ using BelsaRix.Filters;
 using BelsaRix.Models;
 using BelsaRix.Modules.FileIO;
 using BelsaRix.Modules.Log;
-using BelsaRix.Modules.General;
 using BelsaRix.Modules.ModelManagement;
 using BelsaRix.Modules.I18n;
 using BelsaRix.Modules.Auth;

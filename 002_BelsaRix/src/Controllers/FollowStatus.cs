@@ -1,4 +1,3 @@
-using BelsaRix.AcsServer.BusinessModel;
 using BelsaRix.AcsServer.Model;
 using BelsaRix.Modules.ErrorAnalysis;
 using MiraLin.Entity.Acs;

@@ -1,15 +1,12 @@
 using System.Web;
 using System.Web.Mvc;
 
-using BelsaRix.DBMgr;
-using BelsaRix.DBMgr.PO;
 using BelsaRix.Modules.Log;
 using System.Web.SessionState;
 using System.Web.Configuration;
 using BelsaRix.Modules.FileIO;
 using System.Security.Cryptography;
 using BelsaRix.Config;
-using BelsaRix.Modules.Device;
 
 namespace BelsaRix.Controllers
 {

@@ -1,6 +1,5 @@
 using BelsaRix.Filters;
 using BelsaRix.Models;
-using BelsaRix.Models.AccountModels;
 using BelsaRix.Modules.I18n;
 using BelsaRix.Modules.Log;
 using MiraLin.Entity.Account;
@@ -73,7 +72,7 @@ namespace BelsaRix.Controllers
                 _rfaProxy.DeleteRFAsByPermissionId(idArr.ToList<string>());
                 _permProxy.DeletePermissions(idArr.ToList<string>());
                 response.StatusCode = 200;
-                response.Message = LangHelper.GetLangByKey("RM_ROLE_DEL_SUC");
+                response.Message = LangHelper.GetLangByKey(null, "RM_ROLE_DEL_SUC");
             }
             else
             {
@@ -174,7 +173,7 @@ namespace BelsaRix.Controllers
                 else
                 {
                     response.StatusCode = 500;
-                    response.Message = LangHelper.GetLangByKey("RM_MSG_ROLE_EXIST");
+                    response.Message = LangHelper.GetLangByKey(null, "RM_MSG_ROLE_EXIST");
                 }
             }
             Response.Write(response.String2Json());

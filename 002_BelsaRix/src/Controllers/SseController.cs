@@ -1,5 +1,4 @@
 using BelsaRix.AcsServer.Control;
-using BelsaRix.AcsServer.Enmu;
 using BelsaRix.AcsServer.Model;
 using BelsaRix.AcsServer.Task;
 using BelsaRix.Filters;
@@ -7,7 +6,6 @@ using BelsaRix.Modules.I18n;
 using BelsaRix.Utils;
 using MiraLin.Entity.Acs;
 using MiraLin.Entity.Log;
-using MiraLin.Entity.Monitor;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using Newtonsoft.Json.Bson;
@@ -119,12 +117,12 @@ namespace BelsaRix.Controllers
                 RemovePendingTR069(id);
                 _tr069StatusProxy.DeleteStatuses(new List<string>() { id });
                 response.StatusCode = 200;
-                response.Message = LangHelper.GetLangByKey("DV_MSG_DONE_OP");
+                response.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             }
             else
             {
                 response.StatusCode = 400;
-                response.Message = LangHelper.GetLangByKey("HM_MSG_PARAM_EMPTY");
+                response.Message = LangHelper.GetLangByKey(null, "HM_MSG_PARAM_EMPTY");
             }
             Response.Write(response.String2Json());
         }
@@ -140,12 +138,12 @@ namespace BelsaRix.Controllers
                 RemovePendingTask(id);
                 _taskStatusProxy.DeleteStatuses(new List<string>() { id });
                 response.StatusCode = 200;
-                response.Message = LangHelper.GetLangByKey("DV_MSG_DONE_OP");
+                response.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             }
             else
             {
                 response.StatusCode = 400;
-                response.Message = LangHelper.GetLangByKey("HM_MSG_PARAM_EMPTY");
+                response.Message = LangHelper.GetLangByKey(null, "HM_MSG_PARAM_EMPTY");
             }
             Response.Write(response.String2Json());
         }

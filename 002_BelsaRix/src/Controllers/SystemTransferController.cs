@@ -2,6 +2,7 @@ using BelsaRix.Filters;
 using BelsaRix.Maintain.Update;
 using BelsaRix.Models;
 using BelsaRix.Service;
+using ProcessStatus = BelsaRix.Service.ProcessStatus;
 using BelsaRix.Modules.FileIO;
 using BelsaRix.Modules.I18n;
 using MiraLin.Entity.Account;

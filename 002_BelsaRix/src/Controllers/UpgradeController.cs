@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
-using ModuleLogger = BelsaRix.Modules.LogHelper.Logger;
+using ModuleLogger = BelsaRix.Modules.Log.Logger;
 using ModuleLangHelper = BelsaRix.Modules.I18n.LangHelper;
 using ModuleUpgManager = BelsaRix.Modules.UpgradeServer.UpgradeManager;
 using ModuleUpgCfg = BelsaRix.Modules.UpgradeServer.UpgradeConfig;

@@ -1,6 +1,5 @@
 using MiraLin.Entity.Acs;
 using MiraLin.Entity.Log;
-using MiraLin.Persist.Log;
 using BelsaRix.Modules.Log;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using BelsaRix.Modules.Mail;
 using BelsaRix.Utils;
 using MiraLin.Entity.Log;
-using MiraLin.Persist.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 
 using MiraLin.Entity.Acs;
-using MiraLin.Persist.Acs;
 
 using BelsaRix.AcsServer;
 using BelsaRix.AcsServer.Control;

@@ -4,7 +4,6 @@ using System.Web.Routing;
 using BelsaRix.Config;
 using BelsaRix.Filters;
 using BelsaRix.Utils;
-using BelsaRix.Maintain.Transfer;
 using System.Threading;
 
 namespace BelsaRix.Filters

@@ -10,7 +10,6 @@ using BelsaRix.Controllers;
 using BelsaRix.Core;
 using BelsaRix.Utils;
 using MiraLin.Entity.Acs;
-using BelsaRix.Modules.Device;
 using BelsaRix.Modules.Auth;
 using BelsaRix.Modules.ModelManagement;
 using BelsaRix.Filters;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using BelsaRix.Utils.IO;
 using MiraLin.Entity.Account;
 namespace BelsaRix.Maintain.Backup
 {

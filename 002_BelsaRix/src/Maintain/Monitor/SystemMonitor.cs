@@ -1,5 +1,4 @@
 using BelsaRix.AcsServer.Control;
-using BelsaRix.Center;
 using BelsaRix.Core;
 using BelsaRix.Modules.Log;
 using BelsaRix.Modules.Mail;

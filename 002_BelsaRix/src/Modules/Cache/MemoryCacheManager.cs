@@ -2,7 +2,6 @@ using BelsaRix.Core;
 using System;
 using System.IO;
 using System.Web;
-using WebProxyServer.Helpers;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Linq;
@@ -100,7 +99,7 @@ namespace BelsaRix.Modules.Cache
                     MemoryCacheManager.MemoryCacheHandlerInstance.Set(string.Format("{2},{0}:{1}", monitor.RemoteEndPoint.Address, monitor.RemoteEndPoint.Port, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")), monitor.PacketContent, 3 * 1);
                     if (LogUdpAndAcsContent)
                     {
-                        NlogHelper.LogRecord("UDPLog", string.Format("{0} {1} {2} {3} {4} {5}", monitor.RemoteEndPoint.Address, monitor.RemoteEndPoint.Port, "GET", "/", "NULL", monitor.PacketContent.Replace("\n", "").Replace(" ", "").Replace("\t", "").Replace("\r", "")), GetLogPath());
+                        NLogLogger.LogRecord("UDPLog", string.Format("{0} {1} {2} {3} {4} {5}", monitor.RemoteEndPoint.Address, monitor.RemoteEndPoint.Port, "GET", "/", "NULL", monitor.PacketContent.Replace("\n", "").Replace(" ", "").Replace("\t", "").Replace("\r", "")), GetLogPath());
                     }
                 }
                 else if (monitor.PacketContent.StartsWith("ACS"))
@@ -109,7 +108,7 @@ namespace BelsaRix.Modules.Cache
                     MemoryCacheManager.MemoryCacheHandlerInstance.Set(string.Format("{2},{0}:{1}", monitor.RemoteEndPoint.Address, monitor.RemoteEndPoint.Port, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")), monitor.PacketContent, 3 * 1);
                     if (LogUdpAndAcsContent)
                     {
-                        NlogHelper.LogRecord("ACSLog", string.Format("{0} {1} {2} {3} {4} {5}", monitor.RemoteEndPoint.Address, monitor.RemoteEndPoint.Port, request.HttpMethod, request.Path, request.UserAgent, monitor.PacketContent.Replace("\n", "").Replace(" ", "").Replace("\t", "").Replace("\r", "")), GetLogPath());
+                        NLogLogger.LogRecord("ACSLog", string.Format("{0} {1} {2} {3} {4} {5}", monitor.RemoteEndPoint.Address, monitor.RemoteEndPoint.Port, request.HttpMethod, request.Path, request.UserAgent, monitor.PacketContent.Replace("\n", "").Replace(" ", "").Replace("\t", "").Replace("\r", "")), GetLogPath());
                     }
                 }
             }

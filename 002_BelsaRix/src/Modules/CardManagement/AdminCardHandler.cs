@@ -1,7 +1,6 @@
 using BelsaRix.Controllers;
 using BelsaRix.Modules.Common;
 using MiraLin.Entity.Card;
-using MiraLin.Entity.Transaction;
 using System;
 using System.Collections.Generic;
 using System.Data;

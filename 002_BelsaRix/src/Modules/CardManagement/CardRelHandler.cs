@@ -1,7 +1,6 @@
 using BelsaRix.Controllers;
 using BelsaRix.Modules.Common;
 using BelsaRix.Utils;
-using MiraLin.DBHelper;
 using MiraLin.Entity;
 using MiraLin.Entity.Card;
 using NPOI.SS.Formula.Functions;

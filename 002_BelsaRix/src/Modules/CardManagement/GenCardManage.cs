@@ -6,7 +6,6 @@ using BelsaRix.Modules.Rule;
 using BelsaRix.Modules.Rule.Action;
 using BelsaRix.Utils;
 using MiraLin.Entity;
-using MiraLin.Entity.Admin;
 using MiraLin.Entity.Card;
 using MiraLin.Entity.Device;
 using MiraLin.Entity.Location;

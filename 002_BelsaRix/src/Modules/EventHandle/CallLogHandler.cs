@@ -1,5 +1,4 @@
 using BelsaRix.Modules.Log;
-using MiraLin.DBOP;
 using MiraLin.Entity.ActionEvent;
 using MiraLin.Entity.Device;
 using MiraLin.Entity.Log;

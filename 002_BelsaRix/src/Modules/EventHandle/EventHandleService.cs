@@ -1,6 +1,4 @@
 using BelsaRix.Maintain.Monitor;
-using BelsaRix.Maintain.Service;
-using MiraLin.DBOP;
 using MiraLin.Entity.ActionEvent;
 using MiraLin.Entity.Log;
 using System;

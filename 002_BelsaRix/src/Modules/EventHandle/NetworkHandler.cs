@@ -1,6 +1,5 @@
 using BelsaRix.AcsServer;
 using BelsaRix.AcsServer.Model;
-using BelsaRix.Modules.Statistic;
 using MiraLin.Entity.ActionEvent;
 using MiraLin.Entity.Device;
 using System;

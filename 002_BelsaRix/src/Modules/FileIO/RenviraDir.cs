@@ -1,6 +1,5 @@
 namespace BelsaRix.Modules.FileIO
 {
-    using numl.Model;
     using System;
     using System.Xml.Serialization;
 

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.IO;
-using WebProxyServer.Helpers;
 
 namespace BelsaRix.Modules.Log
 {
@@ -88,7 +87,7 @@ namespace BelsaRix.Modules.Log
             {
                 // Any failure is only logged; the entry is lost and the caller never sees the
                 // exception.
-                NlogHelper.LogRecord("EgsLoggerSimpleVersion", ex.Message, GetLogPath());
+                NLogLogger.LogRecord("EgsLoggerSimpleVersion", ex.Message, GetLogPath());
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using WebProxyServer.Helpers;
 using BelsaRix.Config;
 using System.IO;
 using BelsaRix.Modules.Network;
@@ -17,7 +16,7 @@ namespace BelsaRix.Modules.Log
         {
             if (metaModel)
             {
-                NlogHelper.LogRecord(owner, message, GetLogPath());
+                NLogLogger.LogRecord(owner, message, GetLogPath());
             }
             else
             {
@@ -34,7 +33,7 @@ namespace BelsaRix.Modules.Log
                     return;
                 }
 
-                NlogHelper.LogRecord(owner, message, GetLogPath());
+                NLogLogger.LogRecord(owner, message, GetLogPath());
             }
         }
 

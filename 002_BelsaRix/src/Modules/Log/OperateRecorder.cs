@@ -15,13 +15,13 @@ namespace BelsaRix.Modules.Log
         /// Always returns true; the write itself goes through AddLogEx.
         /// </summary>
         public static bool AddLog(string ownerId, string user, string action,
-            string parameter, string remark)
+            string parameter = null, string remark = null)
         {
             AddLogEx(ownerId, user, action, parameter, remark);
             return true;
         }
         public static LogEntity AddLogEx(string ownerId, string user, string action,
-          string parameter, string remark)
+          string parameter = null, string remark = null)
         {
             LogProxy logProxy = new LogProxy(ownerId);
             LogEntity log = new LogEntity();

@@ -4,7 +4,6 @@ using MiraLin.Entity.Log;
 using System;
 using System.Web;
 using BelsaRix.Utils;
-using WebProxyServer.Helpers;
 using BelsaRix.Core;
 
 namespace BelsaRix.Modules.Log
@@ -49,7 +48,7 @@ namespace BelsaRix.Modules.Log
             }
             catch (Exception ex)
             {
-                NlogHelper.LogRecord("TraceLoggerSimpleVersion", ex.Message, GetLogPath());
+                NLogLogger.LogRecord("TraceLoggerSimpleVersion", ex.Message, GetLogPath());
             }
         }
 
@@ -72,7 +71,7 @@ namespace BelsaRix.Modules.Log
             }
             catch (Exception ex)
             {
-                NlogHelper.LogRecord("TraceLoggerSimpleVersion", ex.Message, GetLogPath());
+                NLogLogger.LogRecord("TraceLoggerSimpleVersion", ex.Message, GetLogPath());
             }
         }
 
@@ -95,7 +94,7 @@ namespace BelsaRix.Modules.Log
             }
             catch (Exception ex)
             {
-                NlogHelper.LogRecord("TraceLoggerSimpleVersion", ex.Message, GetLogPath());
+                NLogLogger.LogRecord("TraceLoggerSimpleVersion", ex.Message, GetLogPath());
             }
         }
 

@@ -15,7 +15,6 @@ using MiraLin.Entity.Notification;
 using System.Text.RegularExpressions;
 using System.Web.Configuration;
 using System.Threading;
-using MiraLin.Dao.Log;
 using System.Timers;
 using BelsaRix.Modules.Rule.Action;
 using System.Reflection;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Threading;
-using Sylara.Web.Proxy.Logger;
+using BelsaRix.Modules.Log;
 using BelsaRix.Modules.Common;
 using BelsaRix.Controllers;
 using BelsaRix.Modules.ModelManagement;

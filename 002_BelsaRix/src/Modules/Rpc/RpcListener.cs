@@ -1,8 +1,7 @@
-using Sylara.Web.Proxy.Logger;
+using BelsaRix.Modules.Log;
 using BelsaRix.Modules.Auth;
 using BelsaRix.Modules.Network;
 using BelsaRix.Modules.Rpc.Service;
-using MiraLin.DBOP;
 using System;
 using System.Net;
 using System.Text;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using BelsaRix.Core;
 using MiraLin.Entity.Rule;
 using Newtonsoft.Json;
-using MiraLin.Entity.Tr069Task;
 using BelsaRix.Modules.Log;
 using MiraLin.Entity.Device;
 using MiraLin.Entity.Account;

@@ -7,8 +7,6 @@ using MiraLin.Entity.Card;
 using Newtonsoft.Json;
 using MiraLin.Entity.Device;
 using MiraLin.Entity.Account;
-using BelsaRix.Modules.TR069;
-using MiraLin.Entity.Tr069Task;
 using BelsaRix.Modules.CardManagement;
 
 namespace BelsaRix.Modules.Rule

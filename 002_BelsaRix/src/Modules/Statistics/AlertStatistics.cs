@@ -1,4 +1,3 @@
-using BelsaRix.DataProxy;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using BelsaRix.DataProxy;
 using BelsaRix.Modules.Log;
 
 namespace BelsaRix.Modules.Statistics

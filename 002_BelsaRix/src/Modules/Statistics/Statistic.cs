@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using BelsaRix.DataProxy;
-using BelsaRix.Modules.Account;
 using BelsaRix.Utils;
 using MiraLin.Entity;
 using MiraLin.Entity.Account;

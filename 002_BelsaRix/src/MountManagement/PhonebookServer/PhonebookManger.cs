@@ -1,5 +1,5 @@
 using BelsaRix.Ipc.Cmd;
-using BelsaRix.Ipc.NamePipe;
+using BelsaRix.Ipc.NamedPipes;
 using BelsaRix.Modules.Network;
 using Newtonsoft.Json;
 using System;

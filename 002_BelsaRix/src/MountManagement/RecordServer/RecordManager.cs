@@ -1,8 +1,6 @@
 using BelsaRix.Ipc.Cmd;
-using BelsaRix.Ipc.NamePipe;
+using BelsaRix.Ipc.NamedPipes;
 using BelsaRix.Modules.Network;
-using BelsaRix.RecordServer.Models;
-using MiraLin.Entity.DeviceEvent;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using BelsaRix.Common;
 using System;
 
 namespace BelsaRix.MountManagement.RenviraClient

@@ -9,7 +9,6 @@ using BelsaRix.AcsServer.Model;
 using BelsaRix.AcsServer.Struct;
 using BelsaRix.Controllers;
 using BelsaRix.Modules;
-using BelsaRix.Modules.Contact;
 using BelsaRix.Modules.Log;
 using BelsaRix.Modules.Network;
 using BelsaRix.Utils;

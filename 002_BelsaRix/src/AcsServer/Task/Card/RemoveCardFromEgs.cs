@@ -6,8 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
-using BelsaRix.Modules.Database;
-using BelsaRix.Modules.Task;
 using BelsaRix.Utils;
 using BelsaRix.Modules.Network;
 using BelsaRix.Modules.Log;

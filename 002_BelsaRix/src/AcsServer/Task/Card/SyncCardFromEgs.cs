@@ -1,9 +1,7 @@
 using BelsaRix.AcsServer.Control;
 using BelsaRix.AcsServer.Model;
 using BelsaRix.AcsServer.Struct;
-using BelsaRix.Modules.Database;
 using BelsaRix.Modules.Map;
-using BelsaRix.Modules.Task;
 using BelsaRix.Utils;
 using MiraLin.Entity.Card;
 using MiraLin.Entity.Device;

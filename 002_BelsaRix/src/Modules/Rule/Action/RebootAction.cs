@@ -11,7 +11,6 @@ using BelsaRix.Modules.Mail;
 using BelsaRix.Modules.ModelManagement;
 using BelsaRix.Modules.Network;
 using BelsaRix.Modules.Rule;
-using BelsaRix.Modules.ServerSetting;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
