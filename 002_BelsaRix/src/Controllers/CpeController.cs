@@ -301,9 +301,9 @@ namespace BelsaRix.Controllers
             {
                 List<DeviceEntity> lonelyDevs = null;
                 if (search == null || search.Trim().Length == 0)
-                    lonelyDevs = this._deviceProxy.GetDevicesByBindInModels(false, userId, skip, orderType, direction, availableModels,ref total);
+                    lonelyDevs = this._deviceProxy.GetDevicesByBindInModels(false, userId, skip, orderType, direction, availableModels,out total);
                 else
-                    lonelyDevs = this._deviceProxy.SearchDevicesByBindInModels(false, userId, skip, search, orderType, direction, availableModels,ref total);
+                    lonelyDevs = this._deviceProxy.SearchDevicesByBindInModels(false, userId, skip, search, orderType, direction, availableModels,out total);
                 if(lonelyDevs != null && lonelyDevs.Count > 0)
                 {
                     lonelyDevs = lonelyDevs.Distinct(new DeviceCompare()).ToList();
@@ -788,7 +788,7 @@ namespace BelsaRix.Controllers
             long total = 0;
             ModelProvider modelManager = new ModelProvider();
             List<string> egsModels = modelManager.GetEgsModels();
-            List<DeviceEntity> records = this._deviceProxy.GetDevicesInModels(egsModels, skip, null, null, ref total);
+            List<DeviceEntity> records = this._deviceProxy.GetDevicesInModels(egsModels, skip, null, null, out total);
             TableData<DeviceEntity> data = new TableData<DeviceEntity>();
             if (records != null && records.Count > 0)
             {

@@ -214,9 +214,9 @@ namespace BelsaRix.Controllers
             // One count is filled by ref in the same call, so the total and the page come from the
             // same filter.
             if (search != null && search.Trim().Length > 0)
-                egsLogList = egsLogProxy.SearchEgsLogs(page, search, order, orderType, cardId, devMac, timeStart, timeEnd, ref count);
+                egsLogList = egsLogProxy.SearchEgsLogs(page, search, order, orderType, cardId, devMac, timeStart, timeEnd, out count);
             else
-                egsLogList = egsLogProxy.GetEgsLogs(page, order, orderType, cardId, devMac, timeStart, timeEnd, ref count);
+                egsLogList = egsLogProxy.GetEgsLogs(page, order, orderType, cardId, devMac, timeStart, timeEnd, out count);
 
             if (egsLogList != null && egsLogList.Count > 0)
             {
@@ -302,9 +302,9 @@ namespace BelsaRix.Controllers
             {
                 long count = 0;
                 if (search == null || search.Trim().Length == 0)
-                    egsLogList = egsLogProxy.GetEgsLogsByDate(page, TimeUtil.Todayz, order, orderType, ref count);
+                    egsLogList = egsLogProxy.GetEgsLogsByDate(page, TimeUtil.Todayz, order, orderType, out count);
                 else
-                    egsLogList = egsLogProxy.SearchEgsLogsByDate(page, TimeUtil.Todayz, search, order, orderType, ref count);
+                    egsLogList = egsLogProxy.SearchEgsLogsByDate(page, TimeUtil.Todayz, search, order, orderType, out count);
                 if (egsLogList != null && egsLogList.Count > 0)
                 {
                     td.recordsFiltered = td.recordsTotal = count;
@@ -368,7 +368,7 @@ namespace BelsaRix.Controllers
                 // card, device and time filters.
                 if (Condition == null) Condition = string.Empty;
                 // Null ordering leaves ordering to the proxy's default.
-                var searchList = proxy.SearchEgsLogs(index, Condition, null, null, cardId, Mac, StartTime, EndTime, ref count);
+                var searchList = proxy.SearchEgsLogs(index, Condition, null, null, cardId, Mac, StartTime, EndTime, out count);
                 if (searchList == null || searchList.Count == 0) break;
                 index++;
                 logList.AddRange(searchList);

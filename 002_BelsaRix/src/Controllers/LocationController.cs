@@ -651,9 +651,9 @@ namespace BelsaRix.Controllers
             {
                 AddressProxy addressProxy = new AddressProxy(userId);
                 if (search == null || search.Trim().Length == 0)
-                    addrList = addressProxy.GetAddresses(page, order, orderType, ref totalNum);
+                    addrList = addressProxy.GetAddresses(page, order, orderType, out totalNum);
                 else
-                    addrList = addressProxy.SearchAddresses(page, search, order, orderType, ref totalNum);
+                    addrList = addressProxy.SearchAddresses(page, search, order, orderType, out totalNum);
             }
 
             if (addrList != null && addrList.Count > 0)

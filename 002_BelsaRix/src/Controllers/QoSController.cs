@@ -195,10 +195,10 @@ namespace BelsaRix.Controllers
             List<CallQoSEntity> qosList = null;
 
             if (search == null || search.Trim().Length == 0)
-                qosList = _callQoSProxy.GetCallQoSs(userId, page, order, orderType, ref totalCount);
+                qosList = _callQoSProxy.GetCallQoSs(userId, page, order, orderType, out totalCount);
 
             else
-                qosList = _callQoSProxy.SearchQoSs(userId, page, search, order, orderType, ref totalCount);
+                qosList = _callQoSProxy.SearchQoSs(userId, page, search, order, orderType, out totalCount);
 
 
             //如果查询到的结果集不为空

@@ -349,13 +349,13 @@ namespace BelsaRix.Controllers
                 if (se.Status != null)
                 {
                     if (se.Status.FaultCode == 1)
-                        se.Status.FaultString = LangHelper.GetLangByKey(se.Status.FaultString);
+                        se.Status.FaultString = LangHelper.GetLangByKey(null, se.Status.FaultString);
                     else
                         se.Status.FaultString = translate.GetTranslation(se.Status.FaultCode, se.Status.FaultString, se.Status.FaultString);
                 }
                 if(se.Status != null && se.Status.Action != null)
                 {
-                    se.Status.Action = LangHelper.GetLangByKey(se.Status.Action);
+                    se.Status.Action = LangHelper.GetLangByKey(null, se.Status.Action);
                 }
             }
         }
@@ -370,13 +370,13 @@ namespace BelsaRix.Controllers
                 if (se.Status != null)
                 {
                     if (se.Status.FaultCode == 1)
-                        se.Status.FaultString = LangHelper.GetLangByKey(se.Status.FaultString);
+                        se.Status.FaultString = LangHelper.GetLangByKey(null, se.Status.FaultString);
                     else
                         se.Status.FaultString = translate.GetTranslation(se.Status.FaultCode, se.Status.FaultString, se.Status.TaskMethod);
                 }
                 if (se.Status != null && se.Status.Action != null)
                 {
-                    se.Status.Action = LangHelper.GetLangByKey(se.Status.Action);
+                    se.Status.Action = LangHelper.GetLangByKey(null, se.Status.Action);
                 }
             }
         }

@@ -588,7 +588,7 @@ namespace BelsaRix.Core
 
         private void LoadCpes()
         {
-            _virCpePool = _cpeProxy.GetCpes();
+            _virCpePool = _cpeProxy.GetCpes(null);
             if (_virCpePool == null)
                 _virCpePool = new List<CpeEntity>();
             else
@@ -620,7 +620,7 @@ namespace BelsaRix.Core
 
         private void LoadDevices()
         {
-            _virDevicePool = _deviceProxy.GetDevices();
+            _virDevicePool = _deviceProxy.GetDevices(null);
             if (_virDevicePool == null)
                 _virDevicePool = new List<DeviceEntity>();
         }

@@ -86,7 +86,7 @@ namespace BelsaRix.Core
                                 break;
                             }
                         }
-                        TraceLogger.Trace(device.OwnerId,device.Mac,null);
+                        TraceLogger.Trace(device.OwnerId,device.Mac,null,TraceLogType.INFO);
                     }
                 }
             }

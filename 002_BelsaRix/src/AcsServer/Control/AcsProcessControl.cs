@@ -326,7 +326,7 @@ namespace BelsaRix.AcsServer.Control
                         }
                         // Marks the request as sent in the shared status tracker before writing it
                         // out.
-                        FollowStatus.GetInstance().UpdateStatus(method.RequestId, "Sent");
+                        FollowStatus.GetInstance().UpdateStatus(method.RequestId, "Sent", null);
                         method.SetUrnCwmpVersion(UrnCwmpVersion);
                         method.WriteTo(response);
                     }

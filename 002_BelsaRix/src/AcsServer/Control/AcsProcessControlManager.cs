@@ -1,5 +1,6 @@
 using BelsaRix.AcsServer.Model;
 using BelsaRix.AcsServer.Struct;
+using BelsaRix.Config;
 using BelsaRix.Controllers;
 using BelsaRix.Maintain.Monitor;
 using BelsaRix.Modules.I18n;

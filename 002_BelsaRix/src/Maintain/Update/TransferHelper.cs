@@ -2,6 +2,7 @@ using BelsaRix.Modules.FileIO;
 using BelsaRix.Modules.Network;
 using BelsaRix.MountManagement;
 using BelsaRix.Service;
+using ProcessStatus = BelsaRix.Service.ProcessStatus;
 using BelsaRix.Maintain.Monitor;
 using BelsaRix.Utils;
 using ICSharpCode.SharpZipLib.Zip;

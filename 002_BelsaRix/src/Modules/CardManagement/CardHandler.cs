@@ -58,7 +58,7 @@ namespace BelsaRix.Modules.CardManagement
         /// </summary>
         private List<string> GetMacOfAccessEgs()
         {
-            var docList = _docProxy.GetDOCsByCardId(_cardId);
+            var docList = _docProxy.GetDOCsByCardId(new[] { _cardId });
             if (docList == null || docList.Count == 0)
                 return null;
 

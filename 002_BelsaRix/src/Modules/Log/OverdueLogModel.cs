@@ -45,7 +45,7 @@ namespace BelsaRix.Modules.Log
             _deviceProxy = new DeviceProxy();
             _fileModel = new FileIO.FileModel(null, null);
             _fileModel.SetRootDir("ExtKits/OverdueTracker");
-            Cache cache = HttpRuntime.Cache;
+            System.Web.Caching.Cache cache = HttpRuntime.Cache;
             // One cached dictionary per log type and user; the dependency on the log directory
             // drops it when files in that directory change.
             string cacheKey = _logType.ToString() + "_" + _userId;

@@ -112,7 +112,7 @@ namespace BelsaRix.Modules.Map
             // cost one extra query that returns an empty page.
             do
             {
-                resultAln = _deviceProxy.GetDevicesByBind(false, OwnerId, start);
+                resultAln = _deviceProxy.GetDevicesByBind(false, OwnerId, start, null, null);
                 if (resultAln != null && resultAln.Count > 0)
                     devices.AddRange(resultAln);
 

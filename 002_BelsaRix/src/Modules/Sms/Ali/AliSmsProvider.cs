@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.Http;
 using System.Web.Mvc;
 using Aliyun.Acs.Core;
 using Aliyun.Acs.Core.Http;
