@@ -59,8 +59,8 @@ namespace MiraLin.Data {
 					appDir = AppDomain.CurrentDomain.BaseDirectory;
 				} catch(Exception) { }
 			}
-			_indexesConfigFile = appDir + "App_Data/dbConf/" + INDEXES_CONFIG;
-			_indexesRegFile = appDir + "App_Data/dbConf/" + INDEXES_REGISTER;
+			_indexesConfigFile = Path.Combine(appDir ?? "", "App_Data/dbConf/" + INDEXES_CONFIG);
+			_indexesRegFile = Path.Combine(appDir ?? "", "App_Data/dbConf/" + INDEXES_REGISTER);
 			_indexesRegList = IndexesRegisterList.Read(_indexesRegFile);
 
 			ParseIndexes();	

@@ -44,7 +44,7 @@ namespace Database.Setup
                 catch { }
             }
 
-            _rootPath = path + "App_Data/";
+            _rootPath = Path.Combine(path ?? "", "App_Data/");
         }
 
         public void Setup()

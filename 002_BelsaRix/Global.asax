@@ -1,0 +1,1 @@
+<%@ Application Inherits="BelsaRix.MvcApplication" Language="C#" %>
