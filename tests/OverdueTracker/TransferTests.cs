@@ -54,7 +54,7 @@ namespace Tests.OverdueTracker
 
         private static AccountEntity AddAccount(string name, string lang)
         {
-            var account = new AccountEntity { Username = name, LastLang = lang, CreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
+            var account = new AccountEntity { Username = name, LastLang = lang, Priority = AccountPriority.NORMAL, CreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
             new AccountProxy().AddUser(account);
             return new AccountProxy().GetAccount(name);
         }
