@@ -23,8 +23,10 @@ namespace BelsaRix
                 new { culture = InitializeAttribute.DEFAULT_CULTURE, controller = "Home", action = "Index", id = UrlParameter.Optional },
                 new { culture = "en-US|zh-CN" });
 
+            // A monitor whose port is taken has no instance; it stays stopped.
             foreach (StatusMonitor monitor in new SystemMonitor().GetStatusMonitors())
-                monitor.ForceStart();
+                if (monitor != null)
+                    monitor.ForceStart();
         }
     }
 }

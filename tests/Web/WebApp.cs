@@ -20,6 +20,8 @@ namespace Tests.Web
         public readonly string Url = "http://127.0.0.1:18080";
         private readonly string _run = Path.Combine(Path.GetTempPath(), "renvira-test-web-" + Guid.NewGuid().ToString("N"));
 
+        private readonly string _systemConfig = File.ReadAllText(Path.Combine(Root, "SystemConfig.xml"));
+
         public WebApp()
         {
             Host("start");
@@ -63,6 +65,7 @@ namespace Tests.Web
         public void Dispose()
         {
             Host("stop");
+            File.WriteAllText(Path.Combine(Root, "SystemConfig.xml"), _systemConfig);
         }
 
         public class Client

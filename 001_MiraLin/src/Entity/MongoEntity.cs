@@ -1,6 +1,7 @@
 #region
 
 using MongoDB.Bson;
+using System.Web.Script.Serialization;
 
 #endregion
 
@@ -15,6 +16,9 @@ namespace MiraLin.Entity
         ///   Get or set id.
         /// </summary>
         /// <value> The id. </value>
+        /// <remarks> Pages read the IdString members; Mono's JavaScriptSerializer would write an
+        /// ObjectId as a bare, unquoted value, which is not JSON. </remarks>
+        [ScriptIgnore]
         public ObjectId Id { get; set; }
     }
 }

@@ -96,7 +96,7 @@ namespace BelsaRix.AcsServer.Control
             {
                 // 设备首次上线
                 cpe = new CpeEntity();
-                cpe.OwnerId = System.Web.HttpContext.Current.Request.Headers.Get("OwnerId");
+                cpe.OwnerId = System.Web.HttpContext.Current.Items[HttpAuthorizeAttribute.OWNER_ID] as string;
                 cpe.Mac = mac;
                 cpe.CpeAddress = cpeAddress;
                 cpe.UdpConnReqAddress = udpConnReqAddress;
@@ -322,7 +322,7 @@ namespace BelsaRix.AcsServer.Control
                             if (cpe == null)
                             {
                                 cpe = new CpeEntity();
-                                cpe.OwnerId = System.Web.HttpContext.Current.Request.Headers.Get("OwnerId");
+                                cpe.OwnerId = System.Web.HttpContext.Current.Items[HttpAuthorizeAttribute.OWNER_ID] as string;
                                 cpe.Mac = mac;
                                 cpe.RtspUrl = paraValue;
                                 cpe.CreateTime = TimeUtil.CurrentTime;
@@ -526,7 +526,7 @@ namespace BelsaRix.AcsServer.Control
             else
             {
                 // 当前账户与设备所属账户不符时，自动将设备转入当前账户
-                string ownerId = System.Web.HttpContext.Current.Request.Headers.Get("OwnerId");
+                string ownerId = System.Web.HttpContext.Current.Items[HttpAuthorizeAttribute.OWNER_ID] as string;
                 if (ownerId != null && ownerId != device.OwnerId)
                 {
                     MiraLin.Utils.DeviceUtils deviceUtil = new MiraLin.Utils.DeviceUtils();
@@ -546,7 +546,7 @@ namespace BelsaRix.AcsServer.Control
             if (inform == null)
                 return null;
 
-            string ownerId = System.Web.HttpContext.Current.Request.Headers.Get("OwnerId");
+            string ownerId = System.Web.HttpContext.Current.Items[HttpAuthorizeAttribute.OWNER_ID] as string;
             if (ownerId == null || ownerId.Trim() == string.Empty)
                 return null;
 

@@ -51,7 +51,7 @@ namespace BelsaRix.AcsServer.Control
             else if (method is TransferComplete)
             {
                 this.IRespHandle.ParseTranCmpMethod((TransferComplete)method);
-                respMethod = new TransferComplete();
+                respMethod = new TransferCompleteResponse();
             }
             else if (method is Fault)
             {

@@ -1,0 +1,101 @@
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using MiraLin.Entity.Account;
+using MiraLin.Entity.Device;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Web
+{
+    /// <summary>Home dashboard and system settings, as the Home pages use them.</summary>
+    [Collection("web")]
+    public class SettingsTests
+    {
+        private readonly WebApp _app;
+
+        public SettingsTests(WebApp app) { _app = app; }
+
+        private static JToken Message(JObject response) { return JToken.Parse((string)response["Message"]); }
+
+        [Fact]
+        public void DashboardCountsTheAccountsDevices()
+        {
+            var client = _app.SignIn();
+            string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
+            int before = (int)Message(client.Post("/en-US/Home/GetSystemInfo"))["DeviceCount"];
+            new DeviceProxy().AddDevices(Enumerable.Range(0, 3).Select(i => new DeviceEntity { OwnerId = owner, Mac = "0c12aa00000" + i, Model = "EGS" }).ToList());
+
+            Assert.Equal(before + 3, (int)Message(client.Post("/en-US/Home/GetSystemInfo"))["DeviceCount"]);
+            JArray rows = (JArray)client.Post("/en-US/Home/GetStatisticData", "start", "0")["data"];
+            Assert.Equal(before + 3, (int)rows.Single(r => (string)r["UserName"] == WebApp.Admin && (string)r["TableName"] == "Device")["Count"]);
+            Assert.Equal(200, (int)_app.SignIn().Http.GetAsync("/en-US/Home/Index").Result.StatusCode);
+        }
+
+        [Fact]
+        public void SystemConfigIsReadAndChanged()
+        {
+            var client = _app.SignIn();
+            JToken config = Message(client.Post("/en-US/Home/GetSystemConfig"));
+            try
+            {
+                Assert.Equal(200, (int)client.Post("/en-US/Home/ModifySystemConfig", "WebSiteName", "RENVIRA", "Domain", "renvira.test",
+                    "ServerIp", "127.0.0.1", "ServerPort", "18080", "LType", "1", "DebugEnable", "false")["StatusCode"]);
+                JToken changed = Message(client.Post("/en-US/Home/GetSystemConfig"));
+                Assert.Equal("renvira.test", (string)changed["Domain"]);
+                Assert.False((bool)changed["DebugEnable"]);
+                Assert.Equal(500, (int)client.Post("/en-US/Home/ModifySystemConfig", "WebSiteName", "", "Domain", "x",
+                    "ServerIp", "127.0.0.1", "ServerPort", "18080", "LType", "1", "DebugEnable", "false")["StatusCode"]);
+            }
+            finally
+            {
+                client.Post("/en-US/Home/ModifySystemConfig", "WebSiteName", (string)config["WebSiteName"], "Domain", (string)config["Domain"],
+                    "ServerIp", (string)config["ServerIp"], "ServerPort", (string)config["ServerPort"], "LType", ((int)config["LType"]).ToString(), "DebugEnable", "true");
+            }
+        }
+
+        [Fact]
+        public void AdministratorEmailsKeepOnlyValidDistinctAddresses()
+        {
+            var client = _app.SignIn();
+            var body = new StringContent("{\"AdminEmailList\":[{\"Email\":\"ops@example.com\"},{\"Email\":\"ops@example.com\"},{\"Email\":\"not-an-address\"}]}");
+            Assert.Equal(200, (int)JObject.Parse(client.Http.PostAsync("/en-US/Home/UpdateAdministratorEmail", body).Result.Content.ReadAsStringAsync().Result)["StatusCode"]);
+            Assert.Equal(new[] { "ops@example.com" }, Message(client.Post("/en-US/Home/GetAdministratorEmail")).Select(e => (string)e["Email"]));
+        }
+
+        [Fact]
+        public void ViewOptionsAreStoredPerAccount()
+        {
+            var client = _app.SignIn();
+            JArray features = (JArray)Message(client.Post("/en-US/Home/GetViewCustomOptions"));
+            Assert.NotEmpty(features);
+            JArray mine = new JArray(features.First());
+            Assert.Equal(200, (int)client.Post("/en-US/Home/SetViewCustomOptions", "viewCustomOpts", mine.ToString())["StatusCode"]);
+            JArray stored = (JArray)Message(client.Post("/en-US/Home/GetViewCustomOptions"));
+            Assert.Equal((string)features.First()["Action"], (string)stored.First()["Action"]);
+            Assert.Equal(features.Count, stored.Count);   // the defaults fill in what the list lacks
+        }
+
+        [Fact]
+        public void LanguageDocumentIsDownloadedAndImported()
+        {
+            var client = _app.SignIn();
+            string file = Path.Combine(WebApp.Root, "Resources", "lang.xls");
+            byte[] doc = client.Http.GetAsync("/en-US/Home/DownloadTransDoc").Result.Content.ReadAsByteArrayAsync().Result;
+            Assert.Equal(File.ReadAllBytes(file), doc);
+
+            byte[] changed = doc.Concat(new byte[512]).ToArray();
+            try
+            {
+                client.Http.PostAsync("/en-US/Home/ImportTransDoc", new MultipartFormDataContent { { new ByteArrayContent(changed), "uploadFile", "other.xls" } }).Wait();
+                Assert.Equal(doc, File.ReadAllBytes(file));
+                client.Http.PostAsync("/en-US/Home/ImportTransDoc", new MultipartFormDataContent { { new ByteArrayContent(changed), "uploadFile", "lang.xls" } }).Wait();
+                Assert.Equal(changed, File.ReadAllBytes(file));
+            }
+            finally
+            {
+                File.WriteAllBytes(file, doc);
+            }
+        }
+    }
+}
