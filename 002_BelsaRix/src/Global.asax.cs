@@ -3,6 +3,7 @@ using System.Web.Mvc;
 using System.Web.Routing;
 using BelsaRix.Filters;
 using BelsaRix.Maintain.Monitor;
+using BelsaRix.Modules.Rpc;
 
 namespace BelsaRix
 {
@@ -27,6 +28,7 @@ namespace BelsaRix
             foreach (StatusMonitor monitor in new SystemMonitor().GetStatusMonitors())
                 if (monitor != null)
                     monitor.ForceStart();
+            new RpcListener().Start();
         }
     }
 }
