@@ -2,6 +2,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using BelsaRix.Filters;
+using BelsaRix.Ipc.Cmd;
 using BelsaRix.Maintain.Monitor;
 using BelsaRix.Modules.Rpc;
 
@@ -29,6 +30,7 @@ namespace BelsaRix
                 if (monitor != null)
                     monitor.ForceStart();
             new RpcListener().Start();
+            CmdServer.Start();
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -28,22 +27,12 @@ namespace BelsaRix.Modules.Network
         private static extern int readlink(string path, byte[] buffer, int size);
 
         /// <summary>
-        /// True when any TCP connection, TCP listener or UDP listener on this machine uses the
-        /// local port.
+        /// True when the port cannot be bound for TCP and UDP on this machine (under Mono the
+        /// connection and listener tables also list sockets that no longer hold the port).
         /// </summary>
         public static bool PortInUse(int port)
         {
-            try
-            {
-                IPGlobalProperties props = IPGlobalProperties.GetIPGlobalProperties();
-                return props.GetActiveTcpConnections().Any(x => x.LocalEndPoint.Port == port)
-                    || props.GetActiveTcpListeners().Any(x => x.Port == port)
-                    || props.GetActiveUdpListeners().Any(x => x.Port == port);
-            }
-            catch
-            {
-                return !CanBind(port);
-            }
+            return !CanBind(port);
         }
 
         /// <summary>
