@@ -26,6 +26,10 @@ namespace Tests
                     foreach (LogEntity log in new LogProxy(args[1]).GetLogs(0, null, null) ?? new System.Collections.Generic.List<LogEntity>())
                         Console.WriteLine(log.User + " " + log.Action);
                     return 0;
+                case "smtp-sink": // smtp-sink <port> <cert.pfx> <folder>: until killed
+                    new SmtpSink(int.Parse(args[1]), args[2], args[3]);
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                    return 0;
             }
             return 2;
         }

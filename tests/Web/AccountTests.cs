@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using MiraLin.Entity.Account;
 using Xunit;
 
@@ -60,6 +61,24 @@ namespace Tests.Web
 
             client = _app.SignIn(WebApp.Admin, "secret2");
             Assert.Equal(200, (int)client.Post("/en-US/Account/ChangePassword", "OldPassword", "secret2", "NewPassword", WebApp.AdminPassword)["StatusCode"]);
+        }
+
+        [Fact]
+        public void APasswordIsResetThroughTheMailedLink()
+        {
+            var client = _app.NewClient();
+            Assert.Equal(400, (int)client.Post("/en-US/Account/ForgetPassword", "Email", "nobody@example.com")["StatusCode"]);
+            Assert.Equal(200, (int)client.Post("/en-US/Account/ForgetPassword", "Email", WebApp.AdminEmail)["StatusCode"]);
+            string mail = _app.Mail.WaitFor("ResetPassword?id=");
+            Assert.NotNull(mail);
+            Match link = Regex.Match(mail, @"ResetPassword\?id=(\w+)&(?:amp;)?value=(\w+)");
+            Assert.True(link.Success);
+
+            Assert.Equal(400, (int)client.Post("/en-US/Account/ResetPassword", "id", link.Groups[1].Value, "value", "forged", "PassWord", "secret3")["StatusCode"]);
+            Assert.Equal(200, (int)client.Post("/en-US/Account/ResetPassword", "id", link.Groups[1].Value, "value", link.Groups[2].Value, "PassWord", "secret3")["StatusCode"]);
+            Assert.Equal(400, (int)client.Post("/en-US/Account/ResetPassword", "id", link.Groups[1].Value, "value", link.Groups[2].Value, "PassWord", "secret4")["StatusCode"]);
+            client = _app.SignIn(WebApp.Admin, "secret3");
+            client.Post("/en-US/Account/ChangePassword", "OldPassword", "secret3", "NewPassword", WebApp.AdminPassword);
         }
     }
 }

@@ -21,6 +21,8 @@ namespace Tests.Web
         private readonly string _run = Path.Combine(Path.GetTempPath(), "renvira-test-web-" + Guid.NewGuid().ToString("N"));
 
         private readonly string _systemConfig = File.ReadAllText(Path.Combine(Root, "SystemConfig.xml"));
+        /// <summary>The web app's mails (Web.config sends to 127.0.0.1:2525).</summary>
+        public readonly SmtpSink Mail = new SmtpSink(2525, Environment.GetEnvironmentVariable("SMTP_SINK_CERT"));
 
         public WebApp()
         {
@@ -65,6 +67,7 @@ namespace Tests.Web
         public void Dispose()
         {
             Host("stop");
+            Mail.Dispose();
             File.WriteAllText(Path.Combine(Root, "SystemConfig.xml"), _systemConfig);
         }
 

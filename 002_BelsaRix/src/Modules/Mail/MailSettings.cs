@@ -623,9 +623,7 @@ namespace BelsaRix.Modules.Mail
             // 获取Web.config配置
             if (result == null)
             {
-                result = (
-                    NetSectionGroup.GetSectionGroup(WebConfigurationManager.OpenWebConfiguration("~/web.config")) as System.Net.Configuration.NetSectionGroup
-                ).MailSettings.Smtp;
+                result = WebConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
             }
 
             return result;
