@@ -16,7 +16,9 @@ namespace PhonebookServer.Database
             get
             {
                 // 更新频繁、保密要求高
-                return "DB_PASSWORD_PLACEHOLDER";
+                // null where the SQLite library has no encryption (Linux): SetPassword(null)
+                // then opens the database unencrypted.
+                return SQLiteHelper.EncryptionSupported ? "DB_PASSWORD_PLACEHOLDER" : null;
             }
         }
 
@@ -70,8 +72,8 @@ namespace PhonebookServer.Database
         /// <returns></returns>
         public static string GetAppPath()
         {
-            string applicationPath = Process.GetCurrentProcess().MainModule.FileName; // app path
-            string directory = Path.GetDirectoryName(applicationPath);
+            // The program's own folder; under Mono the process's main module is mono itself.
+            string directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             return directory;
         }
 

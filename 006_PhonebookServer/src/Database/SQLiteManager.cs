@@ -29,7 +29,9 @@ namespace PhonebookServer.Database
                 connStr.DataSource = SQLiteConfig.DB_FILE;
                 conn.ConnectionString = connStr.ToString();
                 conn.Open();
-                conn.ChangePassword(SQLiteConfig.DB_PWD);
+                // Without encryption (Linux) there is no password to set.
+                if (SQLiteConfig.DB_PWD != null)
+                    conn.ChangePassword(SQLiteConfig.DB_PWD);
                 connStr.Clear();
                 conn.Close();
             }

@@ -84,6 +84,7 @@ namespace BelsaRix.MountManagement.PhonebookServer
         /// <summary>
         /// 总数
         /// </summary>
+        [JsonProperty("count")]
         public int TotalCount { get; set; }
         /// <summary>
         /// 目录列表
@@ -96,10 +97,12 @@ namespace BelsaRix.MountManagement.PhonebookServer
         /// <summary>
         /// 总数
         /// </summary>
+        [JsonProperty("count")]
         public int TotalCount { get; set; }
         /// <summary>
         /// 联系人列表
         /// </summary>
+        [JsonProperty("entryList")]
         public List<PhonebookContact> ContactList { get; set; }
     }
     /// <summary>
