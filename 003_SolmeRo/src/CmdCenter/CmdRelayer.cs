@@ -5,8 +5,6 @@ using SolmeRo.NamedPipes;
 using SolmeRo.Log;
 using SolmeRo.Fdmp;
 using SolmeRo.NORVEVO;
-using SolmeRo.PhoneBook;
-using SolmeRo.Sync;
 using System.Reflection;
 
 namespace SolmeRo.CmdCenter

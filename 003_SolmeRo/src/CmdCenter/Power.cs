@@ -1,5 +1,4 @@
 using System;
-using System.ServiceProcess;
 
 namespace SolmeRo.CmdCenter
 {

@@ -44,8 +44,8 @@ namespace SolmeRo.Log
             {
                 if (_procThd == null)
                     _procThd = new Thread(new ThreadStart(HandleLog));
-                _procThd.Start();
                 Running = true;
+                _procThd.Start();
             }
             catch
             {

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Timers;
 using System.Threading;
 using System.Collections.Generic;
+using System.Configuration;
 
 using SolmeRo.NORVEVO;
 using MiraLin.Entity.Log;
@@ -15,7 +16,8 @@ namespace SolmeRo.Log
         private const int MTU = 1400;
         private const int MAX_QUEUE_SIZE = 200;
         private const int INTERVAL = 1000;  //millseconds
-        private const int SYSLOG_PORT = 514;
+        // SyslogPort in SolmeRo.exe.config, 514 when it is not set.
+        private static readonly int SYSLOG_PORT = int.Parse(ConfigurationManager.AppSettings["SyslogPort"] ?? "514");
 
         private class SyslogPacket
         {

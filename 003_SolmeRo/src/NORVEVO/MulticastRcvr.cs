@@ -6,6 +6,7 @@ using LumiSoft.Net.SIP.Stack;
 using System.Collections.Generic;
 using LumiSoft.Net;
 using System.IO;
+using System.Configuration;
 
 namespace SolmeRo.NORVEVO
 {
@@ -97,13 +98,17 @@ namespace SolmeRo.NORVEVO
             byte[] received = new byte[MTU];
 
             // The socket is bound on the receive thread, so udpClient stays null until this thread
-            // runs, and a bind failure surfaces here, not in Setup.
-            udpClient = new UdpClient(_port);
+            // runs, and a bind failure surfaces here, not in Setup. It is bound to the group
+            // address: the SIP stack has the same port, and unicast to it must reach the stack.
             IPAddress ip = IPAddress.Parse(MULTICAST_IP);
+            udpClient = new UdpClient(new IPEndPoint(ip, _port));
             // Receive overwrites ep with the sender's end point, which is stored with each packet.
             IPEndPoint ep = new IPEndPoint(ip, _port);
 
-            udpClient.JoinMulticastGroup(ip);
+            // MulticastInterface in SolmeRo.exe.config, when set, is the local address joined on.
+            string ifIp = ConfigurationManager.AppSettings["MulticastInterface"];
+            if (string.IsNullOrEmpty(ifIp)) udpClient.JoinMulticastGroup(ip);
+            else udpClient.JoinMulticastGroup(ip, IPAddress.Parse(ifIp));
 
             while (true)
             {

@@ -8,8 +8,8 @@ using LumiSoft.Net.SIP.Message;
 using LumiSoft.Net.SIP.Stack;
 using System.Net;
 using SolmeRo.Utils;
-using SolmeRo.Upgrade;
 using System.Net.Sockets;
+using System.Configuration;
 
 namespace SolmeRo.NORVEVO
 {
@@ -188,9 +188,11 @@ namespace SolmeRo.NORVEVO
         {
             if (!NetworkUtil.NetworkIsAvailable()) return false;
             string sourceIp = NetworkUtil.GetLocalIp();
-            string destIp = NetworkUtil.GetCalBroadIP(sourceIp, NetworkUtil.GetSubNetMask());
+            // BroadcastIp in SolmeRo.exe.config, when set, takes the place of the subnet broadcast.
+            string destIp = ConfigurationManager.AppSettings["BroadcastIp"];
+            if (string.IsNullOrEmpty(destIp)) destIp = NetworkUtil.GetCalBroadIP(sourceIp, NetworkUtil.GetSubNetMask());
             string msg = "check-online; server=\"" + sourceIp + ":" + sipPort + "\"";
-            // Broadcast to the subnet address on port 5060 with high priority.
+            // Sent to that address on port 5060 with high priority.
             INotify notify = new INotify(Priority.HIGH, destIp, 5060, sourceIp, sipPort, msg, null);
             lock (queueLock)
             {
