@@ -1,0 +1,123 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Xml.Linq;
+using MiraLin.Entity.Account;
+using MiraLin.Entity.Acs;
+using MiraLin.Entity.Device;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Web
+{
+    /// <summary>The TR-069 ACS at /en-US/Acs/Index, with a device played from 127.0.0.1.</summary>
+    [Collection("web")]
+    public class AcsTests
+    {
+        private readonly WebApp _app;
+
+        public AcsTests(WebApp app) { _app = app; }
+
+        private Cpe NewDevice(string password = null)
+        {
+            string mac = "0c17" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return new Cpe(_app.Url, mac, WebApp.Admin, password ?? BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));   // HttpAuthorizeAttribute.Encrypt
+        }
+
+        /// <summary>Queues methods for the device from the device page (Acs/AcsRequest); returns their status keys.</summary>
+        private string[] Queue(WebApp.Client client, string mac, string method, string parameters)
+        {
+            string body = "{\"AcsRequestBeanList\":[{\"Mac\":\"" + mac + "\",\"IsDetail\":true,\"AcsMethods\":[{\"Method\":\"" + method + "\",\"Params\":" + parameters + "}]}]}";
+            var answer = JObject.Parse(client.Http.PostAsync("/en-US/Acs/AcsRequest", new System.Net.Http.StringContent(body)).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal(200, (int)answer["StatusCode"]);
+            return answer["StatusList"].Select(s => (string)s["Key"]).ToArray();
+        }
+
+        /// <summary>Waits until the server has taken the heartbeat's address for the device.</summary>
+        public static void WaitForHeartbeat(string mac)
+        {
+            for (int i = 0; i < 50 && new CpeProxy().GetCpe(mac).UdpConnReqAddress == null; i++)
+                Thread.Sleep(200);
+        }
+
+        private static JObject Status(WebApp.Client client, string key)
+        {
+            return JObject.Parse(client.Http.GetStringAsync("/en-US/Sse/GetTr069Status?Key=" + key).Result);
+        }
+
+        [Fact]
+        public void InformIsAnsweredAndStoresTheDevice()
+        {
+            Cpe device = NewDevice();
+            var answer = device.Inform("1 BOOT", "id-77");
+            XDocument doc = XDocument.Parse(answer.Content.ReadAsStringAsync().Result);
+            Assert.Equal(Tuple.Create("InformResponse", "id-77"), Cpe.Method(doc));
+
+            string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
+            CpeEntity cpe = new CpeProxy().GetCpe(device.Mac);
+            Assert.Equal(owner, cpe.OwnerId);
+            Assert.Equal("http://127.0.0.1:7547/" + device.Mac, cpe.CpeAddress);
+            Assert.Equal(owner, new DeviceProxy().GetDeviceByMac(device.Mac).OwnerId);
+
+            Assert.Equal(HttpStatusCode.Unauthorized, NewDevice("wrong").Inform("1 BOOT").StatusCode);
+        }
+
+        [Fact]
+        public void AQueuedTaskReachesTheDeviceAndItsAnswerUpdatesTheStatus()
+        {
+            var client = _app.SignIn();
+            Cpe device = NewDevice();
+            device.Inform("1 BOOT");
+            device.EndSession();
+            Assert.Equal("200OK", device.Heartbeat());
+            WaitForHeartbeat(device.Mac);
+
+            const string name = "InternetGatewayDevice.DeviceInfo.UpTime";
+            string key = Queue(client, device.Mac, "GetParameterValues", "\"[{\\\"Name\\\":\\\"" + name + "\\\"}]\"").Single();
+            Assert.Equal("Processing", (string)Status(client, key)["StatusCode"]);
+            Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));   // the UDP connection request
+
+            device.Inform("6 CONNECTION REQUEST");
+            XDocument request = device.Post();
+            Assert.Equal(Tuple.Create("GetParameterValues", key), Cpe.Method(request));
+            Assert.Equal(name, request.Descendants("string").Single().Value);
+
+            device.Post(device.GetParameterValuesResponse(key, name, "3600"));
+            JObject status = Status(client, key);
+            Assert.Equal("Done", (string)status["StatusCode"]);
+        }
+
+        [Fact]
+        public void AFaultAnswerMarksTheTaskFailed()
+        {
+            var client = _app.SignIn();
+            Cpe device = NewDevice();
+            device.Inform("1 BOOT");
+            device.EndSession();
+            device.Heartbeat();
+            WaitForHeartbeat(device.Mac);
+
+            string key = Queue(client, device.Mac, "SetParameterValues",
+                "\"[{\\\"Name\\\":\\\"InternetGatewayDevice.DeviceInfo.ProvisioningCode\\\",\\\"Value\\\":\\\"x\\\",\\\"ValueType\\\":\\\"xsd:string\\\"}]\"").Single();
+            device.Inform("6 CONNECTION REQUEST");
+            Assert.Equal(Tuple.Create("SetParameterValues", key), Cpe.Method(device.Post()));
+            device.Post(device.Fault(key, 9007, "Invalid parameter value"));
+            JObject status = Status(client, key);
+            Assert.Equal("Error", (string)status["StatusCode"]);
+            Assert.Equal(9007, (int)status["FaultCode"]);
+        }
+
+        [Fact]
+        public void ATaskWithoutAnAnswerTimesOut()
+        {
+            string key = "timeout-" + Guid.NewGuid().ToString("N");
+            var status = new BelsaRix.Controllers.Status { Key = key, Mac = "0c1700000000", StatusCode = "Processing", OwnerId = "x" };
+            BelsaRix.Controllers.FollowStatus.GetInstance().AddStatus(key, status);
+            status.LastTime -= 151;
+            BelsaRix.Controllers.FollowStatus.GetInstance().Clear();
+            Assert.Null(BelsaRix.Controllers.FollowStatus.GetInstance().GetStatus(key));
+            Assert.Equal("Timeout", new TR069StatusProxy().GetStatusByKey(key, status.CreateTime).Status.StatusCode);
+        }
+    }
+}
