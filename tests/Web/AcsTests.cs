@@ -119,5 +119,30 @@ namespace Tests.Web
             Assert.Null(BelsaRix.Controllers.FollowStatus.GetInstance().GetStatus(key));
             Assert.Equal("Timeout", new TR069StatusProxy().GetStatusByKey(key, status.CreateTime).Status.StatusCode);
         }
+
+        [Fact]
+        public void ADoorUnitUploadsItsAccessLogWhenAsked()
+        {
+            var client = _app.SignIn();
+            Cpe device = NewDevice();
+            device.Inform("1 BOOT");
+            device.EndSession();
+            device.Heartbeat();
+            WaitForHeartbeat(device.Mac);
+
+            string key = (string)JObject.Parse((string)client.Post("/en-US/Acs/EgsLogUpload", "mac", device.Mac)["Message"])["Key"];
+            device.Inform("6 CONNECTION REQUEST");
+            XDocument upload = device.Post();
+            Assert.Equal(Tuple.Create("Upload", key), Cpe.Method(upload));
+            string url = upload.Descendants("URL").Single().Value;
+            Assert.EndsWith("/en-US/File/FreeUploadEgsLog?" + key, url);
+
+            string log = "Index,Result,Time,Operator,Card,Type\r\n1,OK,2026/12/01 10:00:00,door,C100,card\r\n2,DENIED,2026/12/01 10:05:00,door,C200,card\r\n";
+            using (var http = new System.Net.Http.HttpClient())
+                Assert.True(http.PutAsync(_app.Url + new Uri(url).PathAndQuery, new System.Net.Http.StringContent(log)).Result.IsSuccessStatusCode);
+            Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
+            string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
+            Assert.Equal(new[] { "DENIED", "OK" }, new global::MiraLin.Entity.Log.EgsLogProxy(owner).GetLogsByMac(device.Mac).Select(l => l.Result).OrderBy(r => r));
+        }
     }
 }
