@@ -40,6 +40,7 @@ namespace Tests.Web
                 JToken directory = ((JArray)client.Post("/en-US/Component/GetUserDirectoriesByPage", "start", "0")["data"]).Single(d => (string)d["Prompt"] == dir);
                 string dirId = (string)directory["Id"];
 
+                int before = (int)Message(client.Post("/en-US/Component/CountContacts"));
                 Assert.Equal(200, (int)client.Post("/en-US/Component/AddContacts", "contacts",
                     "[{\"Did\":" + dirId + ",\"Name\":\"Alice\",\"Telephone\":\"1001\"},{\"Did\":" + dirId + ",\"Name\":\"Bob\",\"Telephone\":\"1002\"}]")["StatusCode"]);
                 JArray contacts = (JArray)client.Post("/en-US/Component/GetContactsByPage", "dirId", dirId, "start", "0")["data"];
@@ -50,7 +51,7 @@ namespace Tests.Web
                 Assert.Equal(200, (int)client.Post("/en-US/Component/UpdateContacts", "contacts",
                     "[{\"Id\":" + bob + ",\"Did\":" + dirId + ",\"Name\":\"Robert\",\"Telephone\":\"1002\"}]")["StatusCode"]);
                 Assert.Equal(200, (int)client.Post("/en-US/Component/RemoveContacts", "ids[]", (string)contacts.Single(c => (string)c["Name"] == "Alice")["Id"])["StatusCode"]);
-                Assert.Equal(1, (int)Message(client.Post("/en-US/Component/CountContacts")));
+                Assert.Equal(before + 1, (int)Message(client.Post("/en-US/Component/CountContacts")));
 
                 // an IP phone asks the directory with the account's credentials
                 int port = (int)Message(client.Post("/en-US/Component/GetPhonebookServerConfig"))["Port"];

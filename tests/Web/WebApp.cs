@@ -26,6 +26,8 @@ namespace Tests.Web
 
         public WebApp()
         {
+            // The phonebook component's database belongs to this run's accounts.
+            File.Delete(Path.Combine(Root, "ExtKits", "PhonebookServer", "phonebook.db"));
             Host("start");
             DateTime until = DateTime.Now.AddSeconds(90);
             while (true)
