@@ -427,28 +427,28 @@ namespace BelsaRix.Controllers
                 case "BelsaRix.Core.OnlineChecker":
                     statusMonitor = OnlineChecker.Instance;
                     break;
-                case "BelsaRix.AcsControl.AcsProcessControlManager":
+                case "BelsaRix.AcsServer.Control.AcsProcessControlManager":
                     statusMonitor = AcsProcessControlManager.Instance;
                     break;
-                case "BelsaRix.EgsLogServer.EgsLogServer":
+                case "BelsaRix.Modules.Log.EgsLogServer":
                     statusMonitor = EgsLogServer.Instance;
                     break;
-                case "BelsaRix.Logger.LogServer":
+                case "BelsaRix.Modules.Log.LogServer":
                     statusMonitor = LogServer.Instance;
                     break;
-                case "BelsaRix.Monitor.TraceLogServer":
+                case "BelsaRix.Modules.Log.TraceLogServer":
                     statusMonitor = TraceLogServer.Instance;
                     break;
-                case "BelsaRix.Mail.MailService":
+                case "BelsaRix.Modules.Mail.MailService":
                     statusMonitor = MailService.Instance;
                     break;
                 case "BelsaRix.Service.NotifyService":
                     statusMonitor = NotifyService.Instance;
                     break;
-                case "BelsaRix.Rule.RuleServer":
+                case "BelsaRix.Modules.Rule.RuleServer":
                     statusMonitor = RuleServer.Instance;
                     break;
-                case "BelsaRix.ProxyServer.ProxyController":
+                case "BelsaRix.Modules.ProxyServer.ProxyController":
                     statusMonitor = ProxyController.Instance;
                     break;
             }

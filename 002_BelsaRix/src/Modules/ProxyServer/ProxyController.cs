@@ -496,7 +496,7 @@ namespace BelsaRix.Modules.ProxyServer
         public bool ForceStop()
         {
             ProxyServer.HdlerRunning = false;
-            return ProxyServer.HdlerRunning;
+            return !ProxyServer.HdlerRunning;
         }
         #endregion
     }
