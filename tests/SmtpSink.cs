@@ -56,6 +56,18 @@ namespace Tests
 
         private void Serve(TcpClient client)
         {
+            try
+            {
+                Converse(client);
+            }
+            catch (Exception)
+            {
+                // the client gave up (e.g. it did not trust the certificate): no mail
+            }
+        }
+
+        private void Converse(TcpClient client)
+        {
             using (client)
             {
                 Stream stream = client.GetStream();
