@@ -144,5 +144,114 @@ namespace Tests.Web
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             Assert.Equal(new[] { "DENIED", "OK" }, new global::MiraLin.Entity.Log.EgsLogProxy(owner).GetLogsByMac(device.Mac).Select(l => l.Result).OrderBy(r => r));
         }
+    
+
+        /// <summary>Runs a check on a booted door unit, its model (the device's ProductClass) set up as one that opens doors.</summary>
+        private void WithDoorUnit(Action<WebApp.Client, Cpe> check)
+        {
+            var client = _app.SignIn();
+            Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SupportDoorOpen\":true}")["StatusCode"]);
+            try
+            {
+                Cpe device = NewDevice();
+                device.Inform("1 BOOT");
+                device.EndSession();
+                device.Heartbeat();
+                WaitForHeartbeat(device.Mac);
+                check(client, device);
+            }
+            finally
+            {
+                client.Post("/en-US/Model/DeleteModels", "modelName[]", "EGS");
+            }
+        }
+
+        [Fact]
+        public void ADoorUnitOpensItsDoorWhenAsked()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                string key = (string)JObject.Parse((string)client.Post("/en-US/Acs/OpenDoor", "mac", device.Mac, "model", "EGS", "openCode", "true")["Message"])["Key"];
+                device.Inform("6 CONNECTION REQUEST");
+                XDocument request = device.Post();
+                Assert.Equal(Tuple.Create("SetParameterValues", key), Cpe.Method(request));
+                Assert.Equal("InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.AccessController", request.Descendants("Name").Single().Value);
+                Assert.Equal("1", request.Descendants("Value").Single().Value);
+                device.EndSession(device.SetParameterValuesResponse(key));
+                Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
+            });
+        }
+
+        [Fact]
+        public void ACardSentToADoorUnitIsAddedThereAndBound()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Keeper\",\"CardId\":\"K" + device.Mac + "\"}");
+                string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
+                Assert.Equal(200, (int)client.Post("/en-US/Card/AddCards2Egses", "cardType", "CARD_ADMIN", "macs[]", device.Mac, "cardIds[]", cardId)["StatusCode"]);
+
+                device.Inform("6 CONNECTION REQUEST");
+                XDocument request = device.Post();
+                Tuple<string, string> method = Cpe.Method(request);
+                Assert.Equal("AddObject", method.Item1);
+                Assert.Equal("InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.Access.", request.Descendants("ObjectName").Single().Value);
+                Assert.Contains("ID=K" + device.Mac, request.Descendants("ParameterKey").Single().Value);
+                device.EndSession(device.AddObjectResponse(method.Item2, 1, 0));
+                Assert.Equal(new[] { cardId }, new DOCProxy().GetDOCByMac(device.Mac, true).AdminCardIdList);
+            });
+        }
+    
+
+        /// <summary>Stores a card assignment left pending for the device (as a timed-out one is) and returns the card's id.</summary>
+        private static string PendCard(WebApp.Client client, Cpe device, out string pendingId)
+        {
+            JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Late\",\"CardId\":\"L" + device.Mac + "\"}");
+            string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
+            var pending = new global::MiraLin.Entity.Card.CardPendingTaskEntity { Action = "HM_ACT_CARD_ASS", Method = "AssignCardsToEgses", Owner = WebApp.Admin,
+                OwnerId = new AccountProxy().GetAccount(WebApp.Admin).IdString, CardType = "CARD_ADMIN", Mac = device.Mac, CardIdList = new System.Collections.Generic.List<string> { cardId } };
+            new global::MiraLin.Entity.Card.CardPendingTaskProxy().AddCardPendingTasks(new System.Collections.Generic.List<global::MiraLin.Entity.Card.CardPendingTaskEntity> { pending });
+            pendingId = pending.IdString;
+            return cardId;
+        }
+
+        /// <summary>Takes the replayed AddObject for the card in the device's session and accepts it.</summary>
+        private static void AcceptReplayedCard(Cpe device, string cardId)
+        {
+            XDocument request = device.Post();
+            Tuple<string, string> method = Cpe.Method(request);
+            Assert.Equal("AddObject", method.Item1);
+            Assert.Contains("ID=L" + device.Mac, request.Descendants("ParameterKey").Single().Value);
+            device.EndSession(device.AddObjectResponse(method.Item2, 2, 0));
+            Assert.Equal(new[] { cardId }, new DOCProxy().GetDOCByMac(device.Mac, true).AdminCardIdList);
+        }
+
+        [Fact]
+        public void APendingCardTaskIsReplayedOnTheNextInform()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                string pendingId;
+                string cardId = PendCard(client, device, out pendingId);
+                device.Inform("2 PERIODIC");
+                AcceptReplayedCard(device, cardId);
+                Assert.Null(new global::MiraLin.Entity.Card.CardPendingTaskProxy().GetCardPendingTaskByMac(device.Mac));
+            });
+        }
+
+        [Fact]
+        public void RetryOnTheFaultPageReplaysAPendingCardTask()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                string pendingId;
+                string cardId = PendCard(client, device, out pendingId);
+                Assert.Equal(200, (int)client.Post("/en-US/Fault/Retry", "id", pendingId)["StatusCode"]);
+                Assert.Null(new global::MiraLin.Entity.Card.CardPendingTaskProxy().GetCardPendingTaskById(pendingId));
+                Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));   // the UDP connection request
+                device.Inform("6 CONNECTION REQUEST");
+                AcceptReplayedCard(device, cardId);
+            });
+        }
     }
 }

@@ -60,10 +60,10 @@ namespace Tests.Web
             return text.Trim().Length == 0 ? null : XDocument.Parse(text);
         }
 
-        /// <summary>Answers what the ACS asks in this session (parameter reads with no values) until it has nothing more.</summary>
-        public void EndSession()
+        /// <summary>Posts a message (or an empty body), then answers what the ACS asks in this session (parameter reads with no values) until it has nothing more.</summary>
+        public void EndSession(string message = "")
         {
-            XDocument request = Post();
+            XDocument request = Post(message);
             for (int i = 0; request != null && i < 20; i++)
             {
                 Tuple<string, string> method = Method(request);
@@ -82,6 +82,16 @@ namespace Tests.Web
         {
             return Envelope(id, "<cwmp:GetParameterValuesResponse><ParameterList SOAP-ENC:arrayType=\"cwmp:ParameterValueStruct[1]\"><ParameterValueStruct><Name>"
                 + name + "</Name><Value xsi:type=\"xsd:string\">" + value + "</Value></ParameterValueStruct></ParameterList></cwmp:GetParameterValuesResponse>");
+        }
+
+        public string SetParameterValuesResponse(string id)
+        {
+            return Envelope(id, "<cwmp:SetParameterValuesResponse><Status>0</Status></cwmp:SetParameterValuesResponse>");
+        }
+
+        public string AddObjectResponse(string id, int instance, int status)
+        {
+            return Envelope(id, "<cwmp:AddObjectResponse><InstanceNumber>" + instance + "</InstanceNumber><Status>" + status + "</Status></cwmp:AddObjectResponse>");
         }
 
         public string Fault(string id, int code, string text)

@@ -1,0 +1,44 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Web
+{
+    /// <summary>The Upgrade page's device firmware: a device fetches its upgrade configuration and then the firmware it names.</summary>
+    [Collection("web")]
+    public class UpgradeTests
+    {
+        private readonly WebApp _app;
+
+        public UpgradeTests(WebApp app) { _app = app; }
+
+        [Fact]
+        public void ADeviceGetsItsUpgradeConfigurationAndThenTheFirmware()
+        {
+            var client = _app.SignIn();
+            var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(Encoding.ASCII.GetBytes("FIRMWARE-IMAGE")), "file", "x1-2.0.bin");
+            Assert.Equal(200, (int)JObject.Parse(client.Http.PostAsync("/en-US/Upgrade/FirmwareUpload", form).Result.Content.ReadAsStringAsync().Result)["StatusCode"]);
+            Assert.Equal(200, (int)client.Post("/en-US/Upgrade/PrepareUpload", "model", "X1", "vendor", "Acme", "hwVersion", "HW2", "swVersion", "2.0", "firmware", "x1-2.0.bin")["StatusCode"]);
+            try
+            {
+                using (var device = new HttpClient())
+                {
+                    Assert.Equal("404 Not Found", device.GetStringAsync(_app.Url + "/en-US/Upgrade/Index/acme_x9_hw2.txt").Result);
+                    string config = device.GetStringAsync(_app.Url + "/en-US/Upgrade/Index/acme_x1_hw2.txt").Result;
+                    Assert.Contains("Version=2.0", config);
+                    string firmware = Array.Find(config.Split('\n'), l => l.StartsWith("Firmware=")).Substring("Firmware=".Length).Trim();
+                    Assert.Contains("/en-US/File/Get?file=", firmware);
+                    Assert.EndsWith("/x1-2.0.bin", firmware);
+                    Assert.Equal("FIRMWARE-IMAGE", device.GetStringAsync(_app.Url + new Uri(firmware).PathAndQuery).Result);
+                }
+            }
+            finally
+            {
+                client.Post("/en-US/Upgrade/DeleteUpgradeConfigs", "upgCfgs[]", "acme_x1_hw2.txt");
+            }
+        }
+    }
+}
