@@ -89,6 +89,36 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void AFirmwareUploadedForADeviceIsDownloadedByIt()
+        {
+            var client = _app.SignIn();
+            Cpe device = NewDevice();
+            device.Inform("1 BOOT");
+            device.EndSession();
+            device.Heartbeat();
+            WaitForHeartbeat(device.Mac);
+
+            var form = new System.Net.Http.MultipartFormDataContent();
+            var image = new System.Net.Http.ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("NEW-FIRMWARE"));
+            image.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+            form.Add(image, "file", "egs-2.0.bin");
+            form.Add(new System.Net.Http.StringContent("EGS"), "model");
+            form.Add(new System.Net.Http.StringContent(device.Mac), "macs");
+            JObject answer = JObject.Parse(client.Http.PostAsync("/en-US/Cpe/UpgradeDevice", form).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal(200, (int)answer["StatusCode"]);
+            string key = (string)answer["StatusList"][0]["Key"];
+
+            device.Inform("6 CONNECTION REQUEST");
+            XDocument download = device.Post();
+            Assert.Equal(Tuple.Create("Download", key), Cpe.Method(download));
+            Assert.Equal("1 Firmware Upgrade Image", download.Descendants("FileType").Single().Value);
+            using (var http = new System.Net.Http.HttpClient())
+                Assert.Equal("NEW-FIRMWARE", http.GetStringAsync(_app.Url + new Uri(download.Descendants("URL").Single().Value).PathAndQuery).Result);
+            device.EndSession(device.Answer(key, "DownloadResponse", "<Status>1</Status><StartTime>0001-01-01T00:00:00Z</StartTime><CompleteTime>0001-01-01T00:00:00Z</CompleteTime>"));
+            Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
+        }
+
+        [Fact]
         public void AFaultAnswerMarksTheTaskFailed()
         {
             var client = _app.SignIn();
@@ -146,11 +176,11 @@ namespace Tests.Web
         }
     
 
-        /// <summary>Runs a check on a booted door unit, its model (the device's ProductClass) set up as one that opens doors.</summary>
+        /// <summary>Runs a check on a booted door unit, its model (the device's ProductClass) set up as one that opens doors and has a camera.</summary>
         private void WithDoorUnit(Action<WebApp.Client, Cpe> check)
         {
             var client = _app.SignIn();
-            Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SupportDoorOpen\":true}")["StatusCode"]);
+            Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SupportDoorOpen\":true,\"SupportVideo\":true}")["StatusCode"]);
             try
             {
                 Cpe device = NewDevice();
@@ -183,6 +213,24 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void ADoorUnitsCameraAddressIsAskedForAndKept()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                JObject answer = client.Post("/en-US/Acs/GetRtspAddr", "mac", device.Mac, "model", "EGS");
+                string key = (string)JArray.Parse((string)answer["Message"])[0]["Key"];
+                device.Inform("6 CONNECTION REQUEST");
+                XDocument request = device.Post();
+                Assert.Equal(Tuple.Create("GetParameterValues", key), Cpe.Method(request));
+                const string name = "InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.IPCameraUrl";
+                Assert.Equal(name, request.Descendants("string").Single().Value);
+                device.EndSession(device.GetParameterValuesResponse(key, name, "rtsp://127.0.0.1:554/live/ch0"));
+                Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
+                Assert.Equal("rtsp://127.0.0.1:554/live/ch0", new CpeProxy().GetCpe(device.Mac).RtspUrl);
+            });
+        }
+
+        [Fact]
         public void ACardSentToADoorUnitIsAddedThereAndBound()
         {
             WithDoorUnit((client, device) =>
@@ -198,10 +246,70 @@ namespace Tests.Web
                 Assert.Equal("InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.Access.", request.Descendants("ObjectName").Single().Value);
                 Assert.Contains("ID=K" + device.Mac, request.Descendants("ParameterKey").Single().Value);
                 device.EndSession(device.AddObjectResponse(method.Item2, 1, 0));
-                Assert.Equal(new[] { cardId }, new DOCProxy().GetDOCByMac(device.Mac, true).AdminCardIdList);
+                JObject held = JObject.Parse((string)client.Post("/en-US/Card/GetCards4Egs", "mac", device.Mac)["Message"]);
+                Assert.Equal(new[] { cardId }, held["AdminCardIdList"].Select(c => (string)c));
+                JObject units = client.Post("/en-US/Card/GetAccessEgsByPage", "start", "0", "cardId", cardId);
+                Assert.Equal(new[] { device.Mac }, units["data"].Select(d => (string)d["Mac"]));
             });
         }
     
+
+        [Fact]
+        public void ACardRemovedFromADoorUnitIsDeletedAtItsPlaceInTheUnitsList()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Keeper\",\"CardId\":\"K" + device.Mac + "\"}");
+                string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
+                new DOCProxy().AddDOCs(new System.Collections.Generic.List<DOCEntity> { new DOCEntity { Mac = device.Mac, OwnerId = new AccountProxy().GetAccount(WebApp.Admin).IdString,
+                    AdminCardIdList = new System.Collections.Generic.List<string> { cardId } } });
+                Assert.Equal(200, (int)client.Post("/en-US/Card/RemoveCardsFromEgs", "cardType", "CARD_ADMIN", "mac", device.Mac, "cardIds[]", cardId)["StatusCode"]);
+                Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));
+
+                device.Inform("6 CONNECTION REQUEST");
+                XDocument upload = device.Post();
+                Tuple<string, string> method = Cpe.Method(upload);
+                Assert.Equal("Upload", method.Item1);
+                string url = upload.Descendants("URL").Single().Value;
+                Assert.Contains("/en-US/File/FreeUploadCards?", url);
+                Func<string, string, string> row = (name, id) => name + ",,,,,,,0,0,0," + id + ",Enable,2026-12-01 10:00:00\r\n";
+                string list = "Name,Department,Position,Location,Number,Fwd Number,Access Code,Double Auth,Profile,Type,ID,Card State,Issue Time\r\n"
+                    + row("Other", "X100") + row("Keeper", "K" + device.Mac) + row("Third", "X300");
+                using (var http = new System.Net.Http.HttpClient())
+                    Assert.True(http.PutAsync(_app.Url + new Uri(url).PathAndQuery, new System.Net.Http.StringContent(list)).Result.IsSuccessStatusCode);
+
+                XDocument delete = device.Next(device.Answer(method.Item2, "UploadResponse", "<Status>0</Status><StartTime>2026-12-01T10:00:00</StartTime><CompleteTime>2026-12-01T10:00:01</CompleteTime>"));
+                method = Cpe.Method(delete);
+                Assert.Equal("DeleteObject", method.Item1);
+                Assert.Equal("InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.Access.2.", delete.Descendants("ObjectName").Single().Value);
+                device.EndSession(device.Answer(method.Item2, "DeleteObjectResponse", "<Status>0</Status>"));
+                Assert.Empty(new DOCProxy().GetDOCByMac(device.Mac, true).AdminCardIdList);
+            });
+        }
+
+        [Fact]
+        public void CardsSyncedFromADoorUnitAreStoredAndBound()
+        {
+            WithDoorUnit((client, device) =>
+            {
+                Assert.Equal(200, (int)client.Post("/en-US/Card/SyncCardsFromEgs", "mac", device.Mac)["StatusCode"]);
+                Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));
+                device.Inform("6 CONNECTION REQUEST");
+                XDocument request = device.Post();
+                Tuple<string, string> method = Cpe.Method(request);
+                Assert.Equal("GetParameterValues", method.Item1);
+                const string access = "InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.Access.";
+                Assert.Equal(access, request.Descendants("string").Single().Value);
+                device.EndSession(device.GetParameterValuesResponse(method.Item2, access + "1.ID", "S1" + device.Mac, access + "1.Name", "Ann",
+                    access + "2.ID", "S2" + device.Mac, access + "2.Name", "Bob", access + "2.CardState", "1"));
+
+                var cards = new global::MiraLin.Entity.Card.GenCardProxy(new AccountProxy().GetAccount(WebApp.Admin).IdString);
+                var ann = cards.GetCardByCardId("S1" + device.Mac);
+                var bob = cards.GetCardByCardId("S2" + device.Mac);
+                Assert.Equal(Tuple.Create("Ann", "Bob", 1), Tuple.Create(ann.Name, bob.Name, bob.CardStatus));
+                Assert.Equal(new[] { ann.IdString, bob.IdString }, new DOCProxy().GetDOCByMac(device.Mac, true).GenCardIdList);
+            });
+        }
 
         /// <summary>Stores a card assignment left pending for the device (as a timed-out one is) and returns the card's id.</summary>
         private static string PendCard(WebApp.Client client, Cpe device, out string pendingId)

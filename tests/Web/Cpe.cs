@@ -60,17 +60,19 @@ namespace Tests.Web
             return text.Trim().Length == 0 ? null : XDocument.Parse(text);
         }
 
-        /// <summary>Posts a message (or an empty body), then answers what the ACS asks in this session (parameter reads with no values) until it has nothing more.</summary>
-        public void EndSession(string message = "")
+        /// <summary>Posts a message (or an empty body), answers the ACS's parameter reads with no values, and returns its next other request, or null for none.</summary>
+        public XDocument Next(string message = "")
         {
             XDocument request = Post(message);
-            for (int i = 0; request != null && i < 20; i++)
-            {
-                Tuple<string, string> method = Method(request);
-                Assert.Equal("GetParameterValues", method.Item1);
-                request = Post(Envelope(method.Item2, "<cwmp:GetParameterValuesResponse><ParameterList SOAP-ENC:arrayType=\"cwmp:ParameterValueStruct[0]\" /></cwmp:GetParameterValuesResponse>"));
-            }
-            Assert.Null(request);
+            for (int i = 0; request != null && Method(request).Item1 == "GetParameterValues" && i < 20; i++)
+                request = Post(Envelope(Method(request).Item2, "<cwmp:GetParameterValuesResponse><ParameterList SOAP-ENC:arrayType=\"cwmp:ParameterValueStruct[0]\" /></cwmp:GetParameterValuesResponse>"));
+            return request;
+        }
+
+        /// <summary>Posts a message (or an empty body) and answers what the ACS asks in this session (parameter reads with no values) until it has nothing more.</summary>
+        public void EndSession(string message = "")
+        {
+            Assert.Null(Next(message));
         }
 
         public HttpResponseMessage Send(string message)
@@ -78,10 +80,20 @@ namespace Tests.Web
             return _http.PostAsync(_url, new StringContent(message, Encoding.UTF8, "text/xml")).Result;
         }
 
-        public string GetParameterValuesResponse(string id, string name, string value)
+        /// <summary>A GetParameterValuesResponse with the given names and string values (name, value, name, value...).</summary>
+        public string GetParameterValuesResponse(string id, params string[] namesAndValues)
         {
-            return Envelope(id, "<cwmp:GetParameterValuesResponse><ParameterList SOAP-ENC:arrayType=\"cwmp:ParameterValueStruct[1]\"><ParameterValueStruct><Name>"
-                + name + "</Name><Value xsi:type=\"xsd:string\">" + value + "</Value></ParameterValueStruct></ParameterList></cwmp:GetParameterValuesResponse>");
+            var list = new StringBuilder();
+            for (int i = 0; i < namesAndValues.Length; i += 2)
+                list.Append("<ParameterValueStruct><Name>" + namesAndValues[i] + "</Name><Value xsi:type=\"xsd:string\">" + namesAndValues[i + 1] + "</Value></ParameterValueStruct>");
+            return Envelope(id, "<cwmp:GetParameterValuesResponse><ParameterList SOAP-ENC:arrayType=\"cwmp:ParameterValueStruct[" + namesAndValues.Length / 2 + "]\">"
+                + list + "</ParameterList></cwmp:GetParameterValuesResponse>");
+        }
+
+        /// <summary>A response message with the given fields, e.g. Answer(id, "DeleteObjectResponse", "&lt;Status&gt;0&lt;/Status&gt;").</summary>
+        public string Answer(string id, string method, string fields)
+        {
+            return Envelope(id, "<cwmp:" + method + ">" + fields + "</cwmp:" + method + ">");
         }
 
         public string SetParameterValuesResponse(string id)
