@@ -122,6 +122,73 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void TheDevicesPageChecksDiscoversAndDeletesPhonesThroughTheClient()
+        {
+            var client = _app.SignIn();
+            string mac = "0c383b" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var lan = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5060)))   // phones' SIP port at BroadcastIp, the client's config; the client takes another
+            {
+                client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
+                Assert.NotNull(WaitFor(() => Online() ? "online" : null));
+                int sipPort = (int)JObject.Parse((string)client.Post("/en-US/Home/GetRenviraClientInfo")["Message"])["SipPort"];
+                try
+                {
+                    using (var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                    {
+                        Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
+                        DeviceEntity device = WaitFor(() => new DeviceProxy().GetDeviceByMac(mac));
+
+                        client.Http.PostAsync("/en-US/Cpe/DevicesOnlineCheck", new System.Net.Http.StringContent("[{\"DevMac\":\"" + mac + "\"}]")).Wait();
+                        Assert.Contains("/en-US/Acs/Index", Receive(phone, "NOTIFY"));
+
+                        client.Post("/en-US/Cpe/DeviceDiscovery");
+                        Assert.Contains("check-online", Receive(lan, "NOTIFY"));
+
+                        Assert.Equal(200, (int)client.Post("/en-US/Cpe/DeleteDevices", "cpeIds[]", device.IdString)["StatusCode"]);
+                        Assert.Null(new DeviceProxy().GetDeviceByMac(mac));
+                        Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
+                        Assert.NotNull(WaitFor(() => new DeviceProxy().GetDeviceByMac(mac)));   // the client forgot it, so it is new again
+                    }
+                }
+                finally
+                {
+                    client.Http.GetAsync("/en-US/Home/StopRenvira").Wait();
+                }
+            }
+        }
+
+        [Fact]
+        public void APhoneOfAnotherAccountThatSubscribesHereMovesToThisAccount()
+        {
+            var client = _app.SignIn();
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 6), mac = "0c383c" + tag;
+            client.Post("/en-US/AccMgmt/AddSubAccount", "account", "{\"Username\":\"old" + tag + "\",\"Password\":\"secret7\",\"Email\":\"old" + tag + "@example.com\"}", "roleId", "none");
+            string oldOwner = new AccountProxy().GetAccount("old" + tag).IdString, admin = new AccountProxy().GetAccount(WebApp.Admin).IdString;
+            new DeviceProxy().AddDevices(new List<DeviceEntity> { new DeviceEntity { Mac = mac, OwnerId = oldOwner, Model = "X5S", Vendor = "Acme" } });
+            Assert.True(new CmdController().CmdSend("RENVIRA_SERVER", new List<Cmd> { new Cmd { ClassName = "RequestHandler", MethodName = "NewDeviceList", Params = new List<object> { mac } } }));
+
+            client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
+            Assert.NotNull(WaitFor(() => Online() ? "online" : null));
+            int sipPort = (int)JObject.Parse((string)client.Post("/en-US/Home/GetRenviraClientInfo")["Message"])["SipPort"];
+            try
+            {
+                using (var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                    Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
+                Assert.NotNull(WaitFor(() => new DeviceProxy().GetDeviceByMac(mac).OwnerId == admin ? "moved" : null));
+                Thread.Sleep(2000);   // the server takes the move from the client's pipe
+
+                var device = new Cpe(_app.Url, mac, WebApp.Admin, "-");
+                Assert.Equal("200OK", device.Heartbeat("&version=3.0.9"));   // the server saves its copy of the device
+                DeviceEntity saved = WaitFor(() => { var d = new DeviceProxy().GetDeviceByMac(mac); return d.Version == "3.0.9" ? d : null; });
+                Assert.Equal(admin, saved.OwnerId);
+            }
+            finally
+            {
+                client.Http.GetAsync("/en-US/Home/StopRenvira").Wait();
+            }
+        }
+
+        [Fact]
         public void FdmpDiscoveryStoresTheDevicesThatAnswer()
         {
             var client = _app.SignIn();

@@ -55,6 +55,8 @@ namespace BelsaRix.Core
             // Owner changes raised through DeviceUtils are mirrored into the in-memory pools and
             // queued for saving.
             DeviceUtils.TransferEvent += DeviceOwnerChange;
+            // So are the moves a RENVIRA client reports over the RENVIRA_SERVER pipe.
+            Ipc.Cmd.CmdController.DeviceOwnerChangeEvent += (newOwnerId, macs) => DeviceOwnerChange(null, newOwnerId, macs);
         }
 
         /// <summary>

@@ -79,8 +79,12 @@ namespace BelsaRix.Modules.Network
                 TcpListener tcp = new TcpListener(IPAddress.Any, port);
                 tcp.Start();
                 tcp.Stop();
-                using (UdpClient udp = new UdpClient(port))
+                // Mono turns address reuse on for every UDP socket; with it off here, a socket that
+                // another process holds on the port (on any address) makes the bind fail.
+                using (Socket udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
+                    udp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                    udp.Bind(new IPEndPoint(IPAddress.Any, port));
                 }
                 return true;
             }
