@@ -189,7 +189,7 @@ namespace Tests.Web
         }
 
         [Fact]
-        public void FdmpDiscoveryStoresTheDevicesThatAnswer()
+        public void FdmpDevicesThatAnswerAreStoredThenSetLocatedAndDeleted()
         {
             var client = _app.SignIn();
             client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
@@ -209,6 +209,11 @@ namespace Tests.Web
 
                     Assert.Equal(200, (int)client.Post("/en-US/Fdmp/FdmpSetIp", "mac", mac, "ip", "127.0.0.2", "netmask", "255.0.0.0", "gateway", "127.0.0.1", "dns", "127.0.0.1")["StatusCode"]);
                     Assert.StartsWith("SETIP " + mac + " 127.0.0.2", Encoding.ASCII.GetString(device.Receive(ref from)));
+                    Assert.Equal(200, (int)client.Post("/en-US/Fdmp/FdmpLocate", "macs[]", mac, "type", "1")["StatusCode"]);
+                    Assert.Equal("LOCATE " + mac + " 1", Encoding.ASCII.GetString(device.Receive(ref from)).Trim());
+
+                    Assert.Equal(200, (int)client.Post("/en-US/Fdmp/DeleteFdmps", "fdmpIds[]", new FdmpProxy().GetFdmpByMac(mac).IdString)["StatusCode"]);
+                    Assert.Null(new FdmpProxy().GetFdmpByMac(mac));
                 }
             }
             finally
