@@ -212,7 +212,7 @@ namespace Tests.Web
                     Assert.Equal(200, (int)client.Post("/en-US/Fdmp/FdmpLocate", "macs[]", mac, "type", "1")["StatusCode"]);
                     Assert.Equal("LOCATE " + mac + " 1", Encoding.ASCII.GetString(device.Receive(ref from)).Trim());
 
-                    Assert.Equal(200, (int)client.Post("/en-US/Fdmp/DeleteFdmps", "fdmpIds[]", new FdmpProxy().GetFdmpByMac(mac).IdString)["StatusCode"]);
+                    Assert.Equal(200, (int)client.Post("/en-US/Fdmp/DeleteFdmps", "fdmpIds[]", new FdmpProxy().GetFdmpByMac(mac).Id.ToString())["StatusCode"]);
                     Assert.Null(new FdmpProxy().GetFdmpByMac(mac));
                 }
             }

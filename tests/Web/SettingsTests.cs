@@ -97,5 +97,30 @@ namespace Tests.Web
                 File.WriteAllBytes(file, doc);
             }
         }
+    
+
+        [Fact]
+        public void TheMailSettingsNameTheServerAndSenderOfTheMails()
+        {
+            var client = _app.SignIn();
+            string tag = System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            string config = "{\"Host\":\"127.0.0.1\",\"Port\":2525,\"DeliveryMethod\":0,\"FromAddress\":\"ops" + tag + "@example.com\"}";
+            Assert.Equal(200, (int)client.Post("/en-US/Setting/AddMailConfig", "mailConfig", config)["StatusCode"]);
+            try
+            {
+                client.Post("/en-US/Account/ForgetPassword", "Email", WebApp.AdminEmail);
+                Assert.NotNull(_app.Mail.WaitFor("ops" + tag + "@example.com"));
+
+                Assert.Equal(200, (int)client.Post("/en-US/Setting/UpdateMailConfig", "mailConfig", config.Replace("ops" + tag, "desk" + tag))["StatusCode"]);
+                Assert.Equal("desk" + tag + "@example.com", (string)Message(client.Post("/en-US/Setting/GetMailConfig"))["FromAddress"]);
+                client.Post("/en-US/Account/ForgetPassword", "Email", WebApp.AdminEmail);
+                Assert.NotNull(_app.Mail.WaitFor("desk" + tag + "@example.com"));
+            }
+            finally
+            {
+                Assert.Equal(200, (int)client.Post("/en-US/Setting/DeleteMailConfig")["StatusCode"]);
+            }
+            Assert.Equal(500, (int)client.Post("/en-US/Setting/GetMailConfig")["StatusCode"]);
+        }
     }
 }
