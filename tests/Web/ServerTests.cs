@@ -73,6 +73,26 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void AnIpChangeEventMakesTheDeviceReportItsParameters()
+        {
+            var client = _app.SignIn();
+            var device = new Cpe(_app.Url, "0c18" + Guid.NewGuid().ToString("N").Substring(0, 8), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
+            device.Inform("1 BOOT");
+            device.EndSession();
+            device.Heartbeat();
+            AcsTests.WaitForHeartbeat(device.Mac);
+
+            using (var http = new HttpClient())
+                http.GetAsync(_app.Url + "/en-US/Event/ActionEvent?type=IP_CHANGE&mac=" + device.Mac).Wait();
+            Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));   // the connection request
+            device.Inform("4 VALUE CHANGE");
+            Tuple<string, string> read = Cpe.Method(device.Post());
+            Assert.Equal("GetParameterValues", read.Item1);
+            device.EndSession(device.GetParameterValuesResponse(read.Item2, "InternetGatewayDevice.LANDevice.1.LANHostConfigManagement.IPInterface.1.IPInterfaceIPAddress", "127.0.0.1"));
+            Assert.Equal("Done", (string)JObject.Parse(client.Http.GetStringAsync("/en-US/Sse/GetTr069Status?Key=" + read.Item2).Result)["StatusCode"]);
+        }
+
+        [Fact]
         public void EveryMonitorIsStoppedAndStartedByItsClassName()
         {
             var client = _app.SignIn();
