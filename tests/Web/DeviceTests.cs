@@ -44,9 +44,10 @@ namespace Tests.Web
             return client.Http.PostAsync(path, form).Result;
         }
 
+        /// <summary>Configures the test's door unit or phone model (kept under ProvisionUiTmps/Models between runs).</summary>
         internal static string AddModel(WebApp.Client client, bool door)
         {
-            string name = (door ? "EGS-" : "SIP-") + Tag();
+            string name = door ? "EGS-Door" : "SIP-Phone";
             Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", new JObject { ["Model"] = name, ["Description"] = "test", ["SipLine"] = 1, ["SupportDoorOpen"] = door }.ToString())["StatusCode"]);
             return name;
         }
@@ -56,13 +57,13 @@ namespace Tests.Web
         {
             var client = _app.SignIn();
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
-            string door = AddModel(client, true), unknown = "X" + Tag();
+            string door = AddModel(client, true), unknown = "X-Unconfigured";
             string[] egs = AddDevices(client, door, 2), others = AddDevices(client, unknown, 1);
             Assert.Equal(500, (int)client.Post("/en-US/Cpe/AddDevices", "model", "", "macs[]", "0c1100000001")["StatusCode"]);
 
             var page = client.Post("/en-US/Cpe/GetDeviceByPage", "start", "0");
             Assert.Equal(new DeviceProxy().CountDevices(owner), (long)page["recordsTotal"]);
-            var found = client.Post("/en-US/Cpe/GetDeviceByPage", "start", "0", "search", door);
+            var found = client.Post("/en-US/Cpe/GetDeviceByPage", "start", "0", "search", egs[0].Substring(0, 10));
             Assert.Equal(egs.OrderBy(m => m), found["data"].Select(d => (string)d["Mac"]).OrderBy(m => m));
             Assert.Equal(2, (int)found["recordsTotal"]);
 
@@ -74,7 +75,7 @@ namespace Tests.Web
             Assert.Contains(unknown, Message(client.Post("/en-US/Cpe/GetUnconfigedModels")).Select(m => (string)m));
             Assert.DoesNotContain(door, Message(client.Post("/en-US/Cpe/GetUnconfigedModels")).Select(m => (string)m));
 
-            var lonely = client.Post("/en-US/Cpe/GetLonelyDevices", "start", "0", "deviceType", "EGS", "search", door);
+            var lonely = client.Post("/en-US/Cpe/GetLonelyDevices", "start", "0", "deviceType", "EGS", "search", egs[0].Substring(0, 10));
             Assert.Equal(egs.OrderBy(m => m), lonely["data"].Select(d => (string)d["Mac"]).OrderBy(m => m));
 
             client.Post("/en-US/Cpe/ModifyDevice", "id", new DeviceProxy().GetDeviceByMac(egs[0]).IdString, "name", "Alias", "value", "lobby");
@@ -136,7 +137,7 @@ namespace Tests.Web
             Assert.Equal(200, (int)client.Post("/en-US/Cpe/AddDevices2Address", "type", "EGS", "locationIds[]", at, "macs[]", egs[0] + "," + egs[1])["StatusCode"]);
             Assert.Equal(500, (int)client.Post("/en-US/Cpe/AddDevices2Address", "type", "EGS", "locationIds[]", at)["StatusCode"]);
             Assert.True(new DeviceProxy().GetDeviceByMac(egs[0]).Binded);
-            Assert.Equal(new[] { egs[2] }, client.Post("/en-US/Cpe/GetLonelyDevices", "start", "0", "deviceType", "EGS", "search", door)["data"].Select(d => (string)d["Mac"]));
+            Assert.Equal(new[] { egs[2] }, client.Post("/en-US/Cpe/GetLonelyDevices", "start", "0", "deviceType", "EGS", "search", egs[0].Substring(0, 10))["data"].Select(d => (string)d["Mac"]));
 
             // devices at one address are in use for another
             var check = client.Post("/en-US/Cpe/CheckDevicesUsed", "locationIds[]", string.Join(",", other.Item2), "egsMacs[]", egs[0] + "," + egs[2]);
