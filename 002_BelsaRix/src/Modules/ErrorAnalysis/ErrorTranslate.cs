@@ -37,8 +37,8 @@ namespace BelsaRix.Modules.ErrorAnalysis
         }
 
         /// <summary>
-        /// The match needs identical code and string, so the assignments below change nothing; an
-        /// existing entry keeps its TranslateString.
+        /// An entry with the same code and string takes the new translation; otherwise the pair is
+        /// added.
         /// </summary>
         public void StoreErrorRel(ErrorRel errRel)
         {
@@ -46,7 +46,7 @@ namespace BelsaRix.Modules.ErrorAnalysis
             if (ret != null)
             {
                 ret.FaultCode = errRel.FaultCode;
-                ret.FaultString = errRel.FaultString;
+                ret.TranslateString = errRel.TranslateString;
             }
             else
                 this.ErrRelsList.Add(errRel);
