@@ -52,6 +52,19 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void TheManagementPagesShowTheirForms()
+        {
+            var client = _app.SignIn();
+            foreach (string page in new[] { "Location/LocationTemp", "Location/LocationDevice", "User/Users", "Cpe/Devices", "Model/Model", "Card/AdminCard", "Card/GenCard",
+                "Provision/ProvisionTemp", "Rule/Rule", "Notify/Notify", "Remind/Remind", "EgsLog/EgsLog", "Alert/Alert", "Fault/Fault" })
+            {
+                var answer = client.Http.GetAsync("/en-US/" + page).Result;
+                Assert.True(answer.IsSuccessStatusCode, page);
+                Assert.Contains("action=\"/en-US/" + page.Split('/')[0] + "/", answer.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
         public void LocationTreeIsAddedListedRenamedAndDeleted()
         {
             var client = _app.SignIn();
