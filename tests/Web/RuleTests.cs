@@ -74,6 +74,9 @@ namespace Tests.Web
             Assert.Equal(macs.OrderBy(m => m), entry["UnExecDeviceList"].Select(m => (string)m).OrderBy(m => m));
             Assert.Equal(400, (int)client.Post("/en-US/Rule/GetRuleLog", "ruleId", "")["StatusCode"]);
             client.Post("/en-US/Rule/DeleteRules", "ruleIds[]", id);
+            // ServerTests waits for the account's first rule log
+            for (RuleLogEntity left; (left = new RuleLogProxy(_owner).GetRuleLogByRuleId(id)) != null; )
+                new RuleLogProxy(_owner).DeleteRuleLogs(new System.Collections.Generic.List<string> { left.IdString });
         }
     }
 }
