@@ -89,6 +89,31 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void AnAgentPagesOnlyTheCardsOfItsAddresses()
+        {
+            var client = _app.SignIn();
+            var granted = AddAddress(client);
+            var hidden = AddAddress(client);
+            string tag = Tag();
+            foreach (var at in new[] { Tuple.Create("1", granted), Tuple.Create("2", granted), Tuple.Create("3", hidden) })
+            {
+                client.Post("/en-US/Card/AddGenCard", "card", Card("AG" + at.Item1 + tag, "g" + at.Item1, at.Item2.Item2).ToString(), "TimeOffset", "0");
+                client.Post("/en-US/Card/AddAdminCard", "card", Card("AA" + at.Item1 + tag, "a" + at.Item1, at.Item2.Item2).ToString());
+            }
+            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = "agc" + tag, ["Password"] = "secret7", ["Email"] = "agc" + tag + "@example.com" }.ToString(), "roleId", "AGENT");
+            client.Post("/en-US/Location/AddPOAs", "poas", new JArray(new JObject { ["AgentId"] = new AccountProxy().GetAccount("agc" + tag).IdString, ["AddressIds"] = new JArray(granted.Item1) }).ToString());
+
+            var agent = _app.SignIn("agc" + tag, "secret7");
+            foreach (string kind in new[] { "Gen", "Admin" })
+            {
+                var page = agent.Post("/en-US/Card/Get" + kind + "CardByPage", "start", "0", "order", "CardId", "orderType", "desc");
+                Assert.Equal(2, (int)page["recordsTotal"]);
+                Assert.Equal(new[] { "2", "1" }.Select(n => "A" + kind[0] + n + tag), page["data"].Select(c => (string)c["CardId"]));
+                Assert.Equal(new[] { "A" + kind[0] + "2" + tag }, agent.Post("/en-US/Card/Get" + kind + "CardByPage", "start", "0", "search", "A" + kind[0] + "2")["data"].Select(c => (string)c["CardId"]));
+            }
+        }
+
+        [Fact]
         public void CardsAreImportedFromTheTemplatesLeavingOutConflictingRows()
         {
             var client = _app.SignIn();

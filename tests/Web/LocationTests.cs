@@ -184,6 +184,7 @@ namespace Tests.Web
             string agentId = new AccountProxy().GetAccount("agent" + tag).IdString;
 
             Assert.Equal(500, (int)client.Post("/en-US/Location/GetPOAByAgentId", "agentId", agentId)["StatusCode"]);
+            Assert.Equal(500, (int)client.Post("/en-US/Location/AddPOAs", "poas", "[]")["StatusCode"]);
             Assert.Equal(200, (int)client.Post("/en-US/Location/AddPOAs", "poas", new JArray(new JObject { ["AgentId"] = agentId, ["AddressIds"] = new JArray(granted.Item1) }).ToString())["StatusCode"]);
             Assert.Equal(new[] { granted.Item1 }, Message(client.Post("/en-US/Location/GetPOAByAgentId", "agentId", agentId))["AddressIds"].Select(a => (string)a));
             Assert.Equal(200, (int)client.Post("/en-US/Location/UpdatePOA", "agentId", agentId, "poa", new JObject { ["AddressIds"] = new JArray(granted.Item1, second.Item1) }.ToString())["StatusCode"]);
