@@ -2,7 +2,7 @@ using System;
 using SolmeRo.CmdCenter;
 using SolmeRo.Fdmp;
 using SolmeRo.Log;
-using SolmeRo.NamedPipes;
+using BelsaRix.Ipc.NamedPipes;
 using SolmeRo.NORVEVO;
 using SolmeRo.Utils;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using SolmeRo.InterProcessComm;
-using SolmeRo.NamedPipes;
+using BelsaRix.Ipc.Comm;
+using BelsaRix.Ipc.NamedPipes;
 using SolmeRo.Log;
 using SolmeRo.Fdmp;
 using SolmeRo.NORVEVO;
