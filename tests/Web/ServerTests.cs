@@ -128,7 +128,8 @@ namespace Tests.Web
                 "StartTime", DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"), "EndTime", DateTime.Now.AddMinutes(10).ToString("yyyy-MM-dd HH:mm:ss"),
                 "Condition", condition, "TimeOffset", "0")["StatusCode"]);
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
-            Assert.NotNull(WaitFor(() => new RuleLogProxy(owner).GetRuleLogs(0)));
+            string ruleId = new RuleProxy(owner).GetAll().Where(r => r.Condition == condition).OrderBy(r => r.EndTime).Last().IdString;
+            Assert.NotNull(WaitFor(() => (new RuleLogProxy(owner).GetRuleLogs(0) ?? new List<RuleLogEntity>()).FirstOrDefault(l => l.RuleId == ruleId), 90));   // the rule ran
             due.Inform("6 CONNECTION REQUEST");
             Assert.Equal("Reboot", Cpe.Method(due.Post()).Item1);
         }
