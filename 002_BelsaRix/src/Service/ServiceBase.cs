@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
 using System.Web;
+using BelsaRix.MountManagement;
 
 namespace BelsaRix.Service
 {
@@ -30,6 +32,19 @@ namespace BelsaRix.Service
         }
 
         /// <summary>
+        /// Under Mono there is no service control manager (ServiceController and
+        /// TransactedInstaller throw NotImplementedException): a service counts as installed while
+        /// the file &lt;ServiceName&gt;.service lies beside its exe, runs under mono-service with the
+        /// lock file &lt;ServiceName&gt;.lock there, and is found by its exe path.
+        /// </summary>
+        private static readonly bool NoServiceManager = ExeLauncher.IsMono;
+
+        private string ServiceMark(string extension)
+        {
+            return Path.Combine(Path.GetDirectoryName(ServiceFilePath), ServiceName + extension);
+        }
+
+        /// <summary>
         /// 安装WinService服务
         /// </summary>
         /// <returns>操作成功与否</returns>
@@ -40,6 +55,11 @@ namespace BelsaRix.Service
             if (IsServiceExisted()) return true;
 
             if (!File.Exists(ServiceFilePath)) return false;
+            if (NoServiceManager)
+            {
+                File.WriteAllText(ServiceMark(".service"), ServiceFilePath);
+                return true;
+            }
 
             //打开安装操作
             using (TransactedInstaller tInstaller = new TransactedInstaller())
@@ -69,6 +89,17 @@ namespace BelsaRix.Service
         {
             if (IsServiceExisted())
             {
+                if (NoServiceManager)
+                {
+                    // mono-service goes to the background at once; the same three attempts apply.
+                    for (int times = 0; !IsServiceRunning() && times < 3; ++times)
+                    {
+                        using (Process.Start("mono-service", "-l:" + ServiceMark(".lock") + " -d:"
+                            + Path.GetDirectoryName(ServiceFilePath) + " " + ServiceFilePath)) { }
+                        Thread.Sleep(2000);
+                    }
+                    return;
+                }
                 using (ServiceController sc = new ServiceController(ServiceName))
                 {
                     int times = 0;
@@ -96,6 +127,14 @@ namespace BelsaRix.Service
         /// </summary>
         public void StopService()
         {
+            if (NoServiceManager)
+            {
+                // SIGTERM, as mono-service is stopped: the service's OnStop runs.
+                foreach (int pid in ExeLauncher.FindProcesses(ServiceFilePath))
+                    using (Process kill = Process.Start("kill", pid.ToString()))
+                        kill.WaitForExit();
+                return;
+            }
             // Call this only when the service exists, because reading Status of a missing service
             // throws InvalidOperationException.
             using (ServiceController sc = new ServiceController(ServiceName))
@@ -115,6 +154,14 @@ namespace BelsaRix.Service
         public void Uninstall()
         {
             if (!IsServiceExisted()) return;
+            if (NoServiceManager)
+            {
+                // Uninstalling stops a running service first and waits a while for it to end.
+                StopService();
+                for (int i = 0; i < 50 && IsServiceRunning(); i++) Thread.Sleep(200);
+                File.Delete(ServiceMark(".service"));
+                return;
+            }
             using (TransactedInstaller tInstaller = new TransactedInstaller())
             {
                 tInstaller.Installers.Add(new ServiceProcessInstaller
@@ -138,6 +185,7 @@ namespace BelsaRix.Service
         /// <returns></returns>
         public bool IsServiceExisted()
         {
+            if (NoServiceManager) return File.Exists(ServiceMark(".service"));
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController s in services)
             {
@@ -159,6 +207,7 @@ namespace BelsaRix.Service
         {
             if (IsServiceExisted())
             {
+                if (NoServiceManager) return ExeLauncher.FindProcesses(ServiceFilePath).Count > 0;
                 using (ServiceController sc = new ServiceController(ServiceName))
                 {
                     return sc.Status == ServiceControllerStatus.Running;
