@@ -105,5 +105,69 @@ namespace Tests.Web
             }
             Until(() => !Running(orientator));
         }
+
+        [Fact]
+        public void AnUpdatePackageIsAppliedToTheSiteAndReleaseNotesAreRead()
+        {
+            var client = _app.SignIn();
+            string marker = Site("update-marker.txt"), siteState = Path.Combine(Environment.GetEnvironmentVariable("IIS_STANDIN_ROOT"), "sites", "RENVIRA");
+            try
+            {
+                // RenviraUpdater stops the site, copies the package's folder holding ReleaseNotes over it, starts it
+                Upload(client, "/en-US/Home/UpdateSystem", "uploadSystem", "system patch.zip", Zip("pkg/site/ReleaseNotes/version", "9.8.7.6\n2026-01-02",
+                    "pkg/site/ReleaseNotes/V9.8.7.html", "<p>fixed</p>", "pkg/site/update-marker.txt", "new"));
+                Until(() => File.Exists(marker));
+                Until(() => File.ReadAllLines(siteState)[0] == "Started");
+                Assert.Equal("9.8.7.6", (string)JObject.Parse((string)client.Post("/en-US/Release/GetCurrentVersion")["Message"])["Version"]);
+                Assert.Contains("V9.8.7", (string)client.Post("/en-US/Release/GetHistoryVersion")["Message"]);
+                Assert.Equal("<p>fixed</p>", (string)client.Post("/en-US/Release/GetReleaseNote", "version", "V9.8.7")["Message"]);
+                Assert.Equal(500, (int)client.Post("/en-US/Release/GetReleaseNote", "version", "V0.0.1")["StatusCode"]);
+
+                // the updater itself is replaced from a package while it does not run
+                Until(() => !Running(Site("ExtKits/RenviraUpdater/RenviraUpdater.exe")));
+                Upload(client, "/en-US/Home/UpdateApp", "uploadApp", "updater.zip", Zip("kit/updater-notes.txt", "notes"));
+                Assert.True(File.Exists(Site("ExtKits/RenviraUpdater/updater-notes.txt")));
+            }
+            finally
+            {
+                foreach (string dir in new[] { "ReleaseNotes", "Patch", "ExtKits/RenviraUpdater/Patch" })
+                    if (Directory.Exists(Site(dir))) Directory.Delete(Site(dir), true);
+                File.Delete(marker);
+                File.Delete(Site("ExtKits/RenviraUpdater/updater-notes.txt"));
+            }
+        }
+
+        [Fact]
+        public void AClientPackageReplacesTheRenviraClientProgram()
+        {
+            var client = _app.SignIn();
+            string template = Site("ExtKits/RenviraClients/RENVIRA_Client"), marker = Path.Combine(template, "client-notes.txt");
+            // the program's files as they are, plus one more
+            var memory = new MemoryStream();
+            using (var zip = new ZipOutputStream(memory) { IsStreamOwner = false })
+            {
+                foreach (string file in Directory.GetFiles(template))
+                {
+                    zip.PutNextEntry(new ZipEntry("RENVIRA_Client/" + Path.GetFileName(file)));
+                    byte[] data = File.ReadAllBytes(file);
+                    zip.Write(data, 0, data.Length);
+                }
+                zip.PutNextEntry(new ZipEntry("RENVIRA_Client/client-notes.txt"));
+                zip.Write(Encoding.UTF8.GetBytes("v2"), 0, 2);
+            }
+            try
+            {
+                Upload(client, "/en-US/Home/UpdateRENVIRAClient", "uploadClient", "RENVIRA_Client.zip", memory.ToArray(), "force", "false");
+                Until(() => File.Exists(marker));
+                Assert.True(File.Exists(Path.Combine(template, "SolmeRo.exe")));
+            }
+            finally
+            {
+                Until(() => !Directory.Exists(template + "_unpack"));
+                File.Delete(Site("ExtKits/RenviraClients/RENVIRA_Client.zip"));
+                foreach (string file in Directory.GetFiles(Site("ExtKits/RenviraClients"), "client-notes.txt", SearchOption.AllDirectories))
+                    File.Delete(file);
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using BelsaRix.Modules.FileIO;
+using BelsaRix.MountManagement;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,8 +10,7 @@ using System.Web;
 namespace BelsaRix.Maintain.Update
 {
     /// <summary>
-    /// Updates an add-on app under ExtKits/appName from a zip, refusing while a process with the
-    /// app's name runs.
+    /// Updates an add-on app under ExtKits/appName from a zip, refusing while the app's exe runs.
     /// </summary>
     public class AppUpdater
     {
@@ -118,16 +118,9 @@ namespace BelsaRix.Maintain.Update
 
         private bool AppRunning()
         {
-            bool isRunning = false;
-            Process[] processArray = Process.GetProcesses();
-            foreach (Process process in processArray)
-            {
-                // Matched by process name only, ignoring case, so any process with that name
-                // blocks the update.
-                if (process.ProcessName.Equals(_appName, StringComparison.OrdinalIgnoreCase))
-                    isRunning = true;
-            }
-            return isRunning;
+            // Found by its exe path (ExtKits/appName/appName.exe): under Mono every program runs
+            // as a process named mono.
+            return ExeLauncher.FindProcesses(HttpRuntime.AppDomainAppPath + "ExtKits/" + _appName + "/" + _appName + ".exe").Count > 0;
         }
     }
 }

@@ -1,7 +1,9 @@
 using BelsaRix.Config;
+using BelsaRix.MountManagement;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace BelsaRix.Maintain.Update
 {
@@ -11,7 +13,9 @@ namespace BelsaRix.Maintain.Update
     public class SystemUpdater
     {
         private const string PATCH_DIR = "Patch";
-        private const string UPDATE_APP = "ExtKits\\RenviraUpdater\\RenviraUpdater.exe";
+        // Forward slashes: under Mono a backslash path would start the updater with the site root
+        // as its base folder, where its assemblies are not.
+        private const string UPDATE_APP = "ExtKits/RenviraUpdater/RenviraUpdater.exe";
         public string PatchDir { get; private set; }
         private string _rootDir = null;
         public SystemUpdater()
@@ -38,10 +42,9 @@ namespace BelsaRix.Maintain.Update
 
             ProcessStartInfo pro = new ProcessStartInfo();
             pro.FileName = updatorPath;
-            // Arguments are joined with spaces and not quoted, so paths or a site name containing
-            // spaces split into extra arguments.
-            pro.Arguments = string.Join(" ", new string[] { _rootDir, filePath, websiteName });
-            // "runas" requests elevation for the updater process.
+            // Each argument is quoted, so paths or a site name containing spaces stay one argument.
+            pro.Arguments = string.Join(" ", new string[] { _rootDir, filePath, websiteName }.Select(ExeLauncher.Quote));
+            // "runas" requests elevation for the updater process; Mono runs the .exe through mono.
             pro.Verb = "runas";
             Process.Start(pro);
         }
