@@ -169,5 +169,42 @@ namespace Tests.Web
                     File.Delete(file);
             }
         }
+
+        [Fact]
+        public void OverdueRecordsAreArchivedThenRemovedByTheChosenKinds()
+        {
+            var client = _app.SignIn();
+            string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString, user = "old" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var logs = new LogProxy(owner);
+            logs.AddLogs(new List<LogEntity> { new LogEntity { OwnerId = owner, User = user, Action = "A", CreateTime = "2001-01-01 10:00:00" },
+                new LogEntity { OwnerId = owner, User = user, Action = "B", CreateTime = "2001-01-03 10:00:00" } });
+            JObject kinds = JObject.Parse((string)client.Post("/en-US/Home/GetBackuperTypeList")["Message"]);
+            Assert.Equal(new[] { "Log", "Alert", "EgsLog", "TraceLog", "TaskStatus", "Tr069Status" }, kinds.Properties().Select(p => p.Name));
+
+            // an unknown kind alone does nothing
+            Assert.Equal(200, (int)client.Post("/en-US/Home/RemoveOverdueData", "date", "2001-01-02", "backupers", "Nothing")["StatusCode"]);
+            Thread.Sleep(1000);
+            Assert.NotNull(logs.GetLog(user, "2001-01-01 10:00:00"));
+
+            Assert.Equal(200, (int)client.Post("/en-US/Home/RemoveOverdueData", "date", "2001-01-02", "backupers", "Nothing,Log")["StatusCode"]);
+            Until(() => logs.GetLog(user, "2001-01-01 10:00:00") == null);
+            Assert.NotNull(logs.GetLog(user, "2001-01-03 10:00:00"));
+            // ExtKits/OverdueTracker/log, the service's Log folder where names ignore case (Windows, MONO_IOMAP)
+            string archive = Directory.GetFiles(Site("ExtKits/OverdueTracker"), "log" + owner + "_2001-01-02_(Manual).xls", SearchOption.AllDirectories).Single();
+            File.Delete(archive);
+            Assert.Equal("log", Path.GetFileName(Path.GetDirectoryName(archive)).ToLower());
+        }
+
+        [Fact]
+        public void OldSharedRecordsMoveIntoTheirOwnersCollectionsOnce()
+        {
+            var client = _app.SignIn();
+            string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString, user = "moved" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            new LogProxy("").AddLogs(new List<LogEntity> { new LogEntity { OwnerId = owner, User = user, Action = "A", CreateTime = "2020-01-01 10:00:00" } });
+            Assert.Equal(200, (int)client.Post("/en-US/Home/TransferData")["StatusCode"]);
+            Assert.NotNull(new LogProxy(owner).GetLog(user, "2020-01-01 10:00:00"));
+            Assert.Null(new LogProxy("").GetLog(user, "2020-01-01 10:00:00"));
+            Assert.Equal(500, (int)client.Post("/en-US/Home/TransferData")["StatusCode"]);
+        }
     }
 }
