@@ -206,5 +206,27 @@ namespace Tests.Web
             Assert.Null(new LogProxy("").GetLog(user, "2020-01-01 10:00:00"));
             Assert.Equal(500, (int)client.Post("/en-US/Home/TransferData")["StatusCode"]);
         }
+
+        [Fact]
+        public void TheFirstSslSettingsAreKept()
+        {
+            var client = _app.SignIn();
+            string file = Site("ExtKits/Acme/SslConfig.xml");
+            File.Delete(file);
+            try
+            {
+                Assert.Null((string)JObject.Parse((string)client.Post("/en-US/Setting/GetSsl")["Message"])["WebDomain"]);
+                // nothing answers HTTPS there, so no renewal starts even at night
+                Assert.Equal(200, (int)client.Post("/en-US/Setting/SetSsl", "WebDomain", "127.0.0.1:1", "WebRoot", "/var/www", "Email", "admin@example.com", "AutoRenew", "true", "ValidityDay", "60")["StatusCode"]);
+                JObject ssl = JObject.Parse((string)client.Post("/en-US/Setting/GetSsl")["Message"]);
+                Assert.Equal("127.0.0.1:1", (string)ssl["WebDomain"]);
+                Assert.Equal(60, (int)ssl["ValidityDay"]);
+                Assert.Equal(500, (int)client.Post("/en-US/Setting/SetSsl", "WebDomain", "127.0.0.1:1", "WebRoot", "", "Email", "a@b.c", "AutoRenew", "true", "ValidityDay", "60")["StatusCode"]);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

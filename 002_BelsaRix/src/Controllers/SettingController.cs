@@ -108,7 +108,7 @@ namespace BelsaRix.Controllers
                     // 读取
                     SslConfigList list = SslConfigList.Read(SslConfig.SSL_CONFIG_FILE);
                     if (list != null && list.Count > 0) config = list[0];
-                    else config = new SslConfig();
+                    else list.Add(config = new SslConfig());
 
                     // 构造config文件参数
                     config.AutoRenew = autoRenew;
