@@ -228,5 +228,49 @@ namespace Tests.Web
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void DomainsAreBoundToTheSiteInIis()
+        {
+            var client = _app.SignIn();
+            string config = File.ReadAllText(Site("DomainConfig.xml"));
+            string site = Path.Combine(Environment.GetEnvironmentVariable("IIS_STANDIN_ROOT"), "sites", "RENVIRA");
+            Func<string[]> bindings = () => File.ReadAllLines(site).Skip(1).ToArray();
+            try
+            {
+                Assert.Equal(200, (int)client.Post("/en-US/Home/SetDomain", "Domain", "dm.example", "ProtocolType", "http")["StatusCode"]);
+                Assert.Equal(200, (int)client.Post("/en-US/Home/SetDomain", "Domain", "dm.example", "ProtocolType", "https")["StatusCode"]);
+                Assert.Equal(500, (int)client.Post("/en-US/Home/SetDomain", "Domain", "dm.example", "ProtocolType", "http")["StatusCode"]);
+                Assert.Equal(500, (int)client.Post("/en-US/Home/SetDomain", "Domain", "dm.example", "ProtocolType", "ftp")["StatusCode"]);
+                Assert.Equal(new[] { "http *:80:dm.example", "https *:443:dm.example" }, bindings());
+
+                Assert.Equal(200, (int)client.Post("/en-US/Home/UpdateDomain", "OldDomain", "dm.example", "NewDomain", "dm2.example", "ProtocolType", "https")["StatusCode"]);
+                Assert.Equal(500, (int)client.Post("/en-US/Home/UpdateDomain", "OldDomain", "none.example", "NewDomain", "dm3.example", "ProtocolType", "http")["StatusCode"]);
+                Assert.Equal(new[] { "http *:80:dm.example", "https *:443:dm2.example" }, bindings());
+
+                Assert.Equal(200, (int)client.Post("/en-US/Home/DeleteDomain", "Domain[]", "dm.example,dm2.example")["StatusCode"]);
+                Assert.Empty(bindings());
+                Assert.DoesNotContain("dm", File.ReadAllText(Site("DomainConfig.xml")));
+            }
+            finally
+            {
+                File.WriteAllText(Site("DomainConfig.xml"), config);
+            }
+        }
+
+        [Fact]
+        public void RestartingIisRestartsTheHost()
+        {
+            var client = _app.SignIn();
+            Assert.Equal(200, (int)client.Send("/en-US/Home/GetSystemInfo").StatusCode);
+            client.Post("/en-US/Home/RestartIIS");
+            // the sessions of the old process are gone once the new one answers
+            Until(() =>
+            {
+                try { return client.Send("/en-US/Home/GetSystemInfo").StatusCode == HttpStatusCode.Unauthorized; }
+                catch (AggregateException) { return false; }
+            }, 90);
+            Assert.Equal(200, (int)_app.SignIn().Send("/en-US/Home/GetSystemInfo").StatusCode);
+        }
     }
 }
