@@ -88,7 +88,11 @@ namespace Tests.Web
         {
             var client = _app.SignIn();
             byte[] code = client.Http.GetAsync("/en-US/License/DownloadClientCodeFile").Result.Content.ReadAsByteArrayAsync().Result;
-            Assert.NotEmpty(code);
+            // made from this machine's processor id (/proc here), not from a missing one
+            string clientCode = System.Text.Encoding.UTF8.GetString(code.Select(b => (byte)~b).ToArray());
+            var md5 = System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes("SylaraDeviceManage"));
+            Assert.Equal(32, clientCode.Length);
+            Assert.NotEqual(BitConverter.ToString(md5).Replace("-", "").ToLower(), clientCode.ToLower());
             var invalid = new MultipartFormDataContent { { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("not a licence")), "file", "RenviraLicense.dat" } };
             Assert.Equal(400, (int)JObject.Parse(client.Http.PostAsync("/en-US/License/Activate", invalid).Result.Content.ReadAsStringAsync().Result)["StatusCode"]);
 

@@ -272,5 +272,34 @@ namespace Tests.Web
             }, 90);
             Assert.Equal(200, (int)_app.SignIn().Send("/en-US/Home/GetSystemInfo").StatusCode);
         }
+
+        [Fact]
+        public void PerformanceFiguresAreThisMachinesAndItsWatchedPrograms()
+        {
+            var client = _app.SignIn();
+            client.Http.GetAsync("/en-US/Home/StartDeviceOrientateService").Wait();
+            try
+            {
+                JObject figures = null;
+                // a collection started by the page's previous request may hold figures from before
+                Until(() =>
+                {
+                    figures = JObject.Parse((string)client.Post("/en-US/Home/GetPerformanceData")["Message"]);
+                    return figures["ProcessInfoList"].Any(p => ((string)p["ProcessName"]).EndsWith("/DeviceOrientator"));
+                });
+                JToken server = figures["ServerInfoList"];
+                Assert.Equal(new[] { "Cpu", "Memory", "/" }, server.Select(s => (string)s["PropertyName"]));
+                Assert.True((double)server[0]["UsageRate"] > 0);
+                foreach (JToken figure in server.Skip(1))
+                    Assert.True((double)figure["TotalSize"] > 0 && (double)figure["AvailSize"] > 0 && (double)figure["UsageRate"] > 0);
+                Assert.True((double)server[2]["RenviraSize"] > 0);
+                JToken orientator = figures["ProcessInfoList"].First(p => ((string)p["ProcessName"]).EndsWith("/DeviceOrientator"));
+                Assert.True((double)orientator["MemorySizeKb"] > 0 && (double)orientator["MemoryUsage"] > 0);
+            }
+            finally
+            {
+                client.Http.GetAsync("/en-US/Home/StopDeviceOrientateService").Wait();
+            }
+        }
     }
 }

@@ -69,20 +69,8 @@ namespace BelsaRix.MountManagement
             if (exePath == null)
                 return pids;
             string fullPath = Path.GetFullPath(exePath);
-            int self = Process.GetCurrentProcess().Id;
             if (Directory.Exists("/proc/self"))
-            {
-                foreach (string dir in Directory.GetDirectories("/proc"))
-                {
-                    int pid;
-                    if (!int.TryParse(Path.GetFileName(dir), out pid) || pid == self)
-                        continue;
-                    string[] args = ReadCommandLine(dir + "/cmdline");
-                    if (args.Any(x => PathEquals(x, fullPath)))
-                        pids.Add(pid);
-                }
-                return pids;
-            }
+                return ScanCommandLines(x => PathEquals(x, fullPath));
             foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(fullPath)))
             {
                 try
@@ -93,6 +81,35 @@ namespace BelsaRix.MountManagement
                 catch
                 {
                 }
+            }
+            return pids;
+        }
+
+        /// <summary>
+        /// Ids of the running processes of an exe with this name (without folder and extension),
+        /// wherever it lies, as Windows matches a process name.
+        /// </summary>
+        public static List<int> FindProcessesByName(string name)
+        {
+            if (Directory.Exists("/proc/self"))
+                return ScanCommandLines(x => string.Equals(Path.GetFileName(x.Replace('\\', '/')), name + ".exe", StringComparison.OrdinalIgnoreCase));
+            return Process.GetProcessesByName(name).Select(x => x.Id).ToList();
+        }
+
+        /// <summary>
+        /// Ids of the other processes (/proc) with an argument in their command line that matches.
+        /// </summary>
+        private static List<int> ScanCommandLines(Func<string, bool> matches)
+        {
+            List<int> pids = new List<int>();
+            int self = Process.GetCurrentProcess().Id;
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid) || pid == self)
+                    continue;
+                if (ReadCommandLine(dir + "/cmdline").Any(matches))
+                    pids.Add(pid);
             }
             return pids;
         }

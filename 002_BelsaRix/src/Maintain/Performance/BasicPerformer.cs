@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 
 namespace BelsaRix.Maintain.Performance
 {
@@ -18,6 +21,31 @@ namespace BelsaRix.Maintain.Performance
         protected const int INTERVAL = 10;
 
         private Dictionary<string, PerformanceCounter> _counterDict = null;
+        /// <summary>
+        /// Under Mono some counters read 0 or are missing; those figures come from /proc, where a
+        /// process's counter instance is named "&lt;pid&gt;/&lt;name&gt;".
+        /// </summary>
+        protected static readonly bool FromProc = Directory.Exists("/proc/self");
+        /// <summary>
+        /// The number after "key:" in a /proc file (kB in meminfo and status, bytes in io); 0 when
+        /// the file or the key is missing.
+        /// </summary>
+        protected static float ProcValue(string file, string key)
+        {
+            try
+            {
+                string line = File.ReadLines(file).FirstOrDefault(l => l.StartsWith(key + ":"));
+                return line == null ? 0 : float.Parse(line.Substring(key.Length + 1).Trim().Split(' ')[0], CultureInfo.InvariantCulture);
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+        protected static string ProcDir(string instanceName)
+        {
+            return "/proc/" + instanceName.Split('/')[0];
+        }
 
 
         public BasicPerformer()

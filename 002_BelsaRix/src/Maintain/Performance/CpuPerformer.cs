@@ -19,8 +19,10 @@ namespace BelsaRix.Maintain.Performance
 
         public ServerPropertyInfo GetTotalCpuUsage()
         {
-            // Overall usage comes from the Idle process: 100 minus idle time per core.
-            var counter = GetPerformCounter("Process", "% Processor Time", "Idle");
+            // Overall usage comes from the Idle process: 100 minus idle time per core. Mono has
+            // no Idle process; its processor total over all cores is the same figure.
+            var counter = FromProc ? GetPerformCounter("Processor", "% Processor Time", "_Total")
+                : GetPerformCounter("Process", "% Processor Time", "Idle");
             if (counter != null)
             {
                 counter.NextValue();
@@ -32,7 +34,7 @@ namespace BelsaRix.Maintain.Performance
                 {
                     PropertyName = "Cpu",
                     //取Idle值得到CPU使用率
-                    UsageRate = Math.Round((double)(100 - v / _pCount), 2),
+                    UsageRate = Math.Round((double)(FromProc ? v : 100 - v / _pCount), 2),
                 };
             }
             return default(ServerPropertyInfo);

@@ -21,10 +21,10 @@ namespace BelsaRix.Maintain.Performance
         {
             _renviraRootDir = HttpRuntime.AppDomainAppPath.ToString();
             // With a path like "C:\App\" the first segment, "C:", becomes the drive name that
-            // CalDiskSizeInfo matches.
+            // CalDiskSizeInfo matches; a path without backslashes (Mono) takes its root, "/".
             var spArr = _renviraRootDir.Split(new char[] { '\\'}, 
                 StringSplitOptions.RemoveEmptyEntries);
-            if (spArr != null && spArr.Length != 0)
+            if (spArr != null && spArr.Length > 1)
             {
                 _rootDiskName = spArr[0];
             }
@@ -56,6 +56,8 @@ namespace BelsaRix.Maintain.Performance
         {
             if (instanceName == null || instanceName.Trim().Length == 0)
                 return 0;
+            if (FromProc)
+                return ProcIoRate(instanceName, "rchar");
             var counter = GetPerformCounter("Process", "IO Read Bytes/sec", instanceName);
             if (counter != null)
             {
@@ -77,6 +79,8 @@ namespace BelsaRix.Maintain.Performance
         {
             if (instanceName == null || instanceName.Trim().Length == 0)
                 return 0;
+            if (FromProc)
+                return ProcIoRate(instanceName, "wchar");
             var counter = GetPerformCounter("Process", "IO Write Bytes/sec", instanceName);
             if (counter != null)
             {
@@ -92,6 +96,17 @@ namespace BelsaRix.Maintain.Performance
             return 0;
         }
 
+        /// <summary>
+        /// Under Mono the I/O counters read 0: the bytes a process read or wrote (/proc io, all
+        /// I/O as the counters count it) over the same sampling time, in KB/s.
+        /// </summary>
+        private double ProcIoRate(string instanceName, string key)
+        {
+            string file = ProcDir(instanceName) + "/io";
+            float before = ProcValue(file, key);
+            Thread.Sleep(COUNT * INTERVAL);
+            return Math.Round((ProcValue(file, key) - before) * 1000 / (COUNT * INTERVAL) / 1024, 2);
+        }
         /// <summary>
         /// 计算系统磁盘总空间
         /// </summary>

@@ -51,6 +51,9 @@ namespace BelsaRix.Maintain.Performance
         {
             if (instanceName == null || instanceName.Trim().Length == 0)
                 return 0;
+            // Under Mono the counter reads 0: the resident anonymous (private) memory, in kB.
+            if (FromProc)
+                return Math.Round(ProcValue(ProcDir(instanceName) + "/status", "RssAnon"), 2);
             // Private working set excludes pages shared with other processes; the counter reports
             // bytes.
             var counter = GetPerformCounter("Process", "Working Set - Private", instanceName);
@@ -75,6 +78,9 @@ namespace BelsaRix.Maintain.Performance
         /// <returns>剩余内存  单位KB</returns>
         private float CalAvailMemory()
         {
+            // Under Mono the counter reads 0.
+            if (FromProc)
+                return ProcValue("/proc/meminfo", "MemAvailable");
             // The Memory category has a single instance, so an empty instance name is passed.
             var counter = GetPerformCounter("Memory", "Available KBytes", "");
             if (counter != null)
@@ -120,8 +126,8 @@ namespace BelsaRix.Maintain.Performance
             catch
             {
                 // Any WMI or parse failure leaves 0 total memory, and rates that divide by it give
-                // no usable figure.
-                _totalSizeKb = 0;
+                // no usable figure. Mono has no WMI: the total comes from /proc.
+                _totalSizeKb = FromProc ? ProcValue("/proc/meminfo", "MemTotal") : 0;
             }       
         }
     }

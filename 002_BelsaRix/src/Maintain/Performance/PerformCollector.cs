@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using BelsaRix.MountManagement;
 
 namespace BelsaRix.Maintain.Performance
 {
@@ -122,7 +123,9 @@ namespace BelsaRix.Maintain.Performance
             }
             catch
             {
-                _taskFinished = false;
+                // A failed collection ends the wait too, with the figures of the last good one
+                // (null when there was none).
+                _taskFinished = true;
             }
         }
 
@@ -159,16 +162,18 @@ namespace BelsaRix.Maintain.Performance
             foreach (var proc in RenviraProcessArr)
             {
                 // Process.GetProcessesByName takes the name without ".exe"; a process that is not
-                // running yields an empty array.
-                var processArr = Process.GetProcessesByName(proc);
+                // running yields an empty array. Under Mono the programs run as "mono <exe>": they
+                // are found by their exe's name, and a counter instance is named "<pid>/<name>".
+                var processArr = ExeLauncher.IsMono ? ExeLauncher.FindProcessesByName(proc).ToArray()
+                    : Process.GetProcessesByName(proc).Select(x => x.Id).ToArray();
                 if (processArr != null && processArr.Length != 0)
                 {
                     for (int i = 0; i < processArr.Length; i++)
                     {
                         //进程实例名
-                        string instanceName = processArr[i].ProcessName;
+                        string instanceName = ExeLauncher.IsMono ? processArr[i] + "/" + proc : proc;
                         //相同进程名的第i(i>0)个实例名由 进程实例名#i的形式表示
-                        if (i != 0)
+                        if (i != 0 && !ExeLauncher.IsMono)
                             instanceName = instanceName + "#" + i;
                         // Every instance is sampled on its own task so the one-second processor
                         // waits overlap instead of adding up.

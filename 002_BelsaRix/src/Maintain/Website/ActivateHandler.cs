@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Text;
 
@@ -126,7 +127,32 @@ namespace BelsaRix.Maintain.Website
         {
             get
             {
-                return GetTerminalInfo("Win32_Processor", "ProcessorId");
+                return GetTerminalInfo("Win32_Processor", "ProcessorId") ?? ProcCpuId();
+            }
+        }
+
+        /// <summary>
+        /// Mono has no WMI: the same ProcessorId, CPUID leaf 1's EDX (feature flags) then EAX
+        /// (family, model, stepping) in hex, rebuilt from /proc/cpuinfo; null where it is missing.
+        /// </summary>
+        private static string ProcCpuId()
+        {
+            try
+            {
+                var cpu = File.ReadLines("/proc/cpuinfo").TakeWhile(l => l.Trim().Length > 0).Where(l => l.Contains(":"))
+                    .GroupBy(l => l.Split(':')[0].Trim()).ToDictionary(g => g.Key, g => g.First().Split(':')[1].Trim());
+                int family = int.Parse(cpu["cpu family"]), model = int.Parse(cpu["model"]), stepping = int.Parse(cpu["stepping"]);
+                int eax = stepping | (model & 0xF) << 4 | Math.Min(family, 0xF) << 8 | (model >> 4) << 16 | Math.Max(family - 0xF, 0) << 20;
+                string[] edxFlags = "fpu vme de pse tsc msr pae mce cx8 apic - sep mtrr pge mca cmov pat pse36 pn clflush - dts acpi mmx fxsr sse sse2 ss ht tm ia64 pbe".Split(' ');
+                string[] flags = cpu["flags"].Split(' ');
+                uint edx = 0;
+                for (int i = 0; i < 32; i++)
+                    if (flags.Contains(edxFlags[i])) edx |= 1u << i;
+                return edx.ToString("X8") + eax.ToString("X8");
+            }
+            catch
+            {
+                return null;
             }
         }
 
