@@ -340,7 +340,9 @@ namespace BelsaRix.Controllers
                 transferType = SYSTEM_TRANSFER_ONLINE;
 
             Response.Write(ajaxResponse.String2Json());
-            Response.End();
+            // Sends the answer now. Response.End does only that under IIS (MVC's handler is
+            // asynchronous); under Mono it aborts this thread, and the recovery below never starts.
+            Response.Flush();
 
             //开启线程进行数据提取
             Task.Run(() =>
@@ -576,10 +578,15 @@ namespace BelsaRix.Controllers
             if (response == null)
                 return false;
 
-            StreamReader reader = new StreamReader(response.GetResponseStream());
-            AjaxResponse ajaxResponse = JsonConvert.DeserializeObject<AjaxResponse>(reader.ReadToEnd());
+            // Closing the response frees its connection: the requests to the other server would
+            // otherwise wait for a free one (Mono keeps two per server).
+            using (response)
+            {
+                StreamReader reader = new StreamReader(response.GetResponseStream());
+                AjaxResponse ajaxResponse = JsonConvert.DeserializeObject<AjaxResponse>(reader.ReadToEnd());
 
-            return ajaxResponse != null && ajaxResponse.StatusCode == 200;
+                return ajaxResponse != null && ajaxResponse.StatusCode == 200;
+            }
         }
     }
 }

@@ -163,8 +163,9 @@ namespace BelsaRix.Maintain.Update
         }
 
         /// <summary>
-        /// Single files are moved, directories are copied and left in the source; per-file copy
-        /// failures are collected and reported as JSON in the process status message.
+        /// Single files are moved, replacing the destination's, directories are copied and left in
+        /// the source; per-file copy failures are collected and reported as JSON in the process
+        /// status message.
         /// </summary>
         private void MoveDatas(string srcDir, string destDir)
         {
@@ -177,7 +178,11 @@ namespace BelsaRix.Maintain.Update
             {
                 string tempSourcePath = Path.Combine(srcDir, itemPath);
                 if (File.Exists(tempSourcePath))
+                {
+                    // A recovery from a backup finds the current file in place (File.Move would throw).
+                    File.Delete(Path.Combine(destDir, itemPath));
                     File.Move(tempSourcePath, Path.Combine(destDir, itemPath));
+                }
                 if (Directory.Exists(tempSourcePath))
                 {
                     List<string> errorFiles = new List<string>();

@@ -132,7 +132,8 @@ namespace BelsaRix.Maintain.VersionManagement
         /// <returns></returns>
         public string GetServerUrl()
         {
-            return "http://renvira.example";
+            // Web.config's ReleaseServerUrl points the check at another server (here 127.0.0.1).
+            return System.Configuration.ConfigurationManager.AppSettings["ReleaseServerUrl"] ?? "http://renvira.example";
         }
     }
 }
