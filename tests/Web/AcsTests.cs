@@ -119,6 +119,66 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void AParameterTestWritesATestValueReadsItBackAndRestoresTheOriginal()
+        {
+            var client = _app.SignIn();
+            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
+            // the module is a page of the common parameter pages (ProvCommon, mixed into Common.xml)
+            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", "TestModule");
+            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", "TestModule", "param",
+                new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
+            try
+            {
+                Cpe device = NewDevice();
+                device.Inform("1 BOOT");
+                device.EndSession();
+                device.Heartbeat();
+                WaitForHeartbeat(device.Mac);
+
+                JObject answer = client.Post("/en-US/Cpe/ParameterTest", "mac", device.Mac, "moduleNames[]", "TestModule");
+                Assert.Equal(200, (int)answer["StatusCode"]);
+                string key = (string)JObject.Parse((string)answer["Message"])["Key"];
+                device.Inform("6 CONNECTION REQUEST");
+
+                // the device keeps the value, answers reads with it and takes writes
+                string value = "original", fields;
+                var written = new System.Collections.Generic.List<string>();
+                XDocument request = device.Post();
+                for (int i = 0; request != null && i < 20; i++)
+                {
+                    Tuple<string, string> method = Cpe.Method(request);
+                    if (method.Item1 == "GetParameterNames")
+                    {
+                        Assert.Equal(name, request.Descendants("ParameterPath").Single().Value);
+                        fields = "<ParameterList><ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>";
+                        request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", fields));
+                    }
+                    else if (method.Item1 == "GetParameterValues")
+                        request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
+                    else
+                    {
+                        Assert.Equal("SetParameterValues", method.Item1);
+                        value = request.Descendants("Value").Single().Value;
+                        written.Add(value);
+                        request = device.Post(device.SetParameterValuesResponse(method.Item2));
+                    }
+                }
+                Assert.Null(request);
+                Assert.Equal(2, written.Count);
+                Assert.NotEqual("original", written[0]);
+                Assert.Equal("original", written[1]);
+                Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
+                string report = System.IO.File.ReadAllText(System.IO.Path.Combine(WebApp.Root, "RENVIRA_FILES", "CpeParamTest", device.Mac + ".xml"));
+                Assert.Contains("<Readable>true</Readable>", report);
+                Assert.Contains("<Writable>true</Writable>", report);
+            }
+            finally
+            {
+                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", "TestModule");
+            }
+        }
+
+        [Fact]
         public void AFaultAnswerMarksTheTaskFailed()
         {
             var client = _app.SignIn();

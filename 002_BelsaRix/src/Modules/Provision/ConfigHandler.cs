@@ -178,9 +178,10 @@ namespace BelsaRix.Modules.Provision
         public void CommonChange()
         {
             string commonFile = _fileModel.GetFilePath("Common");
-            // Only the file is removed; the handlers in use keep their loaded documents, and the
-            // next ConfigHandler("Common") recreates the file.
+            // The handlers in use keep their loaded documents; Common is built again from
+            // ProvPrivate and ProvCommon.
             if (File.Exists(commonFile)) File.Delete(commonFile);
+            new ProvisionMixer().Mix();
         }
 
         /// <summary>
