@@ -314,9 +314,11 @@ namespace BelsaRix.Maintain.Update
             }
             if (_monitorList != null && _monitorList.Count > 0)
             {
+                // The list holds null for a monitor that could not start (UdpServer without its
+                // port), as GetSystemStatus allows for.
                 foreach (StatusMonitor monitor in _monitorList)
                 {
-                    monitor.ForceStop();
+                    if (monitor != null) monitor.ForceStop();
                 }
             }
             _mongoDbSetup.StopService();
@@ -345,9 +347,11 @@ namespace BelsaRix.Maintain.Update
             }
             if (_monitorList != null && _monitorList.Count > 0)
             {
+                // The list holds null for a monitor that could not start (UdpServer without its
+                // port), as GetSystemStatus allows for.
                 foreach (StatusMonitor monitor in _monitorList)
                 {
-                    monitor.ForceStart();
+                    if (monitor != null) monitor.ForceStart();
                 }
             }
         }
