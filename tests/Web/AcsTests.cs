@@ -179,6 +179,40 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void ADeviceInformingTheTestAddressHasItsParametersTested()
+        {
+            string mac = "0c17" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var device = new Cpe(_app.Url, mac, WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin), "/en-US/Acs/Test?type=AcsParameterTest");
+            device.Inform("1 BOOT");
+            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
+            string value = "original";
+            XDocument request = device.Post();
+            for (int i = 0; request != null && i < 20; i++)
+            {
+                Tuple<string, string> method = Cpe.Method(request);
+                if (method.Item1 == "GetParameterNames")
+                {
+                    Assert.Equal("InternetGatewayDevice.", request.Descendants("ParameterPath").Single().Value);
+                    request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", "<ParameterList><ParameterInfoStruct><Name>InternetGatewayDevice.DeviceInfo.</Name><Writable>0</Writable></ParameterInfoStruct>"
+                        + "<ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>"));
+                }
+                else if (method.Item1 == "GetParameterValues")
+                    request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
+                else
+                {
+                    Assert.Equal("SetParameterValues", method.Item1);
+                    value = request.Descendants("Value").Single().Value;
+                    request = device.Post(device.SetParameterValuesResponse(method.Item2));
+                }
+            }
+            Assert.Null(request);
+            Assert.Equal("test", value);
+            string report = System.IO.File.ReadAllText(System.IO.Path.Combine(WebApp.Root, "RENVIRA_FILES", "CpeParamTest", mac + ".xml"));
+            Assert.Contains("<Name>" + name + "</Name>", report);
+            Assert.DoesNotContain("<Name>InternetGatewayDevice.DeviceInfo.</Name>", report);
+        }
+
+        [Fact]
         public void AFaultAnswerMarksTheTaskFailed()
         {
             var client = _app.SignIn();

@@ -23,9 +23,9 @@ namespace Tests.Web
         private readonly AuthenticationHeaderValue _auth;
         private readonly UdpClient _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
 
-        public Cpe(string url, string mac, string user, string password)
+        public Cpe(string url, string mac, string user, string password, string path = "/en-US/Acs/Index")
         {
-            _url = url + "/en-US/Acs/Index";
+            _url = url + path;
             Mac = mac;
             _auth = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)));
         }

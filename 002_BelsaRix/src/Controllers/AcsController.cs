@@ -715,7 +715,8 @@ namespace BelsaRix.Controllers
                                 if (task == null)
                                 {
                                     Type type = Type.GetType("BelsaRix.AcsServer.Task.Test." + _testType);
-                                    task = (AcsProcessTask)type.Assembly.CreateInstance("BelsaRix.AcsServer.Task.Test." + _testType);
+                                    // The test tasks take the device's MAC.
+                                    task = (AcsProcessTask)Activator.CreateInstance(type, lastInform.M_DeviceId.Mac);
                                     task.SetKey(
                                         lastInform.M_DeviceId.Mac);
                                     manager.AddProcessTask(task);
