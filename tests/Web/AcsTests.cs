@@ -213,6 +213,39 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void AReprovisionSendsBackTheValuesTheDeviceReportedAtBoot()
+        {
+            var client = _app.SignIn();
+            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
+            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", "Reprovisioned");
+            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", "Reprovisioned", "param",
+                new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
+            try
+            {
+                Cpe device = NewDevice();
+                device.Inform("1 BOOT");
+                XDocument read = device.Post();   // the provisioned parameters, read once
+                Assert.Equal(name, read.Descendants("string").Single().Value);
+                device.EndSession(device.GetParameterValuesResponse(Cpe.Method(read).Item2, name, "site-7"));
+                device.Heartbeat();
+                WaitForHeartbeat(device.Mac);
+
+                JObject answer = client.Post("/en-US/Acs/CpeReprovision", "cpeMacs[]", device.Mac);
+                string key = (string)answer["StatusList"].Single()["Key"];
+                device.Inform("6 CONNECTION REQUEST");
+                XDocument set = device.Post();
+                Assert.Equal(Tuple.Create("SetParameterValues", key), Cpe.Method(set));
+                Assert.Equal("site-7", set.Descendants("Value").Single().Value);
+                device.EndSession(device.SetParameterValuesResponse(key));
+                Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
+            }
+            finally
+            {
+                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", "Reprovisioned");
+            }
+        }
+
+        [Fact]
         public void AFaultAnswerMarksTheTaskFailed()
         {
             var client = _app.SignIn();
