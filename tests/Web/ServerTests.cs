@@ -129,7 +129,7 @@ namespace Tests.Web
                 "Condition", condition, "TimeOffset", "0")["StatusCode"]);
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             string ruleId = new RuleProxy(owner).GetAll().Where(r => r.Condition == condition).OrderBy(r => r.EndTime).Last().IdString;
-            Assert.NotNull(WaitFor(() => (new RuleLogProxy(owner).GetRuleLogs(0) ?? new List<RuleLogEntity>()).FirstOrDefault(l => l.RuleId == ruleId), 90));   // the rule ran
+            Assert.NotNull(WaitFor(() => new RuleLogProxy(owner).GetRuleLogByRuleId(ruleId), 90));   // the rule ran
             due.Inform("6 CONNECTION REQUEST");
             Assert.Equal("Reboot", Cpe.Method(due.Post()).Item1);
         }

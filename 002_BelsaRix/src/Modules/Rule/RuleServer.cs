@@ -171,12 +171,13 @@ namespace BelsaRix.Modules.Rule
                 // A thread cannot be restarted, and ForceStop set it to null, so a new one is made
                 // here.
                 if (_procThd == null) _procThd = new Thread(new ThreadStart(Handle));
-                _procThd.Start();
+                // Set before the start, or the new loop can see false and end at once.
                 Running = true;
+                _procThd.Start();
             }
             catch 
             {
-                
+                Running = false;
             }
 
             return Running;
