@@ -78,7 +78,7 @@ namespace BelsaRix.Controllers
                 username = username.Trim();
                 AccountEntity account = new AccountEntity();
                 account.Username = username;
-                account.Password = Encrypt.MD5(Encrypt.MD5(username) + Encrypt.MD5(password));
+                account.Password = Encrypt.PasswordHash(username, password);
                 account.Email = formCol["Email"];
                 account.Priority = AccountPriority.Administrator;
                 account.CreateTime = TimeUtil.CurrentTime;
@@ -115,13 +115,13 @@ namespace BelsaRix.Controllers
             ajaxResponse.StatusCode = 400;
             AccountEntity account = _accProxy.GetAccount(Session["User"] as string);
             string newPassword = formCol["NewPassword"];
-            if (account == null || account.Password != Encrypt.MD5(Encrypt.MD5(account.Username) + Encrypt.MD5(formCol["OldPassword"] ?? "")))
+            if (account == null || account.Password != Encrypt.PasswordHash(account.Username, formCol["OldPassword"] ?? ""))
                 ajaxResponse.Message = LangHelper.GetLangByKey(null, "LI_MSG_LOGIN_FAIL", "");
             else if (!new AuthTicketAttribute().ValidatePassword(newPassword))
                 ajaxResponse.Message = LangHelper.GetLangByKey(null, "LI_TIP_PWD_FMT", "");
             else
             {
-                _accProxy.ChangePassword(account.Username, Encrypt.MD5(Encrypt.MD5(account.Username) + Encrypt.MD5(newPassword)));
+                _accProxy.ChangePassword(account.Username, Encrypt.PasswordHash(account.Username, newPassword));
                 ajaxResponse.StatusCode = 200;
                 ajaxResponse.Message = LangHelper.GetLangByKey(null, "AM_MSG_PWD_CHG_DONE", "");
             }
@@ -190,7 +190,7 @@ namespace BelsaRix.Controllers
                 ajaxResponse.Message = LangHelper.GetLangByKey(null, "LI_TIP_PWD_FMT", "");
             else
             {
-                _accProxy.ChangePassword(account.Username, Encrypt.MD5(Encrypt.MD5(account.Username) + Encrypt.MD5(password)));
+                _accProxy.ChangePassword(account.Username, Encrypt.PasswordHash(account.Username, password));
                 new TokenProxy().RemoveTokens(new List<string> { token.IdString });
                 ajaxResponse.StatusCode = 200;
                 ajaxResponse.Message = LangHelper.GetLangByKey(null, "AM_MSG_PWD_CHG_DONE", "");
@@ -221,7 +221,7 @@ namespace BelsaRix.Controllers
             ajaxResponse.Action = "Login";
             ajaxResponse.StatusCode = 400;
             AccountEntity account = username == null ? null : _accProxy.GetAccount(username.Trim());
-            if (account == null || account.Password != Encrypt.MD5(Encrypt.MD5(account.Username) + Encrypt.MD5(password ?? "")))
+            if (account == null || account.Password != Encrypt.PasswordHash(account.Username, password ?? ""))
             {
                 ajaxResponse.Message = LangHelper.GetLangByKey(null, "LI_MSG_LOGIN_FAIL", "");
                 return ajaxResponse;
@@ -235,7 +235,6 @@ namespace BelsaRix.Controllers
                     ajaxResponse.Message = LangHelper.GetLangByKey(null, "LI_MSG_ONLINE", "");
                     return ajaxResponse;
                 }
-                new AccountKiller().DeleteAccounts(new List<string> { account.IdString });
             }
             _loginStatusProxy.DeleteLoginStatusByUsername(account.Username);
 

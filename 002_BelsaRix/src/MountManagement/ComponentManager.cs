@@ -116,12 +116,7 @@ namespace BelsaRix.MountManagement
                 string respJson;
                 register.ExecuteCmdCommands("Power", "ShutDown", null, out respJson);
             }
-            int waited = 0;
-            while (ExeLauncher.FindProcesses(exe).Count > 0 && waited < STOP_WAIT)
-            {
-                Thread.Sleep(POLL_INTERVAL);
-                waited += POLL_INTERVAL;
-            }
+            ExeLauncher.WaitForExit(exe, STOP_WAIT, POLL_INTERVAL);
             ExeLauncher.Kill(exe);
             NamedPipeWrapper.RemoveStalePipe(info.PipeName);
             info.IsRunning = register.IsComponentRunning(info.PipeName);

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using BelsaRix.Config;
 using BelsaRix.Modules.Log;
 
@@ -115,25 +116,47 @@ namespace BelsaRix.MountManagement
         }
 
         /// <summary>
+        /// Waits while a process of the exe runs, checking every poll ms, for at most timeout ms.
+        /// </summary>
+        public static void WaitForExit(string exePath, int timeout, int poll)
+        {
+            int waited = 0;
+            while (FindProcesses(exePath).Count > 0 && waited < timeout)
+            {
+                Thread.Sleep(poll);
+                waited += poll;
+            }
+        }
+
+        /// <summary>
         /// Ends every running process of the exe; true when none is left.
         /// </summary>
         public static bool Kill(string exePath)
         {
             foreach (int pid in FindProcesses(exePath))
             {
-                try
-                {
-                    using (Process process = Process.GetProcessById(pid))
-                    {
-                        process.Kill();
-                        process.WaitForExit(KILL_WAIT);
-                    }
-                }
-                catch
-                {
-                }
+                KillPid(pid, KILL_WAIT);
             }
             return FindProcesses(exePath).Count == 0;
+        }
+
+        /// <summary>
+        /// Ends the process and waits up to waitMs for it to exit; a process that is gone or
+        /// cannot be ended is left as it is.
+        /// </summary>
+        internal static void KillPid(int pid, int waitMs)
+        {
+            try
+            {
+                using (Process process = Process.GetProcessById(pid))
+                {
+                    process.Kill();
+                    process.WaitForExit(waitMs);
+                }
+            }
+            catch
+            {
+            }
         }
 
         public static string Quote(string arg)
@@ -158,19 +181,30 @@ namespace BelsaRix.MountManagement
 
         private static string[] ReadCommandLine(string file)
         {
+            byte[] data = ReadProcFile(file);
+            if (data == null)
+                return new string[0];
+            return Encoding.UTF8.GetString(data).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
+        /// Whole content of a /proc file; null when it cannot be read.
+        /// </summary>
+        internal static byte[] ReadProcFile(string path)
+        {
             try
             {
                 // /proc files report length 0, so read to the end instead of File.ReadAllBytes.
-                using (FileStream input = File.OpenRead(file))
+                using (FileStream input = File.OpenRead(path))
                 using (MemoryStream output = new MemoryStream())
                 {
                     input.CopyTo(output);
-                    return Encoding.UTF8.GetString(output.ToArray()).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                    return output.ToArray();
                 }
             }
             catch
             {
-                return new string[0];
+                return null;
             }
         }
     }

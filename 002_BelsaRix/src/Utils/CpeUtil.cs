@@ -81,7 +81,7 @@ namespace BelsaRix.Utils
         {
             if (user == null || user.Trim().Length == 0 || acsUrl == null)
                 return false;
-            DeviceEntity device = Manage.Instance?.GetDeviceByMac(mac) ?? DeviceProxy.Instance.GetDeviceByMac(mac);
+            DeviceEntity device = DeviceUtil.FindDevice(mac);
             if (device == null)
                 return false;
             string destIp = device.RouteIp;
@@ -108,7 +108,7 @@ namespace BelsaRix.Utils
         {
             if (mac == null || mac.Trim().Length == 0)
                 return null;
-            return Manage.Instance?.GetCpeByMac(mac) ?? new CpeProxy().GetCpe(mac);
+            return DeviceUtil.FindCpe(mac);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace BelsaRix.Utils
             DeviceEntity device = FindDevice(mac);
             if (device != null && !string.IsNullOrEmpty(device.OwnerId))
                 return device.OwnerId;
-            CpeEntity cpe = Manage.Instance?.GetCpeByMac(mac) ?? new CpeProxy().GetCpe(mac);
+            CpeEntity cpe = FindCpe(mac);
             if (cpe != null && !string.IsNullOrEmpty(cpe.OwnerId))
                 return cpe.OwnerId;
             return null;
@@ -207,9 +207,20 @@ namespace BelsaRix.Utils
             return device != null && TimeUtil.CurrentTimeStamp - device.LastTiem <= ONLINE_TIMEOUT;
         }
 
-        private static DeviceEntity FindDevice(string mac)
+        /// <summary>
+        /// The device with this MAC from the live pool, else from the device collection.
+        /// </summary>
+        internal static DeviceEntity FindDevice(string mac)
         {
             return Manage.Instance?.GetDeviceByMac(mac) ?? DeviceProxy.Instance.GetDeviceByMac(mac);
+        }
+
+        /// <summary>
+        /// The TR-069 CPE record with this MAC from the live pool, else from the database.
+        /// </summary>
+        internal static CpeEntity FindCpe(string mac)
+        {
+            return Manage.Instance?.GetCpeByMac(mac) ?? new CpeProxy().GetCpe(mac);
         }
 
         private static string GetColumnLabel(int index)

@@ -27,6 +27,14 @@ namespace BelsaRix.Utils
         }
 
         /// <summary>
+        /// The stored form of an account password: MD5(MD5(username) + MD5(password)).
+        /// </summary>
+        public static string PasswordHash(string username, string password)
+        {
+            return MD5(MD5(username) + MD5(password));
+        }
+
+        /// <summary>
         /// The 16-character form: the middle of the 32-character digest (characters 9 to 24).
         /// </summary>
         public static string MD5_16(string text)

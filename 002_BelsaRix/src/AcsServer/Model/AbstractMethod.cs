@@ -418,6 +418,15 @@ namespace BelsaRix.AcsServer.Model
         }
 
         /// <summary>
+        /// The text of the child element with this name; empty when there is none.
+        /// </summary>
+        protected static string GetChildText(XmlElement parent, string name)
+        {
+            XmlElement child = GetRequestChildElement(parent, name);
+            return child == null ? "" : child.InnerText;
+        }
+
+        /// <summary>
         /// 获取属性映射关系
         /// </summary>
         /// <param name="paramAttrElement"></param>

@@ -78,12 +78,6 @@ namespace BelsaRix.AcsServer.Model
             }
         }
 
-        private static string GetChildText(XmlElement parent, string name)
-        {
-            XmlElement child = GetRequestChildElement(parent, name);
-            return child == null ? "" : child.InnerText;
-        }
-
         /// <summary>
         /// SOAP faultcode "Client" for the invalid-argument faults (8003, 9003, 9005 to 9008),
         /// "Server" for the rest, as TR-069 assigns them.

@@ -34,8 +34,7 @@ namespace BelsaRix.AcsServer.Model
         protected override void ParseBody2Filed(XmlElement body, SoapMessageModel soapMessageModel)
         {
             M_ParameterList.ParseBodyOfThis(body, soapMessageModel);
-            XmlElement parameterKey = GetRequestChildElement(body, PARAMETER_KEY);
-            ParameterKey = parameterKey == null ? "" : parameterKey.InnerText;
+            ParameterKey = GetChildText(body, PARAMETER_KEY);
         }
     }
 }

@@ -163,9 +163,10 @@ namespace BelsaRix.Maintain.Performance
             {
                 // Process.GetProcessesByName takes the name without ".exe"; a process that is not
                 // running yields an empty array. Under Mono the programs run as "mono <exe>": they
-                // are found by their exe's name, and a counter instance is named "<pid>/<name>".
-                var processArr = ExeLauncher.IsMono ? ExeLauncher.FindProcessesByName(proc).ToArray()
-                    : Process.GetProcessesByName(proc).Select(x => x.Id).ToArray();
+                // are found by their exe's name (FindProcessesByName reads /proc, and uses
+                // Process.GetProcessesByName where there is none), and a counter instance is named
+                // "<pid>/<name>".
+                var processArr = ExeLauncher.FindProcessesByName(proc).ToArray();
                 if (processArr != null && processArr.Length != 0)
                 {
                     for (int i = 0; i < processArr.Length; i++)

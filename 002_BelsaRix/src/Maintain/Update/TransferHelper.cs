@@ -67,7 +67,9 @@ namespace BelsaRix.Maintain.Update
         {
             _componentList = _componentMgr.GetComponentList();
             SystemMonitor sysMonitor = new SystemMonitor();
-            _monitorList = sysMonitor.GetStatusMonitors();
+            // GetStatusMonitors holds null for a monitor that could not start (UdpServer without
+            // its port), as GetSystemStatus allows for; those are left out.
+            _monitorList = sysMonitor.GetStatusMonitors().Where(m => m != null).ToList();
             _serviceBaseList = sysMonitor.GetServices();
         }
         /// <summary>
@@ -314,11 +316,9 @@ namespace BelsaRix.Maintain.Update
             }
             if (_monitorList != null && _monitorList.Count > 0)
             {
-                // The list holds null for a monitor that could not start (UdpServer without its
-                // port), as GetSystemStatus allows for.
                 foreach (StatusMonitor monitor in _monitorList)
                 {
-                    if (monitor != null) monitor.ForceStop();
+                    monitor.ForceStop();
                 }
             }
             _mongoDbSetup.StopService();
@@ -347,11 +347,9 @@ namespace BelsaRix.Maintain.Update
             }
             if (_monitorList != null && _monitorList.Count > 0)
             {
-                // The list holds null for a monitor that could not start (UdpServer without its
-                // port), as GetSystemStatus allows for.
                 foreach (StatusMonitor monitor in _monitorList)
                 {
-                    if (monitor != null) monitor.ForceStart();
+                    monitor.ForceStart();
                 }
             }
         }

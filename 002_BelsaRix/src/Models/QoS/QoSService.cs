@@ -189,14 +189,7 @@ namespace BelsaRix.Models.QoS
             entity.StopTime = metrics.Timestamps?.StopTime;
             entity.LocalId = packet.status.LocalID;
             entity.RemoteId = packet.status.RemoteID;
-            entity.SessionDesc = metrics.SessionDesc?.Recover();
-            entity.JitterBuffer = metrics.JitterBuffer?.Recover();
-            entity.PacketLoss = metrics.PacketLoss?.Recover();
-            entity.BurstGapLoss = metrics.BurstGapLoss?.Recover();
-            entity.Delay = metrics.Delay?.Recover();
-            entity.Signal = metrics.Signal?.Recover();
-            entity.QualityEst = metrics.QualityEst?.Recover();
-            entity.Score = Rate(metrics);
+            SetMetrics(entity, metrics);
 
             lock (_statLock)
             {
@@ -205,6 +198,19 @@ namespace BelsaRix.Models.QoS
                 _allAverage.Add(metrics);
             }
             return entity;
+        }
+
+        /// <summary>The record's metric blocks and score from these metrics.</summary>
+        private static void SetMetrics(CallQoSEntity e, RtcpXrMetrics m)
+        {
+            e.SessionDesc = m.SessionDesc?.Recover();
+            e.JitterBuffer = m.JitterBuffer?.Recover();
+            e.PacketLoss = m.PacketLoss?.Recover();
+            e.BurstGapLoss = m.BurstGapLoss?.Recover();
+            e.Delay = m.Delay?.Recover();
+            e.Signal = m.Signal?.Recover();
+            e.QualityEst = m.QualityEst?.Recover();
+            e.Score = Rate(m);
         }
 
         /// <summary>The device with this MAC (any of "00:1f:5b:cc:21:0f", "00-1F-5B-CC-21-0F", "001f5bcc210f").</summary>
@@ -372,14 +378,7 @@ namespace BelsaRix.Models.QoS
                 CallQoSEntity entity = new CallQoSEntity();
                 entity.StartTime = _start;
                 entity.StopTime = _stop;
-                entity.SessionDesc = metrics.SessionDesc?.Recover();
-                entity.JitterBuffer = metrics.JitterBuffer?.Recover();
-                entity.PacketLoss = metrics.PacketLoss?.Recover();
-                entity.BurstGapLoss = metrics.BurstGapLoss?.Recover();
-                entity.Delay = metrics.Delay?.Recover();
-                entity.Signal = metrics.Signal?.Recover();
-                entity.QualityEst = metrics.QualityEst?.Recover();
-                entity.Score = Rate(metrics);
+                SetMetrics(entity, metrics);
                 return entity;
             }
         }

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using BelsaRix.MountManagement;
 
 namespace BelsaRix.Modules.Network
 {
@@ -55,7 +56,7 @@ namespace BelsaRix.Modules.Network
                 foreach (int pid in GetStaleInstances())
                 {
                     if (GetSocketInodesOf(pid).Overlaps(inodes))
-                        Kill(pid);
+                        ExeLauncher.KillPid(pid, KILL_WAIT);
                 }
             }
             return !PortInUse(port);
@@ -68,7 +69,7 @@ namespace BelsaRix.Modules.Network
         {
             foreach (int pid in GetStaleInstances())
             {
-                Kill(pid);
+                ExeLauncher.KillPid(pid, KILL_WAIT);
             }
         }
 
@@ -104,7 +105,7 @@ namespace BelsaRix.Modules.Network
                 return pids;
             int self = Process.GetCurrentProcess().Id;
             int parent = GetParentId(self);
-            byte[] own = ReadProcFile("/proc/" + self + "/cmdline");
+            byte[] own = ExeLauncher.ReadProcFile("/proc/" + self + "/cmdline");
             if (own == null || own.Length == 0)
                 return pids;
             foreach (string dir in Directory.GetDirectories("/proc"))
@@ -112,7 +113,7 @@ namespace BelsaRix.Modules.Network
                 int pid;
                 if (!int.TryParse(Path.GetFileName(dir), out pid) || pid == self || pid == parent)
                     continue;
-                byte[] cmdline = ReadProcFile(dir + "/cmdline");
+                byte[] cmdline = ExeLauncher.ReadProcFile(dir + "/cmdline");
                 if (cmdline != null && cmdline.SequenceEqual(own))
                     pids.Add(pid);
             }
@@ -121,7 +122,7 @@ namespace BelsaRix.Modules.Network
 
         private static int GetParentId(int pid)
         {
-            byte[] stat = ReadProcFile("/proc/" + pid + "/stat");
+            byte[] stat = ExeLauncher.ReadProcFile("/proc/" + pid + "/stat");
             if (stat == null)
                 return -1;
             // "pid (name) state ppid ...": the name may hold spaces, so read after the last ')'.
@@ -178,41 +179,6 @@ namespace BelsaRix.Modules.Network
             {
             }
             return inodes;
-        }
-
-        /// <summary>
-        /// Whole content of a /proc file (their reported length is 0, so read to the end).
-        /// </summary>
-        private static byte[] ReadProcFile(string path)
-        {
-            try
-            {
-                using (FileStream input = File.OpenRead(path))
-                using (MemoryStream output = new MemoryStream())
-                {
-                    input.CopyTo(output);
-                    return output.ToArray();
-                }
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
-        private static void Kill(int pid)
-        {
-            try
-            {
-                using (Process process = Process.GetProcessById(pid))
-                {
-                    process.Kill();
-                    process.WaitForExit(KILL_WAIT);
-                }
-            }
-            catch
-            {
-            }
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BelsaRix.Ipc.Cmd;
 using BelsaRix.Ipc.NamedPipes;
 using BelsaRix.Config;
@@ -39,20 +38,22 @@ namespace BelsaRix.MountManagement.RenviraClient
             bool installed = RenviraClientUtil.InstallClient(username, false);
             lock (_configLock)
             {
-                RenviraClientConfigList list = RenviraClientUtil.GetUserFlmCfgList(username);
-                FlmConfig config = list.FirstOrDefault(x => x.Username == username) ?? list.FirstOrDefault();
+                FlmConfig config = GetRenviraClientInfo(username);
                 if (config == null)
                 {
-                    config = new FlmConfig(userId, username, AllocateSipPort(username));
+                    config = new FlmConfig(userId, username, AllocateSipPort(GetOtherSipPorts(username)));
                 }
                 else
                 {
                     config.UserId = userId;
                     config.Username = username;
                     config.PipeName = RenviraClientUtil.GetPipeName(username);
-                    if (!RenviraClientOnline(username) && (config.SipPort <= 0 || PortUtil.PortInUse(config.SipPort)
-                        || GetOtherSipPorts(username).Contains(config.SipPort)))
-                        config.SipPort = AllocateSipPort(username);
+                    if (!RenviraClientOnline(username))
+                    {
+                        HashSet<int> otherPorts = GetOtherSipPorts(username);
+                        if (config.SipPort <= 0 || PortUtil.PortInUse(config.SipPort) || otherPorts.Contains(config.SipPort))
+                            config.SipPort = AllocateSipPort(otherPorts);
+                    }
                 }
                 if (!string.IsNullOrEmpty(serverIp))
                     config.WebSocketSrv = serverIp;
@@ -128,12 +129,7 @@ namespace BelsaRix.MountManagement.RenviraClient
                 // The client exits without replying, so the send itself reports failure.
                 new CmdController().CmdSend(pipeName, new List<Cmd>() { cmd });
             }
-            int waited = 0;
-            while (ExeLauncher.FindProcesses(exe).Count > 0 && waited < STOP_WAIT)
-            {
-                Thread.Sleep(POLL_INTERVAL);
-                waited += POLL_INTERVAL;
-            }
+            ExeLauncher.WaitForExit(exe, STOP_WAIT, POLL_INTERVAL);
             bool stopped = ExeLauncher.Kill(exe);
             NamedPipeWrapper.RemoveStalePipe(pipeName);
             return stopped && !RenviraClientOnline(username);
@@ -178,9 +174,12 @@ namespace BelsaRix.MountManagement.RenviraClient
             return ports;
         }
 
-        private static int AllocateSipPort(string username)
+        /// <summary>
+        /// The first SIP port from 5060 upward that is neither in used (the other accounts'
+        /// ports) nor in use.
+        /// </summary>
+        private static int AllocateSipPort(HashSet<int> used)
         {
-            HashSet<int> used = GetOtherSipPorts(username);
             int port = DEFAULT_SIP_PORT;
             for (int i = 0; i < 65535 && (used.Contains(port) || PortUtil.PortInUse(port)); i++)
             {

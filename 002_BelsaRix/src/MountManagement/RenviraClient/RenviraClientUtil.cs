@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Web;
 using BelsaRix.Modules.FileIO;
 using BelsaRix.Config;
 using BelsaRix.Modules.Log;
@@ -224,8 +223,7 @@ namespace BelsaRix.MountManagement.RenviraClient
 
         private static string InitClientsDir()
         {
-            string root = HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory;
-            string dir = Path.Combine(root, "ExtKits", "RenviraClients");
+            string dir = Path.Combine(ComponentRegister.ComponentRootDir, "RenviraClients");
             try
             {
                 Directory.CreateDirectory(dir);
