@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using PhonebookServer.DataAPI.NamedPipesInterface;
 
 namespace RecordServer
 {
@@ -21,12 +22,6 @@ namespace RecordServer
         public string LocalName { get; set; }
         public string Dir { get; set; }
         public string CreateTime { get; set; }
-    }
-
-    public class CmdResponse
-    {
-        public int StatusCode { get; set; }
-        public string RespData { get; set; }
     }
 
     /// <summary>

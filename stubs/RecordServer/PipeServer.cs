@@ -1,45 +1,25 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.IO;
-using System.IO.Pipes;
 using System.Linq;
-using System.Text;
 using System.Threading;
-using System.Xml;
-using System.Xml.Serialization;
+using BelsaRix.Ipc.NamedPipes;
+using PhonebookServer.DataAPI.NamedPipesInterface;
 
 namespace RecordServer
 {
-    [Serializable]
-    public class Cmd
-    {
-        public string ClassName { get; set; }
-
-        public string MethodName { get; set; }
-
-        public List<object> Params { get; set; }
-    }
-
-    [Serializable]
-    public class CmdList : BindingList<Cmd>
-    {
-    }
-
     /// <summary>
     /// The component pipe: one exchange per connection, the client writes one command list
-    /// (CmdList XML) and reads one reply; each message is a 4-byte little-endian length and that
-    /// many bytes of UTF-8. Replies: the result as text, "True" after ShutDown... "False" for an
-    /// unknown command, wrong arguments or a failure.
+    /// (CmdList XML) and reads one reply, framed by the web app's pipe transport
+    /// (ServerPipeConnection: a 4-byte little-endian length and that many bytes of UTF-8).
+    /// Replies: the result as text, "True" after ShutDown... "False" for an unknown command, wrong
+    /// arguments or a failure.
     /// </summary>
     public class PipeServer
     {
         private const int INSTANCES = 2;
         private const int MAX_MESSAGE = 4 * 1024 * 1024;
         private const string FAILED = "False";
-
-        private static readonly XmlSerializer serializer = new XmlSerializer(typeof(CmdList));
 
         private readonly string _pipeName;
 
@@ -50,29 +30,28 @@ namespace RecordServer
 
         public void Start()
         {
-            List<NamedPipeServerStream> streams = new List<NamedPipeServerStream>();
+            List<ServerPipeConnection> pipes = new List<ServerPipeConnection>();
             for (int i = 0; i < INSTANCES; i++)
             {
-                streams.Add(new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.None));
+                // 0: the system's default buffer sizes
+                pipes.Add(new ServerPipeConnection(_pipeName, 0, 0, MAX_MESSAGE));
             }
-            foreach (NamedPipeServerStream stream in streams)
+            foreach (ServerPipeConnection pipe in pipes)
             {
-                Thread thread = new Thread(() => Serve(stream));
+                Thread thread = new Thread(() => Serve(pipe));
                 thread.IsBackground = true;
                 thread.Start();
             }
         }
 
-        private void Serve(NamedPipeServerStream stream)
+        private void Serve(ServerPipeConnection pipe)
         {
             while (true)
             {
-                stream.WaitForConnection();
+                pipe.Connect();
                 try
                 {
-                    string reply = Dispatch(ReadMessage(stream));
-                    WriteMessage(stream, reply);
+                    pipe.Write(Dispatch(pipe.Read()));
                 }
                 catch (Exception ex)
                 {
@@ -82,8 +61,7 @@ namespace RecordServer
                 {
                     try
                     {
-                        if (stream.IsConnected)
-                            stream.Disconnect();
+                        pipe.Disconnect();
                     }
                     catch (Exception)
                     {
@@ -97,13 +75,7 @@ namespace RecordServer
             CmdList list;
             try
             {
-                XmlReaderSettings settings = new XmlReaderSettings();
-                settings.DtdProcessing = DtdProcessing.Prohibit;
-                settings.XmlResolver = null;
-                using (XmlReader reader = XmlReader.Create(new MemoryStream(Encoding.UTF8.GetBytes(message)), settings))
-                {
-                    list = (CmdList)serializer.Deserialize(reader);
-                }
+                list = CmdList.Read(message);
             }
             catch (Exception ex)
             {
@@ -165,42 +137,6 @@ namespace RecordServer
         private static int ToInt(object value)
         {
             return Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        private static string ReadMessage(Stream stream)
-        {
-            byte[] header = ReadExactly(stream, 4);
-            int length = header[0] | (header[1] << 8) | (header[2] << 16) | (header[3] << 24);
-            if (length < 0 || length > MAX_MESSAGE)
-                throw new IOException("Pipe message of " + (uint)length + " bytes refused.");
-            return Encoding.UTF8.GetString(ReadExactly(stream, length));
-        }
-
-        private static void WriteMessage(Stream stream, string text)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(text ?? string.Empty);
-            byte[] frame = new byte[4 + bytes.Length];
-            frame[0] = (byte)bytes.Length;
-            frame[1] = (byte)(bytes.Length >> 8);
-            frame[2] = (byte)(bytes.Length >> 16);
-            frame[3] = (byte)(bytes.Length >> 24);
-            Buffer.BlockCopy(bytes, 0, frame, 4, bytes.Length);
-            stream.Write(frame, 0, frame.Length);
-            stream.Flush();
-        }
-
-        private static byte[] ReadExactly(Stream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            int offset = 0;
-            while (offset < count)
-            {
-                int read = stream.Read(buffer, offset, count - offset);
-                if (read <= 0)
-                    throw new IOException("The pipe was closed before the whole message was read.");
-                offset += read;
-            }
-            return buffer;
         }
     }
 }
