@@ -5,15 +5,13 @@ namespace PhonebookServer.HttpServer
     /// <summary>
     /// A phone's contact search: ?q=text finds contacts whose name, numbers, ring or group hold
     /// the text; ?number=N finds the (first) contact with that telephone, mobile or other number,
-    /// the look-up of an incoming call. page (from 0) picks the page of the answer.
+    /// the look-up of an incoming call.
     /// </summary>
     public class ContactsQuery
     {
         public string Condition { get; set; }
 
         public bool ExactSearch { get; set; }
-
-        public int Page { get; set; }
 
         public ContactsQuery()
         {
@@ -37,12 +35,6 @@ namespace PhonebookServer.HttpServer
                 result = new ContactsQuery(number.Trim(), true);
             else if (!string.IsNullOrEmpty(text))
                 result = new ContactsQuery(text.Trim(), false);
-            if (result != null)
-            {
-                int page = 0;
-                int.TryParse(query["page"], out page);
-                result.Page = page < 0 ? 0 : page;
-            }
             return result;
         }
     }

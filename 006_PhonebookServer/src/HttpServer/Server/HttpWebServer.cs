@@ -233,7 +233,7 @@ namespace PhonebookServer.HttpServer.Server
                         return;
                     }
                     doc = XmlUtils.CreateContacts(baseUrl + "/search?" + (query.ExactSearch ? "number=" : "q=")
-                        + Uri.EscapeDataString(query.Condition), query.Condition, Search(query, tree), query.Page);
+                        + Uri.EscapeDataString(query.Condition), query.Condition, Search(query, tree), page);
                     break;
             }
             if (doc == null)
