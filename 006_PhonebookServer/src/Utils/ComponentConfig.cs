@@ -43,15 +43,7 @@ namespace PhonebookServer.Utils
         {
             try
             {
-                XmlDocument doc = new XmlDocument();
-                doc.XmlResolver = null;
-                XmlReaderSettings settings = new XmlReaderSettings();
-                settings.DtdProcessing = DtdProcessing.Prohibit;
-                settings.XmlResolver = null;
-                using (XmlReader reader = XmlReader.Create(file, settings))
-                {
-                    doc.Load(reader);
-                }
+                XmlDocument doc = XmlUtils.Load(file);
                 XmlElement entry = null;
                 foreach (XmlNode node in doc.DocumentElement.ChildNodes)
                 {
@@ -62,14 +54,14 @@ namespace PhonebookServer.Utils
                 if (entry == null)
                     return null;
                 ComponentConfig config = new ComponentConfig();
-                config.Enable = string.Equals(Text(entry, "Enable"), "true", StringComparison.OrdinalIgnoreCase);
-                config.PipeName = Text(entry, "PipeName");
-                config.ServerAddress = Text(entry, "ServerAddress");
+                config.Enable = string.Equals(XmlUtils.ChildText(entry, "Enable"), "true", StringComparison.OrdinalIgnoreCase);
+                config.PipeName = XmlUtils.ChildText(entry, "PipeName");
+                config.ServerAddress = XmlUtils.ChildText(entry, "ServerAddress");
                 int port = 0;
-                int.TryParse(Text(entry, "Port"), out port);
+                int.TryParse(XmlUtils.ChildText(entry, "Port"), out port);
                 config.Port = port;
-                config.AuthName = Text(entry, "AuthName");
-                config.AuthPwd = Text(entry, "AuthPwd");
+                config.AuthName = XmlUtils.ChildText(entry, "AuthName");
+                config.AuthPwd = XmlUtils.ChildText(entry, "AuthPwd");
                 return config;
             }
             catch (Exception ex)
@@ -77,15 +69,6 @@ namespace PhonebookServer.Utils
                 Console.Error.WriteLine("PhonebookServer: cannot read " + file + ": " + ex.Message);
                 return null;
             }
-        }
-
-        private static string Text(XmlElement entry, string name)
-        {
-            XmlNode node = entry.SelectSingleNode(name);
-            if (node == null)
-                return null;
-            string text = node.InnerText.Trim();
-            return text.Length == 0 ? null : text;
         }
     }
 }

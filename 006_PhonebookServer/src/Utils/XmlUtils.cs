@@ -38,15 +38,7 @@ namespace PhonebookServer.Utils
         /// </summary>
         public List<DirectoryEntry> GetContacts()
         {
-            XmlDocument doc = new XmlDocument();
-            doc.XmlResolver = null;
-            XmlReaderSettings settings = new XmlReaderSettings();
-            settings.DtdProcessing = DtdProcessing.Prohibit;
-            settings.XmlResolver = null;
-            using (XmlReader reader = XmlReader.Create(_fileName, settings))
-            {
-                doc.Load(reader);
-            }
+            XmlDocument doc = Load(_fileName);
             List<DirectoryEntry> contacts = new List<DirectoryEntry>();
             foreach (XmlElement node in doc.GetElementsByTagName(ENTRY))
             {
@@ -142,6 +134,24 @@ namespace PhonebookServer.Utils
             return doc;
         }
 
+        /// <summary>
+        /// The file as a document, read without DTDs or a resolver, so that it can pull in no
+        /// entities or outside resources.
+        /// </summary>
+        internal static XmlDocument Load(string file)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            XmlReaderSettings settings = new XmlReaderSettings();
+            settings.DtdProcessing = DtdProcessing.Prohibit;
+            settings.XmlResolver = null;
+            using (XmlReader reader = XmlReader.Create(file, settings))
+            {
+                doc.Load(reader);
+            }
+            return doc;
+        }
+
         private static XmlDocument NewDocument(string rootName)
         {
             XmlDocument doc = new XmlDocument();
@@ -167,7 +177,10 @@ namespace PhonebookServer.Utils
             parent.AppendChild(element);
         }
 
-        private static string ChildText(XmlElement parent, string name)
+        /// <summary>
+        /// The trimmed text of the named child; null when it is missing or blank.
+        /// </summary>
+        internal static string ChildText(XmlElement parent, string name)
         {
             XmlNode node = parent.SelectSingleNode(name);
             if (node == null)
