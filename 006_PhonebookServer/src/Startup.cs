@@ -82,7 +82,6 @@ namespace PhonebookServer
             HttpWebServer server = new HttpWebServer(config.ServerAddress);
             server.Port = config.Port;
             BasicAuthenticator authenticator = (BasicAuthenticator)server.Authenticator;
-            authenticator.ClearUser();
             if (!string.IsNullOrEmpty(config.AuthName) && !string.IsNullOrEmpty(config.AuthPwd))
                 authenticator.AddUser(config.AuthName, config.AuthPwd);
             server.RequireAuthentication = true;

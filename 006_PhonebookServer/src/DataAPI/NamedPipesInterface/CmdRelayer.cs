@@ -103,7 +103,7 @@ namespace PhonebookServer.DataAPI.NamedPipesInterface
                 if (m.Name != name)
                     continue;
                 ParameterInfo[] ps = m.GetParameters();
-                if (ps.Length == 1 && IsList(ps[0].ParameterType) && !(args.Count == 1 && args[0] is IList))
+                if (TakesAllArguments(ps, args))
                     single = m;
                 else if (ps.Length == args.Count)
                     return m;
@@ -114,7 +114,7 @@ namespace PhonebookServer.DataAPI.NamedPipesInterface
         private static object[] ToParameters(MethodInfo method, List<object> args)
         {
             ParameterInfo[] ps = method.GetParameters();
-            if (ps.Length == 1 && IsList(ps[0].ParameterType) && !(args.Count == 1 && args[0] is IList))
+            if (TakesAllArguments(ps, args))
                 return new object[] { ps[0].ParameterType.IsAssignableFrom(args.GetType()) ? args : Convert(args, ps[0].ParameterType) };
             object[] param = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
@@ -124,6 +124,15 @@ namespace PhonebookServer.DataAPI.NamedPipesInterface
                     return null;
             }
             return param;
+        }
+
+        /// <summary>
+        /// Whether the one list parameter receives all the arguments: the method takes a single
+        /// list, and the arguments are not already that one list.
+        /// </summary>
+        private static bool TakesAllArguments(ParameterInfo[] ps, List<object> args)
+        {
+            return ps.Length == 1 && IsList(ps[0].ParameterType) && !(args.Count == 1 && args[0] is IList);
         }
 
         private static bool IsList(Type type)

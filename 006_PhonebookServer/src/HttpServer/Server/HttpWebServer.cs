@@ -28,8 +28,6 @@ namespace PhonebookServer.HttpServer.Server
 
         private HttpListener _listener = null;
 
-        private Thread _thread = null;
-
         private PhonebookHandler _handler = new PhonebookHandler();
 
         /// <summary>
@@ -102,10 +100,10 @@ namespace PhonebookServer.HttpServer.Server
                 }
                 listener.Start();
                 _listener = listener;
-                _thread = new Thread(() => Listen(listener));
-                _thread.IsBackground = true;
-                _thread.Name = "HttpWebServer";
-                _thread.Start();
+                Thread thread = new Thread(() => Listen(listener));
+                thread.IsBackground = true;
+                thread.Name = "HttpWebServer";
+                thread.Start();
             }
         }
 
@@ -123,7 +121,6 @@ namespace PhonebookServer.HttpServer.Server
                 {
                 }
                 _listener = null;
-                _thread = null;
             }
         }
 
