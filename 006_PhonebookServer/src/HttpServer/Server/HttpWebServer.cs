@@ -200,20 +200,20 @@ namespace PhonebookServer.HttpServer.Server
             if (page < 0)
                 page = 0;
 
-            SylaraIPPhoneDirectoryList tree = GetDirectoryTree(user);
+            // Only the answers built from the directory tree load it (a query per directory).
             XmlDocument doc = null;
             switch (path)
             {
                 case "":
                     SylaraIPPhoneDirectory root = new SylaraIPPhoneDirectory();
-                    root.SubDirectorys = tree;
+                    root.SubDirectorys = GetDirectoryTree(user);
                     doc = XmlUtils.CreateMenu(baseUrl, root, page);
                     break;
                 case "/directory":
                 case "/contacts":
                     int id = 0;
                     int.TryParse(request.QueryString["id"], out id);
-                    SylaraIPPhoneDirectory dir = id > 0 ? _handler.FindDirectoryById(id, tree) : null;
+                    SylaraIPPhoneDirectory dir = id > 0 ? _handler.FindDirectoryById(id, GetDirectoryTree(user)) : null;
                     if (dir == null)
                         break;
                     if (path == "/directory" && dir.SubDirectorys != null && dir.SubDirectorys.Count > 0)
@@ -230,7 +230,8 @@ namespace PhonebookServer.HttpServer.Server
                         return;
                     }
                     doc = XmlUtils.CreateContacts(baseUrl + "/search?" + (query.ExactSearch ? "number=" : "q=")
-                        + Uri.EscapeDataString(query.Condition), query.Condition, Search(query, tree), page);
+                        + Uri.EscapeDataString(query.Condition), query.Condition,
+                        Search(query, GetDirectoryTree(user)), page);
                     break;
             }
             if (doc == null)
