@@ -1,10 +1,10 @@
 // Stand-in for Sylara.Web.Proxy.ProxyServer, the maker's HTTP proxy (a Titanium-style explicit
 // proxy with a reverse-tunnel extension). Each endpoint is a TcpListener that runs while the
 // server runs. A request that reaches an endpoint goes through BeforeRequest; unless a handler put
-// a cached response in place, it is relayed over the device tunnel registered in SessionManager
-// for that endpoint's port (none: 502 Bad Gateway), then BeforeResponse, the answer to the client,
-// and AfterResponse. It connects nowhere but to registered tunnels, and refuses CONNECT (no HTTPS
-// interception here).
+// a cached response in place, it is answered 502 Bad Gateway: the library would relay it over the
+// device tunnel registered in SessionManager for that endpoint's port, but nothing here registers
+// one (see Ext/SessionManager.cs). Then BeforeResponse, the answer to the client, and
+// AfterResponse. It connects nowhere, and refuses CONNECT (no HTTPS interception here).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +13,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Sylara.Web.Proxy.EventArguments;
-using Sylara.Web.Proxy.Ext;
 using Sylara.Web.Proxy.Http;
 using Sylara.Web.Proxy.Models;
 
@@ -21,15 +20,10 @@ namespace Sylara.Web.Proxy
 {
     public class ProxyServer : IDisposable
     {
-        /// <summary>How long a relay waits for the application to finish the previous exchange on the port.</summary>
-        private const int FINISH_WAIT_MS = 10000;
-        private const int TUNNEL_TIMEOUT_MS = 30000;
-
         private readonly object _lock = new object();
         private readonly List<ProxyEndPoint> _endPoints = new List<ProxyEndPoint>();
         private readonly Dictionary<int, TcpListener> _listeners = new Dictionary<int, TcpListener>();
         private readonly Dictionary<int, List<TcpClient>> _clients = new Dictionary<int, List<TcpClient>>();
-        private readonly Dictionary<int, ManualResetEventSlim> _finished = new Dictionary<int, ManualResetEventSlim>();
         private volatile bool _running;
 
         /// <summary>
@@ -156,15 +150,11 @@ namespace Sylara.Web.Proxy
 
         /// <summary>
         /// The application marks the last exchange on the port as finished (true) or not (false).
-        /// A new relay over the port's tunnel waits for true (at most 10 s) before it starts.
+        /// In the library a relay over the port's tunnel waits for true; nothing is relayed here
+        /// (no tunnel is ever registered), so nothing waits and the mark is not kept.
         /// </summary>
         public void SetClientHdlIsFinishedOne(int port, bool finished)
         {
-            ManualResetEventSlim flag = GetFinishedFlag(port);
-            if (finished)
-                flag.Set();
-            else
-                flag.Reset();
         }
 
         /// <summary>Closes the client connections accepted on the port, ending their handler threads.</summary>
@@ -245,17 +235,6 @@ namespace Sylara.Web.Proxy
             }
         }
 
-        private ManualResetEventSlim GetFinishedFlag(int port)
-        {
-            lock (_finished)
-            {
-                ManualResetEventSlim flag;
-                if (!_finished.TryGetValue(port, out flag))
-                    _finished[port] = flag = new ManualResetEventSlim(true);
-                return flag;
-            }
-        }
-
         #endregion
 
         #region Exchanges
@@ -316,17 +295,9 @@ namespace Sylara.Web.Proxy
             }
             else
             {
-                SessionInfo info = SessionManager.Instance != null ? SessionManager.Instance.GetSessionInfoByPort(endPoint.Port) : null;
-                TunnelConnection tunnel = info != null ? SessionManager.GetConnection(info) : null;
-                if (tunnel == null)
-                {
-                    webSession.Response = HttpIo.MakeResponse(502, "Bad Gateway", "No device tunnel on proxy port " + endPoint.Port);
-                    Answer(clientStream, args);
-                }
-                else if (!Relay(endPoint.Port, tunnel, clientStream, args))
-                {
-                    return false;
-                }
+                // No device tunnel is registered for any port (see Ext/SessionManager.cs).
+                webSession.Response = HttpIo.MakeResponse(502, "Bad Gateway", "No device tunnel on proxy port " + endPoint.Port);
+                Answer(clientStream, args);
             }
             Raise(AfterResponse, args);
 
@@ -337,91 +308,10 @@ namespace Sylara.Web.Proxy
             return keepAlive;
         }
 
-        /// <summary>
-        /// Sends the request over the device tunnel and answers the client. False when the client
-        /// connection must end (a WebSocket upgrade was piped until it closed).
-        /// </summary>
-        private bool Relay(int port, TunnelConnection tunnel, NetworkStream clientStream, SessionEventArgs args)
-        {
-            ManualResetEventSlim finished = GetFinishedFlag(port);
-            finished.Wait(FINISH_WAIT_MS);
-            finished.Reset();
-            lock (tunnel.SyncRoot)
-            {
-                Stream tunnelStream = null;
-                try
-                {
-                    tunnelStream = tunnel.GetStream();
-                    tunnelStream.ReadTimeout = TUNNEL_TIMEOUT_MS;
-                    tunnelStream.WriteTimeout = TUNNEL_TIMEOUT_MS;
-                    HttpIo.WriteRequest(tunnelStream, args.WebSession.Request);
-                    args.WebSession.Response = HttpIo.ReadResponse(tunnelStream, args.WebSession.Request.Method);
-                }
-                catch (Exception ex)
-                {
-                    args.Exception = ex;
-                    args.WebSession.Response = HttpIo.MakeResponse(502, "Bad Gateway", "Device tunnel failed: " + ex.Message);
-                    SessionManager.Instance.ReportBroken(port);
-                    tunnelStream = null;
-                }
-                Answer(clientStream, args);
-                if (tunnelStream != null && args.WebSession.Response.StatusCode == 101)
-                {
-                    Pipe(port, clientStream, tunnelStream, args);
-                    return false;
-                }
-            }
-            return true;
-        }
-
         private void Answer(NetworkStream clientStream, SessionEventArgs args)
         {
             Raise(BeforeResponse, args);
             HttpIo.WriteResponse(clientStream, args.WebSession.Response);
-        }
-
-        /// <summary>
-        /// Copies bytes both ways until one side closes (an upgraded connection). The tunnel is
-        /// used up by then, so its port is reported broken for the application to free it.
-        /// </summary>
-        private static void Pipe(int port, NetworkStream clientStream, Stream tunnelStream, SessionEventArgs args)
-        {
-            int reported = 0;
-            Action report = () =>
-            {
-                if (Interlocked.Exchange(ref reported, 1) == 0)
-                    SessionManager.Instance.ReportBroken(port);
-            };
-            tunnelStream.ReadTimeout = Timeout.Infinite;
-            var up = new Thread(() =>
-            {
-                Copy(clientStream, tunnelStream, args.OnDataSent);
-                report();
-            });
-            up.IsBackground = true;
-            up.Start();
-            Copy(tunnelStream, clientStream, args.OnDataReceived);
-            clientStream.Close();
-            report();
-            up.Join(TUNNEL_TIMEOUT_MS);
-        }
-
-        private static void Copy(Stream from, Stream to, Action<byte[], int, int> observed)
-        {
-            var buffer = new byte[8192];
-            try
-            {
-                int n;
-                while ((n = from.Read(buffer, 0, buffer.Length)) > 0)
-                {
-                    to.Write(buffer, 0, n);
-                    observed(buffer, 0, n);
-                }
-            }
-            catch (Exception)
-            {
-                // One side closed.
-            }
         }
 
         /// <summary>Awaits each handler in turn; a handler's exception is kept in args.Exception.</summary>

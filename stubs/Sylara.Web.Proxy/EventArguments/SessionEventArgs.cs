@@ -24,24 +24,18 @@ namespace Sylara.Web.Proxy.EventArguments
 
         public HttpWebClient WebSession { get; private set; }
 
-        /// <summary>The error that ended the exchange, if any (the client then got a 502).</summary>
+        /// <summary>The first exception an event handler threw in the exchange, if any.</summary>
         public Exception Exception { get; internal set; }
 
-        /// <summary>Bytes from the server side, raised while a WebSocket upgrade is piped through (sender: these args).</summary>
-        public event EventHandler<DataEventArgs> DataReceived;
+        /// <summary>
+        /// Bytes from the server side of a piped WebSocket upgrade (sender: these args). Only a
+        /// relay over a device tunnel pipes one; none is relayed here, so it is never raised and
+        /// handlers are not kept.
+        /// </summary>
+        public event EventHandler<DataEventArgs> DataReceived { add { } remove { } }
 
-        /// <summary>Bytes from the client side, raised while a WebSocket upgrade is piped through (sender: these args).</summary>
-        public event EventHandler<DataEventArgs> DataSent;
-
-        internal void OnDataReceived(byte[] buffer, int offset, int count)
-        {
-            DataReceived?.Invoke(this, new DataEventArgs(buffer, offset, count));
-        }
-
-        internal void OnDataSent(byte[] buffer, int offset, int count)
-        {
-            DataSent?.Invoke(this, new DataEventArgs(buffer, offset, count));
-        }
+        /// <summary>Bytes from the client side of a piped WebSocket upgrade; never raised here, as DataReceived.</summary>
+        public event EventHandler<DataEventArgs> DataSent { add { } remove { } }
     }
 
     /// <summary>Arguments of an ordinary HTTP exchange.</summary>

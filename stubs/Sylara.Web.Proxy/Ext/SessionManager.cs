@@ -1,12 +1,12 @@
-// Stand-in for Sylara.Web.Proxy's reverse-tunnel extension. A device (CPE) that cannot be reached
-// directly connects out to the server; that TCP connection is its SessionInfo. Registered under a
-// proxy endpoint port, it carries the requests that reach that port to the device. When a tunnel
-// breaks, DestroyResourceEvent tells the application which port to free.
+// Stand-in for Sylara.Web.Proxy's reverse-tunnel extension. In the library a device (CPE) that
+// cannot be reached directly connects out to the server; that TCP connection is its SessionInfo,
+// registered under a proxy endpoint port to carry the requests that reach that port. Nothing in
+// this project registers one (002's ProxyController.SetupCpeListener and TryGetUserPort have no
+// caller), so the registry here is always empty: GetSessionInfoByPort answers null and no tunnel
+// is relayed or breaks.
+// DestroyResourceEvent is kept for the application to subscribe to; only a broken tunnel raises it.
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Net.Sockets;
-using System.Threading;
 
 namespace Sylara.Web.Proxy.Ext
 {
@@ -30,46 +30,22 @@ namespace Sylara.Web.Proxy.Ext
         /// <summary>The device's TCP connection.</summary>
         public TcpClient Client { get; set; }
 
-        /// <summary>The proxy's use of Client (made on the first relayed request); dispose it before closing Client.</summary>
-        public TunnelConnection Connection { get; internal set; }
+        /// <summary>The proxy's use of Client; none is made here (no tunnel is relayed), so always null.</summary>
+        public TunnelConnection Connection { get; }
     }
 
     /// <summary>
-    /// Relays whole HTTP exchanges over a device connection, one at a time (a single TCP stream
-    /// cannot interleave them).
+    /// The proxy's relaying over a device connection. The library makes one on the first relayed
+    /// request; this stand-in relays none, so none is ever made.
     /// </summary>
-    public class TunnelConnection : IDisposable
+    public sealed class TunnelConnection : IDisposable
     {
-        private readonly TcpClient _client;
-        private readonly object _lock = new object();
-        private bool _disposed;
-
-        internal TunnelConnection(TcpClient client)
+        private TunnelConnection()
         {
-            _client = client;
         }
 
-        internal Stream GetStream()
-        {
-            if (_disposed)
-                throw new ObjectDisposedException("TunnelConnection");
-            return _client.GetStream();
-        }
-
-        internal object SyncRoot
-        {
-            get { return _lock; }
-        }
-
-        internal bool Disposed
-        {
-            get { return _disposed; }
-        }
-
-        /// <summary>Stops relaying; a request waiting for the tunnel then fails. The TcpClient stays open.</summary>
         public void Dispose()
         {
-            _disposed = true;
         }
     }
 
@@ -78,10 +54,12 @@ namespace Sylara.Web.Proxy.Ext
     {
         private static SessionManager _instance;
         private static readonly object InstanceLock = new object();
-        private readonly Dictionary<int, SessionInfo> _sessions = new Dictionary<int, SessionInfo>();
 
-        /// <summary>Raised with the endpoint port whose tunnel broke.</summary>
-        public static event DestroyResourceHandler DestroyResourceEvent;
+        /// <summary>
+        /// Raised with the endpoint port whose tunnel broke; never here (no tunnel is registered),
+        /// so handlers are not kept.
+        /// </summary>
+        public static event DestroyResourceHandler DestroyResourceEvent { add { } remove { } }
 
         private SessionManager()
         {
@@ -102,61 +80,15 @@ namespace Sylara.Web.Proxy.Ext
             get { return _instance; }
         }
 
-        /// <summary>Registers (or replaces) the tunnel used for requests that reach the given endpoint port.</summary>
-        public void AddSessionInfo(int port, SessionInfo sessionInfo)
-        {
-            if (sessionInfo == null)
-                throw new ArgumentNullException("sessionInfo");
-            lock (_sessions)
-            {
-                _sessions[port] = sessionInfo;
-            }
-        }
-
+        /// <summary>The tunnel registered for the endpoint port: none, as nothing registers one.</summary>
         public SessionInfo GetSessionInfoByPort(int port)
         {
-            lock (_sessions)
-            {
-                SessionInfo info;
-                return _sessions.TryGetValue(port, out info) ? info : null;
-            }
+            return null;
         }
 
+        /// <summary>Unregisters the port's tunnel; there is none to remove.</summary>
         public void DeleteSessionInfoByPort(int port)
         {
-            lock (_sessions)
-            {
-                _sessions.Remove(port);
-            }
-        }
-
-        /// <summary>The tunnel of a port broke: tell the application (on a pool thread).</summary>
-        internal void ReportBroken(int port)
-        {
-            DestroyResourceHandler handler = DestroyResourceEvent;
-            if (handler != null)
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    try
-                    {
-                        handler(port);
-                    }
-                    catch (Exception)
-                    {
-                        // The application's clean-up failing must not end the proxy.
-                    }
-                });
-        }
-
-        /// <summary>The tunnel connection of a session, made on first use.</summary>
-        internal static TunnelConnection GetConnection(SessionInfo info)
-        {
-            lock (info)
-            {
-                if (info.Connection == null && info.Client != null)
-                    info.Connection = new TunnelConnection(info.Client);
-                return info.Connection;
-            }
         }
     }
 }

@@ -1,6 +1,6 @@
-// Part of the Sylara.Web.Proxy stand-in: reading and writing HTTP/1.x messages on a stream.
-// Bodies are read in full (Content-Length, chunked, or up to the end of the stream for a
-// response without either) and written back with a Content-Length.
+// Part of the Sylara.Web.Proxy stand-in: reading HTTP/1.x requests from a stream and writing
+// responses to it. Request bodies are read in full (Content-Length or chunked; neither: no body)
+// and responses written with a Content-Length.
 using System;
 using System.Globalization;
 using System.IO;
@@ -32,43 +32,8 @@ namespace Sylara.Web.Proxy.Http
             request.Url = parts[1];
             request.HttpVersion = parts[2];
             ReadHeaders(stream, request);
-            request.RawBody = ReadBody(stream, request, false);
+            request.RawBody = ReadBody(stream, request);
             return request;
-        }
-
-        /// <summary>Reads the response to a request sent with the given method.</summary>
-        public static Response ReadResponse(Stream stream, string requestMethod)
-        {
-            string line = ReadLine(stream);
-            if (line == null)
-                throw new EndOfStreamException("Connection closed before a response");
-            string[] parts = line.Split(new[] { ' ' }, 3);
-            int status;
-            if (parts.Length < 2 || !parts[0].StartsWith("HTTP/", StringComparison.Ordinal)
-                || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out status))
-                throw new InvalidDataException("Bad status line: " + line);
-            var response = new Response();
-            response.HttpVersion = parts[0];
-            response.StatusCode = status;
-            response.StatusDescription = parts.Length > 2 ? parts[2] : "";
-            ReadHeaders(stream, response);
-            bool noBody = string.Equals(requestMethod, "HEAD", StringComparison.OrdinalIgnoreCase)
-                || status == 204 || status == 304 || (status >= 100 && status < 200);
-            response.RawBody = noBody ? null : ReadBody(stream, response, true);
-            return response;
-        }
-
-        public static void WriteRequest(Stream stream, Request request)
-        {
-            // Toward the device the request target is given in origin form ("/path?query").
-            string target = request.Url;
-            Uri uri;
-            if (target != null && Uri.TryCreate(target, UriKind.Absolute, out uri) && (uri.Scheme == "http" || uri.Scheme == "https"))
-                target = uri.PathAndQuery;
-            var sb = new StringBuilder();
-            sb.Append(request.Method).Append(' ').Append(target).Append(' ').Append(request.HttpVersion).Append("\r\n");
-            AppendHeaders(sb, request, "Proxy-Connection", "Proxy-Authorization");
-            WriteHead(stream, sb, request.RawBody);
         }
 
         public static void WriteResponse(Stream stream, Response response)
@@ -92,14 +57,13 @@ namespace Sylara.Web.Proxy.Http
             return response;
         }
 
-        private static void AppendHeaders(StringBuilder sb, RequestResponseBase message, params string[] skip)
+        private static void AppendHeaders(StringBuilder sb, RequestResponseBase message)
         {
             foreach (var h in message.Headers)
             {
                 // Framing is rewritten: the body is always sent with Content-Length.
                 if (string.Equals(h.Key, "Content-Length", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(h.Key, "Transfer-Encoding", StringComparison.OrdinalIgnoreCase)
-                    || Array.Exists(skip, s => string.Equals(s, h.Key, StringComparison.OrdinalIgnoreCase)))
+                    || string.Equals(h.Key, "Transfer-Encoding", StringComparison.OrdinalIgnoreCase))
                     continue;
                 sb.Append(h.Key).Append(": ").Append(h.Value).Append("\r\n");
             }
@@ -137,7 +101,7 @@ namespace Sylara.Web.Proxy.Http
             }
         }
 
-        private static byte[] ReadBody(Stream stream, RequestResponseBase message, bool isResponse)
+        private static byte[] ReadBody(Stream stream, RequestResponseBase message)
         {
             if (message.HasToken("Transfer-Encoding", "chunked"))
                 return ReadChunked(stream);
@@ -149,20 +113,7 @@ namespace Sylara.Web.Proxy.Http
                     throw new InvalidDataException("Bad Content-Length: " + lengthText);
                 return ReadExactly(stream, (int)length);
             }
-            if (!isResponse)
-                return null;
-            // A response without framing ends with the connection.
-            var ms = new MemoryStream();
-            var buffer = new byte[8192];
-            int n;
-            while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
-            {
-                ms.Write(buffer, 0, n);
-                if (ms.Length > MAX_BODY)
-                    throw new InvalidDataException("Body too large");
-            }
-            message.SetHeader("Connection", "close");
-            return ms.ToArray();
+            return null;
         }
 
         private static byte[] ReadChunked(Stream stream)

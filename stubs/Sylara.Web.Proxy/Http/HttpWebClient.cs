@@ -118,7 +118,7 @@ namespace Sylara.Web.Proxy.Http
 
         /// <summary>
         /// Set by the application when this response may answer later identical requests: a request
-        /// whose handler puts a cached response in place is answered from it, not relayed.
+        /// whose handler puts a cached response in place is answered from it, not with a 502.
         /// </summary>
         public bool IsBodyCached { get; set; }
     }
