@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Aliyun.Acs.Core.Http;
 using Aliyun.Acs.Core.Profile;
+using SmsStandIn;
 
 namespace Aliyun.Acs.Core
 {
@@ -115,14 +116,14 @@ namespace Aliyun.Acs.Core
             fields["Code"] = "OK";
             fields["Message"] = "OK";
             fields["BizId"] = DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
-            Outbox.Append(OUTBOX_FILE, new[]
+            Outbox.Append(OUTBOX_FILE, OutboxJson.ToJson(new[]
             {
                 new KeyValuePair<string, object>("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
                 new KeyValuePair<string, object>("url", sent.Url),
                 new KeyValuePair<string, object>("requestId", fields["RequestId"]),
                 new KeyValuePair<string, object>("bizId", fields["BizId"]),
                 new KeyValuePair<string, object>("params", sent.Parameters)
-            });
+            }) + "\n");
             return request.GetResponse(fields);
         }
     }

@@ -1,14 +1,15 @@
 // Stand-in for Tencent Cloud's SMS SDK (qcloudsms_csharp): SmsSingleSender sends a templated
 // message to a phone number. Nothing leaves the machine: each accepted send is appended as one
-// JSON line to $SMS_STANDIN_ROOT/qcloudsms.log (default <temp>/sms-standin/qcloudsms.log) and
-// answered with result 0; a rejected one gets a non-zero result and errMsg and is not recorded.
+// JSON line to $SMS_STANDIN_ROOT/qcloudsms.log (default <temp>/sms-standin/qcloudsms.log; the
+// writer is ../Shared/SmsOutbox.cs) and answered with result 0; a rejected one gets a non-zero
+// result and errMsg and is not recorded.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using SmsStandIn;
 
 namespace qcloudsms_csharp
 {
@@ -32,7 +33,6 @@ namespace qcloudsms_csharp
     {
         public const string OUTBOX_FILE = "qcloudsms.log";
 
-        private static readonly object FileLock = new object();
         private static readonly Regex NationCode = new Regex(@"^[0-9]{1,4}$");
         private static readonly Regex PhoneNumber = new Regex(@"^[0-9]{5,20}$");
         private static int _sequence;
@@ -92,40 +92,10 @@ namespace qcloudsms_csharp
             sb.Append(",\"extend\":").Append(Quote(extend ?? ""));
             sb.Append(",\"ext\":").Append(Quote(ext ?? ""));
             sb.Append("}\n");
-            Append(sb.ToString());
+            Outbox.Append(OUTBOX_FILE, sb.ToString());
             res.result = 0;
             res.errMsg = "OK";
             return res;
-        }
-
-        private static void Append(string line)
-        {
-            string root = Environment.GetEnvironmentVariable("SMS_STANDIN_ROOT");
-            if (string.IsNullOrEmpty(root))
-                root = Path.Combine(Path.GetTempPath(), "sms-standin");
-            byte[] bytes = new UTF8Encoding(false).GetBytes(line);
-            lock (FileLock)
-            {
-                Directory.CreateDirectory(root);
-                string path = Path.Combine(root, OUTBOX_FILE);
-                for (int attempt = 0; ; attempt++)
-                {
-                    try
-                    {
-                        using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                        {
-                            fs.Write(bytes, 0, bytes.Length);
-                        }
-                        return;
-                    }
-                    catch (IOException)
-                    {
-                        if (attempt >= 50)
-                            throw;
-                        Thread.Sleep(20);
-                    }
-                }
-            }
         }
 
         private static string Quote(string s)

@@ -1,12 +1,9 @@
 // Stand-in for the Alibaba Cloud SDK's HTTP layer. Nothing leaves the machine: the request that
 // would go to the product's endpoint is written as one JSON line to the stand-in's outbox file,
-// $SMS_STANDIN_ROOT/aliyun.log (default <temp>/sms-standin/aliyun.log), where tests and people can
-// read what was sent.
-using System;
+// $SMS_STANDIN_ROOT/aliyun.log (default <temp>/sms-standin/aliyun.log; appended by
+// ../../Shared/SmsOutbox.cs), where tests and people can read what was sent.
 using System.Collections.Generic;
-using System.IO;
 using System.Text;
-using System.Threading;
 
 namespace Aliyun.Acs.Core.Http
 {
@@ -26,50 +23,10 @@ namespace Aliyun.Acs.Core.Http
         public IDictionary<string, string> Parameters { get; private set; }
     }
 
-    /// <summary>Appends JSON lines to the outbox file; safe across threads and processes.</summary>
-    internal static class Outbox
+    /// <summary>Writes an outbox entry as one JSON object (the line ../Shared/SmsOutbox.cs appends).</summary>
+    internal static class OutboxJson
     {
-        private static readonly object FileLock = new object();
-
-        public static string Root
-        {
-            get
-            {
-                string root = Environment.GetEnvironmentVariable("SMS_STANDIN_ROOT");
-                return string.IsNullOrEmpty(root) ? Path.Combine(Path.GetTempPath(), "sms-standin") : root;
-            }
-        }
-
-        public static void Append(string fileName, IEnumerable<KeyValuePair<string, object>> fields)
-        {
-            string line = ToJson(fields) + "\n";
-            byte[] bytes = new UTF8Encoding(false).GetBytes(line);
-            lock (FileLock)
-            {
-                Directory.CreateDirectory(Root);
-                string path = Path.Combine(Root, fileName);
-                for (int attempt = 0; ; attempt++)
-                {
-                    try
-                    {
-                        // Append mode writes each line at the end even when another process appends too.
-                        using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                        {
-                            fs.Write(bytes, 0, bytes.Length);
-                        }
-                        return;
-                    }
-                    catch (IOException)
-                    {
-                        if (attempt >= 50)
-                            throw;
-                        Thread.Sleep(20);
-                    }
-                }
-            }
-        }
-
-        private static string ToJson(IEnumerable<KeyValuePair<string, object>> fields)
+        public static string ToJson(IEnumerable<KeyValuePair<string, object>> fields)
         {
             var sb = new StringBuilder("{");
             bool first = true;
