@@ -1,5 +1,5 @@
 // Stand-in for the Alibaba Cloud SDK client. GetAcsResponse checks the profile, the endpoint and
-// the request's required parameters, records the call in the outbox (see Http/HttpRequest.cs)
+// the request's required parameters, records the call in the outbox (see Http/OutboxJson.cs)
 // and answers Code "OK"; a request missing a parameter is answered with an error code and not
 // recorded. Nothing is sent over the network.
 using System;
@@ -112,17 +112,16 @@ namespace Aliyun.Acs.Core
             parameters["Version"] = request.Version;
             parameters["RegionId"] = _profile.RegionId;
             parameters["AccessKeyId"] = _profile.AccessKeyId;
-            var sent = new HttpRequest("https://" + domain + "/", parameters);
             fields["Code"] = "OK";
             fields["Message"] = "OK";
             fields["BizId"] = DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
             Outbox.Append(OUTBOX_FILE, OutboxJson.ToJson(new[]
             {
                 new KeyValuePair<string, object>("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
-                new KeyValuePair<string, object>("url", sent.Url),
+                new KeyValuePair<string, object>("url", "https://" + domain + "/"),
                 new KeyValuePair<string, object>("requestId", fields["RequestId"]),
                 new KeyValuePair<string, object>("bizId", fields["BizId"]),
-                new KeyValuePair<string, object>("params", sent.Parameters)
+                new KeyValuePair<string, object>("params", parameters)
             }) + "\n");
             return request.GetResponse(fields);
         }

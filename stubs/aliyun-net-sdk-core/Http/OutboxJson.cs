@@ -1,28 +1,12 @@
 // Stand-in for the Alibaba Cloud SDK's HTTP layer. Nothing leaves the machine: the request that
-// would go to the product's endpoint is written as one JSON line to the stand-in's outbox file,
-// $SMS_STANDIN_ROOT/aliyun.log (default <temp>/sms-standin/aliyun.log; appended by
-// ../../Shared/SmsOutbox.cs), where tests and people can read what was sent.
+// would go to the product's endpoint (its URL and form parameters) is written as one JSON line to
+// the stand-in's outbox file, $SMS_STANDIN_ROOT/aliyun.log (default <temp>/sms-standin/aliyun.log;
+// appended by ../../Shared/SmsOutbox.cs), where tests and people can read what was sent.
 using System.Collections.Generic;
 using System.Text;
 
 namespace Aliyun.Acs.Core.Http
 {
-    /// <summary>An API call as it would be sent: endpoint, action and its parameters.</summary>
-    public class HttpRequest
-    {
-        internal HttpRequest(string url, IDictionary<string, string> parameters)
-        {
-            Url = url;
-            Parameters = new Dictionary<string, string>(parameters);
-        }
-
-        /// <summary>e.g. "https://dysmsapi.aliyuncs.com/".</summary>
-        public string Url { get; private set; }
-
-        /// <summary>Form parameters (Action, Version, RegionId, AccessKeyId and the request's own).</summary>
-        public IDictionary<string, string> Parameters { get; private set; }
-    }
-
     /// <summary>Writes an outbox entry as one JSON object (the line ../Shared/SmsOutbox.cs appends).</summary>
     internal static class OutboxJson
     {
