@@ -89,14 +89,6 @@ namespace CookComputing.XmlRpc
         /// <summary>Reads a methodCall and returns the methodResponse (or fault) document.</summary>
         protected byte[] Invoke(Stream input)
         {
-            var output = new MemoryStream();
-            Invoke(input, output);
-            return output.ToArray();
-        }
-
-        /// <summary>Reads a methodCall from input and writes the methodResponse (or fault) to output.</summary>
-        private void Invoke(Stream input, Stream output)
-        {
             string methodName;
             List<object> args;
             try
@@ -105,23 +97,18 @@ namespace CookComputing.XmlRpc
             }
             catch (XmlRpcFormatException ex)
             {
-                XmlRpcCodec.WriteFault(output, ex.Message.StartsWith("Invalid XML") ? FAULT_PARSE : FAULT_INVALID_REQUEST, ex.Message);
-                return;
+                return Fault(ex.Message.StartsWith("Invalid XML") ? FAULT_PARSE : FAULT_INVALID_REQUEST, ex.Message);
             }
 
             MethodInfo method;
             if (!GetMethodMap(GetType()).TryGetValue(methodName, out method))
-            {
-                XmlRpcCodec.WriteFault(output, FAULT_UNKNOWN_METHOD, "Unsupported method: " + methodName);
-                return;
-            }
+                return Fault(FAULT_UNKNOWN_METHOD, "Unsupported method: " + methodName);
 
             ParameterInfo[] parameters = method.GetParameters();
             if (parameters.Length != args.Count)
             {
-                XmlRpcCodec.WriteFault(output, FAULT_INVALID_PARAMS, methodName + " takes " + parameters.Length
+                return Fault(FAULT_INVALID_PARAMS, methodName + " takes " + parameters.Length
                     + " parameter(s), " + args.Count + " given");
-                return;
             }
             var values = new object[parameters.Length];
             for (int i = 0; i < parameters.Length; i++)
@@ -132,8 +119,7 @@ namespace CookComputing.XmlRpc
                 }
                 catch (XmlRpcTypeMismatchException ex)
                 {
-                    XmlRpcCodec.WriteFault(output, FAULT_INVALID_PARAMS, "Parameter " + (i + 1) + " of " + methodName + ": " + ex.Message);
-                    return;
+                    return Fault(FAULT_INVALID_PARAMS, "Parameter " + (i + 1) + " of " + methodName + ": " + ex.Message);
                 }
             }
 
@@ -147,23 +133,28 @@ namespace CookComputing.XmlRpc
                 Exception inner = ex.InnerException ?? ex;
                 var fault = inner as XmlRpcFaultException;
                 if (fault != null)
-                    XmlRpcCodec.WriteFault(output, fault.FaultCode, fault.FaultString);
-                else
-                    XmlRpcCodec.WriteFault(output, FAULT_APPLICATION, inner.GetType().Name + ": " + inner.Message);
-                return;
+                    return Fault(fault.FaultCode, fault.FaultString);
+                return Fault(FAULT_APPLICATION, inner.GetType().Name + ": " + inner.Message);
             }
-            var encoded = new MemoryStream();
+            // A result that cannot be encoded is answered with a fault instead; what was written of it is dropped.
+            var output = new MemoryStream();
             try
             {
-                XmlRpcCodec.WriteResponse(encoded, method.ReturnType == typeof(void) ? null : result);
+                XmlRpcCodec.WriteResponse(output, method.ReturnType == typeof(void) ? null : result);
             }
             catch (Exception ex)
             {
-                XmlRpcCodec.WriteFault(output, FAULT_APPLICATION, "Cannot encode the result of " + methodName + ": " + ex.Message);
-                return;
+                return Fault(FAULT_APPLICATION, "Cannot encode the result of " + methodName + ": " + ex.Message);
             }
-            encoded.Position = 0;
-            encoded.CopyTo(output);
+            return output.ToArray();
+        }
+
+        /// <summary>A fault methodResponse document.</summary>
+        private static byte[] Fault(int faultCode, string faultString)
+        {
+            var output = new MemoryStream();
+            XmlRpcCodec.WriteFault(output, faultCode, faultString);
+            return output.ToArray();
         }
 
         private static void ReadMethodCall(Stream input, out string methodName, out List<object> args)
