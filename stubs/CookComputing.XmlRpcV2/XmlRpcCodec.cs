@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Xml;
 
@@ -196,23 +195,19 @@ namespace CookComputing.XmlRpc
         #region Conversion to .NET types
 
         /// <summary>
-        /// Converts a decoded value to the given type: numbers widen (or narrow when they fit),
-        /// arrays convert element by element, structs fill the public fields and properties of a
-        /// class or struct by member name. Anything else throws XmlRpcTypeMismatchException.
+        /// Converts a decoded value to the given type: numbers widen (or narrow when they fit) and
+        /// arrays convert element by element. Anything else throws XmlRpcTypeMismatchException.
+        /// The services' parameters are only strings, string arrays, ints and booleans, so no other
+        /// conversion is made.
         /// </summary>
         public static object ConvertTo(object value, Type target)
         {
-            if (target == typeof(object))
-                return value;
-            Type underlying = Nullable.GetUnderlyingType(target);
             if (value == null)
             {
-                if (target.IsValueType && underlying == null)
+                if (target.IsValueType)
                     throw new XmlRpcTypeMismatchException("nil given for " + target.Name);
                 return null;
             }
-            if (underlying != null)
-                target = underlying;
             if (target.IsInstanceOfType(value))
                 return value;
             if (IsNumber(value.GetType()) && IsNumber(target))
@@ -229,74 +224,18 @@ namespace CookComputing.XmlRpc
                     throw new XmlRpcTypeMismatchException("Value out of range for " + target.Name);
                 }
             }
-            if (target.IsEnum && (value is int || value is long))
-                return Enum.ToObject(target, value);
             object[] array = value as object[];
-            if (array != null)
+            if (array != null && target.IsArray)
             {
-                if (target.IsArray)
+                Type elemType = target.GetElementType();
+                Array result = Array.CreateInstance(elemType, array.Length);
+                for (int i = 0; i < array.Length; i++)
                 {
-                    Type elemType = target.GetElementType();
-                    Array result = Array.CreateInstance(elemType, array.Length);
-                    for (int i = 0; i < array.Length; i++)
-                    {
-                        result.SetValue(ConvertTo(array[i], elemType), i);
-                    }
-                    return result;
+                    result.SetValue(ConvertTo(array[i], elemType), i);
                 }
-                if (target.IsGenericType && target.GetGenericTypeDefinition() == typeof(List<>)
-                    || target.IsInterface && target.IsGenericType && target.GetGenericArguments().Length == 1
-                        && target.IsAssignableFrom(typeof(List<>).MakeGenericType(target.GetGenericArguments()[0])))
-                {
-                    Type elemType = target.GetGenericArguments()[0];
-                    IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
-                    foreach (object item in array)
-                    {
-                        list.Add(ConvertTo(item, elemType));
-                    }
-                    return list;
-                }
-            }
-            var members = value as Dictionary<string, object>;
-            if (members != null && !target.IsPrimitive && target != typeof(string) && !target.IsArray && !target.IsAbstract
-                && (target.IsValueType || target.GetConstructor(Type.EmptyTypes) != null))
-            {
-                object instance = Activator.CreateInstance(target);
-                foreach (var kv in members)
-                {
-                    MemberInfo member = FindMember(target, kv.Key);
-                    if (member is PropertyInfo)
-                    {
-                        var prop = (PropertyInfo)member;
-                        prop.SetValue(instance, ConvertTo(kv.Value, prop.PropertyType), null);
-                    }
-                    else if (member is FieldInfo)
-                    {
-                        var field = (FieldInfo)member;
-                        field.SetValue(instance, ConvertTo(kv.Value, field.FieldType));
-                    }
-                }
-                return instance;
+                return result;
             }
             throw new XmlRpcTypeMismatchException(Describe(value) + " given for " + target.Name);
-        }
-
-        private static MemberInfo FindMember(Type type, string name)
-        {
-            foreach (StringComparison cmp in new[] { StringComparison.Ordinal, StringComparison.OrdinalIgnoreCase })
-            {
-                foreach (PropertyInfo p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                {
-                    if (p.CanWrite && p.GetIndexParameters().Length == 0 && string.Equals(p.Name, name, cmp))
-                        return p;
-                }
-                foreach (FieldInfo f in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
-                {
-                    if (!f.IsInitOnly && string.Equals(f.Name, name, cmp))
-                        return f;
-                }
-            }
-            return null;
         }
 
         private static bool IsNumber(Type t)
@@ -352,43 +291,17 @@ namespace CookComputing.XmlRpc
             {
                 w.WriteElementString("nil", "");
             }
-            else if (value is string || value is char || value is Guid)
+            else if (value is string)
             {
-                w.WriteElementString("string", value.ToString());
+                w.WriteElementString("string", (string)value);
             }
             else if (value is bool)
             {
                 w.WriteElementString("boolean", (bool)value ? "1" : "0");
             }
-            else if (value is int || value is short || value is byte || value is sbyte || value is ushort)
+            else if (value is int)
             {
-                w.WriteElementString("i4", Convert.ToInt32(value).ToString(CultureInfo.InvariantCulture));
-            }
-            else if (value is long || value is uint || value is ulong)
-            {
-                decimal n = Convert.ToDecimal(value);
-                string tag = (n >= int.MinValue && n <= int.MaxValue) ? "i4" : "i8";
-                w.WriteElementString(tag, n.ToString(CultureInfo.InvariantCulture));
-            }
-            else if (value is double || value is float)
-            {
-                w.WriteElementString("double", Convert.ToDouble(value).ToString("R", CultureInfo.InvariantCulture));
-            }
-            else if (value is decimal)
-            {
-                w.WriteElementString("double", ((decimal)value).ToString(CultureInfo.InvariantCulture));
-            }
-            else if (value is DateTime)
-            {
-                w.WriteElementString("dateTime.iso8601", ((DateTime)value).ToString("yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture));
-            }
-            else if (value is byte[])
-            {
-                w.WriteElementString("base64", Convert.ToBase64String((byte[])value));
-            }
-            else if (value is Enum)
-            {
-                w.WriteElementString("i4", Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture));
+                w.WriteElementString("i4", ((int)value).ToString(CultureInfo.InvariantCulture));
             }
             else if (value is IDictionary)
             {
@@ -412,20 +325,9 @@ namespace CookComputing.XmlRpc
             }
             else
             {
-                // Any other object (a class, a struct, an anonymous type) becomes a struct of its
-                // public properties and fields.
-                w.WriteStartElement("struct");
-                Type type = value.GetType();
-                foreach (PropertyInfo p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                {
-                    if (p.CanRead && p.GetIndexParameters().Length == 0)
-                        WriteMember(w, p.Name, p.GetValue(value, null), depth);
-                }
-                foreach (FieldInfo f in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
-                {
-                    WriteMember(w, f.Name, f.GetValue(value), depth);
-                }
-                w.WriteEndElement();
+                // The services answer arrays of booleans, strings and nil, and faults are a struct of an
+                // int and a string; nothing else is written.
+                throw new InvalidOperationException("Cannot write a " + value.GetType().Name + " as XML-RPC");
             }
             w.WriteEndElement();
         }

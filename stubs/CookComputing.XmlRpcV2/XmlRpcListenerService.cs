@@ -190,7 +190,7 @@ namespace CookComputing.XmlRpc
                     var attr = (XmlRpcMethodAttribute)Attribute.GetCustomAttribute(m, typeof(XmlRpcMethodAttribute), true);
                     if (attr == null)
                         continue;
-                    string name = string.IsNullOrEmpty(attr.Method) ? m.Name : attr.Method;
+                    string name = attr.Method;
                     if (map.ContainsKey(name))
                         throw new InvalidOperationException("XML-RPC method " + name + " is declared twice on " + t.FullName);
                     map[name] = m;

@@ -7,16 +7,11 @@ namespace CookComputing.XmlRpc
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
     public class XmlRpcMethodAttribute : Attribute
     {
-        /// <summary>An attribute without a name exposes the method under its .NET name.</summary>
-        public XmlRpcMethodAttribute()
-        {
-        }
-
         public XmlRpcMethodAttribute(string method)
         {
             Method = method;
         }
 
-        public string Method { get; set; }
+        public string Method { get; }
     }
 }
