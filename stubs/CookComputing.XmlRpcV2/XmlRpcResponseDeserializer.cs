@@ -17,20 +17,11 @@ namespace CookComputing.XmlRpc
         {
             if (stm == null)
                 throw new ArgumentNullException("stm");
-            XmlDocument doc;
             try
             {
-                doc = XmlRpcCodec.Load(stm);
-            }
-            catch (XmlRpcFormatException ex)
-            {
-                throw new XmlException(ex.Message);
-            }
-            XmlElement root = doc.DocumentElement;
-            if (root == null || root.Name != "methodResponse")
-                throw new XmlException("Expected <methodResponse>");
-            try
-            {
+                XmlElement root = XmlRpcCodec.Load(stm).DocumentElement;
+                if (root == null || root.Name != "methodResponse")
+                    throw new XmlException("Expected <methodResponse>");
                 XmlElement fault = XmlRpcCodec.Single(root, "fault");
                 if (fault != null)
                 {
