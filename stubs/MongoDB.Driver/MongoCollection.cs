@@ -13,9 +13,9 @@ namespace MongoDB.Driver
     {
         internal readonly Store Store;
 
+        /// <summary>Made only by MongoDatabase.GetCollection, so MongoServer.Create has run StandIn.Init.</summary>
         internal MongoCollection(Store store)
         {
-            StandIn.Init();
             Store = store;
         }
 

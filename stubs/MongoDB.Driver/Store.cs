@@ -190,7 +190,8 @@ namespace MongoDB.Driver
                     offset += size;
                 }
             }
-            Remember(docs, version);
+            // The length and time from before the read: a change made after it is seen by the next Load.
+            Remember(docs, version, length, time);
             return docs;
         }
 
@@ -212,23 +213,27 @@ namespace MongoDB.Driver
             Changed(lockFile, docs);
         }
 
-        /// <summary>Counts a change in the lock file, so every process knows to read the file again.</summary>
+        /// <summary>
+        /// Counts a change in the lock file, so every process knows to read the file again. Only
+        /// called after Load in the same Locked call: _version is what Load read from the lock file
+        /// under this lock hold, so it is the file's count still.
+        /// </summary>
         private void Changed(FileStream lockFile, List<BsonDocument> docs)
         {
-            var version = ReadVersion(lockFile) + 1;
+            var version = _version + 1;
             lockFile.Position = 0;
             lockFile.Write(BitConverter.GetBytes(version), 0, 8);
             lockFile.Flush();
-            Remember(docs, version);
+            var info = new FileInfo(_dataPath);
+            Remember(docs, version, info.Exists ? info.Length : -1, info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue);
         }
 
-        private void Remember(List<BsonDocument> docs, long version)
+        private void Remember(List<BsonDocument> docs, long version, long length, DateTime time)
         {
-            var info = new FileInfo(_dataPath);
             _docs = docs;
             _version = version;
-            _length = info.Exists ? info.Length : -1;
-            _time = info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue;
+            _length = length;
+            _time = time;
         }
     }
 
