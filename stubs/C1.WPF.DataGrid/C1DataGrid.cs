@@ -76,11 +76,8 @@ namespace C1.WPF.DataGrid
 
         private void OnGridBeginningEdit(object sender, System.Windows.Controls.DataGridBeginningEditEventArgs e)
         {
-            DataGridBeginningEditEventArgs args = new DataGridBeginningEditEventArgs(
-                new DataGridRow(e.Row.Item), new DataGridColumn(e.Column));
             if (BeginningEdit != null)
-                BeginningEdit(this, args);
-            e.Cancel = args.Cancel;
+                BeginningEdit(this, new DataGridBeginningEditEventArgs());
         }
 
         private void OnGridRowEditEnding(object sender, DataGridRowEditEndingEventArgs e)
@@ -104,12 +101,11 @@ namespace C1.WPF.DataGrid
         {
             if (e.EditAction != DataGridEditAction.Commit || e.Row.IsNewItem)
                 return;
-            DataGridCell cell = new DataGridCell(new DataGridRow(e.Row.Item), new DataGridColumn(e.Column));
             // Raised once the value has been written to the item (after this event returns).
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (CommittedEdit != null)
-                    CommittedEdit(this, new DataGridCellEventArgs(cell));
+                    CommittedEdit(this, new DataGridCellEventArgs());
             }), DispatcherPriority.Background);
         }
     }
@@ -179,19 +175,9 @@ namespace C1.WPF.DataGrid
         public DataGridColumn Column { get; private set; }
     }
 
+    /// <summary>A cell is about to be edited (the page's handler reads nothing from it, so it carries nothing).</summary>
     public class DataGridBeginningEditEventArgs : EventArgs
     {
-        public DataGridBeginningEditEventArgs(DataGridRow row, DataGridColumn column)
-        {
-            Row = row;
-            Column = column;
-        }
-
-        public DataGridRow Row { get; private set; }
-
-        public DataGridColumn Column { get; private set; }
-
-        public bool Cancel { get; set; }
     }
 
     public class DataGridEndingNewRowEventArgs : EventArgs
@@ -206,13 +192,8 @@ namespace C1.WPF.DataGrid
         public bool Cancel { get; set; }
     }
 
+    /// <summary>A cell edit was stored (the page's handler reads nothing from it, so it carries nothing).</summary>
     public class DataGridCellEventArgs : EventArgs
     {
-        public DataGridCellEventArgs(DataGridCell cell)
-        {
-            Cell = cell;
-        }
-
-        public DataGridCell Cell { get; private set; }
     }
 }

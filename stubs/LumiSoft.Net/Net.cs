@@ -17,15 +17,13 @@ namespace LumiSoft.Net
 
     public class IPBindInfo
     {
+        /// <summary>hostName is the name the stack would announce for this binding; nothing here reads it, so it is not kept.</summary>
         public IPBindInfo(string hostName, BindInfoProtocol protocol, IPAddress ip, int port)
         {
-            HostName = hostName;
             Protocol = protocol;
             IP = ip;
             Port = port;
         }
-
-        public string HostName { get; private set; }
 
         public BindInfoProtocol Protocol { get; private set; }
 

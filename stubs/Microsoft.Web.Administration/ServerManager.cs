@@ -74,7 +74,7 @@ namespace Microsoft.Web.Administration
                 lines = new string[1];
             lines[0] = state.ToString();
             File.WriteAllLines(_file, lines);
-            return State;
+            return state;
         }
 
         internal static string Find(string kind, string name)

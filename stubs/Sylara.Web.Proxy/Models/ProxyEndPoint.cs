@@ -5,26 +5,23 @@ namespace Sylara.Web.Proxy.Models
 {
     public abstract class ProxyEndPoint
     {
-        protected ProxyEndPoint(IPAddress ipAddress, int port, bool decryptSsl)
+        protected ProxyEndPoint(IPAddress ipAddress, int port)
         {
             IpAddress = ipAddress;
             Port = port;
-            DecryptSsl = decryptSsl;
         }
 
         public IPAddress IpAddress { get; private set; }
 
         public int Port { get; private set; }
-
-        /// <summary>Asked for by the caller; the stand-in never decrypts HTTPS (CONNECT is refused).</summary>
-        public bool DecryptSsl { get; private set; }
     }
 
     /// <summary>An endpoint that clients use as their configured (explicit) HTTP proxy.</summary>
     public class ExplicitProxyEndPoint : ProxyEndPoint
     {
+        /// <summary>decryptSsl asks for HTTPS decryption; the stand-in never decrypts (CONNECT is refused), so it is not kept.</summary>
         public ExplicitProxyEndPoint(IPAddress ipAddress, int port, bool decryptSsl = true)
-            : base(ipAddress, port, decryptSsl)
+            : base(ipAddress, port)
         {
         }
     }
