@@ -1,21 +1,16 @@
 // Stand-in for StreamExtended.Network.DataEventArgs: a block of bytes that went through a
-// connection (Buffer[Offset .. Offset + Count - 1]).
+// connection. 002's handlers of the proxy's DataSent and DataReceived events read only its Count,
+// and the Sylara.Web.Proxy stand-in never raises those events (it relays no device tunnel), so
+// none is ever made.
 using System;
 
 namespace StreamExtended.Network
 {
     public class DataEventArgs : EventArgs
     {
-        public DataEventArgs(byte[] buffer, int offset, int count)
+        private DataEventArgs()
         {
-            Buffer = buffer;
-            Offset = offset;
-            Count = count;
         }
-
-        public byte[] Buffer { get; private set; }
-
-        public int Offset { get; private set; }
 
         /// <summary>Number of bytes sent or received.</summary>
         public int Count { get; private set; }
