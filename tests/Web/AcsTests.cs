@@ -19,10 +19,24 @@ namespace Tests.Web
 
         public AcsTests(WebApp app) { _app = app; }
 
-        private Cpe NewDevice(string password = null)
+        private static Cpe NewDevice(string url, string macPrefix = "0c17", string password = null)
         {
-            string mac = "0c17" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            return new Cpe(_app.Url, mac, WebApp.Admin, password ?? BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));   // HttpAuthorizeAttribute.Encrypt
+            string mac = macPrefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return new Cpe(url, mac, WebApp.Admin, password ?? BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));   // HttpAuthorizeAttribute.Encrypt
+        }
+
+        /// <summary>
+        /// A new device (its MAC the prefix and eight hex digits) that has booted (Inform "1 BOOT", its
+        /// session ended) and sent a heartbeat the server has taken; heartbeat is the server's answer to it.
+        /// </summary>
+        internal static Cpe BootedDevice(string url, out string heartbeat, string macPrefix = "0c17")
+        {
+            Cpe device = NewDevice(url, macPrefix);
+            device.Inform("1 BOOT");
+            device.EndSession();
+            heartbeat = device.Heartbeat();
+            WaitForHeartbeat(device.Mac);
+            return device;
         }
 
         /// <summary>Queues methods for the device from the device page (Acs/AcsRequest); returns their status keys.</summary>
@@ -49,7 +63,7 @@ namespace Tests.Web
         [Fact]
         public void InformIsAnsweredAndStoresTheDevice()
         {
-            Cpe device = NewDevice();
+            Cpe device = NewDevice(_app.Url);
             var answer = device.Inform("1 BOOT", "id-77");
             XDocument doc = XDocument.Parse(answer.Content.ReadAsStringAsync().Result);
             Assert.Equal(Tuple.Create("InformResponse", "id-77"), Cpe.Method(doc));
@@ -60,18 +74,16 @@ namespace Tests.Web
             Assert.Equal("http://127.0.0.1:7547/" + device.Mac, cpe.CpeAddress);
             Assert.Equal(owner, new DeviceProxy().GetDeviceByMac(device.Mac).OwnerId);
 
-            Assert.Equal(HttpStatusCode.Unauthorized, NewDevice("wrong").Inform("1 BOOT").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, NewDevice(_app.Url, password: "wrong").Inform("1 BOOT").StatusCode);
         }
 
         [Fact]
         public void AQueuedTaskReachesTheDeviceAndItsAnswerUpdatesTheStatus()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            Assert.Equal("200OK", device.Heartbeat());
-            WaitForHeartbeat(device.Mac);
+            string heartbeat;
+            Cpe device = BootedDevice(_app.Url, out heartbeat);
+            Assert.Equal("200OK", heartbeat);
 
             const string name = "InternetGatewayDevice.DeviceInfo.UpTime";
             string key = Queue(client, device.Mac, "GetParameterValues", "\"[{\\\"Name\\\":\\\"" + name + "\\\"}]\"").Single();
@@ -92,11 +104,7 @@ namespace Tests.Web
         public void AFirmwareUploadedForADeviceIsDownloadedByIt()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            WaitForHeartbeat(device.Mac);
+            Cpe device = BootedDevice(_app.Url, out _);
 
             var form = new System.Net.Http.MultipartFormDataContent();
             var image = new System.Net.Http.ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("NEW-FIRMWARE"));
@@ -129,11 +137,7 @@ namespace Tests.Web
                 new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
             try
             {
-                Cpe device = NewDevice();
-                device.Inform("1 BOOT");
-                device.EndSession();
-                device.Heartbeat();
-                WaitForHeartbeat(device.Mac);
+                Cpe device = BootedDevice(_app.Url, out _);
 
                 JObject answer = client.Post("/en-US/Cpe/ParameterTest", "mac", device.Mac, "moduleNames[]", "TestModule");
                 Assert.Equal(200, (int)answer["StatusCode"]);
@@ -222,7 +226,7 @@ namespace Tests.Web
                 new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
             try
             {
-                Cpe device = NewDevice();
+                Cpe device = NewDevice(_app.Url);
                 device.Inform("1 BOOT");
                 XDocument read = device.Post();   // the provisioned parameters, read once
                 Assert.Equal(name, read.Descendants("string").Single().Value);
@@ -249,11 +253,7 @@ namespace Tests.Web
         public void AFaultAnswerMarksTheTaskFailed()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            WaitForHeartbeat(device.Mac);
+            Cpe device = BootedDevice(_app.Url, out _);
 
             string key = Queue(client, device.Mac, "SetParameterValues",
                 "\"[{\\\"Name\\\":\\\"InternetGatewayDevice.DeviceInfo.ProvisioningCode\\\",\\\"Value\\\":\\\"x\\\",\\\"ValueType\\\":\\\"xsd:string\\\"}]\"").Single();
@@ -281,11 +281,7 @@ namespace Tests.Web
         public void ADoorUnitUploadsItsAccessLogWhenAsked()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            WaitForHeartbeat(device.Mac);
+            Cpe device = BootedDevice(_app.Url, out _);
 
             string key = (string)JObject.Parse((string)client.Post("/en-US/Acs/EgsLogUpload", "mac", device.Mac)["Message"])["Key"];
             device.Inform("6 CONNECTION REQUEST");
@@ -310,11 +306,7 @@ namespace Tests.Web
             Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SupportDoorOpen\":true,\"SupportVideo\":true}")["StatusCode"]);
             try
             {
-                Cpe device = NewDevice();
-                device.Inform("1 BOOT");
-                device.EndSession();
-                device.Heartbeat();
-                WaitForHeartbeat(device.Mac);
+                Cpe device = BootedDevice(_app.Url, out _);
                 check(client, device);
             }
             finally

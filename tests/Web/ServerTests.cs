@@ -76,11 +76,7 @@ namespace Tests.Web
         public void AnIpChangeEventMakesTheDeviceReportItsParameters()
         {
             var client = _app.SignIn();
-            var device = new Cpe(_app.Url, "0c18" + Guid.NewGuid().ToString("N").Substring(0, 8), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            AcsTests.WaitForHeartbeat(device.Mac);
+            Cpe device = AcsTests.BootedDevice(_app.Url, out _, "0c18");
 
             using (var http = new HttpClient())
                 http.GetAsync(_app.Url + "/en-US/Event/ActionEvent?type=IP_CHANGE&mac=" + device.Mac).Wait();

@@ -29,22 +29,11 @@ namespace Tests.Web
             return JObject.Parse(answer.Content.ReadAsStringAsync().Result);
         }
 
-        /// <summary>A device (model EGS, as Cpe tells) that has called the ACS and sent a heartbeat.</summary>
-        private Cpe InformedDevice()
-        {
-            var device = new Cpe(_app.Url, "0c19" + Tag(), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            AcsTests.WaitForHeartbeat(device.Mac);
-            return device;
-        }
-
         [Fact]
         public void Tr069StatusesAreListedAndTheirPendingMethodsRemoved()
         {
             var client = _app.SignIn();
-            Cpe device = InformedDevice();
+            Cpe device = AcsTests.BootedDevice(_app.Url, out _, "0c19");
             string body = "{\"AcsRequestBeanList\":[{\"Mac\":\"" + device.Mac + "\",\"IsDetail\":true,\"AcsMethods\":[{\"Method\":\"Reboot\",\"Params\":\"\"},{\"Method\":\"FactoryReset\",\"Params\":\"\"}]}]}";
             string[] keys = JObject.Parse(client.Http.PostAsync("/en-US/Acs/AcsRequest", new StringContent(body)).Result.Content.ReadAsStringAsync().Result)["StatusList"].Select(s => (string)s["Key"]).ToArray();
             Assert.Equal(2, keys.Length);
@@ -85,7 +74,7 @@ namespace Tests.Web
 
         private void TaskStatusesOfADoorUnit(WebApp.Client client)
         {
-            Cpe device = InformedDevice();
+            Cpe device = AcsTests.BootedDevice(_app.Url, out _, "0c19");   // model EGS, as Cpe tells
             string card = "9" + new Random().Next(1000000, 9999999);
             client.Post("/en-US/Card/AddAdminCard", "card", "{\"CardId\":\"" + card + "\",\"Name\":\"t\"}");
             var started = client.Post("/en-US/Card/AddCards2Egses", "cardType", "CARD_ADMIN", "macs[]", device.Mac, "cardIds[]", new AdminCardProxy(_owner).GetCardByCardId(card).IdString);
