@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -55,7 +56,7 @@ namespace Tests.Web
                 Thread.Sleep(200);
         }
 
-        private static JObject Status(WebApp.Client client, string key)
+        internal static JObject Status(WebApp.Client client, string key)
         {
             return JObject.Parse(client.Http.GetStringAsync("/en-US/Sse/GetTr069Status?Key=" + key).Result);
         }
@@ -126,16 +127,65 @@ namespace Tests.Web
             Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
         }
 
+        private const string ProvisioningCode = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
+
+        /// <summary>
+        /// Runs a check while a page of the common parameter pages (ProvCommon, mixed into Common.xml)
+        /// holds the device's ProvisioningCode; the page is removed afterwards.
+        /// </summary>
+        private void WithCodePage(string page, Action<WebApp.Client> check)
+        {
+            var client = _app.SignIn();
+            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", page);
+            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", page, "param", ProvisionTests.Param(ProvisioningCode, "Code", ""));
+            try
+            {
+                check(client);
+            }
+            finally
+            {
+                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", page);
+            }
+        }
+
+        /// <summary>
+        /// Plays a device that keeps the parameter's value (at first "original") through the ACS's session:
+        /// it answers GetParameterNames (asserting the path asked for) with the parameter list, reads with
+        /// the value, and takes writes as the new value. Asserts the session ends; returns the values written.
+        /// </summary>
+        private static List<string> KeepParameter(Cpe device, string name, string namesPath, string parameterList)
+        {
+            string value = "original";
+            var written = new List<string>();
+            XDocument request = device.Post();
+            for (int i = 0; request != null && i < 20; i++)
+            {
+                Tuple<string, string> method = Cpe.Method(request);
+                if (method.Item1 == "GetParameterNames")
+                {
+                    Assert.Equal(namesPath, request.Descendants("ParameterPath").Single().Value);
+                    request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", parameterList));
+                }
+                else if (method.Item1 == "GetParameterValues")
+                    request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
+                else
+                {
+                    Assert.Equal("SetParameterValues", method.Item1);
+                    value = request.Descendants("Value").Single().Value;
+                    written.Add(value);
+                    request = device.Post(device.SetParameterValuesResponse(method.Item2));
+                }
+            }
+            Assert.Null(request);
+            return written;
+        }
+
         [Fact]
         public void AParameterTestWritesATestValueReadsItBackAndRestoresTheOriginal()
         {
-            var client = _app.SignIn();
-            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
-            // the module is a page of the common parameter pages (ProvCommon, mixed into Common.xml)
-            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", "TestModule");
-            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", "TestModule", "param",
-                new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
-            try
+            const string name = ProvisioningCode;
+            // the module is a page of the common parameter pages
+            WithCodePage("TestModule", client =>
             {
                 Cpe device = BootedDevice(_app.Url, out _);
 
@@ -145,29 +195,8 @@ namespace Tests.Web
                 device.Inform("6 CONNECTION REQUEST");
 
                 // the device keeps the value, answers reads with it and takes writes
-                string value = "original", fields;
-                var written = new System.Collections.Generic.List<string>();
-                XDocument request = device.Post();
-                for (int i = 0; request != null && i < 20; i++)
-                {
-                    Tuple<string, string> method = Cpe.Method(request);
-                    if (method.Item1 == "GetParameterNames")
-                    {
-                        Assert.Equal(name, request.Descendants("ParameterPath").Single().Value);
-                        fields = "<ParameterList><ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>";
-                        request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", fields));
-                    }
-                    else if (method.Item1 == "GetParameterValues")
-                        request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
-                    else
-                    {
-                        Assert.Equal("SetParameterValues", method.Item1);
-                        value = request.Descendants("Value").Single().Value;
-                        written.Add(value);
-                        request = device.Post(device.SetParameterValuesResponse(method.Item2));
-                    }
-                }
-                Assert.Null(request);
+                List<string> written = KeepParameter(device, name, name,
+                    "<ParameterList><ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>");
                 Assert.Equal(2, written.Count);
                 Assert.NotEqual("original", written[0]);
                 Assert.Equal("original", written[1]);
@@ -175,11 +204,7 @@ namespace Tests.Web
                 string report = System.IO.File.ReadAllText(System.IO.Path.Combine(WebApp.Root, "RENVIRA_FILES", "CpeParamTest", device.Mac + ".xml"));
                 Assert.Contains("<Readable>true</Readable>", report);
                 Assert.Contains("<Writable>true</Writable>", report);
-            }
-            finally
-            {
-                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", "TestModule");
-            }
+            });
         }
 
         [Fact]
@@ -188,29 +213,10 @@ namespace Tests.Web
             string mac = "0c17" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var device = new Cpe(_app.Url, mac, WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin), "/en-US/Acs/Test?type=AcsParameterTest");
             device.Inform("1 BOOT");
-            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
-            string value = "original";
-            XDocument request = device.Post();
-            for (int i = 0; request != null && i < 20; i++)
-            {
-                Tuple<string, string> method = Cpe.Method(request);
-                if (method.Item1 == "GetParameterNames")
-                {
-                    Assert.Equal("InternetGatewayDevice.", request.Descendants("ParameterPath").Single().Value);
-                    request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", "<ParameterList><ParameterInfoStruct><Name>InternetGatewayDevice.DeviceInfo.</Name><Writable>0</Writable></ParameterInfoStruct>"
-                        + "<ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>"));
-                }
-                else if (method.Item1 == "GetParameterValues")
-                    request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
-                else
-                {
-                    Assert.Equal("SetParameterValues", method.Item1);
-                    value = request.Descendants("Value").Single().Value;
-                    request = device.Post(device.SetParameterValuesResponse(method.Item2));
-                }
-            }
-            Assert.Null(request);
-            Assert.Equal("test", value);
+            const string name = ProvisioningCode;
+            List<string> written = KeepParameter(device, name, "InternetGatewayDevice.", "<ParameterList><ParameterInfoStruct><Name>InternetGatewayDevice.DeviceInfo.</Name><Writable>0</Writable></ParameterInfoStruct>"
+                + "<ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>");
+            Assert.Equal("test", written.LastOrDefault());   // the value the device is left with
             string report = System.IO.File.ReadAllText(System.IO.Path.Combine(WebApp.Root, "RENVIRA_FILES", "CpeParamTest", mac + ".xml"));
             Assert.Contains("<Name>" + name + "</Name>", report);
             Assert.DoesNotContain("<Name>InternetGatewayDevice.DeviceInfo.</Name>", report);
@@ -219,12 +225,8 @@ namespace Tests.Web
         [Fact]
         public void AReprovisionSendsBackTheValuesTheDeviceReportedAtBoot()
         {
-            var client = _app.SignIn();
-            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
-            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", "Reprovisioned");
-            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", "Reprovisioned", "param",
-                new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
-            try
+            const string name = ProvisioningCode;
+            WithCodePage("Reprovisioned", client =>
             {
                 Cpe device = NewDevice(_app.Url);
                 device.Inform("1 BOOT");
@@ -242,11 +244,7 @@ namespace Tests.Web
                 Assert.Equal("site-7", set.Descendants("Value").Single().Value);
                 device.EndSession(device.SetParameterValuesResponse(key));
                 Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
-            }
-            finally
-            {
-                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", "Reprovisioned");
-            }
+            });
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Tests.Web
             return items.ToString();
         }
 
-        private static string Param(string name, string label, string value)
+        internal static string Param(string name, string label, string value)
         {
             return new JObject { ["Name"] = name, ["DisplayName"] = label, ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = value }.ToString();
         }

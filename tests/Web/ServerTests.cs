@@ -85,7 +85,7 @@ namespace Tests.Web
             Tuple<string, string> read = Cpe.Method(device.Post());
             Assert.Equal("GetParameterValues", read.Item1);
             device.EndSession(device.GetParameterValuesResponse(read.Item2, "InternetGatewayDevice.LANDevice.1.LANHostConfigManagement.IPInterface.1.IPInterfaceIPAddress", "127.0.0.1"));
-            Assert.Equal("Done", (string)JObject.Parse(client.Http.GetStringAsync("/en-US/Sse/GetTr069Status?Key=" + read.Item2).Result)["StatusCode"]);
+            Assert.Equal("Done", (string)AcsTests.Status(client, read.Item2)["StatusCode"]);
         }
 
         [Fact]
