@@ -298,13 +298,13 @@ namespace Tests.Web
     
 
         /// <summary>Runs a check on a booted door unit, its model (the device's ProductClass) set up as one that opens doors and has a camera.</summary>
-        private void WithDoorUnit(Action<WebApp.Client, Cpe> check)
+        internal static void WithDoorUnit(WebApp app, Action<WebApp.Client, Cpe> check)
         {
-            var client = _app.SignIn();
+            var client = app.SignIn();
             Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SupportDoorOpen\":true,\"SupportVideo\":true}")["StatusCode"]);
             try
             {
-                Cpe device = BootedDevice(_app.Url, out _);
+                Cpe device = BootedDevice(app.Url, out _);
                 check(client, device);
             }
             finally
@@ -316,7 +316,7 @@ namespace Tests.Web
         [Fact]
         public void ADoorUnitOpensItsDoorWhenAsked()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 string key = (string)JObject.Parse((string)client.Post("/en-US/Acs/OpenDoor", "mac", device.Mac, "model", "EGS", "openCode", "true")["Message"])["Key"];
                 device.Inform("6 CONNECTION REQUEST");
@@ -332,7 +332,7 @@ namespace Tests.Web
         [Fact]
         public void ADoorUnitsCameraAddressIsAskedForAndKept()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 JObject answer = client.Post("/en-US/Acs/GetRtspAddr", "mac", device.Mac, "model", "EGS");
                 string key = (string)JArray.Parse((string)answer["Message"])[0]["Key"];
@@ -350,7 +350,7 @@ namespace Tests.Web
         [Fact]
         public void ACardSentToADoorUnitIsAddedThereAndBound()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Keeper\",\"CardId\":\"K" + device.Mac + "\"}");
                 string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
@@ -374,7 +374,7 @@ namespace Tests.Web
         [Fact]
         public void ACardRemovedFromADoorUnitIsDeletedAtItsPlaceInTheUnitsList()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Keeper\",\"CardId\":\"K" + device.Mac + "\"}");
                 string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
@@ -407,7 +407,7 @@ namespace Tests.Web
         [Fact]
         public void CardsSyncedFromADoorUnitAreStoredAndBound()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 Assert.Equal(200, (int)client.Post("/en-US/Card/SyncCardsFromEgs", "mac", device.Mac)["StatusCode"]);
                 Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));
@@ -454,7 +454,7 @@ namespace Tests.Web
         [Fact]
         public void APendingCardTaskIsReplayedOnTheNextInform()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 string pendingId;
                 string cardId = PendCard(client, device, out pendingId);
@@ -467,7 +467,7 @@ namespace Tests.Web
         [Fact]
         public void RetryOnTheFaultPageReplaysAPendingCardTask()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 string pendingId;
                 string cardId = PendCard(client, device, out pendingId);

@@ -60,21 +60,11 @@ namespace Tests.Web
         [Fact]
         public void TaskStatusesAreListedFollowedAndRemoved()
         {
-            var client = _app.SignIn();
-            client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SipLine\":1,\"SupportDoorOpen\":true}");   // a door unit
-            try
-            {
-                TaskStatusesOfADoorUnit(client);
-            }
-            finally
-            {
-                client.Post("/en-US/Model/DeleteModels", "modelName[]", "EGS");
-            }
+            AcsTests.WithDoorUnit(_app, TaskStatusesOfADoorUnit);
         }
 
-        private void TaskStatusesOfADoorUnit(WebApp.Client client)
+        private void TaskStatusesOfADoorUnit(WebApp.Client client, Cpe device)
         {
-            Cpe device = AcsTests.BootedDevice(_app.Url, out _, "0c19");   // model EGS, as Cpe tells
             string card = "9" + new Random().Next(1000000, 9999999);
             client.Post("/en-US/Card/AddAdminCard", "card", "{\"CardId\":\"" + card + "\",\"Name\":\"t\"}");
             var started = client.Post("/en-US/Card/AddCards2Egses", "cardType", "CARD_ADMIN", "macs[]", device.Mac, "cardIds[]", new AdminCardProxy(_owner).GetCardByCardId(card).IdString);
