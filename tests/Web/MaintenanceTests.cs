@@ -44,6 +44,18 @@ namespace Tests.Web
                 Assert.True(DateTime.Now < until, "timed out");
         }
 
+        /// <summary>Probes every 300 ms for up to the seconds; returns the first answer that is not null, or null.</summary>
+        public static T WaitFor<T>(Func<T> probe, int seconds = 15) where T : class
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(300))
+            {
+                T value = probe();
+                if (value != null)
+                    return value;
+            }
+            return null;
+        }
+
         /// <summary>A zip of the entries (name, text, name, text...), with their folders.</summary>
         public static byte[] Zip(params string[] entries)
         {

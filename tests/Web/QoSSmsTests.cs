@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
 {
@@ -36,9 +37,7 @@ namespace Tests.Web
                     + "LocalMetrics:\r\nTimestamps: START=2026-12-01T10:00:00Z STOP=2026-12-01T10:01:00Z\r\nSessionDesc: PT=0 PD=PCMU SR=8000\r\n"
                     + "PacketLoss: NLR=0.5 JDR=0.1\r\nQualityEst: RCQ=88 MOSLQ=4.3 MOSCQ=4.2\r\n"));
 
-                JToken stored = null;
-                for (int i = 0; i < 50 && stored == null; i++, System.Threading.Thread.Sleep(200))
-                    stored = ((client.Post("/en-US/QoS/GetQoSByPage", "start", "0")["data"] as JArray) ?? new JArray()).FirstOrDefault(q => (string)q["Mac"] == mac);
+                JToken stored = WaitFor(() => ((client.Post("/en-US/QoS/GetQoSByPage", "start", "0")["data"] as JArray) ?? new JArray()).FirstOrDefault(q => (string)q["Mac"] == mac), 10);
                 Assert.NotNull(stored);
                 Assert.Equal(200, (int)client.Post("/en-US/QoS/GetQoS", "qosDay", "DAILY")["StatusCode"]);
 

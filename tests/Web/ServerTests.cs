@@ -10,6 +10,7 @@ using MiraLin.Entity.Log;
 using MiraLin.Entity.Rule;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
 {
@@ -20,17 +21,6 @@ namespace Tests.Web
         private readonly WebApp _app;
 
         public ServerTests(WebApp app) { _app = app; }
-
-        private static T WaitFor<T>(Func<T> probe, int seconds = 15) where T : class
-        {
-            for (DateTime until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(300))
-            {
-                T value = probe();
-                if (value != null)
-                    return value;
-            }
-            return null;
-        }
 
         private string AddDevice(WebApp.Client client, string model = "EGS-T")
         {
