@@ -5,6 +5,7 @@ using MiraLin.Entity.Card;
 using MiraLin.Entity.Rule;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 using static Tests.Web.DeviceTests;
 using static Tests.Web.LocationTests;
 
@@ -125,7 +126,7 @@ namespace Tests.Web
                 new[] { "GI1" + tag, "one", "D", "P", "L", "101", "", "", "", "1", "", "Enable" },
                 new[] { "GI2" + tag, "two", "D", "P", "L", "102", "", "", "1", "", "", "Disable" },
                 new[] { "GX" + tag, "conflict", "D", "P", "L", "103", "", "", "", "", "", "Enable" });
-            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportGenCards", gen, "gen.xls", "locationIds", locations).StatusCode);
+            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportGenCards", "file", "gen.xls", gen, "locationIds", locations).StatusCode);
             var genCards = new GenCardProxy(_owner);
             Assert.Equal(new object[] { "one", "101", 1, 0 }, new object[] { genCards.GetCardByCardId("GI1" + tag).Name, genCards.GetCardByCardId("GI1" + tag).Number, genCards.GetCardByCardId("GI1" + tag).Profile, genCards.GetCardByCardId("GI1" + tag).CardStatus });
             Assert.Equal(1, genCards.GetCardByCardId("GI2" + tag).CardStatus);
@@ -136,11 +137,11 @@ namespace Tests.Web
                 new[] { "AI1" + tag, "1" + tag, "one", "D", "P", "Enable" },
                 new[] { "AI2" + tag, "2" + tag, "two", "D", "P", "Enable" },
                 new[] { "AI1" + tag, "3" + tag, "twice", "D", "P", "Enable" });
-            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", admin, "admin.xls", "locationIds", locations).StatusCode);
+            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", "file", "admin.xls", admin, "locationIds", locations).StatusCode);
             var adminCards = new AdminCardProxy(_owner);
             Assert.Equal("2" + tag, adminCards.GetCardByCardId("AI2" + tag).CardIdx);
             Assert.Equal("twice", adminCards.GetCardByCardId("AI1" + tag).Name);   // of two rows with one card id the last stays
-            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", admin, "admin.txt", "locationIds", locations).StatusCode);
+            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", "file", "admin.txt", admin, "locationIds", locations).StatusCode);
         }
 
         [Fact]
@@ -152,7 +153,7 @@ namespace Tests.Web
             client.Post("/en-US/Card/CearCardRels");
             client.Post("/en-US/Card/AddGenCard", "card", Card("1" + tag, "r", address.Item2).ToString(), "TimeOffset", "0");
             byte[] relations = FillTemplate(Template(client, "GetCardRelTemp"), new[] { "11", "1" + tag }, new[] { "12", "2" + tag }, new[] { "11", "3" + tag });
-            Assert.Equal(302, (int)Upload(client, "/en-US/Card/CardRelateUpload", relations, "rel.xls", "returnPage", "GenCard").StatusCode);
+            Assert.Equal(302, (int)Upload(client, "/en-US/Card/CardRelateUpload", "file", "rel.xls", relations, "returnPage", "GenCard").StatusCode);
 
             var page = client.Post("/en-US/Card/GetCardRels", "start", "0");
             Assert.Equal(2, (int)page["recordsTotal"]);

@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 using static Tests.Web.LocationTests;
 
 namespace Tests.Web
@@ -34,14 +35,6 @@ namespace Tests.Web
             var stream = new MemoryStream();
             book.Write(stream);
             return stream.ToArray();
-        }
-
-        internal static HttpResponseMessage Upload(WebApp.Client client, string path, byte[] file, string name, params string[] fields)
-        {
-            var form = new MultipartFormDataContent { { new ByteArrayContent(file), "file", name } };
-            for (int i = 0; i < fields.Length; i += 2)
-                form.Add(new StringContent(fields[i + 1]), fields[i]);
-            return client.Http.PostAsync(path, form).Result;
         }
 
         /// <summary>Configures the test's door unit or phone model (kept under ProvisionUiTmps/Models between runs).</summary>
@@ -105,17 +98,17 @@ namespace Tests.Web
                 Assert.Equal(500, (int)over["StatusCode"]);
                 Assert.EndsWith(" 2", (string)over["Message"]);
                 byte[] three = FillTemplate(template, macs.Take(3).Select(m => new[] { "SIP-T", m }).ToArray());
-                Assert.EndsWith(" 2", (string)JObject.Parse(Upload(client, "/en-US/Cpe/ImportDevices", three, "Device.xls").Content.ReadAsStringAsync().Result)["Message"]);
+                Assert.EndsWith(" 2", (string)JObject.Parse(Upload(client, "/en-US/Cpe/ImportDevices", "file", "Device.xls", three).Content.ReadAsStringAsync().Result)["Message"]);
                 Assert.All(macs, m => Assert.Null(new DeviceProxy().GetDeviceByMac(m)));
 
                 // a bad row is left out and named; the good rows fit the limit
                 byte[] withBadRow = FillTemplate(template, new[] { "SIP-T", macs[0] }, new[] { "SIP-T", "not-a-mac" }, new[] { "EGS-T", macs[1] });
-                var imported = JObject.Parse(Upload(client, "/en-US/Cpe/ImportDevices", withBadRow, "Device.xls").Content.ReadAsStringAsync().Result);
+                var imported = JObject.Parse(Upload(client, "/en-US/Cpe/ImportDevices", "file", "Device.xls", withBadRow).Content.ReadAsStringAsync().Result);
                 Assert.Equal(200, (int)imported["StatusCode"]);
                 Assert.Equal("EGS-T", new DeviceProxy().GetDeviceByMac(macs[1]).Model);
                 Assert.Equal(admin.IdString, new DeviceProxy().GetDeviceByMac(macs[0]).OwnerId);
                 Assert.Equal(500, (int)client.Post("/en-US/Cpe/AddDevices", "model", "SIP-T", "macs[]", macs[2])["StatusCode"]);
-                Assert.Equal(500, (int)JObject.Parse(Upload(client, "/en-US/Cpe/ImportDevices", template, "Device.txt").Content.ReadAsStringAsync().Result)["StatusCode"]);
+                Assert.Equal(500, (int)JObject.Parse(Upload(client, "/en-US/Cpe/ImportDevices", "file", "Device.txt", template).Content.ReadAsStringAsync().Result)["StatusCode"]);
             }
             finally
             {

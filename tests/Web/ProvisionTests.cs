@@ -7,6 +7,7 @@ using MiraLin.Entity.Provision;
 using Newtonsoft.Json.Linq;
 using NPOI.HSSF.UserModel;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 using static Tests.Web.DeviceTests;
 using static Tests.Web.LocationTests;
 
@@ -111,10 +112,9 @@ namespace Tests.Web
                 string xml = client.Http.GetAsync("/en-US/Provision/DownLoadParams?model=" + model + "&type=Common").Result.Content.ReadAsStringAsync().Result;
                 Assert.Contains("Net.Gateway", xml);
                 Assert.DoesNotContain("Sound", xml);
-                var upload = new MultipartFormDataContent { { new StringContent(model), "model" }, { new StringContent("Private"), "type" }, { new ByteArrayContent(Encoding.UTF8.GetBytes(xml)), "file", "params.xml" } };
-                Assert.Equal(200, (int)JObject.Parse(client.Http.PostAsync("/en-US/Provision/ImportParams", upload).Result.Content.ReadAsStringAsync().Result)["StatusCode"]);
+                Assert.Equal(200, (int)JObject.Parse(Upload(client, "/en-US/Provision/ImportParams", "file", "params.xml", Encoding.UTF8.GetBytes(xml), "model", model, "type", "Private").Content.ReadAsStringAsync().Result)["StatusCode"]);
                 Assert.Equal(new[] { "Net.Ip", "Net.Gateway" }, client.Post("/en-US/Provision/GetParamsByPage", "model", model, "type", "Private", "pageName", "Network", "start", "0")["data"].Select(p => (string)p["Name"]));
-                Assert.Equal(500, (int)JObject.Parse(Upload(client, "/en-US/Provision/ImportParams", new byte[] { 1 }, "params.txt", "model", model, "type", "Private").Content.ReadAsStringAsync().Result)["StatusCode"]);
+                Assert.Equal(500, (int)JObject.Parse(Upload(client, "/en-US/Provision/ImportParams", "file", "params.txt", new byte[] { 1 }, "model", model, "type", "Private").Content.ReadAsStringAsync().Result)["StatusCode"]);
                 Assert.Equal(500, (int)client.Post("/en-US/Provision/GetPages", "model", "UI-none", "type", "Common", "start", "0")["StatusCode"]);
             }
             finally
@@ -143,7 +143,7 @@ namespace Tests.Web
 
                 string mac = "0c14" + Tag().Substring(0, 6);
                 byte[] filled = FillTemplate(template, new[] { mac + "01", "101", "p1" }, new[] { "bad-mac", "102", "p2" }, new[] { mac + "02", "103", "p3" });
-                Assert.Equal(302, (int)Upload(client, "/en-US/Provision/PrivProvUpload", filled, "priv.xls", "provTempId", temp).StatusCode);
+                Assert.Equal(302, (int)Upload(client, "/en-US/Provision/PrivProvUpload", "file", "priv.xls", filled, "provTempId", temp).StatusCode);
                 var proxy = new ProvisionProxy(_owner);
                 ProvisionEntity first = proxy.GetProvisionByMac(mac + "01");
                 Assert.Equal(temp, first.ProvisionTempId);

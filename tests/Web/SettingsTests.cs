@@ -5,6 +5,7 @@ using MiraLin.Entity.Account;
 using MiraLin.Entity.Device;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
 {
@@ -87,9 +88,9 @@ namespace Tests.Web
             byte[] changed = doc.Concat(new byte[512]).ToArray();
             try
             {
-                client.Http.PostAsync("/en-US/Home/ImportTransDoc", new MultipartFormDataContent { { new ByteArrayContent(changed), "uploadFile", "other.xls" } }).Wait();
+                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "other.xls", changed);
                 Assert.Equal(doc, File.ReadAllBytes(file));
-                client.Http.PostAsync("/en-US/Home/ImportTransDoc", new MultipartFormDataContent { { new ByteArrayContent(changed), "uploadFile", "lang.xls" } }).Wait();
+                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "lang.xls", changed);
                 Assert.Equal(changed, File.ReadAllBytes(file));
             }
             finally

@@ -8,6 +8,7 @@ using MiraLin.Entity.Card;
 using MiraLin.Entity.Log;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 using static Tests.Web.DeviceTests;
 using static Tests.Web.LocationTests;
 
@@ -105,7 +106,7 @@ namespace Tests.Web
             client.Post("/en-US/Card/AddAdminCard", "card", "{\"CardId\":\"TX" + tag + "\",\"Name\":\"old\"}");
             byte[] cards = FillTemplate(client.Http.GetAsync("/en-US/Card/DownloadAdminCardTpl").Result.Content.ReadAsByteArrayAsync().Result,
                 new[] { "TY" + tag, "", "new", "D", "P", "Enable" }, new[] { "TX" + tag, "", "again", "D", "P", "Enable" });
-            Upload(client, "/en-US/Card/ImportAdminCards", cards, "cards.xls", "locationIds", string.Join(",", address.Item2));
+            Upload(client, "/en-US/Card/ImportAdminCards", "file", "cards.xls", cards, "locationIds", string.Join(",", address.Item2));
 
             JToken transaction = Message(client.Post("/en-US/Transaction/GetTransactions")).Single(t => ((string)t["InvalidData"] ?? "").Contains("TX" + tag));
             Assert.Equal((int)BelsaRix.Controllers.HdlDataType.ADMIN_CARD, (int)transaction["DataType"]);

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
 {
@@ -18,9 +19,7 @@ namespace Tests.Web
         public void ADeviceGetsItsUpgradeConfigurationAndThenTheFirmware()
         {
             var client = _app.SignIn();
-            var form = new MultipartFormDataContent();
-            form.Add(new ByteArrayContent(Encoding.ASCII.GetBytes("FIRMWARE-IMAGE")), "file", "x1-2.0.bin");
-            Assert.Equal(200, (int)JObject.Parse(client.Http.PostAsync("/en-US/Upgrade/FirmwareUpload", form).Result.Content.ReadAsStringAsync().Result)["StatusCode"]);
+            Assert.Equal(200, (int)JObject.Parse(Upload(client, "/en-US/Upgrade/FirmwareUpload", "file", "x1-2.0.bin", Encoding.ASCII.GetBytes("FIRMWARE-IMAGE")).Content.ReadAsStringAsync().Result)["StatusCode"]);
             Assert.Equal(200, (int)client.Post("/en-US/Upgrade/PrepareUpload", "model", "X1", "vendor", "Acme", "hwVersion", "HW2", "swVersion", "2.0", "firmware", "x1-2.0.bin")["StatusCode"]);
             try
             {
