@@ -1,8 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 
 namespace Tests.RenviraUpdater
 {
@@ -21,22 +21,8 @@ namespace Tests.RenviraUpdater
             Directory.CreateDirectory(Path.GetDirectoryName(_siteFile));
             File.WriteAllText(Path.Combine(_target, "Web.config"), "old");
             File.WriteAllText(_siteFile, "Started");
-            using (var zip = new ZipOutputStream(File.Create(_zip)))
-            {
-                AddEntry(zip, "pkg/site/ReleaseNotes/2.0.txt", "notes");
-                AddEntry(zip, "pkg/site/Web.config", "new");
-                AddEntry(zip, "pkg/site/bin/app.dll", "dll");
-                AddEntry(zip, "pkg/site/ExtKits/tool.exe", "tool");
-            }
-        }
-
-        private static void AddEntry(ZipOutputStream zip, string name, string text)
-        {
-            string dir = name.Substring(0, name.LastIndexOf('/') + 1);
-            zip.PutNextEntry(new ZipEntry(dir));
-            zip.PutNextEntry(new ZipEntry(name));
-            byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
-            zip.Write(data, 0, data.Length);
+            // the updater's unzip creates no folder for a file, so the package carries its folders (as Zip writes them)
+            File.WriteAllBytes(_zip, Zip("pkg/site/ReleaseNotes/2.0.txt", "notes", "pkg/site/Web.config", "new", "pkg/site/bin/app.dll", "dll", "pkg/site/ExtKits/tool.exe", "tool"));
         }
 
         private void RunUpdater(params string[] args)
