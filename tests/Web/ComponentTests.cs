@@ -11,6 +11,7 @@ using MiraLin.Entity.Account;
 using MiraLin.Entity.Device;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.LocationTests;
 
 namespace Tests.Web
 {
@@ -96,8 +97,7 @@ namespace Tests.Web
         public void RecordingsAreListedCountedDownloadedAndDeleted()
         {
             var client = _app.SignIn();
-            string mac = "0c16" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.Equal(200, (int)client.Post("/en-US/Cpe/AddDevices", "model", "PHONE", "macs[]", mac)["StatusCode"]);
+            string mac = AddDevices(client, "PHONE", 1)[0];
             string folder = Path.Combine(WebApp.Root, "ExtKits", "RecordServer", "Records", mac);
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "20261201101010_IN_100_200.wav"), new byte[] { 1, 2, 3 });

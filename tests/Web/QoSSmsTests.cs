@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.LocationTests;
 using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
@@ -25,8 +26,7 @@ namespace Tests.Web
         public void APhonesReportIsStoredWithItsScoreListedAndDeleted()
         {
             var client = _app.SignIn();
-            string mac = "0c1b" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            client.Post("/en-US/Cpe/AddDevices", "model", "PHONE", "macs[]", mac);
+            string mac = AddDevices(client, "PHONE", 1)[0];
             Assert.Equal(200, (int)client.Post("/en-US/QoS/StartQoSService")["StatusCode"]);
             try
             {

@@ -10,6 +10,7 @@ using MiraLin.Entity.Log;
 using MiraLin.Entity.Rule;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.LocationTests;
 using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
@@ -22,13 +23,6 @@ namespace Tests.Web
 
         public ServerTests(WebApp app) { _app = app; }
 
-        private string AddDevice(WebApp.Client client, string model = "EGS-T")
-        {
-            string mac = "0c18" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.Equal(200, (int)client.Post("/en-US/Cpe/AddDevices", "model", model, "macs[]", mac)["StatusCode"]);
-            return mac;
-        }
-
         [Fact]
         public void HeartbeatsUpdateKnownDevicesAndOnlyAnswerUnknownOnes()
         {
@@ -36,7 +30,7 @@ namespace Tests.Web
             var unknown = new Cpe(_app.Url, "0c19" + Guid.NewGuid().ToString("N").Substring(0, 8), WebApp.Admin, "");
             Assert.Equal("200OK", unknown.Heartbeat());
 
-            string mac = AddDevice(client);
+            string mac = AddDevices(client, "EGS-T", 1)[0];
             Assert.Equal("200OK", new Cpe(_app.Url, mac, WebApp.Admin, "").Heartbeat("&version=3.0.1"));
             DeviceEntity device = WaitFor(() => { var d = new DeviceProxy().GetDeviceByMac(mac); return d.Version == "3.0.1" ? d : null; });
             Assert.Equal("Acme", device.Vendor);
@@ -48,7 +42,7 @@ namespace Tests.Web
         public void ActionEventsOfACallMakeACallLog()
         {
             var client = _app.SignIn();
-            string mac = AddDevice(client, "PHONE");
+            string mac = AddDevices(client, "PHONE", 1)[0];
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             using (var phone = new HttpClient())
             {
@@ -100,7 +94,7 @@ namespace Tests.Web
         {
             var client = _app.SignIn();
             string model = "RB" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            Cpe due = new Cpe(_app.Url, AddDevice(client, model), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
+            Cpe due = new Cpe(_app.Url, AddDevices(client, model, 1)[0], WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
             string condition = "{\"ActionName\":\"RebootByModel\",\"TargetCondition\":\"{\\\"Model\\\":\\\"" + model + "\\\"}\"}";
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             Assert.Equal(200, (int)client.Post("/en-US/Rule/SetRule", "RuleType", "Reboot", "RuleTypeStr", "Reboot", "ExecMode", "Sync",
