@@ -23,8 +23,6 @@ namespace Tests.Web
 
         public ComponentTests(WebApp app) { _app = app; }
 
-        private static JToken Message(JObject response) { return JToken.Parse((string)response["Message"]); }
-
         [Fact]
         public void PhonebookFromTheComponentPageIsServedToPhones()
         {

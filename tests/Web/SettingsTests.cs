@@ -5,6 +5,7 @@ using MiraLin.Entity.Account;
 using MiraLin.Entity.Device;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.LocationTests;
 using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
@@ -16,8 +17,6 @@ namespace Tests.Web
         private readonly WebApp _app;
 
         public SettingsTests(WebApp app) { _app = app; }
-
-        private static JToken Message(JObject response) { return JToken.Parse((string)response["Message"]); }
 
         [Fact]
         public void DashboardCountsTheAccountsDevices()
