@@ -101,10 +101,8 @@ namespace Tests.Web
                 client.Post("/en-US/Card/AddGenCard", "card", Card("AG" + at.Item1 + tag, "g" + at.Item1, at.Item2.Item2).ToString(), "TimeOffset", "0");
                 client.Post("/en-US/Card/AddAdminCard", "card", Card("AA" + at.Item1 + tag, "a" + at.Item1, at.Item2.Item2).ToString());
             }
-            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = "agc" + tag, ["Password"] = "secret7", ["Email"] = "agc" + tag + "@example.com" }.ToString(), "roleId", "AGENT");
-            client.Post("/en-US/Location/AddPOAs", "poas", new JArray(new JObject { ["AgentId"] = new AccountProxy().GetAccount("agc" + tag).IdString, ["AddressIds"] = new JArray(granted.Item1) }).ToString());
 
-            var agent = _app.SignIn("agc" + tag, "secret7");
+            var agent = SignInAgent(_app, client, "agc" + tag, granted.Item1);
             foreach (string kind in new[] { "Gen", "Admin" })
             {
                 var page = agent.Post("/en-US/Card/Get" + kind + "CardByPage", "start", "0", "order", "CardId", "orderType", "desc");

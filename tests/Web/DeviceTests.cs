@@ -154,10 +154,8 @@ namespace Tests.Web
             string[] mine = AddDevices(client, "EGS-T", 2), theirs = AddDevices(client, "EGS-T", 1);
             client.Post("/en-US/Cpe/AddDevices2Address", "type", "EGS", "locationIds[]", string.Join(",", granted.Item2), "macs[]", string.Join(",", mine));
             client.Post("/en-US/Cpe/AddDevices2Address", "type", "EGS", "locationIds[]", string.Join(",", hidden.Item2), "macs[]", theirs[0]);
-            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = "agd" + tag, ["Password"] = "secret7", ["Email"] = "agd" + tag + "@example.com" }.ToString(), "roleId", "AGENT");
-            client.Post("/en-US/Location/AddPOAs", "poas", new JArray(new JObject { ["AgentId"] = new AccountProxy().GetAccount("agd" + tag).IdString, ["AddressIds"] = new JArray(granted.Item1) }).ToString());
 
-            var agent = _app.SignIn("agd" + tag, "secret7");
+            var agent = SignInAgent(_app, client, "agd" + tag, granted.Item1);
             var page = agent.Post("/en-US/Cpe/GetDeviceByPage", "start", "0", "order", "Mac", "orderType", "desc");
             Assert.Equal(2, (int)page["recordsTotal"]);
             Assert.Equal(mine.OrderByDescending(m => m, StringComparer.Ordinal), page["data"].Select(d => (string)d["Mac"]));

@@ -51,6 +51,14 @@ namespace Tests.Web
             return macs;
         }
 
+        /// <summary>Adds an agent account (password "secret7") allowed the address, and signs it in.</summary>
+        internal static WebApp.Client SignInAgent(WebApp app, WebApp.Client client, string name, string addressId)
+        {
+            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = name, ["Password"] = "secret7", ["Email"] = name + "@example.com" }.ToString(), "roleId", "AGENT");
+            client.Post("/en-US/Location/AddPOAs", "poas", new JArray(new JObject { ["AgentId"] = new AccountProxy().GetAccount(name).IdString, ["AddressIds"] = new JArray(addressId) }).ToString());
+            return app.SignIn(name, "secret7");
+        }
+
         [Fact]
         public void TheManagementPagesShowTheirForms()
         {

@@ -75,10 +75,7 @@ namespace Tests.Web
             Assert.Equal(3, (int)found["recordsTotal"]);
             Assert.Equal(new[] { "pc", "pb", "pa" }.Select(n => n + tag), found["data"].Select(u => (string)u["UserName"]));
 
-            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = "agu" + tag, ["Password"] = "secret7", ["Email"] = "agu" + tag + "@example.com" }.ToString(), "roleId", "AGENT");
-            string agentId = new AccountProxy().GetAccount("agu" + tag).IdString;
-            client.Post("/en-US/Location/AddPOAs", "poas", new JArray(new JObject { ["AgentId"] = agentId, ["AddressIds"] = new JArray(granted.Item1) }).ToString());
-            var agent = _app.SignIn("agu" + tag, "secret7");
+            var agent = SignInAgent(_app, client, "agu" + tag, granted.Item1);
             var agentPage = agent.Post("/en-US/User/GetUserByPage", "start", "0", "order", "UserName", "orderType", "asc");
             Assert.Equal(2, (int)agentPage["recordsTotal"]);
             Assert.Equal(new[] { ids[0], ids[1] }, agentPage["data"].Select(u => (string)u["IdString"]));
