@@ -19,12 +19,12 @@ namespace Tests.Web
 
         public RuleTests(WebApp app) { _app = app; }
 
-        private static string RebootModel(string model)
+        internal static string RebootModel(string model)
         {
             return new JObject { ["ActionName"] = "RebootByModel", ["TargetCondition"] = new JObject { ["Model"] = model }.ToString() }.ToString();
         }
 
-        private static JObject Set(WebApp.Client client, string action, string condition, DateTime start, DateTime end, string offset = "0", string id = null)
+        internal static JObject Set(WebApp.Client client, string action, string condition, DateTime start, DateTime end, string offset = "0", string id = null)
         {
             return client.Post("/en-US/Rule/" + action, new[] { "RuleType", "Reboot", "RuleTypeStr", "Reboot", "ExecMode", "Sync", "StartTime", start.ToString(Format),
                 "EndTime", end.ToString(Format), "Condition", condition, "TimeOffset", offset, "Id", id ?? "" });

@@ -95,18 +95,13 @@ namespace Tests.Web
             var client = _app.SignIn();
             string model = "RB" + Guid.NewGuid().ToString("N").Substring(0, 6);
             Cpe due = new Cpe(_app.Url, AddDevices(client, model, 1)[0], WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
-            string condition = "{\"ActionName\":\"RebootByModel\",\"TargetCondition\":\"{\\\"Model\\\":\\\"" + model + "\\\"}\"}";
-            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            Assert.Equal(200, (int)client.Post("/en-US/Rule/SetRule", "RuleType", "Reboot", "RuleTypeStr", "Reboot", "ExecMode", "Sync",
-                "StartTime", DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd HH:mm:ss"), "EndTime", DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss"),
-                "Condition", condition, "TimeOffset", "0")["StatusCode"]);
+            string condition = RuleTests.RebootModel(model);   // posted as is, and compared below
+            Assert.Equal(200, (int)RuleTests.Set(client, "SetRule", condition, DateTime.Now.AddDays(-2), DateTime.Now.AddDays(-1))["StatusCode"]);
             Thread.Sleep(6000);   // a pass of the rule server
             due.Inform("1 BOOT");
             due.EndSession();   // only its own parameter reads, no reboot
 
-            Assert.Equal(200, (int)client.Post("/en-US/Rule/SetRule", "RuleType", "Reboot", "RuleTypeStr", "Reboot", "ExecMode", "Sync",
-                "StartTime", DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"), "EndTime", DateTime.Now.AddMinutes(10).ToString("yyyy-MM-dd HH:mm:ss"),
-                "Condition", condition, "TimeOffset", "0")["StatusCode"]);
+            Assert.Equal(200, (int)RuleTests.Set(client, "SetRule", condition, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(10))["StatusCode"]);
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             string ruleId = new RuleProxy(owner).GetAll().Where(r => r.Condition == condition).OrderBy(r => r.EndTime).Last().IdString;
             Assert.NotNull(WaitFor(() => new RuleLogProxy(owner).GetRuleLogByRuleId(ruleId), 90));   // the rule ran
