@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -19,10 +20,24 @@ namespace Tests.Web
 
         public AcsTests(WebApp app) { _app = app; }
 
-        private Cpe NewDevice(string password = null)
+        private static Cpe NewDevice(string url, string macPrefix = "0c17", string password = null)
         {
-            string mac = "0c17" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            return new Cpe(_app.Url, mac, WebApp.Admin, password ?? BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));   // HttpAuthorizeAttribute.Encrypt
+            string mac = macPrefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return new Cpe(url, mac, WebApp.Admin, password ?? BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));   // HttpAuthorizeAttribute.Encrypt
+        }
+
+        /// <summary>
+        /// A new device (its MAC the prefix and eight hex digits) that has booted (Inform "1 BOOT", its
+        /// session ended) and sent a heartbeat the server has taken; heartbeat is the server's answer to it.
+        /// </summary>
+        internal static Cpe BootedDevice(string url, out string heartbeat, string macPrefix = "0c17")
+        {
+            Cpe device = NewDevice(url, macPrefix);
+            device.Inform("1 BOOT");
+            device.EndSession();
+            heartbeat = device.Heartbeat();
+            WaitForHeartbeat(device.Mac);
+            return device;
         }
 
         /// <summary>Queues methods for the device from the device page (Acs/AcsRequest); returns their status keys.</summary>
@@ -41,7 +56,7 @@ namespace Tests.Web
                 Thread.Sleep(200);
         }
 
-        private static JObject Status(WebApp.Client client, string key)
+        internal static JObject Status(WebApp.Client client, string key)
         {
             return JObject.Parse(client.Http.GetStringAsync("/en-US/Sse/GetTr069Status?Key=" + key).Result);
         }
@@ -49,7 +64,7 @@ namespace Tests.Web
         [Fact]
         public void InformIsAnsweredAndStoresTheDevice()
         {
-            Cpe device = NewDevice();
+            Cpe device = NewDevice(_app.Url);
             var answer = device.Inform("1 BOOT", "id-77");
             XDocument doc = XDocument.Parse(answer.Content.ReadAsStringAsync().Result);
             Assert.Equal(Tuple.Create("InformResponse", "id-77"), Cpe.Method(doc));
@@ -60,18 +75,16 @@ namespace Tests.Web
             Assert.Equal("http://127.0.0.1:7547/" + device.Mac, cpe.CpeAddress);
             Assert.Equal(owner, new DeviceProxy().GetDeviceByMac(device.Mac).OwnerId);
 
-            Assert.Equal(HttpStatusCode.Unauthorized, NewDevice("wrong").Inform("1 BOOT").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, NewDevice(_app.Url, password: "wrong").Inform("1 BOOT").StatusCode);
         }
 
         [Fact]
         public void AQueuedTaskReachesTheDeviceAndItsAnswerUpdatesTheStatus()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            Assert.Equal("200OK", device.Heartbeat());
-            WaitForHeartbeat(device.Mac);
+            string heartbeat;
+            Cpe device = BootedDevice(_app.Url, out heartbeat);
+            Assert.Equal("200OK", heartbeat);
 
             const string name = "InternetGatewayDevice.DeviceInfo.UpTime";
             string key = Queue(client, device.Mac, "GetParameterValues", "\"[{\\\"Name\\\":\\\"" + name + "\\\"}]\"").Single();
@@ -92,11 +105,7 @@ namespace Tests.Web
         public void AFirmwareUploadedForADeviceIsDownloadedByIt()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            WaitForHeartbeat(device.Mac);
+            Cpe device = BootedDevice(_app.Url, out _);
 
             var form = new System.Net.Http.MultipartFormDataContent();
             var image = new System.Net.Http.ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("NEW-FIRMWARE"));
@@ -118,22 +127,67 @@ namespace Tests.Web
             Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
         }
 
+        private const string ProvisioningCode = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
+
+        /// <summary>
+        /// Runs a check while a page of the common parameter pages (ProvCommon, mixed into Common.xml)
+        /// holds the device's ProvisioningCode; the page is removed afterwards.
+        /// </summary>
+        private void WithCodePage(string page, Action<WebApp.Client> check)
+        {
+            var client = _app.SignIn();
+            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", page);
+            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", page, "param", ProvisionTests.Param(ProvisioningCode, "Code", ""));
+            try
+            {
+                check(client);
+            }
+            finally
+            {
+                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", page);
+            }
+        }
+
+        /// <summary>
+        /// Plays a device that keeps the parameter's value (at first "original") through the ACS's session:
+        /// it answers GetParameterNames (asserting the path asked for) with the parameter list, reads with
+        /// the value, and takes writes as the new value. Asserts the session ends; returns the values written.
+        /// </summary>
+        private static List<string> KeepParameter(Cpe device, string name, string namesPath, string parameterList)
+        {
+            string value = "original";
+            var written = new List<string>();
+            XDocument request = device.Post();
+            for (int i = 0; request != null && i < 20; i++)
+            {
+                Tuple<string, string> method = Cpe.Method(request);
+                if (method.Item1 == "GetParameterNames")
+                {
+                    Assert.Equal(namesPath, request.Descendants("ParameterPath").Single().Value);
+                    request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", parameterList));
+                }
+                else if (method.Item1 == "GetParameterValues")
+                    request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
+                else
+                {
+                    Assert.Equal("SetParameterValues", method.Item1);
+                    value = request.Descendants("Value").Single().Value;
+                    written.Add(value);
+                    request = device.Post(device.SetParameterValuesResponse(method.Item2));
+                }
+            }
+            Assert.Null(request);
+            return written;
+        }
+
         [Fact]
         public void AParameterTestWritesATestValueReadsItBackAndRestoresTheOriginal()
         {
-            var client = _app.SignIn();
-            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
-            // the module is a page of the common parameter pages (ProvCommon, mixed into Common.xml)
-            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", "TestModule");
-            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", "TestModule", "param",
-                new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
-            try
+            const string name = ProvisioningCode;
+            // the module is a page of the common parameter pages
+            WithCodePage("TestModule", client =>
             {
-                Cpe device = NewDevice();
-                device.Inform("1 BOOT");
-                device.EndSession();
-                device.Heartbeat();
-                WaitForHeartbeat(device.Mac);
+                Cpe device = BootedDevice(_app.Url, out _);
 
                 JObject answer = client.Post("/en-US/Cpe/ParameterTest", "mac", device.Mac, "moduleNames[]", "TestModule");
                 Assert.Equal(200, (int)answer["StatusCode"]);
@@ -141,29 +195,8 @@ namespace Tests.Web
                 device.Inform("6 CONNECTION REQUEST");
 
                 // the device keeps the value, answers reads with it and takes writes
-                string value = "original", fields;
-                var written = new System.Collections.Generic.List<string>();
-                XDocument request = device.Post();
-                for (int i = 0; request != null && i < 20; i++)
-                {
-                    Tuple<string, string> method = Cpe.Method(request);
-                    if (method.Item1 == "GetParameterNames")
-                    {
-                        Assert.Equal(name, request.Descendants("ParameterPath").Single().Value);
-                        fields = "<ParameterList><ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>";
-                        request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", fields));
-                    }
-                    else if (method.Item1 == "GetParameterValues")
-                        request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
-                    else
-                    {
-                        Assert.Equal("SetParameterValues", method.Item1);
-                        value = request.Descendants("Value").Single().Value;
-                        written.Add(value);
-                        request = device.Post(device.SetParameterValuesResponse(method.Item2));
-                    }
-                }
-                Assert.Null(request);
+                List<string> written = KeepParameter(device, name, name,
+                    "<ParameterList><ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>");
                 Assert.Equal(2, written.Count);
                 Assert.NotEqual("original", written[0]);
                 Assert.Equal("original", written[1]);
@@ -171,11 +204,7 @@ namespace Tests.Web
                 string report = System.IO.File.ReadAllText(System.IO.Path.Combine(WebApp.Root, "RENVIRA_FILES", "CpeParamTest", device.Mac + ".xml"));
                 Assert.Contains("<Readable>true</Readable>", report);
                 Assert.Contains("<Writable>true</Writable>", report);
-            }
-            finally
-            {
-                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", "TestModule");
-            }
+            });
         }
 
         [Fact]
@@ -184,29 +213,10 @@ namespace Tests.Web
             string mac = "0c17" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var device = new Cpe(_app.Url, mac, WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin), "/en-US/Acs/Test?type=AcsParameterTest");
             device.Inform("1 BOOT");
-            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
-            string value = "original";
-            XDocument request = device.Post();
-            for (int i = 0; request != null && i < 20; i++)
-            {
-                Tuple<string, string> method = Cpe.Method(request);
-                if (method.Item1 == "GetParameterNames")
-                {
-                    Assert.Equal("InternetGatewayDevice.", request.Descendants("ParameterPath").Single().Value);
-                    request = device.Post(device.Answer(method.Item2, "GetParameterNamesResponse", "<ParameterList><ParameterInfoStruct><Name>InternetGatewayDevice.DeviceInfo.</Name><Writable>0</Writable></ParameterInfoStruct>"
-                        + "<ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>"));
-                }
-                else if (method.Item1 == "GetParameterValues")
-                    request = device.Post(request.Descendants("string").Any() ? device.GetParameterValuesResponse(method.Item2, name, value) : device.GetParameterValuesResponse(method.Item2));
-                else
-                {
-                    Assert.Equal("SetParameterValues", method.Item1);
-                    value = request.Descendants("Value").Single().Value;
-                    request = device.Post(device.SetParameterValuesResponse(method.Item2));
-                }
-            }
-            Assert.Null(request);
-            Assert.Equal("test", value);
+            const string name = ProvisioningCode;
+            List<string> written = KeepParameter(device, name, "InternetGatewayDevice.", "<ParameterList><ParameterInfoStruct><Name>InternetGatewayDevice.DeviceInfo.</Name><Writable>0</Writable></ParameterInfoStruct>"
+                + "<ParameterInfoStruct><Name>" + name + "</Name><Writable>1</Writable></ParameterInfoStruct></ParameterList>");
+            Assert.Equal("test", written.LastOrDefault());   // the value the device is left with
             string report = System.IO.File.ReadAllText(System.IO.Path.Combine(WebApp.Root, "RENVIRA_FILES", "CpeParamTest", mac + ".xml"));
             Assert.Contains("<Name>" + name + "</Name>", report);
             Assert.DoesNotContain("<Name>InternetGatewayDevice.DeviceInfo.</Name>", report);
@@ -215,14 +225,10 @@ namespace Tests.Web
         [Fact]
         public void AReprovisionSendsBackTheValuesTheDeviceReportedAtBoot()
         {
-            var client = _app.SignIn();
-            const string name = "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
-            client.Post("/en-US/Provision/AddPage", "model", "Prov", "type", "Common", "pageName", "Reprovisioned");
-            client.Post("/en-US/Provision/AddParam", "model", "Prov", "type", "Common", "pageName", "Reprovisioned", "param",
-                new JObject { ["Name"] = name, ["DisplayName"] = "Code", ["ViewType"] = "text", ["ValueType"] = "string", ["Value"] = "" }.ToString());
-            try
+            const string name = ProvisioningCode;
+            WithCodePage("Reprovisioned", client =>
             {
-                Cpe device = NewDevice();
+                Cpe device = NewDevice(_app.Url);
                 device.Inform("1 BOOT");
                 XDocument read = device.Post();   // the provisioned parameters, read once
                 Assert.Equal(name, read.Descendants("string").Single().Value);
@@ -238,22 +244,14 @@ namespace Tests.Web
                 Assert.Equal("site-7", set.Descendants("Value").Single().Value);
                 device.EndSession(device.SetParameterValuesResponse(key));
                 Assert.Equal("Done", (string)Status(client, key)["StatusCode"]);
-            }
-            finally
-            {
-                client.Post("/en-US/Provision/RemovePage", "model", "Prov", "type", "Common", "pageName", "Reprovisioned");
-            }
+            });
         }
 
         [Fact]
         public void AFaultAnswerMarksTheTaskFailed()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            WaitForHeartbeat(device.Mac);
+            Cpe device = BootedDevice(_app.Url, out _);
 
             string key = Queue(client, device.Mac, "SetParameterValues",
                 "\"[{\\\"Name\\\":\\\"InternetGatewayDevice.DeviceInfo.ProvisioningCode\\\",\\\"Value\\\":\\\"x\\\",\\\"ValueType\\\":\\\"xsd:string\\\"}]\"").Single();
@@ -281,11 +279,7 @@ namespace Tests.Web
         public void ADoorUnitUploadsItsAccessLogWhenAsked()
         {
             var client = _app.SignIn();
-            Cpe device = NewDevice();
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            WaitForHeartbeat(device.Mac);
+            Cpe device = BootedDevice(_app.Url, out _);
 
             string key = (string)JObject.Parse((string)client.Post("/en-US/Acs/EgsLogUpload", "mac", device.Mac)["Message"])["Key"];
             device.Inform("6 CONNECTION REQUEST");
@@ -304,17 +298,13 @@ namespace Tests.Web
     
 
         /// <summary>Runs a check on a booted door unit, its model (the device's ProductClass) set up as one that opens doors and has a camera.</summary>
-        private void WithDoorUnit(Action<WebApp.Client, Cpe> check)
+        internal static void WithDoorUnit(WebApp app, Action<WebApp.Client, Cpe> check)
         {
-            var client = _app.SignIn();
+            var client = app.SignIn();
             Assert.Equal(200, (int)client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SupportDoorOpen\":true,\"SupportVideo\":true}")["StatusCode"]);
             try
             {
-                Cpe device = NewDevice();
-                device.Inform("1 BOOT");
-                device.EndSession();
-                device.Heartbeat();
-                WaitForHeartbeat(device.Mac);
+                Cpe device = BootedDevice(app.Url, out _);
                 check(client, device);
             }
             finally
@@ -326,7 +316,7 @@ namespace Tests.Web
         [Fact]
         public void ADoorUnitOpensItsDoorWhenAsked()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 string key = (string)JObject.Parse((string)client.Post("/en-US/Acs/OpenDoor", "mac", device.Mac, "model", "EGS", "openCode", "true")["Message"])["Key"];
                 device.Inform("6 CONNECTION REQUEST");
@@ -342,7 +332,7 @@ namespace Tests.Web
         [Fact]
         public void ADoorUnitsCameraAddressIsAskedForAndKept()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 JObject answer = client.Post("/en-US/Acs/GetRtspAddr", "mac", device.Mac, "model", "EGS");
                 string key = (string)JArray.Parse((string)answer["Message"])[0]["Key"];
@@ -360,7 +350,7 @@ namespace Tests.Web
         [Fact]
         public void ACardSentToADoorUnitIsAddedThereAndBound()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Keeper\",\"CardId\":\"K" + device.Mac + "\"}");
                 string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
@@ -384,7 +374,7 @@ namespace Tests.Web
         [Fact]
         public void ACardRemovedFromADoorUnitIsDeletedAtItsPlaceInTheUnitsList()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 JObject added = client.Post("/en-US/Card/AddAdminCard", "card", "{\"Name\":\"Keeper\",\"CardId\":\"K" + device.Mac + "\"}");
                 string cardId = (string)JObject.Parse((string)added["Message"])["IdString"];
@@ -417,7 +407,7 @@ namespace Tests.Web
         [Fact]
         public void CardsSyncedFromADoorUnitAreStoredAndBound()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 Assert.Equal(200, (int)client.Post("/en-US/Card/SyncCardsFromEgs", "mac", device.Mac)["StatusCode"]);
                 Assert.StartsWith("GET http://127.0.0.1:", device.Receive("GET http"));
@@ -464,7 +454,7 @@ namespace Tests.Web
         [Fact]
         public void APendingCardTaskIsReplayedOnTheNextInform()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 string pendingId;
                 string cardId = PendCard(client, device, out pendingId);
@@ -477,7 +467,7 @@ namespace Tests.Web
         [Fact]
         public void RetryOnTheFaultPageReplaysAPendingCardTask()
         {
-            WithDoorUnit((client, device) =>
+            WithDoorUnit(_app, (client, device) =>
             {
                 string pendingId;
                 string cardId = PendCard(client, device, out pendingId);

@@ -11,6 +11,7 @@ using MiraLin.Entity.Account;
 using MiraLin.Entity.Device;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.LocationTests;
 
 namespace Tests.Web
 {
@@ -21,8 +22,6 @@ namespace Tests.Web
         private readonly WebApp _app;
 
         public ComponentTests(WebApp app) { _app = app; }
-
-        private static JToken Message(JObject response) { return JToken.Parse((string)response["Message"]); }
 
         [Fact]
         public void PhonebookFromTheComponentPageIsServedToPhones()
@@ -96,8 +95,7 @@ namespace Tests.Web
         public void RecordingsAreListedCountedDownloadedAndDeleted()
         {
             var client = _app.SignIn();
-            string mac = "0c16" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.Equal(200, (int)client.Post("/en-US/Cpe/AddDevices", "model", "PHONE", "macs[]", mac)["StatusCode"]);
+            string mac = AddDevices(client, "PHONE", 1)[0];
             string folder = Path.Combine(WebApp.Root, "ExtKits", "RecordServer", "Records", mac);
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "20261201101010_IN_100_200.wav"), new byte[] { 1, 2, 3 });

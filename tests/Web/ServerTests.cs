@@ -10,6 +10,8 @@ using MiraLin.Entity.Log;
 using MiraLin.Entity.Rule;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.LocationTests;
+using static Tests.Web.MaintenanceTests;
 
 namespace Tests.Web
 {
@@ -21,24 +23,6 @@ namespace Tests.Web
 
         public ServerTests(WebApp app) { _app = app; }
 
-        private static T WaitFor<T>(Func<T> probe, int seconds = 15) where T : class
-        {
-            for (DateTime until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(300))
-            {
-                T value = probe();
-                if (value != null)
-                    return value;
-            }
-            return null;
-        }
-
-        private string AddDevice(WebApp.Client client, string model = "EGS-T")
-        {
-            string mac = "0c18" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.Equal(200, (int)client.Post("/en-US/Cpe/AddDevices", "model", model, "macs[]", mac)["StatusCode"]);
-            return mac;
-        }
-
         [Fact]
         public void HeartbeatsUpdateKnownDevicesAndOnlyAnswerUnknownOnes()
         {
@@ -46,7 +30,7 @@ namespace Tests.Web
             var unknown = new Cpe(_app.Url, "0c19" + Guid.NewGuid().ToString("N").Substring(0, 8), WebApp.Admin, "");
             Assert.Equal("200OK", unknown.Heartbeat());
 
-            string mac = AddDevice(client);
+            string mac = AddDevices(client, "EGS-T", 1)[0];
             Assert.Equal("200OK", new Cpe(_app.Url, mac, WebApp.Admin, "").Heartbeat("&version=3.0.1"));
             DeviceEntity device = WaitFor(() => { var d = new DeviceProxy().GetDeviceByMac(mac); return d.Version == "3.0.1" ? d : null; });
             Assert.Equal("Acme", device.Vendor);
@@ -58,7 +42,7 @@ namespace Tests.Web
         public void ActionEventsOfACallMakeACallLog()
         {
             var client = _app.SignIn();
-            string mac = AddDevice(client, "PHONE");
+            string mac = AddDevices(client, "PHONE", 1)[0];
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             using (var phone = new HttpClient())
             {
@@ -76,11 +60,7 @@ namespace Tests.Web
         public void AnIpChangeEventMakesTheDeviceReportItsParameters()
         {
             var client = _app.SignIn();
-            var device = new Cpe(_app.Url, "0c18" + Guid.NewGuid().ToString("N").Substring(0, 8), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            AcsTests.WaitForHeartbeat(device.Mac);
+            Cpe device = AcsTests.BootedDevice(_app.Url, out _, "0c18");
 
             using (var http = new HttpClient())
                 http.GetAsync(_app.Url + "/en-US/Event/ActionEvent?type=IP_CHANGE&mac=" + device.Mac).Wait();
@@ -89,7 +69,7 @@ namespace Tests.Web
             Tuple<string, string> read = Cpe.Method(device.Post());
             Assert.Equal("GetParameterValues", read.Item1);
             device.EndSession(device.GetParameterValuesResponse(read.Item2, "InternetGatewayDevice.LANDevice.1.LANHostConfigManagement.IPInterface.1.IPInterfaceIPAddress", "127.0.0.1"));
-            Assert.Equal("Done", (string)JObject.Parse(client.Http.GetStringAsync("/en-US/Sse/GetTr069Status?Key=" + read.Item2).Result)["StatusCode"]);
+            Assert.Equal("Done", (string)AcsTests.Status(client, read.Item2)["StatusCode"]);
         }
 
         [Fact]
@@ -114,19 +94,14 @@ namespace Tests.Web
         {
             var client = _app.SignIn();
             string model = "RB" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            Cpe due = new Cpe(_app.Url, AddDevice(client, model), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
-            string condition = "{\"ActionName\":\"RebootByModel\",\"TargetCondition\":\"{\\\"Model\\\":\\\"" + model + "\\\"}\"}";
-            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            Assert.Equal(200, (int)client.Post("/en-US/Rule/SetRule", "RuleType", "Reboot", "RuleTypeStr", "Reboot", "ExecMode", "Sync",
-                "StartTime", DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd HH:mm:ss"), "EndTime", DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss"),
-                "Condition", condition, "TimeOffset", "0")["StatusCode"]);
+            Cpe due = new Cpe(_app.Url, AddDevices(client, model, 1)[0], WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
+            string condition = RuleTests.RebootModel(model);   // posted as is, and compared below
+            Assert.Equal(200, (int)RuleTests.Set(client, "SetRule", condition, DateTime.Now.AddDays(-2), DateTime.Now.AddDays(-1))["StatusCode"]);
             Thread.Sleep(6000);   // a pass of the rule server
             due.Inform("1 BOOT");
             due.EndSession();   // only its own parameter reads, no reboot
 
-            Assert.Equal(200, (int)client.Post("/en-US/Rule/SetRule", "RuleType", "Reboot", "RuleTypeStr", "Reboot", "ExecMode", "Sync",
-                "StartTime", DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"), "EndTime", DateTime.Now.AddMinutes(10).ToString("yyyy-MM-dd HH:mm:ss"),
-                "Condition", condition, "TimeOffset", "0")["StatusCode"]);
+            Assert.Equal(200, (int)RuleTests.Set(client, "SetRule", condition, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(10))["StatusCode"]);
             string owner = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             string ruleId = new RuleProxy(owner).GetAll().Where(r => r.Condition == condition).OrderBy(r => r.EndTime).Last().IdString;
             Assert.NotNull(WaitFor(() => new RuleLogProxy(owner).GetRuleLogByRuleId(ruleId), 90));   // the rule ran

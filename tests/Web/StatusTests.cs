@@ -8,6 +8,7 @@ using MiraLin.Entity.Card;
 using MiraLin.Entity.Log;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Web.MaintenanceTests;
 using static Tests.Web.DeviceTests;
 using static Tests.Web.LocationTests;
 
@@ -29,22 +30,11 @@ namespace Tests.Web
             return JObject.Parse(answer.Content.ReadAsStringAsync().Result);
         }
 
-        /// <summary>A device (model EGS, as Cpe tells) that has called the ACS and sent a heartbeat.</summary>
-        private Cpe InformedDevice()
-        {
-            var device = new Cpe(_app.Url, "0c19" + Tag(), WebApp.Admin, BelsaRix.Utils.Encrypt.MD5_16(WebApp.Admin));
-            device.Inform("1 BOOT");
-            device.EndSession();
-            device.Heartbeat();
-            AcsTests.WaitForHeartbeat(device.Mac);
-            return device;
-        }
-
         [Fact]
         public void Tr069StatusesAreListedAndTheirPendingMethodsRemoved()
         {
             var client = _app.SignIn();
-            Cpe device = InformedDevice();
+            Cpe device = AcsTests.BootedDevice(_app.Url, out _, "0c19");
             string body = "{\"AcsRequestBeanList\":[{\"Mac\":\"" + device.Mac + "\",\"IsDetail\":true,\"AcsMethods\":[{\"Method\":\"Reboot\",\"Params\":\"\"},{\"Method\":\"FactoryReset\",\"Params\":\"\"}]}]}";
             string[] keys = JObject.Parse(client.Http.PostAsync("/en-US/Acs/AcsRequest", new StringContent(body)).Result.Content.ReadAsStringAsync().Result)["StatusList"].Select(s => (string)s["Key"]).ToArray();
             Assert.Equal(2, keys.Length);
@@ -71,21 +61,11 @@ namespace Tests.Web
         [Fact]
         public void TaskStatusesAreListedFollowedAndRemoved()
         {
-            var client = _app.SignIn();
-            client.Post("/en-US/Model/AddModel", "model", "{\"Model\":\"EGS\",\"SipLine\":1,\"SupportDoorOpen\":true}");   // a door unit
-            try
-            {
-                TaskStatusesOfADoorUnit(client);
-            }
-            finally
-            {
-                client.Post("/en-US/Model/DeleteModels", "modelName[]", "EGS");
-            }
+            AcsTests.WithDoorUnit(_app, TaskStatusesOfADoorUnit);
         }
 
-        private void TaskStatusesOfADoorUnit(WebApp.Client client)
+        private void TaskStatusesOfADoorUnit(WebApp.Client client, Cpe device)
         {
-            Cpe device = InformedDevice();
             string card = "9" + new Random().Next(1000000, 9999999);
             client.Post("/en-US/Card/AddAdminCard", "card", "{\"CardId\":\"" + card + "\",\"Name\":\"t\"}");
             var started = client.Post("/en-US/Card/AddCards2Egses", "cardType", "CARD_ADMIN", "macs[]", device.Mac, "cardIds[]", new AdminCardProxy(_owner).GetCardByCardId(card).IdString);
@@ -126,7 +106,7 @@ namespace Tests.Web
             client.Post("/en-US/Card/AddAdminCard", "card", "{\"CardId\":\"TX" + tag + "\",\"Name\":\"old\"}");
             byte[] cards = FillTemplate(client.Http.GetAsync("/en-US/Card/DownloadAdminCardTpl").Result.Content.ReadAsByteArrayAsync().Result,
                 new[] { "TY" + tag, "", "new", "D", "P", "Enable" }, new[] { "TX" + tag, "", "again", "D", "P", "Enable" });
-            Upload(client, "/en-US/Card/ImportAdminCards", cards, "cards.xls", "locationIds", string.Join(",", address.Item2));
+            Upload(client, "/en-US/Card/ImportAdminCards", "file", "cards.xls", cards, "locationIds", string.Join(",", address.Item2));
 
             JToken transaction = Message(client.Post("/en-US/Transaction/GetTransactions")).Single(t => ((string)t["InvalidData"] ?? "").Contains("TX" + tag));
             Assert.Equal((int)BelsaRix.Controllers.HdlDataType.ADMIN_CARD, (int)transaction["DataType"]);
