@@ -69,7 +69,7 @@ namespace Tests.Web
             var client = _app.SignIn();
             string ownerId = new AccountProxy().GetAccount(WebApp.Admin).IdString;
             client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
-            Assert.NotNull(WaitFor(() => Online() ? "online" : null, 10));
+            Assert.NotNull(WaitFor(() => Online() ? "online" : null));
             int sipPort = (int)JObject.Parse((string)client.Post("/en-US/Home/GetRenviraClientInfo")["Message"])["SipPort"];
             try
             {
@@ -78,7 +78,7 @@ namespace Tests.Web
                     string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
                     string mac = "0c383e" + tag;
                     Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
-                    Assert.NotNull(WaitFor(() => client.PostText("/en-US/Cpe/GetDeviceByPage", "start", "0", "search", mac).Contains(mac) ? "listed" : null, 10));
+                    Assert.NotNull(WaitFor(() => client.PostText("/en-US/Cpe/GetDeviceByPage", "start", "0", "search", mac).Contains(mac) ? "listed" : null));
                     Assert.Equal("X5S", new DeviceProxy().GetDeviceByMac(mac).Model);
 
                     Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, "0c383f" + tag, null));
@@ -101,7 +101,7 @@ namespace Tests.Web
                     syslog.Send(shortLine, shortLine.Length, new IPEndPoint(IPAddress.Loopback, 514));
                     syslog.Send(line, line.Length, new IPEndPoint(IPAddress.Loopback, 514));
                 }
-                LogEntity log = WaitFor(() => (new LogProxy(ownerId).GetLogs(0, null, null) ?? new List<LogEntity>()).FirstOrDefault(l => l.User == "0C-38-3E-AA-BB-CC"), 10);
+                LogEntity log = WaitFor(() => (new LogProxy(ownerId).GetLogs(0, null, null) ?? new List<LogEntity>()).FirstOrDefault(l => l.User == "0C-38-3E-AA-BB-CC"));
                 Assert.Equal("Config Id = Active.4", log.Remark);
             }
             finally
@@ -119,14 +119,14 @@ namespace Tests.Web
             using (var lan = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5060)))   // phones' SIP port at BroadcastIp, the client's config; the client takes another
             {
                 client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
-                Assert.NotNull(WaitFor(() => Online() ? "online" : null, 10));
+                Assert.NotNull(WaitFor(() => Online() ? "online" : null));
                 int sipPort = (int)JObject.Parse((string)client.Post("/en-US/Home/GetRenviraClientInfo")["Message"])["SipPort"];
                 try
                 {
                     using (var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                     {
                         Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
-                        DeviceEntity device = WaitFor(() => new DeviceProxy().GetDeviceByMac(mac), 10);
+                        DeviceEntity device = WaitFor(() => new DeviceProxy().GetDeviceByMac(mac));
 
                         client.Http.PostAsync("/en-US/Cpe/DevicesOnlineCheck", new System.Net.Http.StringContent("[{\"DevMac\":\"" + mac + "\"}]")).Wait();
                         Assert.Contains("/en-US/Acs/Index", Receive(phone, "NOTIFY"));
@@ -137,7 +137,7 @@ namespace Tests.Web
                         Assert.Equal(200, (int)client.Post("/en-US/Cpe/DeleteDevices", "cpeIds[]", device.IdString)["StatusCode"]);
                         Assert.Null(new DeviceProxy().GetDeviceByMac(mac));
                         Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
-                        Assert.NotNull(WaitFor(() => new DeviceProxy().GetDeviceByMac(mac), 10));   // the client forgot it, so it is new again
+                        Assert.NotNull(WaitFor(() => new DeviceProxy().GetDeviceByMac(mac)));   // the client forgot it, so it is new again
                     }
                 }
                 finally
@@ -158,18 +158,18 @@ namespace Tests.Web
             Assert.True(new CmdController().CmdSend("RENVIRA_SERVER", new List<Cmd> { new Cmd { ClassName = "RequestHandler", MethodName = "NewDeviceList", Params = new List<object> { mac } } }));
 
             client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
-            Assert.NotNull(WaitFor(() => Online() ? "online" : null, 10));
+            Assert.NotNull(WaitFor(() => Online() ? "online" : null));
             int sipPort = (int)JObject.Parse((string)client.Post("/en-US/Home/GetRenviraClientInfo")["Message"])["SipPort"];
             try
             {
                 using (var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                     Assert.StartsWith("SIP/2.0 200 OK", Subscribe(phone, sipPort, mac, "X5S"));
-                Assert.NotNull(WaitFor(() => new DeviceProxy().GetDeviceByMac(mac).OwnerId == admin ? "moved" : null, 10));
+                Assert.NotNull(WaitFor(() => new DeviceProxy().GetDeviceByMac(mac).OwnerId == admin ? "moved" : null));
                 Thread.Sleep(2000);   // the server takes the move from the client's pipe
 
                 var device = new Cpe(_app.Url, mac, WebApp.Admin, "-");
                 Assert.Equal("200OK", device.Heartbeat("&version=3.0.9"));   // the server saves its copy of the device
-                DeviceEntity saved = WaitFor(() => { var d = new DeviceProxy().GetDeviceByMac(mac); return d.Version == "3.0.9" ? d : null; }, 10);
+                DeviceEntity saved = WaitFor(() => { var d = new DeviceProxy().GetDeviceByMac(mac); return d.Version == "3.0.9" ? d : null; });
                 Assert.Equal(admin, saved.OwnerId);
             }
             finally
@@ -183,7 +183,7 @@ namespace Tests.Web
         {
             var client = _app.SignIn();
             client.Http.GetAsync("/en-US/Home/StartRenvira").Wait();
-            Assert.NotNull(WaitFor(() => Online() ? "online" : null, 10));
+            Assert.NotNull(WaitFor(() => Online() ? "online" : null));
             string mac = "0c383d" + Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
@@ -195,7 +195,7 @@ namespace Tests.Web
                     Assert.Equal("DISCOVER", Encoding.ASCII.GetString(device.Receive(ref from)).Trim());
                     byte[] answer = Encoding.ASCII.GetBytes("DEVICE " + mac + " 127.0.0.1 255.0.0.0 127.0.0.1 127.0.0.1");
                     device.Send(answer, answer.Length, from);
-                    Assert.Equal("127.0.0.1", WaitFor(() => new FdmpProxy().GetFdmpByMac(mac), 10)?.Ip);
+                    Assert.Equal("127.0.0.1", WaitFor(() => new FdmpProxy().GetFdmpByMac(mac))?.Ip);
 
                     Assert.Equal(200, (int)client.Post("/en-US/Fdmp/FdmpSetIp", "mac", mac, "ip", "127.0.0.2", "netmask", "255.0.0.0", "gateway", "127.0.0.1", "dns", "127.0.0.1")["StatusCode"]);
                     Assert.StartsWith("SETIP " + mac + " 127.0.0.2", Encoding.ASCII.GetString(device.Receive(ref from)));

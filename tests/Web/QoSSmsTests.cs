@@ -37,7 +37,7 @@ namespace Tests.Web
                     + "LocalMetrics:\r\nTimestamps: START=2026-12-01T10:00:00Z STOP=2026-12-01T10:01:00Z\r\nSessionDesc: PT=0 PD=PCMU SR=8000\r\n"
                     + "PacketLoss: NLR=0.5 JDR=0.1\r\nQualityEst: RCQ=88 MOSLQ=4.3 MOSCQ=4.2\r\n"));
 
-                JToken stored = WaitFor(() => ((client.Post("/en-US/QoS/GetQoSByPage", "start", "0")["data"] as JArray) ?? new JArray()).FirstOrDefault(q => (string)q["Mac"] == mac), 10);
+                JToken stored = WaitFor(() => ((client.Post("/en-US/QoS/GetQoSByPage", "start", "0")["data"] as JArray) ?? new JArray()).FirstOrDefault(q => (string)q["Mac"] == mac));
                 Assert.NotNull(stored);
                 Assert.Equal(200, (int)client.Post("/en-US/QoS/GetQoS", "qosDay", "DAILY")["StatusCode"]);
 
