@@ -108,7 +108,7 @@ namespace Tests.Web
                 var page = agent.Post("/en-US/Card/Get" + kind + "CardByPage", "start", "0", "order", "CardId", "orderType", "desc");
                 Assert.Equal(2, (int)page["recordsTotal"]);
                 Assert.Equal(new[] { "2", "1" }.Select(n => "A" + kind[0] + n + tag), page["data"].Select(c => (string)c["CardId"]));
-                Assert.Equal(new[] { "A" + kind[0] + "2" + tag }, agent.Post("/en-US/Card/Get" + kind + "CardByPage", "start", "0", "search", "A" + kind[0] + "2")["data"].Select(c => (string)c["CardId"]));
+                Assert.Equal(new[] { "A" + kind[0] + "2" + tag }, agent.Post("/en-US/Card/Get" + kind + "CardByPage", "start", "0", "search", "A" + kind[0] + "2" + tag)["data"].Select(c => (string)c["CardId"]));
             }
         }
 
