@@ -1,4 +1,3 @@
-using System;
 using SolmeRo.CmdCenter;
 using SolmeRo.Fdmp;
 using SolmeRo.Log;
@@ -26,27 +25,7 @@ namespace SolmeRo
             LogServer.GetInstance().Start();
 
             // One exchange per client: a framed CmdList in, the framed reply out, then the next.
-            ServerPipeConnection pipe = new ServerPipeConnection(cfg.PipeName, 4096, 4096, MAX_READ_BYTES);
-            while (true)
-            {
-                try
-                {
-                    pipe.Connect();
-                    pipe.Write(CmdRelayer.CmdReceive(pipe.Read()));
-                }
-                catch (Exception ex)
-                {
-                    Logger.Trace("System", ex.Message);
-                }
-                try
-                {
-                    pipe.Disconnect();
-                }
-                catch (Exception ex)
-                {
-                    Logger.Trace("System", ex.Message);
-                }
-            }
+            new ServerPipeConnection(cfg.PipeName, 4096, 4096, MAX_READ_BYTES).Serve(CmdRelayer.CmdReceive, ex => Logger.Trace("System", ex.Message));
         }
     }
 }

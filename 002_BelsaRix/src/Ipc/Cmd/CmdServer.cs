@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using BelsaRix.Config;
 using BelsaRix.Ipc.NamedPipes;
@@ -26,26 +25,8 @@ namespace BelsaRix.Ipc.Cmd
 
         private static void Serve()
         {
-            ServerPipeConnection pipe = new ServerPipeConnection(PIPE_NAME, 4096, 4096, MAX_READ_BYTES);
-            while (true)
-            {
-                try
-                {
-                    pipe.Connect();
-                    pipe.Write(new CmdController().CmdReceive(pipe.Read()));
-                }
-                catch (Exception ex)
-                {
-                    Logger.Trace("CmdControler", "Pipe Exception : " + ex.Message, false, LogType.WARN);
-                }
-                try
-                {
-                    pipe.Disconnect();
-                }
-                catch (Exception)
-                {
-                }
-            }
+            new ServerPipeConnection(PIPE_NAME, 4096, 4096, MAX_READ_BYTES).Serve(request => new CmdController().CmdReceive(request),
+                ex => Logger.Trace("CmdControler", "Pipe Exception : " + ex.Message, false, LogType.WARN));
         }
     }
 }

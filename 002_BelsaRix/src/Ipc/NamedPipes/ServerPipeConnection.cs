@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using BelsaRix.Ipc.Comm;
 
@@ -39,6 +40,34 @@ namespace BelsaRix.Ipc.NamedPipes
             this.maxReadBytes = maxReadBytes;
         }
 
+
+        /// <summary>
+        /// Serves one client after another for ever: a framed request in, answer's framed reply
+        /// out, then the next. A failed exchange or disconnect goes to failed.
+        /// </summary>
+        public void Serve(Func<string, string> answer, Action<Exception> failed)
+        {
+            while (true)
+            {
+                try
+                {
+                    Connect();
+                    Write(answer(Read()));
+                }
+                catch (Exception ex)
+                {
+                    failed(ex);
+                }
+                try
+                {
+                    Disconnect();
+                }
+                catch (Exception ex)
+                {
+                    failed(ex);
+                }
+            }
+        }
 
         /// <summary>
         /// Runs only when the object was not disposed explicitly; passing false selects the
