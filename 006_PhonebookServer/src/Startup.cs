@@ -88,8 +88,9 @@ namespace PhonebookServer
             try
             {
                 server.Start();
-                LogInfoHandler.AddLog("MSG_START_SERVER", server.ServerUri.ToString());
-                Console.WriteLine("PhonebookServer: directory at " + server.ServerUri + " (port " + server.Port + ")");
+                Uri serverUri = server.ServerUri;
+                LogInfoHandler.AddLog("MSG_START_SERVER", serverUri.ToString());
+                Console.WriteLine("PhonebookServer: directory at " + serverUri + " (port " + server.Port + ")");
             }
             catch (Exception ex)
             {

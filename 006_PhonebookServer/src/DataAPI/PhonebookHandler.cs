@@ -261,7 +261,7 @@ namespace PhonebookServer.DataAPI
         /// </summary>
         /// <param name="ids">存储子目录ID</param>
         /// <param name="directory">当前childern集</param>
-        private void GetDirectoryId(List<int> ids, SylaraIPPhoneDirectory directory)
+        internal void GetDirectoryId(List<int> ids, SylaraIPPhoneDirectory directory)
         {
             // Pre-order: the parent id is added before its children's ids.
             ids.Add(directory.Id);

@@ -7,13 +7,12 @@ namespace PhonebookServer.Utils
     /// <summary>
     /// The settings the web app writes before it starts the program: ComponentConfig.xml in the
     /// program's folder (or the working folder), a list of PhonebookConfig entries of which the
-    /// first counts: Enable, PipeName, ServerAddress, Port, AuthName, AuthPwd.
+    /// first counts: PipeName, ServerAddress, Port, AuthName, AuthPwd (its Enable is the web
+    /// app's own and is not read here).
     /// </summary>
     public class ComponentConfig
     {
         public const string CONFIG_FILE = "ComponentConfig.xml";
-
-        public bool Enable { get; set; }
 
         public string PipeName { get; set; }
 
@@ -54,7 +53,6 @@ namespace PhonebookServer.Utils
                 if (entry == null)
                     return null;
                 ComponentConfig config = new ComponentConfig();
-                config.Enable = string.Equals(XmlUtils.ChildText(entry, "Enable"), "true", StringComparison.OrdinalIgnoreCase);
                 config.PipeName = XmlUtils.ChildText(entry, "PipeName");
                 config.ServerAddress = XmlUtils.ChildText(entry, "ServerAddress");
                 int port = 0;

@@ -115,7 +115,7 @@ namespace PhonebookServer.DataAPI.NamedPipesInterface
         {
             ParameterInfo[] ps = method.GetParameters();
             if (TakesAllArguments(ps, args))
-                return new object[] { ps[0].ParameterType.IsAssignableFrom(args.GetType()) ? args : Convert(args, ps[0].ParameterType) };
+                return new object[] { Convert(args, ps[0].ParameterType) };
             object[] param = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
             {

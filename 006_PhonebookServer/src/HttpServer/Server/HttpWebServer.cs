@@ -260,21 +260,12 @@ namespace PhonebookServer.HttpServer.Server
         /// </summary>
         private List<DirectoryEntry> Search(ContactsQuery query, SylaraIPPhoneDirectoryList tree)
         {
-            HashSet<int> dirIds = new HashSet<int>();
-            CollectIds(tree, dirIds);
+            List<int> ids = new List<int>();
+            foreach (SylaraIPPhoneDirectory dir in tree)
+                _handler.GetDirectoryId(ids, dir);
+            HashSet<int> dirIds = new HashSet<int>(ids);
             List<DirectoryEntry> found = _handler.SearchContacts(query) ?? new List<DirectoryEntry>();
             return found.Where(x => dirIds.Contains(x.Did)).ToList();
-        }
-
-        private static void CollectIds(SylaraIPPhoneDirectoryList dirs, HashSet<int> ids)
-        {
-            if (dirs == null)
-                return;
-            foreach (SylaraIPPhoneDirectory dir in dirs)
-            {
-                ids.Add(dir.Id);
-                CollectIds(dir.SubDirectorys, ids);
-            }
         }
 
         private static bool AnyAddress(string ip)
