@@ -1,6 +1,6 @@
 // Stand-in for LumiSoft.Net's general types that 003_SolmeRo uses with its SIP stack: the bind
 // information of a listening socket, a line reader that leaves the stream just after the line it
-// read, and absolute URIs (sip/sips URIs are parsed into user, host and port).
+// read, and absolute URIs (sip/sips URIs are parsed into host and port).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -124,10 +124,7 @@ namespace LumiSoft.Net
                 s = s.Substring(0, cut);
             int at = s.LastIndexOf('@');
             if (at >= 0)
-            {
-                User = s.Substring(0, at);
                 s = s.Substring(at + 1);
-            }
             Port = -1;
             if (s.StartsWith("["))
             {
@@ -145,8 +142,6 @@ namespace LumiSoft.Net
                     Port = ParsePort(s.Substring(p + 1));
             }
         }
-
-        public string User { get; private set; }
 
         public string Host { get; private set; }
 

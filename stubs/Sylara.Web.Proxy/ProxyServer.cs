@@ -289,16 +289,12 @@ namespace Sylara.Web.Proxy
 
             Raise(BeforeRequest, args);
             Response cached = webSession.Response;
-            if (cached != null && cached.IsBodyCached && cached.StatusCode != 0)
-            {
-                Answer(clientStream, args);
-            }
-            else
+            if (cached == null || !cached.IsBodyCached || cached.StatusCode == 0)
             {
                 // No device tunnel is registered for any port (see Ext/SessionManager.cs).
                 webSession.Response = HttpIo.MakeResponse(502, "Bad Gateway", "No device tunnel on proxy port " + endPoint.Port);
-                Answer(clientStream, args);
             }
+            Answer(clientStream, args);
             Raise(AfterResponse, args);
 
             bool keepAlive = !request.HasToken("Connection", "close") && !request.HasToken("Proxy-Connection", "close")

@@ -69,7 +69,7 @@ namespace Sylara.Web.Proxy.Http
             }
         }
 
-        private static void WriteHead(Stream stream, StringBuilder sb, byte[] body, bool noLength = false)
+        private static void WriteHead(Stream stream, StringBuilder sb, byte[] body, bool noLength)
         {
             int length = body != null ? body.Length : 0;
             if (!noLength)
