@@ -46,28 +46,7 @@ namespace RecordServer
 
         private void Serve(ServerPipeConnection pipe)
         {
-            while (true)
-            {
-                pipe.Connect();
-                try
-                {
-                    pipe.Write(Dispatch(pipe.Read()));
-                }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("RecordServer: pipe " + _pipeName + ": " + ex.Message);
-                }
-                finally
-                {
-                    try
-                    {
-                        pipe.Disconnect();
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }
+            pipe.Serve(Dispatch, ex => Console.Error.WriteLine("RecordServer: pipe " + _pipeName + ": " + ex.Message));
         }
 
         private static string Dispatch(string message)
