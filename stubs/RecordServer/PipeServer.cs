@@ -1,3 +1,4 @@
+// Part of the RecordServer stand-in (see Program.cs): stands in for the maker's RecordServer.exe.
 using System;
 using System.Collections;
 using System.Collections.Generic;
