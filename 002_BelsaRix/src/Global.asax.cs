@@ -4,6 +4,7 @@ using System.Web.Routing;
 using BelsaRix.Filters;
 using BelsaRix.Ipc.Cmd;
 using BelsaRix.Maintain.Monitor;
+using BelsaRix.Modules.I18n;
 using BelsaRix.Modules.Rpc;
 
 namespace BelsaRix
@@ -31,6 +32,7 @@ namespace BelsaRix
                     monitor.ForceStart();
             new RpcListener().Start();
             CmdServer.Start();
+            Translator.GetInstance().SetupFileWatcher();
         }
     }
 }

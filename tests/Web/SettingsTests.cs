@@ -1,9 +1,12 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using MiraLin.Entity.Account;
 using MiraLin.Entity.Device;
 using Newtonsoft.Json.Linq;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
 using Xunit;
 using static Tests.Web.LocationTests;
 using static Tests.Web.MaintenanceTests;
@@ -84,18 +87,28 @@ namespace Tests.Web
             byte[] doc = client.Http.GetAsync("/en-US/Home/DownloadTransDoc").Result.Content.ReadAsByteArrayAsync().Result;
             Assert.Equal(File.ReadAllBytes(file), doc);
 
-            byte[] changed = doc.Concat(new byte[512]).ToArray();
+            // the English text of DV_MSG_DONE_OP changed
+            var book = new HSSFWorkbook(new MemoryStream(doc));
+            ISheet sheet = book.GetSheet("language");
+            int english = sheet.GetRow(0).Cells.First(c => c.ToString() == "en-US").ColumnIndex;
+            Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).First(r => r?.GetCell(0)?.ToString() == "DV_MSG_DONE_OP").GetCell(english).SetCellValue("Done, as imported");
+            var changed = new MemoryStream();
+            book.Write(changed);
+            Func<string> doneText = () => (string)client.Post("/en-US/Fdmp/DeleteFdmps", "fdmpIds[]", "000000000000000000000000")["Message"];
+            Assert.Equal("Operation completed", doneText());
             try
             {
-                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "other.xls", changed);
+                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "other.xls", changed.ToArray());
                 Assert.Equal(doc, File.ReadAllBytes(file));
-                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "lang.xls", changed);
-                Assert.Equal(changed, File.ReadAllBytes(file));
+                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "lang.xls", changed.ToArray());
+                Assert.Equal(changed.ToArray(), File.ReadAllBytes(file));
+                Until(() => doneText() == "Done, as imported");
             }
             finally
             {
                 File.WriteAllBytes(file, doc);
             }
+            Until(() => doneText() == "Operation completed");
         }
     
 
