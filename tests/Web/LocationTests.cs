@@ -70,6 +70,11 @@ namespace Tests.Web
                 Assert.True(answer.IsSuccessStatusCode, page);
                 Assert.Contains("action=\"/en-US/" + page.Split('/')[0] + "/", answer.Content.ReadAsStringAsync().Result);
             }
+            // the door units, FDMP, task and transaction actions from the device page, the trace and SIP logs from the door log's
+            string devices = client.Http.GetStringAsync("/en-US/Cpe/Devices").Result;
+            foreach (string action in new[] { "Acs/OpenDoor", "Fdmp/FdmpDiscovery", "Sse/GetTaskStatuses", "Transaction/GetTransactions" })
+                Assert.Contains("action=\"/en-US/" + action + "\"", devices);
+            Assert.Contains("action=\"/en-US/TraceLog/GetSipLogByDate\"", client.Http.GetStringAsync("/en-US/EgsLog/EgsLog").Result);
         }
 
         [Fact]
