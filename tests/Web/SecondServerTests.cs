@@ -17,7 +17,7 @@ namespace Tests.Web
 {
     /// <summary>
     /// Another server: a copy of the site started as host/start starts it, on 127.0.0.1:8081 (the
-    /// release server Web.config names) with its own store, IIS state, temp folder and an
+    /// release server Web.config names) with its own store (in its App_Data), IIS state, temp folder and an
     /// administrator like the first one's. Its clock is in a time zone where it is deep night now.
     /// Its background servers find their ports taken by the first server's and stay stopped.
     /// </summary>
@@ -32,6 +32,8 @@ namespace Tests.Web
             Directory.CreateDirectory(Root);
             using (Process p = Process.Start(new ProcessStartInfo("cp", "-r \"" + WebApp.Root + "\" \"" + Site("") + "\"") { UseShellExecute = false }))
                 p.WaitForExit();
+            if (Directory.Exists(Site("App_Data/data")))
+                Directory.Delete(Site("App_Data/data"), true);   // its own store: host/start keeps it there
             Host("start");
             Client = new WebApp.Client(Url);
             Assert.Equal(200, (int)Client.Post("/en-US/Account/RegisterAdministrator", "UserName", WebApp.Admin, "PassWord", WebApp.AdminPassword, "Email", WebApp.AdminEmail)["StatusCode"]);
@@ -54,8 +56,9 @@ namespace Tests.Web
             var start = new ProcessStartInfo(Site("host/" + command)) { UseShellExecute = false };
             int night = (2 - DateTime.UtcNow.Hour + 24) % 24;   // local 2 o'clock: UTC+night
             if (night > 14) night -= 24;
-            foreach (string env in new[] { "RENVIRA_RUN", "TMPDIR", "MONGO_STANDIN_ROOT", "IIS_STANDIN_ROOT" })
+            foreach (string env in new[] { "RENVIRA_RUN", "TMPDIR", "IIS_STANDIN_ROOT" })
                 Directory.CreateDirectory(start.EnvironmentVariables[env] = Path.Combine(Root, env.ToLower()));
+            start.EnvironmentVariables.Remove("MONGO_STANDIN_ROOT");
             start.EnvironmentVariables["WEB_PORT"] = "8081";
             start.EnvironmentVariables["FASTCGI_PORT"] = "9001";
             start.EnvironmentVariables["TZ"] = "Etc/GMT" + (night > 0 ? "-" : "+") + Math.Abs(night);
@@ -112,6 +115,19 @@ namespace Tests.Web
             Until(() => _other.SignIn(), 90);
         }
 
+        /// <summary>Adds an ordinary account (password "secret7") on the server the client is signed in to.</summary>
+        private static string AddAccount(WebApp.Client client, string prefix)
+        {
+            string name = prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = name, ["Password"] = "secret7", ["Email"] = name + "@example.com", ["Priority"] = 8 }.ToString(), "roleId", "none");
+            return name;
+        }
+
+        private static bool SignsIn(string url, string name)
+        {
+            return (int)new WebApp.Client(url).Post("/en-US/Account/RenviraLogin", "UserName", name, "PassWord", "secret7", "loginType", "force")["StatusCode"] == 200;
+        }
+
         [Fact]
         public void TheSystemIsTransferredToTheOtherServerAndItsDataBackedUp()
         {
@@ -119,6 +135,8 @@ namespace Tests.Web
             string marker = Site("RENVIRA_FILES/transferred.txt");
             File.WriteAllText(marker, "from the first server");
             File.WriteAllText(_other.Site("RENVIRA_FILES/kept.txt"), "the other's own");
+            string mine = AddAccount(client, "from"), theirs = AddAccount(_other.Client, "own");
+            string mac = LocationTests.AddDevices(client, "SIP-T", 1)[0];
             try
             {
                 string key = (string)JObject.Parse((string)client.Post("/en-US/SystemTransfer/TransferServer", "url", _other.Url, "username", WebApp.Admin, "password", WebApp.AdminPassword)["Message"])["Key"];
@@ -135,11 +153,17 @@ namespace Tests.Web
                 Assert.True(File.Exists(_other.Site("RENVIRA_FILES/transferred.txt")));
                 Assert.True(File.Exists(backup + "/SystemConfig.xml") && File.Exists(backup + "/RENVIRA_FILES/kept.txt"));
                 Assert.Contains(key, (string)_other.Client.Post("/en-US/SystemTransfer/GetBackupsByPage", "page", "0")["Message"]);
+                // with its database: this server's accounts sign in there and see this server's devices
+                Assert.True(SignsIn(_other.Url, mine));
+                Assert.False(SignsIn(_other.Url, theirs));
+                Assert.Contains(mac, _other.Client.PostText("/en-US/Cpe/GetDeviceByPage", "start", "0", "search", mac));
 
                 // a backup's configuration comes back over the transferred one
                 File.AppendAllText(backup + "/UrlRedirectConfig.xml", "<!--backup-->");
                 Assert.Equal(200, (int)_other.Client.Post("/en-US/SystemTransfer/RecoverFromBackup", "srcSrvMark", key)["StatusCode"]);
                 Assert.Contains("<!--backup-->", File.ReadAllText(_other.Site("UrlRedirectConfig.xml")));
+                Assert.True(SignsIn(_other.Url, theirs));
+                Assert.False(SignsIn(_other.Url, mine));
             }
             finally
             {
@@ -152,6 +176,7 @@ namespace Tests.Web
         public void AnOfflinePackageIsDownloadedAndRestoredOnTheOtherServer()
         {
             var client = _app.SignIn();
+            string mine = AddAccount(client, "off");
             string zip = null;
             try
             {
@@ -169,6 +194,7 @@ namespace Tests.Web
                 Assert.Equal(200, (int)_other.Client.Post("/en-US/SystemTransfer/RecoverSystem", "type", "offline")["StatusCode"]);
                 Until(() => File.Exists(_other.Site("Backup/offline-data/SystemConfig.xml")), 90);
                 WaitUntilUpgraded();
+                Assert.True(SignsIn(_other.Url, mine));
             }
             finally
             {
@@ -181,8 +207,7 @@ namespace Tests.Web
         public void OnlyTheSuperAdministratorTransfersTheSystem()
         {
             var client = _app.SignIn();
-            string name = "tr" + Guid.NewGuid().ToString("N").Substring(0, 6);   // an ordinary (NORMAL) account
-            client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = name, ["Password"] = "secret7", ["Email"] = name + "@example.com", ["Priority"] = 8 }.ToString(), "roleId", "none");
+            string name = AddAccount(client, "tr");
             var sub = _app.SignIn(name, "secret7");
             JObject refused = sub.Post("/en-US/SystemTransfer/TransferServer", "url", _other.Url, "username", WebApp.Admin, "password", WebApp.AdminPassword);
             Assert.Equal(500, (int)refused["StatusCode"]);
