@@ -92,16 +92,17 @@ namespace Tests.Web
             ISheet sheet = book.GetSheet("language");
             int english = sheet.GetRow(0).Cells.First(c => c.ToString() == "en-US").ColumnIndex;
             Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).First(r => r?.GetCell(0)?.ToString() == "DV_MSG_DONE_OP").GetCell(english).SetCellValue("Done, as imported");
-            var changed = new MemoryStream();
-            book.Write(changed);
+            var written = new MemoryStream();
+            book.Write(written);
+            byte[] changed = written.ToArray();
             Func<string> doneText = () => (string)client.Post("/en-US/Fdmp/DeleteFdmps", "fdmpIds[]", "000000000000000000000000")["Message"];
             Assert.Equal("Operation completed", doneText());
             try
             {
-                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "other.xls", changed.ToArray());
+                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "other.xls", changed);
                 Assert.Equal(doc, File.ReadAllBytes(file));
-                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "lang.xls", changed.ToArray());
-                Assert.Equal(changed.ToArray(), File.ReadAllBytes(file));
+                Upload(client, "/en-US/Home/ImportTransDoc", "uploadFile", "lang.xls", changed);
+                Assert.Equal(changed, File.ReadAllBytes(file));
                 Until(() => doneText() == "Done, as imported");
             }
             finally
