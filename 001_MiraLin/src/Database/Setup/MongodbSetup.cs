@@ -52,6 +52,10 @@ namespace Database.Setup
             if (!this.DbExist())
             {
                 this.UntarMongodb();
+                if (!this.DbExist())
+                {
+                    return;
+                }
                 this.CreateWorkDirectory(_rootPath + LOG_PATH);
                 this.CreateWorkDirectory(_rootPath + DB_PATH);
                 this.SetupDbService();
@@ -117,6 +121,7 @@ namespace Database.Setup
                 ServiceController service = services.FirstOrDefault((ServiceController s) => { return (s.ServiceName == SERVICE_NAME); });
                 if (service != null)
                 {
+                    this.LoadServicePort();
                     if (service.Status != ServiceControllerStatus.Running)
                     {
                         service.Start();
@@ -254,8 +259,46 @@ namespace Database.Setup
             if (File.Exists(destZipedFile))
             {
                 ZipHelper zipHp = new ZipHelper();
-                zipHp.UnZip(destZipedFile, Path.GetDirectoryName(destZipedFile), null);
+                if (!zipHp.UnZip(destZipedFile, Path.GetDirectoryName(destZipedFile), null))
+                {
+                    try
+                    {
+                        string mongodbPath = this._rootPath + MONGODB_PATH;
+                        if (Directory.Exists(mongodbPath))
+                        {
+                            Directory.Delete(mongodbPath, true);
+                        }
+                    }
+                    catch { }
+                }
             }
+        }
+
+        private void LoadServicePort()
+        {
+            try
+            {
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT PathName FROM Win32_Service WHERE Name = '" + SERVICE_NAME + "'"))
+                {
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        string pathName = mo["PathName"] as string;
+                        if (string.IsNullOrEmpty(pathName))
+                            continue;
+                        int idx = pathName.IndexOf("--port ");
+                        if (idx < 0)
+                            continue;
+                        string digits = new string(pathName.Substring(idx + 7).TrimStart().TakeWhile(char.IsDigit).ToArray());
+                        int port;
+                        if (int.TryParse(digits, out port))
+                        {
+                            _port = port;
+                            return;
+                        }
+                    }
+                }
+            }
+            catch { }
         }
 
         private bool DbExist()
