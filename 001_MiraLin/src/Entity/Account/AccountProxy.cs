@@ -34,9 +34,9 @@ namespace MiraLin.Entity.Account
         //添加用户
         public bool AddUser(AccountEntity account)
         {
-            // Inserts only when no account has exactly this Username; otherwise inserts nothing
+            // Inserts only when no account has this Username, ignoring case; otherwise inserts nothing
             // and returns false.
-            if (!UserExist(Query.EQ("Username", account.Username)))
+            if (!UserExist(account.Username))
             {
                 _repository.Insert(account);
                 return true;
