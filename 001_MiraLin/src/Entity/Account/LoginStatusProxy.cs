@@ -39,9 +39,9 @@ namespace MiraLin.Entity.Account
             {
                 List<LoginStatusEntity> list = entity.ToList<LoginStatusEntity>();
                 LoginStatusEntity obj = list[0];
-                // Duration holds only the minutes part of the elapsed time (0 to 59), so a login 2
-                // h 5 min ago gives "5".
-                obj.Duration = (DateTime.Now - Convert.ToDateTime(obj.LoginTime)).Minutes.ToString();
+                // Duration holds the whole minutes elapsed since login, so a login 2
+                // h 5 min ago gives "125".
+                obj.Duration = ((long)(DateTime.Now - Convert.ToDateTime(obj.LoginTime)).TotalMinutes).ToString();
                 return obj;
             }
 
@@ -57,7 +57,7 @@ namespace MiraLin.Entity.Account
             if (entity != null && entity.Count() > 0)
             {
                 LoginStatusEntity obj = entity.FirstOrDefault<LoginStatusEntity>();
-                obj.Duration = (DateTime.Now - Convert.ToDateTime(obj.LoginTime)).Minutes.ToString();
+                obj.Duration = ((long)(DateTime.Now - Convert.ToDateTime(obj.LoginTime)).TotalMinutes).ToString();
                 return obj;
             }
 
@@ -75,7 +75,7 @@ namespace MiraLin.Entity.Account
             if (lxs != null && lxs.Count > 0)
             {
                 LoginStatusEntity obj = lxs[0];
-                obj.Duration = (DateTime.Now - Convert.ToDateTime(obj.LoginTime)).Minutes.ToString();
+                obj.Duration = ((long)(DateTime.Now - Convert.ToDateTime(obj.LoginTime)).TotalMinutes).ToString();
                 return obj;
             }
             return null;
