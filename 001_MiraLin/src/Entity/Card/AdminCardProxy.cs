@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MiraLin.Data;
 using MongoDB.Driver.Builders;
 using MongoDB.Driver;
@@ -170,8 +171,8 @@ namespace MiraLin.Entity.Card
             // Only null means no filter; an empty string becomes an empty regex, which matches
             // every record whose Name, CardId or CreateTime is a string.
             if (condition != null) {
-                // The condition is used as a case-insensitive regular expression, so characters
-                // such as "." or "(" keep their regex meaning.
+                // The condition is matched as literal text, case-insensitively.
+                condition = Regex.Escape(condition);
                 cursor = _repository.Find(
                         Query.Or(
                             Query<AdminCardEntity>.Matches(x => x.Name, new BsonRegularExpression(condition, "i")),
@@ -203,6 +204,7 @@ namespace MiraLin.Entity.Card
                     sortBy = MongoDB.Driver.Builders.SortBy.Ascending(order);
             }
 
+            condition = Regex.Escape(condition);
             MongoCursor<AdminCardEntity> cursor = _repository.Find(
                 Query.Or(Query<AdminCardEntity>.Matches(x => x.Name, new BsonRegularExpression(condition, "i")),
                 Query<AdminCardEntity>.Matches(x => x.CardId, new BsonRegularExpression(condition, "i")),

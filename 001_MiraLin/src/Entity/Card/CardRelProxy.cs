@@ -5,6 +5,7 @@ using MongoDB.Driver.Builders;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace MiraLin.Entity.Card
 {
@@ -43,13 +44,12 @@ namespace MiraLin.Entity.Card
 
             if (condition != null)
             {
-                // The condition is used as a case-insensitive regular expression, so characters
-                // like "." or "(" act as pattern syntax and a malformed pattern fails at query
-                // time.
+                // The condition is escaped and matched as literal text, case-insensitively.
+                string pattern = Regex.Escape(condition);
                 results = _repository.Find(Query.Or(
-                    Query<CardRelEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
-                    Query<CardRelEntity>.Matches(x => x.CardIdx, new BsonRegularExpression(condition, "i")),
-                    Query<CardRelEntity>.Matches(x => x.CardId, new BsonRegularExpression(condition, "i"))));
+                    Query<CardRelEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(pattern, "i")),
+                    Query<CardRelEntity>.Matches(x => x.CardIdx, new BsonRegularExpression(pattern, "i")),
+                    Query<CardRelEntity>.Matches(x => x.CardId, new BsonRegularExpression(pattern, "i"))));
             }
             else
                 results = _repository.Collection.FindAll();
@@ -76,10 +76,11 @@ namespace MiraLin.Entity.Card
             }
             // The same three-field pattern as CountCardRels, so the count and the pages agree for
             // a given condition.
+            string pattern = condition == null ? null : Regex.Escape(condition);
             MongoCursor<CardRelEntity> results = _repository.Find(Query.Or(
-                    Query<CardRelEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
-                    Query<CardRelEntity>.Matches(x => x.CardIdx, new BsonRegularExpression(condition, "i")),
-                    Query<CardRelEntity>.Matches(x => x.CardId, new BsonRegularExpression(condition, "i")))).
+                    Query<CardRelEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(pattern, "i")),
+                    Query<CardRelEntity>.Matches(x => x.CardIdx, new BsonRegularExpression(pattern, "i")),
+                    Query<CardRelEntity>.Matches(x => x.CardId, new BsonRegularExpression(pattern, "i")))).
                     SetSortOrder(sortBy).
                     SetLimit(100).
                     SetSkip(skip);

@@ -3,6 +3,7 @@ using MongoDB.Driver.Builders;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MiraLin.Entity.Card;
@@ -223,9 +224,10 @@ namespace MiraLin.Entity.Card
 
         public long CountCards(string condition) {
             MongoCursor<GenCardEntity> cursor = null;
-            // Null means all records; any other text is a case-insensitive regex over Name, CardId
-            // and CreateTime.
+            // Null means all records; any other text is matched literally, case-insensitively, in
+            // Name, CardId and CreateTime.
             if (condition != null) {
+                condition = Regex.Escape(condition);
                 cursor = _repository.Find(
                         Query.Or(
                             Query<GenCardEntity>.Matches(x => x.Name, new BsonRegularExpression(condition, "i")),
@@ -254,6 +256,7 @@ namespace MiraLin.Entity.Card
                     sortBy = MongoDB.Driver.Builders.SortBy.Ascending(order);
             }
 
+            condition = Regex.Escape(condition);
             MongoCursor<GenCardEntity> cursor = _repository.Find(
                 Query.Or(Query<GenCardEntity>.Matches(x => x.Name, new BsonRegularExpression(condition, "i")),
                 Query<GenCardEntity>.Matches(x => x.CardId, new BsonRegularExpression(condition, "i")),
