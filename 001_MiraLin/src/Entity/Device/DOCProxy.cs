@@ -86,8 +86,7 @@ namespace MiraLin.Entity.Device
         }
 
         /// <summary>
-        /// A null owner returns all records; binding then uses the first record's owner for all of
-        /// them.
+        /// A null owner returns all records; binding then uses each record's own owner.
         /// </summary>
         public List<DOCEntity> GetDOCs(string ownerId, bool bind = true)
         {
@@ -156,15 +155,17 @@ namespace MiraLin.Entity.Device
         }
 
         /// <summary>
-        /// Card details are looked up under the first record's owner only, so every record in the
-        /// list should share it.
+        /// Card details are looked up under each record's own owner.
         /// </summary>
         private void Bind(List<DOCEntity> docList)
         {
             if (null == docList || docList.Count == 0)
                 return;
-            CardUtils cardUtils = new CardUtils(docList[0].OwnerId);
-            cardUtils.BindDocCardInfo(docList);
+            foreach (var group in docList.GroupBy(x => x.OwnerId))
+            {
+                CardUtils cardUtils = new CardUtils(group.Key);
+                cardUtils.BindDocCardInfo(group.ToList());
+            }
         }
     }
 }
