@@ -424,25 +424,27 @@ namespace MiraLin.Entity.Device
             }
             // Only devices whose Model is in the list match. A null owner searches across all
             // owners.
-            IMongoQuery query2 = Query.In("Model", models.ConvertAll<BsonValue>(x => x));
+            IMongoQuery query2 = Query.And(Query.In("Model", models.ConvertAll<BsonValue>(x => x)), GetBindQuery(binded));
             MongoCursor<DeviceEntity> cursors = null;
+            MongoCursor<DeviceEntity> cursors1 = null;
             if (ownerId == null)
             {
                 cursors = _repository.Collection.Find(query2).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
+                cursors1 = _repository.Collection.Find(query2);
             }
             else
             {
                 cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), query2)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
+                cursors1 = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), query2));
             }
             count = 0;
             if (cursors != null && (cursors as MongoCursor).Count() > 0)
             {
                 List<DeviceEntity> devices = cursors.ToList();
-                // The binding filter runs in memory after the page of 100 was read. A page can
-                // therefore hold fewer than 100 items, and count is the number kept from this
-                // page, not a total.
+                // The binding filter is part of the query, so each page is read from matching
+                // devices only, and count is the total for the whole filter.
                 devices = devices.FindAll(item => item.Binded == binded);
-                count = devices.Count;
+                count = (cursors1 as MongoCursor).Count();
                 return devices;
             }
             return null;
@@ -495,19 +497,19 @@ namespace MiraLin.Entity.Device
             {
                 if (condition != null)
                 {
-                    // Records without a Binded field are counted for either value of bind.
-                    cursors = _repository.Find(Query.And(Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", bind)), query));
+                    // Records without a Binded field are counted as unbound.
+                    cursors = _repository.Find(Query.And(GetBindQuery(bind), query));
                 }
                 else
-                    cursors = _repository.Collection.Find(Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", bind)));
+                    cursors = _repository.Collection.Find(GetBindQuery(bind));
             }
             else
             {
                 if (condition == null)
-                    cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", bind))));
+                    cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), GetBindQuery(bind)));
                 else
                 {
-                    cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", bind)), query));
+                    cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), GetBindQuery(bind), query));
                 }
             }
             // Every matching document is loaded into a list just to count it.
@@ -617,15 +619,15 @@ namespace MiraLin.Entity.Device
            
             if (ownerId == null)
             {
-                cursors = _repository.Find(Query.And(Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded)), query3, query2)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
+                cursors = _repository.Find(Query.And(GetBindQuery(binded), query3, query2)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
                 // This second cursor has no skip or limit, so its Count gives the total behind
                 // count.
-                cursors1 = _repository.Find(Query.And(Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded)), query3, query2));
+                cursors1 = _repository.Find(Query.And(GetBindQuery(binded), query3, query2));
             }
             else
             {
-                cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded)), query3, query2)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
-                cursors1 = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded)), query3, query2));
+                cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), GetBindQuery(binded), query3, query2)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
+                cursors1 = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), GetBindQuery(binded), query3, query2));
             }
             count = 0;
             if (cursors != null && (cursors as MongoCursor).Count() > 0)
@@ -651,11 +653,11 @@ namespace MiraLin.Entity.Device
             IMongoQuery query = GetSearchQuery(condition);
             if (ownerId == null)
             {
-                cursors = _repository.Find(Query.And(Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded)), query)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
+                cursors = _repository.Find(Query.And(GetBindQuery(binded), query)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
             }
             else
             {
-                cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded)), query)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
+                cursors = _repository.Find(Query.And(Query.EQ("OwnerId", ownerId), GetBindQuery(binded), query)).SetSortOrder(sort).SetLimit(100).SetSkip(skip);
             }
             if (cursors != null && (cursors as MongoCursor).Count() > 0)
             {
@@ -876,6 +878,13 @@ namespace MiraLin.Entity.Device
                 Query<DeviceEntity>.Matches(x => x.Position1, new BsonRegularExpression(condition, "i")),
                 Query<DeviceEntity>.Matches(x => x.Position2, new BsonRegularExpression(condition, "i")),
                 Query<DeviceEntity>.Matches(x => x.Position3, new BsonRegularExpression(condition, "i")));
+        }
+
+        private IMongoQuery GetBindQuery(bool binded)
+        {
+            if (binded)
+                return Query.EQ("Binded", binded);
+            return Query.Or(Query.NotExists("Binded"), Query.EQ("Binded", binded));
         }
         #endregion
 	}
