@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
@@ -83,11 +84,12 @@ namespace MiraLin.Entity.Feedback
                 else sortBy = SortBy.Ascending(order);
             }
 
-            // condition is applied as a case-insensitive regex to Topic, Author and CreateTime.
+            // condition is matched as literal text, case-insensitively, against Topic, Author and CreateTime.
             // Content is not searched.
-            IMongoQuery compound = Query.Or(Query<FeedbackEntity>.Matches(x => x.Topic, new BsonRegularExpression(condition, "i")),
-                Query<FeedbackEntity>.Matches(x => x.Author, new BsonRegularExpression(condition, "i")),
-                Query<FeedbackEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")));
+            string pattern = Regex.Escape(condition);
+            IMongoQuery compound = Query.Or(Query<FeedbackEntity>.Matches(x => x.Topic, new BsonRegularExpression(pattern, "i")),
+                Query<FeedbackEntity>.Matches(x => x.Author, new BsonRegularExpression(pattern, "i")),
+                Query<FeedbackEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(pattern, "i")));
 
             if (ownerId == null || ownerId.Trim().Length == 0)
             {
