@@ -117,11 +117,11 @@ namespace MiraLin.Entity.Location
             return null;
         }
         /// <summary>
-        /// Unlike GetLocation, a null parentId is passed as is here and does not become "null".
+        /// Like GetLocation, a null parentId is turned into the string "null".
         /// </summary>
         public bool LocationExist(string parentId, string location)
         {
-            MongoCursor<LocationEntity> items = this._repository.Find(Query.And(Query.EQ("ParentId", parentId),
+            MongoCursor<LocationEntity> items = this._repository.Find(Query.And(Query.EQ("ParentId", parentId == null ? "null" : parentId),
                  Query.EQ("Location", location)));
 
             if (items != null && items.Count() > 0)
