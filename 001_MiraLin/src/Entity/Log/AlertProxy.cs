@@ -353,7 +353,7 @@ namespace MiraLin.Entity.Log
 
 
         /// <summary>
-        /// Sets one field on each id. value.ToBson() is tried first; if that throws, value is cast
+        /// Sets one field on each id. BsonValue.Create(value) is tried first; if that throws, value is cast
         /// to bool and written as a plain boolean. Any other failure is swallowed, so bad ids or
         /// values are skipped silently.
         /// </summary>
@@ -363,7 +363,7 @@ namespace MiraLin.Entity.Log
             {
                 try
                 {
-                    _repository.Update(Query<AlertEntity>.EQ(x => x.Id, new ObjectId(id)), Update.Set(name, value.ToBson()));
+                    _repository.Update(Query<AlertEntity>.EQ(x => x.Id, new ObjectId(id)), Update.Set(name, BsonValue.Create(value)));
                 }
                 catch
                 {
