@@ -83,7 +83,17 @@ namespace MiraLin.Entity.Notification
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (Audience == null ? 0 : Audience.GetHashCode());
+                hash = hash * 31 + (CreateTime == null ? 0 : CreateTime.GetHashCode());
+                hash = hash * 31 + (StartValidTime == null ? 0 : StartValidTime.GetHashCode());
+                hash = hash * 31 + (EndValidTime == null ? 0 : EndValidTime.GetHashCode());
+                hash = hash * 31 + (Topic == null ? 0 : Topic.GetHashCode());
+                hash = hash * 31 + (Message == null ? 0 : Message.GetHashCode());
+                return hash;
+            }
         }
 
         public static string CollectionName = "notification";
