@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
@@ -94,11 +95,12 @@ namespace MiraLin.Entity.Notification
 
             // condition is used in two ways. It is compared as a date string against the validity
             // window, so a notice is active when StartValidTime <= condition <= EndValidTime. It
-            // is also a case-insensitive regular expression over Topic, Audience and CreateTime,
-            // so regex metacharacters in it keep their special meaning.
+            // is also a case-insensitive text search over Topic, Audience and CreateTime,
+            // so regex metacharacters in it are matched literally.
+            string pattern = Regex.Escape(condition);
             IMongoQuery compound = Query.Or(Query.And(Query.LTE("StartValidTime", condition), Query.GTE("EndValidTime", condition)),
-                Query.Or(Query<NotifyEntity>.Matches(x => x.Topic, new BsonRegularExpression(condition, "i")), Query<NotifyEntity>.Matches(x => x.Audience, new BsonRegularExpression(condition, "i")),
-                    Query<NotifyEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i"))));
+                Query.Or(Query<NotifyEntity>.Matches(x => x.Topic, new BsonRegularExpression(pattern, "i")), Query<NotifyEntity>.Matches(x => x.Audience, new BsonRegularExpression(pattern, "i")),
+                    Query<NotifyEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(pattern, "i"))));
 
             MongoCursor<NotifyEntity> countCursor = null;
             MongoCursor<NotifyEntity> dbCursor = null;            
