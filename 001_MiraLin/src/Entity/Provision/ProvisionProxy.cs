@@ -2,6 +2,7 @@
 
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MiraLin.Data;
 using MiraLin.Utils;
 using MongoDB.Bson;
@@ -181,9 +182,9 @@ namespace MiraLin.Entity.Provision
                     sortDocKeys = SortBy.Ascending(order);
             }
 
-            // Condition is used as a case-insensitive regex on Mac or CreateTime.
-            var querys = Query.Or(Query<ProvisionEntity>.Matches(x => x.Mac, new BsonRegularExpression(condition, "i")), 
-                Query<ProvisionEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")));
+            // Condition is escaped and matched as literal text, case-insensitively, on Mac or CreateTime.
+            var querys = Query.Or(Query<ProvisionEntity>.Matches(x => x.Mac, new BsonRegularExpression(Regex.Escape(condition), "i")), 
+                Query<ProvisionEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(Regex.Escape(condition), "i")));
 
             var provisionsWithoutLimit = _repository.Collection.Find(Query.And(Query.EQ("ProvisionTempId", parentId), querys));
 
