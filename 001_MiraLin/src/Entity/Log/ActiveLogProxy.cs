@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MongoDB.Driver.Builders;
 using MongoDB.Driver;
 using MongoDB.Bson;
@@ -149,11 +150,12 @@ namespace MiraLin.Entity.Log
                     sort = SortBy.Ascending(order);
             }
 
-            // condition works both as a case-insensitive regex on StartTime or EndTime and as a
-            // string point in time lying between them. That range test compares strings, so it
-            // only holds for values in the stored date format.
-            var logs = _repository.Find(Query.Or(Query.Matches("StartTime", new BsonRegularExpression(condition, "i")),
-                                                 Query.Matches("EndTime", new BsonRegularExpression(condition, "i")),
+            // condition works both as literal text, matched case-insensitively in StartTime or
+            // EndTime, and as a string point in time lying between them. That range test compares
+            // strings, so it only holds for values in the stored date format.
+            string pattern = Regex.Escape(condition);
+            var logs = _repository.Find(Query.Or(Query.Matches("StartTime", new BsonRegularExpression(pattern, "i")),
+                                                 Query.Matches("EndTime", new BsonRegularExpression(pattern, "i")),
                                                  Query.And(new IMongoQuery[] { Query.LTE("StartTime", condition), 
                                                                      Query.GTE("EndTime", condition) })))
                                                   .SetSortOrder(sort)

@@ -52,16 +52,16 @@ namespace MiraLin.Entity.Log
             _repository.Collection.RemoveAll();
         }
         /// <summary>
-        /// A null condition counts every entry. Otherwise the condition is used as a
-        /// case-insensitive regular expression, so characters such as "." or "(" act as pattern
-        /// syntax. This count leaves out Arguments, which SearchLogs does match, so the count and
-        /// the search results can differ.
+        /// A null condition counts every entry. Otherwise the condition is matched as literal
+        /// text, case-insensitively. This count leaves out Arguments, which SearchLogs does match,
+        /// so the count and the search results can differ.
         /// </summary>
         public long CountLogs(string condition)
         {
             MongoCursor<LogEntity> cursor = null;
             if (condition != null)
             {
+                condition = System.Text.RegularExpressions.Regex.Escape(condition);
                 cursor = _repository.Find(
                     Query.Or(
                         Query<LogEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
@@ -115,7 +115,7 @@ namespace MiraLin.Entity.Log
             return null;
         }
         /// <summary>
-        /// condition becomes a case-insensitive regular expression matched against five fields; a
+        /// condition is matched as literal text, case-insensitively, against five fields; a
         /// match on any one of them is enough.
         /// </summary>
         public List<LogEntity> SearchLogs(int page, string condition, string order, string orderType)
@@ -129,6 +129,7 @@ namespace MiraLin.Entity.Log
                 else
                     sortBy = SortBy.Ascending(order);
             }
+            condition = System.Text.RegularExpressions.Regex.Escape(condition);
             MongoCursor<LogEntity> cursor = _repository.Find(
                 Query.Or(
                     Query<LogEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),

@@ -1,6 +1,7 @@
  using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MiraLin.Entity.Log;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
@@ -122,9 +123,10 @@ namespace MiraLin.Entity.Rule
                     sort = SortBy.Ascending(order);
             }
             
-            // The condition is used as a case-insensitive regular expression, not a literal, over
+            // The condition is matched as literal text, case-insensitively, over
             // CreateTime, RuleType, StartTime and EndTime; any one field matching selects the
             // rule.
+            condition = Regex.Escape(condition);
             var ruleList = _repository.Find(Query.Or(Query<RuleEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
                                       Query<RuleEntity>.Matches(x => x.RuleType, new BsonRegularExpression(condition, "i")), 
                                       Query<RuleEntity>.Matches(x => x.StartTime, new BsonRegularExpression(condition, "i")), 

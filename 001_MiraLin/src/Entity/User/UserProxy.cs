@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Database;
 using MiraLin.Data;
 using MongoDB.Bson;
@@ -172,8 +173,8 @@ namespace MiraLin.Entity.User
 
             if (condition != null)
             {
-                // Each term is a case-insensitive regex, so special characters in condition act as
-                // regex syntax.
+                // Each term matches the condition as literal text, case-insensitively.
+                condition = Regex.Escape(condition);
                 users = _repository.Find(Query.Or(
                     Query<UserEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
                     Query<UserEntity>.Matches(x => x.LocationIds, new BsonRegularExpression(condition, "i")),
@@ -219,12 +220,15 @@ namespace MiraLin.Entity.User
                     sortDocKeys = SortBy.Ascending(order);
             }
 
-            // A null condition is not handled here, unlike in CountUsers.
+            // A null condition lists all users, as in CountUsers; other text matches literally.
+            condition = condition == null ? null : Regex.Escape(condition);
             var users =
-                _repository.Find(Query.Or(Query<UserEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
+                (condition != null
+                     ? _repository.Find(Query.Or(Query<UserEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i")),
                                           Query<UserEntity>.Matches(x => x.LocationIds, new BsonRegularExpression(condition, "i")),
                                           Query<UserEntity>.Matches(x => x.UserName, new BsonRegularExpression(condition, "i")),
                                           Query<UserEntity>.Matches(x => x.Phone, new BsonRegularExpression(condition, "i"))))
+                     : _repository.Collection.FindAll())
                            .SetSortOrder(sortDocKeys)
                            .SetLimit(100)
                            .SetSkip(index);

@@ -95,11 +95,12 @@ namespace Database.Entity.Remind
             }
 
             //近期提醒：有效期、提醒主题、创建时间
+            string pattern = Regex.Escape(condition);
             var query = Query.Or(
                 Query.And(Query.LTE("StartValidTime", condition), Query.GTE("EndValidTime", condition)),
                 Query.Or(
-                    Query<RemindEntity>.Matches(x => x.Topic, new BsonRegularExpression(condition, "i")),
-                    Query<RemindEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(condition, "i"))
+                    Query<RemindEntity>.Matches(x => x.Topic, new BsonRegularExpression(pattern, "i")),
+                    Query<RemindEntity>.Matches(x => x.CreateTime, new BsonRegularExpression(pattern, "i"))
                 )
             );
 
