@@ -19,6 +19,9 @@ namespace MiraLin.Logger
         //  进程线程
         private Thread _procThd = null;
 
+        //  同步对象
+        private static readonly object _syncRoot = new object();
+
         /// <summary>
         ///   Initializes a new instance of the <see cref="LogServer" /> class.
         /// </summary>
@@ -34,10 +37,12 @@ namespace MiraLin.Logger
         /// <returns> The instance. </returns>
         public static LogServer GetInstance()
         {
-            // Lazy creation without a lock; two first callers on different threads can each build
-            // an instance.
-            if (_logServer == null) _logServer = new LogServer();
-            return _logServer;
+            // Lazy creation under a lock so only one instance is ever built.
+            lock (_syncRoot)
+            {
+                if (_logServer == null) _logServer = new LogServer();
+                return _logServer;
+            }
         }
 
         /// <summary>
@@ -45,24 +50,27 @@ namespace MiraLin.Logger
         /// </summary>
         public void Start()
         {
-            // Only the Running flag guards against starting twice.
-            if (Running) return;
-            // Discards the thread made in the constructor so a fresh one is always created below,
-            // since a started thread cannot be started again.
-            Stop();
+            lock (_syncRoot)
+            {
+                // The lock and the Running flag guard against starting twice.
+                if (Running) return;
+                // Discards the thread made in the constructor so a fresh one is always created below,
+                // since a started thread cannot be started again.
+                Stop();
 
-            try
-            {
-                if (_procThd == null)
-                    _procThd = new Thread(HandleLog);
-                _procThd.Start();
-                // Set after Start; HandleLog loops only while this is true, so the new thread may
-                // see false at first and exit immediately.
-                Running = true;
-            }
-            catch
-            {
-                // 不做处理
+                try
+                {
+                    if (_procThd == null)
+                        _procThd = new Thread(HandleLog);
+                    // Set before Start; HandleLog loops only while this is true.
+                    Running = true;
+                    _procThd.Start();
+                }
+                catch
+                {
+                    // Reset so a later call can start again.
+                    Running = false;
+                }
             }
         }
 

@@ -143,11 +143,11 @@ namespace OverdueTracker.Logger
             {
                 if (_procThd == null)
                     _procThd = new Thread(new ThreadStart(HandleLog));
-                _procThd.Start();
                 Running = true;
+                _procThd.Start();
             }
             catch
-            { }
+            { Running = false; }
         }
 
         public void Stop()

@@ -98,7 +98,7 @@ namespace BelsaRix.Modules.Log
             {
                 int gCount = _gCount;
                 Thread.Sleep(1);
-                if (_gCount == gCount)
+                if (_gCount == gCount && (_procThd == null || !_procThd.IsAlive))
                 { //如果到了这一步，重启进程
                     _gWaitCount++; //计数增长，当到一定程度再重置
 
