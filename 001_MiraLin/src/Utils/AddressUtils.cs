@@ -28,10 +28,14 @@ namespace MiraLin.Utils
                 {
                    string currLocationIds = string.Join(",", card.LocationIds.ToArray());
                    if (tempLocationIds == currLocationIds)
-                       card.SetAddress(tempAddress);
+                   {
+                       if (tempAddress != null)
+                           card.SetAddress(tempAddress);
+                   }
                    else
                    {
                        tempLocationIds = currLocationIds;
+                       tempAddress = null;
 
                        List<LocationEntity> tempLocations = new List<LocationEntity>();
                        foreach (string locId in card.LocationIds)
@@ -98,10 +102,14 @@ namespace MiraLin.Utils
                     {
                         string currLocationIds = string.Join(",", card.LocationIds.ToArray());
                         if (tempLocationIds == currLocationIds)
-                            card.SetAddress(tempAddress);
+                        {
+                            if (tempAddress != null)
+                                card.SetAddress(tempAddress);
+                        }
                         else
                         {
                             tempLocationIds = currLocationIds;
+                            tempAddress = null;
 
                             List<LocationEntity> tempLocations = new List<LocationEntity>();
                             foreach (LocationEntity loc in locationList)
