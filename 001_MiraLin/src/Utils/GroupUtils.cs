@@ -135,7 +135,7 @@ namespace MiraLin.Utils
             {
                 // Matches the value at the start of the field or right after an '=', so it finds
                 // an entry inside a key=value list.
-                return Query.Matches(condItem.ColumnName, "(^|=)" + condItem.RangeStart);
+                return Query.Matches(condItem.ColumnName, "(^|=)" + Regex.Escape(condItem.RangeStart ?? string.Empty));
             }
 
             object value = condItem.RangeStart;
