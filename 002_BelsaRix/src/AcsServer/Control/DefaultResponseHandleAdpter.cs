@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 using BelsaRix.AcsServer.Model;
 using BelsaRix.AcsServer.Struct;
@@ -561,7 +562,8 @@ namespace BelsaRix.AcsServer.Control
                 {
                     device.Version = System.Convert.ToString(pvStru.Value);
                 }
-                else if (pvStru.Name == "InternetGatewayDevice.WANDevice.{i}WANConnectionDevice.{j}.WAN{***}Connection.{k}.ExternalIPAddress")
+                else if (pvStru.Name != null && Regex.IsMatch(pvStru.Name,
+                    @"^InternetGatewayDevice\.WANDevice\.\d+\.WANConnectionDevice\.\d+\.WAN(IP|PPP)Connection\.\d+\.ExternalIPAddress$"))
                 {
                     device.Ip = System.Convert.ToString(pvStru.Value);
                 }
