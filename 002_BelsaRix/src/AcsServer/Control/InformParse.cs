@@ -58,8 +58,10 @@ namespace BelsaRix.AcsServer.Control
                         this.IIfmHandle.PeriodicEvent(inform);
                         break;
                     case "3 SCHEDULED":
-                    default:
                         this.IIfmHandle.ScheduleEvent(inform);
+                        break;
+                    default:
+                        this.IIfmHandle.SelfDefineEvent(inform);
                         break;
                 }
             }
