@@ -159,10 +159,11 @@ namespace BelsaRix.AcsServer.Model
                         // "1" or "0".
                         HoldReqs = Boolean.Parse(elem);
                     }
-                    if (node.Name.StartsWith("cwmp:" + NoMoreReqs.ToString()))
+                    if (node.Name.StartsWith("cwmp:" + NoMoreRequests))
                     {
                         String elem = node.InnerText;
-                        NoMoreReqs = Boolean.Parse(elem);
+                        // Devices send xsd:boolean "1" or "0", which Boolean.Parse rejects.
+                        NoMoreReqs = XmlConvert.ToBoolean(elem);
                     }
                 }
             }
@@ -393,7 +394,7 @@ namespace BelsaRix.AcsServer.Model
         protected XmlElement GetRequestChildElement2(XmlElement req, String name)
         {
             XmlElement result = null;
-            XmlNodeList nodeList = req.GetElementsByTagName("cwmp:" + name, _urnCwmpVersion);
+            XmlNodeList nodeList = req.GetElementsByTagName(name, _urnCwmpVersion);
             foreach (var row in nodeList)
             {
                 XmlNode node = (XmlNode)row;
@@ -448,7 +449,7 @@ namespace BelsaRix.AcsServer.Model
         /// <returns>返回查询到的信息</returns>
         protected String GetHeaderElement(XmlElement soapHeader, String name)
         {
-            return soapHeader.GetElementsByTagName("cwmp:" + name, _urnCwmpVersion).Item(0).Value;
+            return soapHeader.GetElementsByTagName(name, _urnCwmpVersion).Item(0).InnerText;
         }
 
         /// <summary>
@@ -539,23 +540,8 @@ namespace BelsaRix.AcsServer.Model
                 }
                 else
                 {
-                    XmlNodeList list = fault.ChildNodes;
-                    foreach (var row in list)
-                    {
-                        XmlNode node = (XmlNode)row;
-                        if (node is XmlElement)
-                        {
-                            string nodeName = node.Name;
-                            if (!nodeName.Equals(FaultCode)
-                                && !nodeName.Equals(FaultString)
-                                && nodeName.Contains(FAULT))
-                            {
-                                // Strips the last 5 characters, the length of "Fault".
-                                return nodeName.Substring(0, nodeName.Length - 5);
-                            }
-                        }
-                    }
-                    name = AbstractMethod.FAULT;
+                    // A SOAP fault without a cwmp:Fault detail entry is no CWMP message.
+                    return null;
                 }
             }
             return name;
