@@ -2,12 +2,12 @@ using System.Xml;
 namespace BelsaRix.AcsServer.Model
 {
     /// <summary>
-    /// DeleteObject RPC. It carries the object path and a CommandKey.
+    /// DeleteObject RPC. It carries the object path and a ParameterKey (held in CommandKey).
     /// </summary>
     public class DeleteObject:AbstractMethod
     {
         private const string OBJECT_NAME = "ObjectName";
-        private const string COMMAND_KEY = "CommandKey";
+        private const string COMMAND_KEY = "ParameterKey";
 
         public string CommandKey { set; get; }
         public string ObjectName { set; get; }
