@@ -26,8 +26,8 @@ namespace BelsaRix.AcsServer.Model
         {
             MethodName = "DownloadResponse";
             Status = 0;
-            StartTime = DateTime.Now.ToShortTimeString();
-            CompleteTime = DateTime.Now.ToShortTimeString();
+            StartTime = XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local);
+            CompleteTime = XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local);
         }
 
         protected override void AddField2Body(XmlElement body, SoapMessageModel soapMessageModel)

@@ -24,10 +24,10 @@ namespace BelsaRix.AcsServer.Model
         {
             MethodName = "UploadResponse";
             Status = 0;
-            // Defaults to the current local time in short form, so a reply built without setting
+            // Defaults to the current local time as an xsd:dateTime value, so a reply built without setting
             // times reports both as now.
-            StartTime = DateTime.Now.ToShortTimeString();
-            CompleteTime = DateTime.Now.ToShortTimeString();
+            StartTime = XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local);
+            CompleteTime = XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local);
         }
 
         protected override void AddField2Body(XmlElement body, SoapMessageModel soapMessageModel)

@@ -27,10 +27,10 @@ namespace BelsaRix.AcsServer.Model
         {
             MethodName = "TransferComplete";
             CommandKey = "";
-            // Default times are the local short time at construction, used when nothing else sets
-            // them.
-            StartTime = DateTime.Now.ToShortTimeString();
-            CompleteTime = DateTime.Now.ToShortTimeString();
+            // Default times are the local time at construction as xsd:dateTime values, used when
+            // nothing else sets them.
+            StartTime = XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local);
+            CompleteTime = XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local);
             M_FaultStruct = new FaultStruct();
         }
 
