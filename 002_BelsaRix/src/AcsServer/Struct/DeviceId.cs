@@ -60,9 +60,8 @@ namespace BelsaRix.AcsServer.Struct
             this.ProductClass = productClass;
             this.SerialNubmer = serialNubmer;
 
-            // This form joins the three parts with no separator, unlike GetCpeId used when
-            // parsing, so the two CpeId values differ for the same device.
-            this.CpeId = oui + productClass + serialNubmer;
+            // This uses GetCpeId, as when parsing, so the two CpeId values match for the same device.
+            this.CpeId = GetCpeId(oui, productClass, serialNubmer);
         }
 
         public override void AddThisToBody(XmlElement body, SoapMessageModel soapMessageModel)
