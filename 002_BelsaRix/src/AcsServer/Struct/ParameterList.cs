@@ -61,7 +61,7 @@ namespace BelsaRix.AcsServer.Struct
             "InternetGatewayDevice.DeviceInfo.HardwareVersion";
 
         public const string SoftwareVesion =
-            "InternetGatewayDevice.DeviceInfo.SoftwareVesion";
+            "InternetGatewayDevice.DeviceInfo.SoftwareVersion";
 
         public const string ProvisioningCode =
             "InternetGatewayDevice.DeviceInfo.ProvisioningCode";
@@ -101,9 +101,10 @@ namespace BelsaRix.AcsServer.Struct
                     XmlElement name = soapMessageModel.CreateElement(NameNode);
                     name.InnerText = pvs.Name;
                     XmlElement value = soapMessageModel.CreateElement(ValueNode);
-                    // Value is written through Convert.ToString, so a boolean goes out as "True"
-                    // or "False" and null becomes an empty string.
+                    // Value is written through Convert.ToString, a boolean is lower-cased to "true"
+                    // or "false" and null becomes an empty string.
                     value.InnerText = Convert.ToString(pvs.Value);
+                    if (pvs.Value is bool) value.InnerText = value.InnerText.ToLowerInvariant();
                     // The xsi:type is built from ValueType, for example "xsd:int". It relies on
                     // the xsd and xsi prefixes declared on the envelope root.
                     value.SetAttribute(AbstractMethod.XSI + ":" + "type", AbstractMethod.XSD + ":" + pvs.ValueType);
@@ -137,7 +138,7 @@ namespace BelsaRix.AcsServer.Struct
                     XmlElement value = GetRequestChildElement(soapMessageModel,
                         parameterValueStruct, ValueNode);
                     ParameterValueStruct paramStruct = null;
-                    string type = value.Attributes["xsi:type"].Value;
+                    string type = value.GetAttribute("xsi:type");
                     try
                     {
                         // An empty type keeps the raw text as an object value.
