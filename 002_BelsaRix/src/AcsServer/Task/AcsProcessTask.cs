@@ -200,8 +200,7 @@ namespace BelsaRix.AcsServer.Task
 
             // Play
             IsPlaying = true;
-            // If nothing is queued and TaskActionList is empty, Next returns with IsPlaying still
-            // true and the task never finishes.
+            // If nothing is queued, Next finishes the task at once.
             Next();
         }
 
@@ -263,13 +262,15 @@ namespace BelsaRix.AcsServer.Task
                     }
 
                     if (this.CurrentTask == null)
+                    {
+                        this.TaskFinish();
                         return;
+                    }
                 }
 
-                // An empty sub-task is dropped here, but only one step ahead is tried; if the next
-                // sub-task is empty too, the task finishes even if more remain.
+                // Empty sub-tasks are dropped here until one yields a method or none remain.
                 AbstractMethod method = this.CurrentTask.NextMethod();
-                if (method == null)
+                while (method == null && this.CurrentTask != null)
                 {
                     SubTaskFinish();
                     this.CurrentTask = null;
