@@ -708,8 +708,9 @@ namespace BelsaRix.Controllers
                         AcsProcessTaskManager manager = AcsProcessTaskManager.GetInstance();
                         try
                         {
-                            AcsProcessTask task = manager.GetProcessTaskByKey(
-                                                        lastInform.M_DeviceId.Mac);
+                            // Task keys are the MAC plus a request number, so the device's task is found by its MAC.
+                            AcsProcessTask task = manager.processTaskMap.Values.FirstOrDefault(
+                                                        t => t.Key.Contains(lastInform.M_DeviceId.Mac));
                             if (task == null || (task != null && !task.IsPlaying))
                             {
                                 if (task == null)

@@ -41,7 +41,7 @@ namespace BelsaRix.AcsServer.Task
             if (task == null)
                 return false;
 
-            // Matching is by substring, so any registered key containing this Key blocks the add.
+            // Matching is exact, so a registered task with this Key blocks the add.
             if (GetProcessTaskByKey(task.Key) != null)
                 return false;
 
@@ -81,9 +81,8 @@ namespace BelsaRix.AcsServer.Task
             {
                 foreach (var item in processTaskMap)
                 {
-                    // Substring match: the first key containing the given one wins, and an empty
-                    // key matches any entry.
-                    if (item.Key.Contains(key))
+                    // Exact match: only the entry with the given key is returned.
+                    if (item.Key == key)
                     {
                         return item.Value;
                     }
