@@ -85,9 +85,9 @@ namespace BelsaRix.AcsServer.Task.Card
             entity.CardType = CardType;
             entity.Mac = Mac;
             // _cardInfoList is only built by GetCardSet; a resumed pending task that times out
-            // reaches this line with it still null.
-            entity.CardIdList = this._cardInfoList.Keys.ToList();
-            entity.CardNumList = this._cardInfoList.Values.ToList();
+            // reaches this line with it still null and keeps the card numbers left in CardSet.
+            entity.CardIdList = this._cardInfoList != null ? this._cardInfoList.Keys.ToList() : new List<string>();
+            entity.CardNumList = this._cardInfoList != null ? this._cardInfoList.Values.ToList() : this.CardSet.Keys.ToList();
             entity.CreateTime = BelsaRix.Utils.TimeUtil.CurrentTime;
             MCardPendingTaskProxy.AddCardPendingTasks(new List<CardPendingTaskEntity> { entity });
             this.TaskResult = "Pending";
