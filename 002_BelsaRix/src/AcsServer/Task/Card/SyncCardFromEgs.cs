@@ -231,9 +231,11 @@ namespace BelsaRix.AcsServer.Task.Card
                     }
                 case "CardState":
                     {
-                        // int.Parse throws on an empty or non-numeric value, and so does each
+                        // An empty or non-numeric value leaves the field unset, and so does each
                         // numeric field below.
-                        card.CardStatus = int.Parse((string)paramValStruct.Value);
+                        int cardState;
+                        if (int.TryParse((string)paramValStruct.Value, out cardState))
+                            card.CardStatus = cardState;
                         break;
                     }
                 case "Department":
@@ -248,7 +250,9 @@ namespace BelsaRix.AcsServer.Task.Card
                     }
                 case "Type":
                     {
-                        card.Type = int.Parse((string)paramValStruct.Value);
+                        int cardType;
+                        if (int.TryParse((string)paramValStruct.Value, out cardType))
+                            card.Type = cardType;
                         break;
                     }
                 case "Location":
@@ -273,12 +277,16 @@ namespace BelsaRix.AcsServer.Task.Card
                     }
                 case "DoubleAuth":
                     {
-                        card.DoubleAuth = int.Parse((string)paramValStruct.Value);
+                        int doubleAuth;
+                        if (int.TryParse((string)paramValStruct.Value, out doubleAuth))
+                            card.DoubleAuth = doubleAuth;
                         break;
                     }
                 case "Profile":
                     {
-                        card.Profile = int.Parse((string)paramValStruct.Value);
+                        int profile;
+                        if (int.TryParse((string)paramValStruct.Value, out profile))
+                            card.Profile = profile;
                         break;
                     }
                 case "IssueTime":
