@@ -220,8 +220,15 @@ namespace BelsaRix.AcsServer.Task.Card
                                 }
                             }
 
-                            // This still runs when no match is found, and then the paths are built
-                            // from a null prefix.
+                            // When no match is found, the task finishes in error and no
+                            // SetParameterValues is sent.
+                            if (paramPath == null)
+                            {
+                                this.FaultCode = 1;
+                                this.FaultString = "CS_FAIL_GET_CARD";
+                                timeSecond = 0;
+                                break;
+                            }
                             GetUpdateParameterValues(paramPath);
 
                             done = true;
