@@ -97,7 +97,11 @@ namespace BelsaRix.AcsServer.Task
         {
             if (TaskStatusExist(key))
             {
-                TaskStatus status = _taskStatusList[key];
+                TaskStatus status;
+                lock (_taskStatusList)
+                {
+                    status = _taskStatusList[key];
+                }
                 status.StatusCode = statusCode;
                 status.FaultCode = faultCode;
                 // The fault text is rebuilt through the translator on every update, including a 0
@@ -166,8 +170,11 @@ namespace BelsaRix.AcsServer.Task
         /// </summary>
         public bool TaskStatusExist(string key)
         {
-            // Reads without the lock, so it can race with adds and removes on other threads.
-            return _taskStatusList.ContainsKey(key);
+            // Reads under the same lock used by adds and removes on other threads.
+            lock (_taskStatusList)
+            {
+                return _taskStatusList.ContainsKey(key);
+            }
         }
         /// <summary>
         /// 得到当前key对应的TaskStatus对象
@@ -178,7 +185,10 @@ namespace BelsaRix.AcsServer.Task
             Clear();
             if (TaskStatusExist(key))
             {
-                return _taskStatusList[key];
+                lock (_taskStatusList)
+                {
+                    return _taskStatusList[key];
+                }
             }
             else return null;
         }
