@@ -50,6 +50,7 @@ namespace BelsaRix.Controllers
             ProcessRequest();
         }
 
+        [HttpAuthorize]
         public void Test() 
         {
             string query = Request.Url.Query;
