@@ -436,6 +436,12 @@ namespace BelsaRix.Controllers
                 string id = formCol["id"];
                 GenCardProxy proxy = new GenCardProxy(accountId);
                 GenCardEntity oldCard = proxy.GetCardById(id);
+                if (oldCard == null)
+                {
+                    result.StatusCode = 500;
+                    Response.Write(result.String2Json());
+                    return;
+                }
                 //Operate
                 card.Id = new ObjectId(id);
                 card.OwnerId = accountId;
@@ -849,7 +855,7 @@ namespace BelsaRix.Controllers
                     return RedirectToAction("Setting", "Home");
                 }
                 FileModel model = new FileModel(null, "CardTemp");
-                string path = model.CurrentDir + "/" + fileName;
+                string path = model.CurrentDir + "/" + Guid.NewGuid().ToString("N") + Path.GetExtension(fileName);
                 file.SaveAs(path);
 
                 CardRelHandler handler = new CardRelHandler(accountId);
@@ -890,7 +896,7 @@ namespace BelsaRix.Controllers
                 string accountId = (string)Session["UserId"];
                 string fileName = Path.GetFileName(file.FileName);
                 FileModel model = new FileModel(null, "CardTemp");
-                string path = model.CurrentDir + "/" + fileName;
+                string path = model.CurrentDir + "/" + Guid.NewGuid().ToString("N") + Path.GetExtension(fileName);
                 string ext = Path.GetExtension(fileName);
                 if (ext != ".xls")return RedirectToAction("GenCard", "Card");
                 file.SaveAs(path);
@@ -925,7 +931,7 @@ namespace BelsaRix.Controllers
                 string accountId = (string)Session["UserId"];
                 string fileName = Path.GetFileName(file.FileName);
                 FileModel model = new FileModel(null, "CardTemp");
-                string path = model.CurrentDir + "/" + fileName;
+                string path = model.CurrentDir + "/" + Guid.NewGuid().ToString("N") + Path.GetExtension(fileName);
                 string ext = Path.GetExtension(fileName);
                 if (ext != ".xls")return RedirectToAction("AdminCard", "Card");
                 file.SaveAs(path);

@@ -264,7 +264,7 @@ namespace BelsaRix.Controllers
                     return RedirectToAction("ProvisionTemp", "Provision");
                 }
                 FileModel provisionTempFile = new FileModel(null, "PrivProvTemp");
-                string provisionTempPath = provisionTempFile.CurrentDir + "/" + fileName;
+                string provisionTempPath = provisionTempFile.CurrentDir + "/" + Guid.NewGuid().ToString("N") + extension;
                 if (System.IO.File.Exists(provisionTempPath))
                     System.IO.File.Delete(provisionTempPath);
                 file.SaveAs(provisionTempPath);
