@@ -450,8 +450,10 @@ namespace BelsaRix.Controllers
             string field = formCol["name"];
             string value = formCol["value"];
             string target = null;
-            this._deviceProxy.UpdateDevice(id, field, value);
             DeviceEntity dev = this._deviceProxy.GetDeviceById(id);
+            if (dev == null || dev.OwnerId != (string)Session["UserId"] || string.Equals(field, nameof(DeviceEntity.OwnerId), StringComparison.OrdinalIgnoreCase))
+                return;
+            this._deviceProxy.UpdateDevice(id, field, value);
             if (dev != null && dev.Mac.Length > 0)
                 target = dev.Mac;
             else
@@ -741,6 +743,10 @@ namespace BelsaRix.Controllers
 
                 if (supported)
                     supported = size > 0 && size < max;
+
+                string[] scriptExts = { ".aspx", ".asp", ".ashx", ".asmx", ".asax", ".ascx", ".axd", ".cshtml", ".vbhtml", ".svc", ".config", ".cs", ".vb", ".dll", ".exe", ".php", ".jsp", ".shtml" };
+                if (supported)
+                    supported = !scriptExts.Contains(Path.GetExtension(fileName.TrimEnd('.', ' ')).ToLowerInvariant());
 
                 if (supported)
                 {
