@@ -24,9 +24,8 @@ namespace BelsaRix.Controllers
 
             if (result)
             {
-                // The record without an alias is deleted; if x has an alias, y is deleted even
-                // when y also has one.
-                string toDelIds = string.IsNullOrWhiteSpace(x.Alias) ? x.IdString : y.IdString;
+                // y is the record that will be dropped from the result, so y is the one deleted.
+                string toDelIds = y.IdString;
                 // This runs each time a match is found, so three records with one Mac can cause
                 // two deletions.
                 _deviceProxy.DeleteDevices(new List<string> { toDelIds });
