@@ -79,7 +79,7 @@ namespace BelsaRix.Controllers
             }
             else
             {
-                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE") + url);
+                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE") + HttpUtility.HtmlEncode(url));
                 return null;
             }
         }

@@ -86,7 +86,7 @@ namespace BelsaRix.Controllers
             // the archive folder.
             if (!IsPlainFileName(fileName))
             {
-                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE", "") + fileName);
+                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE", "") + HttpUtility.HtmlEncode(fileName));
                 return null;
             }
             OverdueLogModel logModel = new OverdueLogModel(Session["User"] as string, Session["UserId"] as string, OverdueLogType.EGS_LOG);
@@ -101,7 +101,7 @@ namespace BelsaRix.Controllers
             else
             {
                 // The message shows the full resolved path, not the name the client sent.
-                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE", "") + fileName);
+                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE", "") + HttpUtility.HtmlEncode(fileName));
                 return null;
             }
         }
