@@ -21,6 +21,7 @@ namespace BelsaRix.Controllers
         public const string TIMEOUT = "Timeout";
 
         private static FollowStatus _followStatus = null;
+        private static readonly object _instanceLock = new object();
 
         private FollowStatus()
         {
@@ -31,9 +32,12 @@ namespace BelsaRix.Controllers
 
         public static FollowStatus GetInstance()
         {
-            if (_followStatus == null)
+            lock (_instanceLock)
             {
-                _followStatus = new FollowStatus();
+                if (_followStatus == null)
+                {
+                    _followStatus = new FollowStatus();
+                }
             }
             return _followStatus;
         }
@@ -76,14 +80,18 @@ namespace BelsaRix.Controllers
 
         public bool StatusExist(string key)
         {
-            return pvStatus.ContainsKey(key);
+            lock (pvStatus)
+            {
+                return pvStatus.ContainsKey(key);
+            }
         }
 
         public string GetType(string key)
         {
-            if(StatusExist(key))
+            Status status = GetStatus(key);
+            if(status != null)
             {
-                return pvStatus[key].Type;
+                return status.Type;
             }
             return null;
         }
@@ -95,9 +103,9 @@ namespace BelsaRix.Controllers
 
         public void UpdateStatus(string key, string statusCode, int faultCode, string faultString, AbstractMethod result)
         {
-            if(StatusExist(key))
+            Status status = GetStatus(key);
+            if(status != null)
             {
-                Status status = pvStatus[key];
                 status.StatusCode = statusCode;
                 status.SetResult(result);
                 status.FaultCode = faultCode;
@@ -143,11 +151,11 @@ namespace BelsaRix.Controllers
 
         public Status GetStatus(string key)
         {
-            if(StatusExist(key))
+            lock (pvStatus)
             {
-                return pvStatus[key];
+                Status status;
+                return pvStatus.TryGetValue(key, out status) ? status : null;
             }
-            return null;
         }
 
         public void RemoveStatus(string key)
