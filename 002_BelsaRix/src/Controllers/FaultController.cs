@@ -77,7 +77,7 @@ namespace BelsaRix.Controllers
             {
                 CardPendingTaskProxy cardPendingTaskProxy = new CardPendingTaskProxy();
                 CardPendingTaskEntity cardPendingTaskEntity = cardPendingTaskProxy.GetCardPendingTaskById(id.Trim());
-                if (cardPendingTaskEntity != null)
+                if (cardPendingTaskEntity != null && cardPendingTaskEntity.OwnerId == (String)Session["UserId"])
                 {
                     if (cardPendingTaskEntity.CardIdList != null)
                     {
@@ -120,7 +120,7 @@ namespace BelsaRix.Controllers
             if (idArray != null && idArray.Length > 0)
             {
                 CardPendingTaskProxy cardPendingTaskProxy = new CardPendingTaskProxy();
-                cardPendingTaskProxy.DeleteCardPendingTasks(idArray.ToList());
+                cardPendingTaskProxy.DeleteCardPendingTasks(idArray.Where(i => { CardPendingTaskEntity t = cardPendingTaskProxy.GetCardPendingTaskById(i); return t != null && t.OwnerId == (String)Session["UserId"]; }).ToList());
                 //log
                 OperateRecorder.AddLog((String)Session["UserId"], (String)Session["User"], "FT_MSG_DEL", idArray.Length + "");
                 response.StatusCode = 200;

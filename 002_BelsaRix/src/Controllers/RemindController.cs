@@ -165,9 +165,16 @@ namespace BelsaRix.Controllers
             // 是否传递过来需要删除的信息通知Id
             if (ids != null && ids.Length != 0)
             {
-                _remindProxy.RemoveReminds(ids.ToList<string>());
+                string curUserId = Session["UserId"] as string;
 
-                OperateRecorder.AddLog(Session["UserId"] as string, Session["User"] as string, "NN_MSG_NOTIFY_DEL", ids.Length.ToString());
+                List<string> ownIds = ids.Where(i => { RemindEntity r = _remindProxy.GetRemindById(i); return r != null && r.OwnerId == curUserId; }).ToList();
+
+                if (ownIds.Count > 0)
+                {
+                    _remindProxy.RemoveReminds(ownIds);
+                }
+
+                OperateRecorder.AddLog(Session["UserId"] as string, Session["User"] as string, "NN_MSG_NOTIFY_DEL", ownIds.Count.ToString());
 
                 // 设置状态码
                 ajaxRespon.StatusCode = 200;
@@ -211,7 +218,7 @@ namespace BelsaRix.Controllers
                 // 查找对应的原始信息通知
                 RemindEntity originalRemind = _remindProxy.GetRemindById(id);
 
-                if (originalRemind != null)
+                if (originalRemind != null && originalRemind.OwnerId == (Session["UserId"] as string))
                 {
                     remind.OwnerId = originalRemind.OwnerId;
 

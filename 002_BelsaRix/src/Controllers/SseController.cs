@@ -65,7 +65,7 @@ namespace BelsaRix.Controllers
                 foreach (string id in idArr)
                 {
                     TR069StatusEntity statusEntity = _tr069StatusProxy.GetStatus(id);
-                    if (statusEntity != null)
+                    if (statusEntity != null && statusEntity.OwnerId == (string)Session["UserId"])
                         statusList.Add(statusEntity);
                 }
             }
@@ -92,7 +92,7 @@ namespace BelsaRix.Controllers
                 foreach (string id in idArr)
                 {
                     TaskStatusEntity statusEntity = _taskStatusProxy.GetStatus(id);
-                    if (statusEntity != null)
+                    if (statusEntity != null && statusEntity.OwnerId == (string)Session["UserId"])
                         statusList.Add(statusEntity);
                 }
             }
@@ -114,8 +114,11 @@ namespace BelsaRix.Controllers
             string id = formCol["id"];
             if(id != null && id.Trim().Length > 0)
             {
-                RemovePendingTR069(id);
-                _tr069StatusProxy.DeleteStatuses(new List<string>() { id });
+                if (_tr069StatusProxy.GetStatus(id)?.OwnerId == (string)Session["UserId"])
+                {
+                    RemovePendingTR069(id);
+                    _tr069StatusProxy.DeleteStatuses(new List<string>() { id });
+                }
                 response.StatusCode = 200;
                 response.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             }
@@ -135,8 +138,11 @@ namespace BelsaRix.Controllers
             string id = formCol["id"];
             if (id != null && id.Trim().Length > 0)
             {
-                RemovePendingTask(id);
-                _taskStatusProxy.DeleteStatuses(new List<string>() { id });
+                if (_taskStatusProxy.GetStatus(id)?.OwnerId == (string)Session["UserId"])
+                {
+                    RemovePendingTask(id);
+                    _taskStatusProxy.DeleteStatuses(new List<string>() { id });
+                }
                 response.StatusCode = 200;
                 response.Message = LangHelper.GetLangByKey(null, "DV_MSG_DONE_OP");
             }
