@@ -87,6 +87,8 @@ namespace BelsaRix.Controllers
                 //开启线程作迁移自动化执行
                 Task.Run(() =>
                 {
+                  try
+                  {
                     string url = formCol["url"];
                     string username = formCol["username"];
                     string password = formCol["password"];
@@ -111,6 +113,7 @@ namespace BelsaRix.Controllers
 
                         _transferStatusMgr.UpdateStatus(status, "Transfer_Data_Uploading");
                         List<string> splitFiles = _transferHelper.SplitFile(servLogsFile);
+                        bool uploaded = true;
 
                         foreach (var splitFile in splitFiles)
                         {
@@ -120,6 +123,7 @@ namespace BelsaRix.Controllers
                             {
                                 //将迁移进度的状态对象移除
                                 _transferStatusMgr.RemoveStatusByKey(status.Key);
+                                uploaded = false;
 
                                 break;
                             }
@@ -129,6 +133,14 @@ namespace BelsaRix.Controllers
                         foreach (var splitFile in splitFiles)
                         {
                             System.IO.File.Delete(splitFile);
+                        }
+
+                        if (!uploaded)
+                        {
+                            System.IO.File.Delete(servLogsFile);
+                            _transferHelper.SystemRecover();
+                            TransferServerAttribute.IsTransfering = false;
+                            return;
                         }
 
 
@@ -151,6 +163,16 @@ namespace BelsaRix.Controllers
 
                         _transferStatusMgr.UpdateStatus(status, "Transfer_Done");
                     }
+                  }
+                  catch (Exception)
+                  {
+                    _transferStatusMgr.RemoveStatusByKey(status.Key);
+                    if (TransferServerAttribute.IsTransfering)
+                    {
+                        _transferHelper.SystemRecover();
+                        TransferServerAttribute.IsTransfering = false;
+                    }
+                  }
                 });
             }
             else
@@ -193,6 +215,8 @@ namespace BelsaRix.Controllers
                 //开启线程作离线迁移自动化执行
                 Task.Run(() =>
                 {
+                  try
+                  {
                     _transferStatusMgr.UpdateStatus(status, "Transfer_Service_Close");
                     //设置迁移服务的二开过滤器为生效状态
                     TransferServerAttribute.IsTransfering = true;
@@ -222,6 +246,16 @@ namespace BelsaRix.Controllers
                     TransferServerAttribute.IsTransfering = false;
 
                     _transferStatusMgr.UpdateStatus(status, "Transfer_Data_Downloading");
+                  }
+                  catch (Exception)
+                  {
+                    _transferStatusMgr.RemoveStatusByKey(status.Key);
+                    if (TransferServerAttribute.IsTransfering)
+                    {
+                        _transferHelper.SystemRecover();
+                        TransferServerAttribute.IsTransfering = false;
+                    }
+                  }
                 });
             }
             else
@@ -232,7 +266,7 @@ namespace BelsaRix.Controllers
         }
 
         /// <summary>
-        /// 获取服务器的压缩数据：只有认证登录的用户可获取
+        /// 获取服务器的压缩数据：只有超级管理员可获取
         /// </summary>
         [Login]
         [HttpGet]
@@ -242,7 +276,8 @@ namespace BelsaRix.Controllers
 
             string zipFile = _rootPath + "/" + zipFileName;
 
-            if (IsInsideFolder(_rootPath, zipFile) && System.IO.File.Exists(zipFile))
+            if ((AccountPriority)Session["Priority"] == AccountPriority.SUPERADMIN
+                && IsInsideFolder(_rootPath, zipFile) && System.IO.File.Exists(zipFile))
             {
                 string extension = Path.GetExtension(zipFile);
                 string mime = FileUtil.GetMimeType(extension);
