@@ -196,7 +196,7 @@ namespace BelsaRix.Controllers
             }
             else 
             {
-                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE", "") + fileName);
+                Response.Write(LangHelper.GetLangByKey(null, "ST_MSG_NOT_FOUND_FILE", "") + HttpUtility.HtmlEncode(fileName));
                 return null;
             }
         }
