@@ -14,6 +14,7 @@ namespace BelsaRix.Controllers
     public class TransactionCollection
     {
         private static TransactionCollection _tranColl = null;
+        private static readonly object _lock = new object();
         private List<Transaction> _transactionList = null;
 
         private TransactionCollection()
@@ -23,30 +24,39 @@ namespace BelsaRix.Controllers
 
         public static TransactionCollection GetInstance()
         {
-            if (_tranColl == null) _tranColl = new TransactionCollection();
+            lock (_lock)
+            {
+                if (_tranColl == null) _tranColl = new TransactionCollection();
+            }
             return _tranColl;
         }
 
         public void AddTransaction(Transaction tran)
         {
             if (tran == null) return;
-            if (_transactionList == null)
-                _transactionList = new List<Transaction>();
-            tran.TId = Utils.TimeUtil.CurrentTimeStamp.ToString() + _transactionList.Count;
-            _transactionList.Add(tran);
+            lock (_lock)
+            {
+                if (_transactionList == null)
+                    _transactionList = new List<Transaction>();
+                tran.TId = Utils.TimeUtil.CurrentTimeStamp.ToString() + _transactionList.Count;
+                _transactionList.Add(tran);
+            }
         }
 
         public void DeleteTransaction(string tid)
         {
             if (tid == null || tid.Trim().Length == 0) return;
-            if (_transactionList == null || _transactionList.Count == 0) return;
-
-            foreach (Transaction ts in _transactionList)
+            lock (_lock)
             {
-                if (ts.TId == tid)
+                if (_transactionList == null || _transactionList.Count == 0) return;
+
+                foreach (Transaction ts in _transactionList)
                 {
-                    _transactionList.Remove(ts);
-                    return;
+                    if (ts.TId == tid)
+                    {
+                        _transactionList.Remove(ts);
+                        return;
+                    }
                 }
             }
         }
@@ -54,26 +64,32 @@ namespace BelsaRix.Controllers
         public List<Transaction> GetTransactionByUserId(string userId)
         {
             if (userId == null || userId.Trim().Length == 0) return null;
-            if (_transactionList == null || _transactionList.Count == 0) return null;
-
-            List<Transaction> d = new List<Transaction>();
-            foreach (Transaction ts in _transactionList)
+            lock (_lock)
             {
-                if (ts.UserId == userId) d.Add(ts);
+                if (_transactionList == null || _transactionList.Count == 0) return null;
+
+                List<Transaction> d = new List<Transaction>();
+                foreach (Transaction ts in _transactionList)
+                {
+                    if (ts.UserId == userId) d.Add(ts);
+                }
+                return d;
             }
-            return d;
         }
 
         public Transaction GetTransaction(string tid)
         {
             if (tid == null || tid.Trim().Length == 0) return null;
-            if (_transactionList == null || _transactionList.Count == 0) return null;
-
-            foreach (Transaction ts in _transactionList)
+            lock (_lock)
             {
-                if (ts.TId == tid) return ts;
+                if (_transactionList == null || _transactionList.Count == 0) return null;
+
+                foreach (Transaction ts in _transactionList)
+                {
+                    if (ts.TId == tid) return ts;
+                }
+                return null;
             }
-            return null;
         }
     }
     
@@ -106,7 +122,9 @@ namespace BelsaRix.Controllers
         public void DeleteTransaction(FormCollection formCol)
         {
             string tid = formCol["tid"];
-            TransactionCollection.GetInstance().DeleteTransaction(tid);
+            Transaction trans = TransactionCollection.GetInstance().GetTransaction(tid);
+            if (trans != null && trans.UserId == (string)Session["UserId"])
+                TransactionCollection.GetInstance().DeleteTransaction(tid);
 
             AjaxResponse ajaxResponse = new AjaxResponse();
             ajaxResponse.StatusCode = 200;
@@ -123,7 +141,7 @@ namespace BelsaRix.Controllers
             string tid = message.Replace("Key=", "");
 
             Transaction trans = TransactionCollection.GetInstance().GetTransaction(tid);
-            if (trans != null)
+            if (trans != null && trans.UserId == (string)Session["UserId"])
             {
                 Response.ContentType = "text/event-stream";
                 Response.CacheControl = "no-cache";
