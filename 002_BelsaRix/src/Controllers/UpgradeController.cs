@@ -388,6 +388,8 @@ namespace BelsaRix.Controllers
                 Modules.Log.OperateRecorder.AddLog(uid, user, "ST_MSG_UPG_SYS", null, null);
 
                 System.Threading.Tasks.Task.Run(()=> {
+                  try
+                  {
                     System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(downloadUrl);
                     System.Net.HttpWebResponse httpResponse = (System.Net.HttpWebResponse)request.GetResponse();
                     _upgradeStatusMgr.UpdateStatus(upgradeStatus, "Upgrade_Patch_Downloading");
@@ -411,6 +413,11 @@ namespace BelsaRix.Controllers
                     systemUpdater.Update(tmpFilePath);
 
                     _upgradeStatusMgr.UpdateStatus(upgradeStatus, "Upgrade_Done");
+                  }
+                  catch (Exception)
+                  {
+                    _upgradeStatusMgr.RemoveStatusByKey(upgradeStatus.Key);
+                  }
                 });
             }
             else
