@@ -119,8 +119,8 @@ namespace BelsaRix.Controllers
                 GenCardProxy genCardHandler = new GenCardProxy(userId);
                 genCardHandler.DeleteUsersCard(param.ToList<string>());
 
-                // One id logs the user's name. Several ids log only the count, for example "3".
-                if (param.Length == 1)
+                // One known id logs the user's name. Otherwise only the count is logged, for example "3".
+                if (param.Length == 1 && u != null)
                 {
                     OperateRecorder.AddLog(userId, curUserName, "UM_MSG_USER_DEL", u.UserName, null);
                     OperateRecorder.AddLog(userId, curUserName, "UM_MSG_USER_CARD_DEL", u.UserName, null);
