@@ -57,6 +57,7 @@ namespace BelsaRix.Core
             if(device.RouteIp != tribeFlag){
                 device.RouteIp = tribeFlag;
                 if(deviceList == null) deviceList = new List<DeviceEntity>(){ device };
+                foreach (var item in deviceList) item.RouteIp = tribeFlag;
                 ChangedDeviceList.AddRange(deviceList);
             }
         }
