@@ -184,7 +184,15 @@ namespace BelsaRix.Core
                     _virCpePool.Add(cpe);
                 }
             }
-            else temp = cpe;
+            else
+            {
+                lock (_virCpePool)
+                {
+                    var index = _virCpePool.IndexOf(temp);
+                    if (index >= 0)
+                        _virCpePool[index] = cpe;
+                }
+            }
         }
 
         #endregion Cpe
@@ -505,11 +513,17 @@ namespace BelsaRix.Core
             if (_isUdpHandleThreadRunning)
             {
                 // Watchdog. If _gCount has not moved after a 1 ms sleep on more than 10
-                // consecutive calls, the handler loop is treated as stalled and is restarted
-                // below. Any movement resets the miss count.
+                // consecutive calls while the handler thread is no longer alive, the handler
+                // loop is treated as stalled and is restarted below. Any movement, or a live
+                // thread busy with a batch, resets the miss count.
                 int count = _gCount;
                 Thread.Sleep(1);
                 if (count != _gCount)
+                {
+                    _gWaitCount = 0;
+                    return;
+                }
+                if (_udpHandleThread != null && _udpHandleThread.IsAlive)
                 {
                     _gWaitCount = 0;
                     return;
