@@ -136,7 +136,7 @@ namespace BelsaRix.Core
             long currentTime = TimeUtil.CurrentTimeStamp;
             long rangeTime = currentTime - 300;
             //离线检测非因为最后接收时间判定离线均判定为离线
-            var offlineDeviceList = deviceList.Where(item => item.LastTiem > rangeTime && currentTime > (item.LastTiem + 100))?.ToList<DeviceEntity>();
+            var offlineDeviceList = deviceList.Where(item => currentTime > (item.LastTiem + 100))?.ToList<DeviceEntity>();
             if(offlineDeviceList == null) return;
             //过滤出新离线设备 & 新在线设备
             List<DeviceEntity> newOfflineList = offlineDeviceList;
