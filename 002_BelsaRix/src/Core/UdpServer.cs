@@ -392,10 +392,12 @@ namespace BelsaRix.Core
                     if (!_reqAddress.Contains("http://")) {
                         _reqAddress = "http://" + _reqAddress;
                     }
-                    Uri _uri = new Uri(_reqAddress);
-                    // IPAddress.Parse throws when the host is a name rather than an IP. The error
-                    // is not caught here.
-                    _remoteEP = new IPEndPoint(IPAddress.Parse(_uri.Host), _uri.Port);
+                    Uri _uri;
+                    IPAddress _hostIp;
+                    // A host that is a name rather than an IP, or a malformed address, gives no
+                    // endpoint.
+                    if (Uri.TryCreate(_reqAddress, UriKind.Absolute, out _uri) && IPAddress.TryParse(_uri.Host, out _hostIp))
+                        _remoteEP = new IPEndPoint(_hostIp, _uri.Port);
                 }
             }
             return _remoteEP;
