@@ -44,6 +44,7 @@ namespace BelsaRix.Filters
                         // Ajax calls get a 500 status with this reason text instead of a redirect,
                         // so scripts can detect the transfer.
                         filterContext.HttpContext.Response.Status = "500 System Transfering";
+                        filterContext.Result = new EmptyResult();
                     }
                     else
                     {
