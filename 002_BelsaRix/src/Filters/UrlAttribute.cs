@@ -29,15 +29,22 @@ namespace BelsaRix.Filters
             if (TimeUtil.IsDeepNight && !IsSSLRenewing)
             {
                 IsSSLRenewing = true;
-                SSLManager manager = new SSLManager();
-                Logger.Trace("SSLRenewDebug", "try to renew ssl certificates", LogType.DEBUG);
-                // Renewal runs only when CheckValidity returns false. A Renew call delays the
-                // request that triggered it.
-                if (!manager.CheckValidity())
+                try
                 {
-                    Logger.Trace("SSLRenewDebug", "start renew ssl certificates", LogType.DEBUG);
-                    manager.Renew();
-                    Logger.Trace("SSLRenewDebug", "finished renew ssl certificates", LogType.DEBUG);
+                    SSLManager manager = new SSLManager();
+                    Logger.Trace("SSLRenewDebug", "try to renew ssl certificates", LogType.DEBUG);
+                    // Renewal runs only when CheckValidity returns false. A Renew call delays the
+                    // request that triggered it.
+                    if (!manager.CheckValidity())
+                    {
+                        Logger.Trace("SSLRenewDebug", "start renew ssl certificates", LogType.DEBUG);
+                        manager.Renew();
+                        Logger.Trace("SSLRenewDebug", "finished renew ssl certificates", LogType.DEBUG);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Trace("SSLRenewDebug", "renew ssl certificates failed: " + ex.Message, LogType.ERROR);
                 }
                 IsSSLRenewing = false;
             }
