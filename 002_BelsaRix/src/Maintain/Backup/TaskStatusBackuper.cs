@@ -95,7 +95,8 @@ namespace BelsaRix.Maintain.Backup
                             {
                                 valSb.Append(val).Append(",");
                             }
-                            valSb.Remove(valSb.Length - 1, 1);
+                            if (valSb.Length > 0)
+                                valSb.Remove(valSb.Length - 1, 1);
                             row["Parameters." + kv.Key] = valSb.ToString();
                         }
                     }
