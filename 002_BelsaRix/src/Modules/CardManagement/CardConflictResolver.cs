@@ -103,14 +103,15 @@ namespace BelsaRix.Modules.CardManagement
                         return true;
 
                     // A card with no CardId is identified by its Department instead. An empty
-                    // Department is always a conflict, and otherwise the first compared card
-                    // decides the outcome.
+                    // Department is always a conflict, and otherwise any compared card with the
+                    // same Department is a conflict.
                     if (originCard.CardId == null || originCard.CardId.Trim().Length == 0)
                     {
                         if (originCard.Department == null || originCard.Department.Trim().Length == 0)
                             return true;
 
-                        return originCard.Department == compareCardEx.Department;
+                        if (originCard.Department == compareCardEx.Department)
+                            return true;
                     }
                 }
                 else
@@ -130,9 +131,10 @@ namespace BelsaRix.Modules.CardManagement
                             (originCard.Department == null || originCard.Department.Trim().Length == 0))
                             return true;
 
-                        return originCard.Number == compareCardEx.Number &&
+                        if (originCard.Number == compareCardEx.Number &&
                             originCard.AccessCode == compareCardEx.AccessCode &&
-                            originCard.Department == compareCardEx.Department;
+                            originCard.Department == compareCardEx.Department)
+                            return true;
                     }
                 }
             }
