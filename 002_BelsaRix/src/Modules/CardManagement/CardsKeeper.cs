@@ -89,7 +89,7 @@ namespace BelsaRix.Modules.CardManagement
             string[] datas = data.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             List<string> dataList = datas.ToList();
             // The first line is the header naming the columns.
-            ParseTitle(dataList[0]);
+            ParseTitle(dataList.FirstOrDefault());
 
             if (_titleList == null || _titleList.Count == 0)
             {
