@@ -67,7 +67,13 @@ namespace BelsaRix.Modules.CardManagement
 
                     ThreadPool.QueueUserWorkItem((t) =>
                     {
-                        this.ParseGenCard(dataRows, existedCardList, tranId);
+                        try
+                        {
+                            this.ParseGenCard(dataRows, existedCardList, tranId);
+                        }
+                        catch (Exception)
+                        {
+                        }
                     });
                 }
             }
@@ -96,7 +102,7 @@ namespace BelsaRix.Modules.CardManagement
                 card.AccessCode = dr[7].ToString();
                 // A blank cell gives 0. Any other non-numeric text makes int.Parse throw, which
                 // aborts the rest of the import. On the thread pool path, that exception is
-                // unhandled.
+                // caught so that it does not end the process.
                 card.DoubleAuth = dr[8].ToString() == string.Empty ? 0 : int.Parse(dr[8].ToString());
                 card.Profile = dr[9].ToString() == string.Empty ? 0 : int.Parse(dr[9].ToString());
                 card.Type = dr[10].ToString() == string.Empty ? 0 : int.Parse(dr[10].ToString());
