@@ -35,7 +35,7 @@ namespace BelsaRix.Modules.Common
             {
                 // Count leaves out the header row when the header was read as data.
                 Count = dataSet.Tables[0].Rows.Count;
-                if (!skipHeader)
+                if (!skipHeader && dataSet.Tables[0].Rows.Count > 0)
                 {
                     HeaderRow = dataSet.Tables[0].Rows[0];
                     Count -= 1;
