@@ -67,14 +67,20 @@ namespace BelsaRix.Modules.EventHandle
                 }
                 if (actionEvent != null)
                 {
-                    ActionEventEntity entity = ParseActionEvent(actionEvent);
-                    if (entity != null)
+                    try
                     {
-                        _actionEventProxy.AddActionEvents(new List<ActionEventEntity>() { entity });
-                        if (_callLogHdl.IsCallEvent(entity))
-                            _callLogHdl.HandleCallEvent(entity);
-                        if (_networkHdl.IsIpChangeEvent(entity))
-                            _networkHdl.HandleIpChange(entity);
+                        ActionEventEntity entity = ParseActionEvent(actionEvent);
+                        if (entity != null)
+                        {
+                            _actionEventProxy.AddActionEvents(new List<ActionEventEntity>() { entity });
+                            if (_callLogHdl.IsCallEvent(entity))
+                                _callLogHdl.HandleCallEvent(entity);
+                            if (_networkHdl.IsIpChangeEvent(entity))
+                                _networkHdl.HandleIpChange(entity);
+                        }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
                 System.Threading.Thread.Sleep(10);
