@@ -33,7 +33,7 @@ namespace BelsaRix.Modules
             var propertyExpression = Expression.Property(obj, property);
             // Value-type properties are boxed into object, so Equals and GetHashCode below compare
             // the boxed values.
-            this.getPropertyValueFunc = Expression.Lambda<Func<T, object>>(propertyExpression, obj).Compile();
+            this.getPropertyValueFunc = Expression.Lambda<Func<T, object>>(Expression.Convert(propertyExpression, typeof(object)), obj).Compile();
         }
 
         public bool Equals(T x, T y)
