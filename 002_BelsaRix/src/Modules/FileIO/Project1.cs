@@ -38,7 +38,7 @@ namespace BelsaRix.Modules.FileIO
             RenviraFileList fileList = null;
             if (stream != null)
             {
-                var reader = new MemoryStream(Encoding.Default.GetBytes(stream));
+                var reader = new MemoryStream(Encoding.UTF8.GetBytes(stream));
                 // Rejects DTDs and resolves no external entities while parsing.
                 var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
                 using (var xmlReader = XmlReader.Create(reader, settings))
@@ -53,9 +53,9 @@ namespace BelsaRix.Modules.FileIO
         {
             MemoryStream memoryStream = new MemoryStream();
             serializer.Serialize(memoryStream, this);
-            // Write and Read both use Encoding.Default, so text round-trips only on machines
-            // sharing that code page.
-            string output = Encoding.Default.GetString(memoryStream.ToArray());
+            // Write and Read both use UTF-8, so text round-trips on any machine.
+            memoryStream.Position = 0;
+            string output = new StreamReader(memoryStream, Encoding.UTF8).ReadToEnd();
             return output;
         }
     }
