@@ -119,12 +119,14 @@ namespace BelsaRix.Modules.I18n
 
             int start = line.IndexOf("$");
             int end = line.IndexOf("$", start + 1);
-            if (start >= 0 && end > start)
+            while (start >= 0 && end > start)
             {
                 string keyWithMagicNum = line.Substring(start, end - start + 1);
                 string key = keyWithMagicNum.Replace("$", "");
                 string value = LangHelper.GetLangByKey(null, key);
                 line = line.Replace(keyWithMagicNum, value);
+                start = line.IndexOf("$", Math.Min(start + (value == null ? 0 : value.Length), line.Length));
+                end = line.IndexOf("$", start + 1);
             }
 
             return line;
