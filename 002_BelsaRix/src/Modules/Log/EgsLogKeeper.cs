@@ -65,7 +65,7 @@ namespace BelsaRix.Modules.Log
              
             // The first row is the header and must have more than one column, or the import is
             // reported as a format error.
-            ParseTitle(rowList[0]);
+            ParseTitle(rowList.FirstOrDefault());
             if (_titleList == null || _titleList.Count == 0)
             {
                 Controllers.FollowStatus.GetInstance().FinalStatusInError(_reqId, 1, "CS_ERR_FORMAT_EGSLOG", null);
@@ -77,6 +77,7 @@ namespace BelsaRix.Modules.Log
             // Rows are parsed in groups of 1000 on the thread pool, e.g. 2500 rows give 3 groups.
             int groupCount = rowList.Count / 1000;     
             int doneCount = 0;
+            Exception workerError = null;
             if (rowList.Count % 1000 != 0)
                 ++groupCount;
             for (int i = 0; i < groupCount; ++i)
@@ -91,19 +92,28 @@ namespace BelsaRix.Modules.Log
                 // share rows.
                 System.Threading.ThreadPool.QueueUserWorkItem(t =>
                  {
-                     if (tmpList != null)
+                     try
                      {
-                         List<EgsLogEntity> tmpEgsLogList = Parse2EgsLogs(tmpList);
-                         // Counted before the results are added, so the wait below may end before
-                         // the last group's AddRange; a group that throws is never counted.
-                         System.Threading.Interlocked.Increment(ref doneCount);
-                         if (tmpEgsLogList != null && tmpEgsLogList.Count > 0)
+                         if (tmpList != null)
                          {
-                             lock (egsLogList)
+                             List<EgsLogEntity> tmpEgsLogList = Parse2EgsLogs(tmpList);
+                             if (tmpEgsLogList != null && tmpEgsLogList.Count > 0)
                              {
-                                 egsLogList.AddRange(tmpEgsLogList);
+                                 lock (egsLogList)
+                                 {
+                                     egsLogList.AddRange(tmpEgsLogList);
+                                 }
                              }
                          }
+                     }
+                     catch (Exception ex)
+                     {
+                         workerError = ex;
+                     }
+                     finally
+                     {
+                         // Counted after the results are added, including for a group that throws.
+                         System.Threading.Interlocked.Increment(ref doneCount);
                      }
                  });
             }
@@ -112,6 +122,8 @@ namespace BelsaRix.Modules.Log
             {
                 System.Threading.Thread.Sleep(10);
             }
+            if (workerError != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(workerError).Throw();
 
             // A new row counts as a duplicate when any stored row for this device has the same
             // CreateTime.
