@@ -164,7 +164,11 @@ namespace BelsaRix.Modules.Log
                 }
                 else
                 {
-                    Record(log);//记录日志
+                    try
+                    {
+                        Record(log);//记录日志
+                    }
+                    catch { }
                 }
             }
         }
@@ -204,10 +208,11 @@ namespace BelsaRix.Modules.Log
         /// <returns></returns>
         public string GetCardNameByNumber(string number, string ownerId)
         {
+            string cacheKey = ownerId + "|" + number;
             if (_cardInfoDict != null)
             {
-                if (_cardInfoDict.Keys != null && _cardInfoDict.Keys.Contains(number))
-                    return _cardInfoDict[number];
+                if (_cardInfoDict.Keys != null && _cardInfoDict.Keys.Contains(cacheKey))
+                    return _cardInfoDict[cacheKey];
             }
 
             //usercard
@@ -227,7 +232,7 @@ namespace BelsaRix.Modules.Log
                 //将cardinfo加入缓存
                 try
                 {
-                    _cardInfoDict.Add(number, name);
+                    _cardInfoDict.Add(cacheKey, name);
                 }
                 catch { }
                 return name;
@@ -240,7 +245,7 @@ namespace BelsaRix.Modules.Log
                 {
                     try
                     {
-                        _cardInfoDict.Add(number, adminCard.Name);
+                        _cardInfoDict.Add(cacheKey, adminCard.Name);
                     }
                     catch { }
                     return adminCard.Name;

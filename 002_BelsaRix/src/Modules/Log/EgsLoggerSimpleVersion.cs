@@ -94,9 +94,12 @@ namespace BelsaRix.Modules.Log
         private static string GetOwnerIdByMac(string mac)
         {
             //首先从字典缓存中取值
-            if (_ownDict != null && _ownDict.Keys != null && _ownDict.Keys.Contains(mac))
+            lock (_ownDict)
             {
-                return _ownDict[mac];
+                if (_ownDict != null && _ownDict.Keys != null && _ownDict.Keys.Contains(mac))
+                {
+                    return _ownDict[mac];
+                }
             }
 
             //Mac 获取所有者Id
@@ -110,7 +113,10 @@ namespace BelsaRix.Modules.Log
                 {
                     // Add throws if another thread cached the same key first; that is swallowed
                     // and the lookup result is still returned.
-                    _ownDict.Add(mac, owner);
+                    lock (_ownDict)
+                    {
+                        _ownDict.Add(mac, owner);
+                    }
                 }
                 catch
                 {
@@ -129,9 +135,13 @@ namespace BelsaRix.Modules.Log
         public static string GetCardNameByNumber(string number, string ownerId)
         {
             //首先从缓存字典中查询
-            if (_cardInfoDict != null && _cardInfoDict.Keys != null && _cardInfoDict.Keys.Contains(number))
+            string cacheKey = ownerId + "|" + number;
+            lock (_cardInfoDict)
             {
-                return _cardInfoDict[number];
+                if (_cardInfoDict != null && _cardInfoDict.Keys != null && _cardInfoDict.Keys.Contains(cacheKey))
+                {
+                    return _cardInfoDict[cacheKey];
+                }
             }
             string cardName;
             //如果从缓存字典查询失败则从数据库中查询
@@ -151,7 +161,10 @@ namespace BelsaRix.Modules.Log
                 //缓存卡id和卡信息到字典中
                 try
                 {
-                    _cardInfoDict.Add(number, cardName);
+                    lock (_cardInfoDict)
+                    {
+                        _cardInfoDict.Add(cacheKey, cardName);
+                    }
                 }
                 catch
                 {
@@ -168,7 +181,10 @@ namespace BelsaRix.Modules.Log
                 //缓存卡id和卡信息到字典中
                 try
                 {
-                    _cardInfoDict.Add(number, acEntity.Name);
+                    lock (_cardInfoDict)
+                    {
+                        _cardInfoDict.Add(cacheKey, acEntity.Name);
+                    }
                 }
                 catch
                 {
@@ -187,16 +203,19 @@ namespace BelsaRix.Modules.Log
         {
             if (traceLog != null && !string.IsNullOrEmpty(traceLog.OwnerId))
             {
-                // Groups entries by owner so each database call holds one owner's logs.
-                if (_egsLogDict.Keys.Contains(traceLog.OwnerId))
+                lock (_egsLogDict)
                 {
-                    _egsLogDict[traceLog.OwnerId].Add(traceLog);
+                    // Groups entries by owner so each database call holds one owner's logs.
+                    if (_egsLogDict.Keys.Contains(traceLog.OwnerId))
+                    {
+                        _egsLogDict[traceLog.OwnerId].Add(traceLog);
+                    }
+                    else
+                    {
+                        _egsLogDict.Add(traceLog.OwnerId, new List<EgsLogEntity>() { traceLog });
+                    }
+                    Record(_egsLogDict);
                 }
-                else
-                {
-                    _egsLogDict.Add(traceLog.OwnerId, new List<EgsLogEntity>() { traceLog });
-                }
-                Record(_egsLogDict);
             }
         }
 
