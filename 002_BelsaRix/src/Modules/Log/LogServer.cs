@@ -3,6 +3,7 @@ using System.Threading;
 using System.IO;
 using BelsaRix.Maintain.Monitor;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using BelsaRix.Modules.I18n;
 
 namespace BelsaRix.Modules.Log
@@ -31,6 +32,7 @@ namespace BelsaRix.Modules.Log
         /// 获得LogServer的一个实例
         /// </summary>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static LogServer GetInstance()
         {
             if (_logServer == null)
@@ -92,6 +94,7 @@ namespace BelsaRix.Modules.Log
         /// <summary>
         /// 开始读取日志缓存，写入本地日志文件
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start()
         {
             if (Running)
@@ -137,6 +140,7 @@ namespace BelsaRix.Modules.Log
         /// <summary>
         /// 停止日志服务
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             Running = false;
@@ -212,20 +216,39 @@ namespace BelsaRix.Modules.Log
             else
             {
                 //文件还没有建立，直接写入
-                fs = new FileStream(strFilePath, FileMode.Create);
+                try
+                {
+                    fs = new FileStream(strFilePath, FileMode.Create);
 
-                sw = new StreamWriter(fs);
+                    sw = new StreamWriter(fs);
 
-                sw.WriteLine("[" + log.CreateTime.ToString() + "]" + log.Content);
+                    sw.WriteLine("[" + log.CreateTime.ToString() + "]" + log.Content);
 
-                sw.Flush();
+                    sw.Flush();
+                }
+                catch
+                {
+                    Logger.Trace(log.Owner, log.Content);
+                }
             }
 
-            if (sw != null)
-                sw.Close();
+            try
+            {
+                if (sw != null)
+                    sw.Close();
+            }
+            catch
+            {
+            }
 
-            if (fs != null)
-                fs.Close();
+            try
+            {
+                if (fs != null)
+                    fs.Close();
+            }
+            catch
+            {
+            }
         }
     }
 }
