@@ -132,13 +132,14 @@ namespace BelsaRix.Modules.Log
         }
         public void Start()
         {
-            // The worker bumps _gCount every loop; if it has not moved within 1 ms for more than
-            // 10 calls in a row, the thread is taken as dead and restarted.
+            // The worker bumps _gCount every loop; if it has not moved within 1 ms and the thread
+            // is no longer alive for more than 10 calls in a row, it is taken as dead and restarted.
             if (_isRunning)
             {
                 int lastCount = _gCount;
                 Thread.Sleep(1);
-                if (_gCount != lastCount)
+                Thread thd = _procThd;
+                if (_gCount != lastCount || (thd != null && thd.IsAlive))
                 {
                     _gWaitCount = 0;
                     return;  //还在跑
