@@ -174,7 +174,7 @@ namespace BelsaRix.Modules.Mail.Envelope
                 // instances from reading the file at once.
                 lock(_modelFile)
                 {
-                    using (FileStream fileStream = File.Open(_modelFile, FileMode.Open))
+                    using (FileStream fileStream = File.Open(_modelFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         using (StreamReader reader = new StreamReader(fileStream))
                         {
