@@ -56,7 +56,7 @@ namespace BelsaRix.Modules.Mail.Envelope
             {
                 lock (_modelFile)
                 {
-                    using (FileStream fs = File.Open(_modelFile, FileMode.Open))
+                    using (FileStream fs = File.Open(_modelFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         using (StreamReader sr = new StreamReader(fs))
                         {
