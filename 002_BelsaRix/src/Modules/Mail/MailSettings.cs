@@ -795,7 +795,8 @@ namespace BelsaRix.Modules.Mail
                     }
                 }
 
-                _alertDict = dict;
+                _alertDict.Clear();
+                foreach (KeyValuePair<string, List<AlertEntity>> kvp in dict) _alertDict.Add(kvp.Key, kvp.Value);
             }
 
             // 重制告警时间为0
@@ -857,6 +858,9 @@ namespace BelsaRix.Modules.Mail
                     }
                 }
             }
+
+            // 没有需要通知的告警, 视为已处理
+            if (notifyAlertList.Count == 0) return true;
 
             MailSender sender = new MailSender();
 
