@@ -368,6 +368,12 @@ namespace BelsaRix.Modules.Map
                                     macs.AddRange(doa.PhoneMacList);
                                 }
                                 break;
+                            default:
+                                if (doa.EgsMacList != null && doa.EgsMacList.Count > 0)
+                                    macs.AddRange(doa.EgsMacList);
+                                if (doa.PhoneMacList != null && doa.PhoneMacList.Count > 0)
+                                    macs.AddRange(doa.PhoneMacList);
+                                break;
                         }
                     }
                 }
