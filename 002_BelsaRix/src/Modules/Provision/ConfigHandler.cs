@@ -38,6 +38,13 @@ namespace BelsaRix.Modules.Provision
             AutoTranslate = true;
         }
 
+        private ConfigHandler(XmlBuilder xmlBuilder)
+        {
+            _xmlBuilder = xmlBuilder;
+            _xmlBuilder.AddNamespace(NS_PREFIX);
+            AutoTranslate = true;
+        }
+
         /// <summary>
         /// Create private and common xml if it's not exists
         /// </summary>
@@ -57,9 +64,8 @@ namespace BelsaRix.Modules.Provision
         {
             const int PAGE_SIZE = 100;
             List<Page> pageList = new List<Page>();
-            // This opens the source by file name inside ProvisionUiTmps, not at modelTempPath, and
-            // creates it from ProvTemp if absent.
-            ConfigHandler srcTemp = new ConfigHandler(Path.GetFileNameWithoutExtension(modelTempPath));
+            // This opens the source directly at modelTempPath.
+            ConfigHandler srcTemp = new ConfigHandler(new XmlBuilder(modelTempPath));
 
             #region Get Pages
             // This loop stops only on an empty batch, so it always makes one final query past the
@@ -423,8 +429,9 @@ namespace BelsaRix.Modules.Provision
 
             foreach (XmlNode childNode in paramNode.ChildNodes)
             {
-                //如果包含有2个及以上的子节点，说明是Radio类型
-                if (childNode.ChildNodes.Count > 1)
+                //如果包含有2个及以上的子节点，或唯一子节点是元素，说明是Radio类型
+                if (childNode.ChildNodes.Count > 1
+                    || (childNode.ChildNodes.Count == 1 && childNode.FirstChild.NodeType == XmlNodeType.Element))
                 {
                     List<Item> itemList = new List<Item>();
                     foreach (XmlNode itemNode in childNode.ChildNodes)
