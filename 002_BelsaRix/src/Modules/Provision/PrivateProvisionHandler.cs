@@ -284,8 +284,9 @@ namespace BelsaRix.Modules.Provision
             int maxSipLine = 1;
             if (headRow == null || headRow.ItemArray == null) return maxSipLine;
 
-            foreach (string item in headRow.ItemArray)
+            foreach (object cell in headRow.ItemArray)
             {
+                string item = Convert.ToString(cell);
                 if (item.StartsWith("SIP"))
                 {
                     int sipLine = 0;
