@@ -76,8 +76,20 @@ namespace BelsaRix.Modules.Rpc
         private void ProcessRequest(IAsyncResult result)
         {
             HttpListener listener = (result.AsyncState as HttpListener);
-            HttpListenerContext context = listener.EndGetContext(result);
-            listener.BeginGetContext(new AsyncCallback(ProcessRequest), listener);
+            HttpListenerContext context;
+            try
+            {
+                context = listener.EndGetContext(result);
+                listener.BeginGetContext(new AsyncCallback(ProcessRequest), listener);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            catch (HttpListenerException)
+            {
+                return;
+            }
             ParseRequest(context);
         }
 
@@ -86,26 +98,26 @@ namespace BelsaRix.Modules.Rpc
             //鉴权逻辑
             var value = context.Request.Headers[AUTHORIZATION];
             LoginModel model = ParseAuthorizationToLoginModel(value);
-            //帐号逻辑
-            var entity = new MiraLin.Entity.Account.AccountProxy().GetAccount(model?.UserName);
-            //分销商权限判断逻辑
-            if (model != null && entity != null && !new AccountHandler().UserIsLimitAgent(entity.IdString)
-                && entity.Password == model.Password)
+            try
             {
-                try
+                //帐号逻辑
+                var entity = new MiraLin.Entity.Account.AccountProxy().GetAccount(model?.UserName);
+                //分销商权限判断逻辑
+                if (model != null && entity != null && !new AccountHandler().UserIsLimitAgent(entity.IdString)
+                    && entity.Password == model.Password)
                 {
                     RpcService service = new RpcService();
                     service.Account = entity;
                     service.ProcessRequest(context);
                 }
-                catch (Exception ex)
+                else
                 {
-                    Error(context, ex.Message);
+                    Error(context, "Authorization error");
                 }
             }
-            else
+            catch (Exception ex)
             {
-                Error(context, "Authorization error");
+                Error(context, ex.Message);
             }
 
         }
@@ -143,8 +155,16 @@ namespace BelsaRix.Modules.Rpc
         private void Error(HttpListenerContext context, string errorMessage)
         {
             context.Response.StatusCode = 500;
-            context.Response.StatusDescription = errorMessage;
+            context.Response.StatusDescription = ToStatusDescription(errorMessage);
             context.Response.Close();
+        }
+
+        private static string ToStatusDescription(string message)
+        {
+            var builder = new StringBuilder();
+            foreach (char c in message ?? string.Empty)
+                builder.Append(c >= 32 && c < 127 ? c : ' ');
+            return builder.ToString();
         }
     }
 }
