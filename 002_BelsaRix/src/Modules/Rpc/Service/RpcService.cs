@@ -79,6 +79,10 @@ namespace BelsaRix.Modules.Rpc.Service
             {
                 result_str = "params_format_error";
             }
+            if (cardEntity == null)
+            {
+                result_str = "params_format_error";
+            }
             if (cardEntity != null && (cardEntity.CardId == null || cardEntity.CardId == string.Empty || cardEntity.Name == null || cardEntity.Name == string.Empty))
             {
                 result_str = "cardId or cardName is empty";
@@ -163,7 +167,7 @@ namespace BelsaRix.Modules.Rpc.Service
                 // clears the pending list and stops, so nothing from the batch is written.
                 foreach (GenCardEntity cardEntity in cardEntityList)
                 {
-                    if (cardEntity.CardId == null || cardEntity.CardId == string.Empty || cardEntity.Name == null || cardEntity.Name == string.Empty)
+                    if (cardEntity == null || cardEntity.CardId == null || cardEntity.CardId == string.Empty || cardEntity.Name == null || cardEntity.Name == string.Empty)
                     {
                         result_str = "some cardId or cardName is empty";
                         add_card_list.Clear();
