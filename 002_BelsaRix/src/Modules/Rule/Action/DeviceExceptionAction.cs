@@ -71,6 +71,8 @@ namespace BelsaRix.Modules.Rule.Action
         public override void CreateTargets(string condition)
         {
             AlertCondition AlertCondition = Parse2RuleCondition<AlertCondition>(condition);
+            // OwnerId comes from the action, overriding any value in the condition JSON.
+            AlertCondition.OwnerId = OwnerId;
             TargetList = AlertCondition.GetTargetList();
         }
     }

@@ -162,8 +162,9 @@ namespace BelsaRix.Modules.Rule.Action
         public override void CreateTargets(string condition)
         {
             GroupCondition groupCondition = Parse2RuleCondition<GroupCondition>(condition);
-            // OwnerId is not overwritten here, so the group query uses the owner in the condition
-            // JSON.
+            // OwnerId comes from the action, overriding any value in the condition JSON.
+            if (groupCondition != null)
+                groupCondition.OwnerId = OwnerId;
             TargetList = groupCondition?.GetTargetList();
         }
     }

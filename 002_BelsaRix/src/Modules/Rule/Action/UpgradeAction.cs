@@ -194,7 +194,8 @@ namespace BelsaRix.Modules.Rule.Action
             GroupCondition groupCondition = Parse2RuleCondition<GroupCondition>(condition);
             if (groupCondition != null)
             {
-                // Owner comes from the condition JSON, as in RebootByGroup.
+                // OwnerId comes from the action, overriding any value in the condition JSON.
+                groupCondition.OwnerId = OwnerId;
                 TargetList = groupCondition.GetTargetList();
             }
         }
