@@ -196,9 +196,10 @@ namespace BelsaRix.Service
                 //最后更新消息列表
                 lock (_notifyList)
                 {
-                    // The list is swapped only after mailing, so the Contains checks above compare
+                    // The list is refilled only after mailing, so the Contains checks above compare
                     // against the previous tick's list.
-                    _notifyList = gettedList;
+                    _notifyList.Clear();
+                    _notifyList.AddRange(gettedList);
                 }
             }
         }

@@ -18,10 +18,12 @@ namespace BelsaRix.Modules.Rule
     {
 
         /// <summary>
-        /// Read and replaced only under a lock on itself. Rebuilding the pool swaps this reference,
-        /// so code must lock the current list and never cache it.
+        /// Read and replaced only under a lock on _poolLock. Rebuilding the pool swaps this reference,
+        /// so code must never cache it.
         /// </summary>
         private List<AbRuleHandler> _passivePool = null;
+
+        private readonly object _poolLock = new object();
 
         public RuleManager()
         {
@@ -95,7 +97,7 @@ namespace BelsaRix.Modules.Rule
             // Only the first matching handler runs for a device report, so one report triggers at
             // most one rule.
             if (target == null || target.Trim() == string.Empty) return;
-            lock (_passivePool)
+            lock (_poolLock)
             {
 
                 AbRuleHandler passiveRuleHandler = _passivePool
@@ -120,7 +122,7 @@ namespace BelsaRix.Modules.Rule
         {
             // Rebuilds the pool from this cycle's rules. Existing handlers are kept, so their
             // executed-target lists survive between cycles.
-            lock (_passivePool)
+            lock (_poolLock)
             {
                 List<AbRuleHandler> newRulePool = new List<AbRuleHandler>();
                 if (ruleArgsList != null)
