@@ -28,15 +28,16 @@ namespace BelsaRix.Modules.Sms.Tencent
             if (_ssender == null || mobiles == null || mobiles.Count == 0) return false;
             try
             {
-                StringBuilder mobileStr = new StringBuilder();
-                // Each number gets a trailing comma, and the last one is removed below: ["a","b"]
-                // gives "a,b".
-                mobiles.ForEach(x => mobileStr.Append(x + ","));
                 // Each comma-separated piece becomes one template parameter, so "x,y" is sent as
                 // two values.
                 string[] contentArray = content.Split(',');
-                var result = _ssender.sendWithParam("86", mobileStr.ToString().Remove(mobileStr.Length - 1), _template.TemplateId, contentArray, _tencentConfig.SignName, "", "");
-                if (result != null && result.result == 0) return true;
+                bool allSent = true;
+                foreach (var mobile in mobiles)
+                {
+                    var result = _ssender.sendWithParam("86", mobile, _template.TemplateId, contentArray, _tencentConfig.SignName, "", "");
+                    if (result == null || result.result != 0) allSent = false;
+                }
+                if (allSent) return true;
             }
             catch { }
             // Any exception or nonzero result code counts as a failed send.
