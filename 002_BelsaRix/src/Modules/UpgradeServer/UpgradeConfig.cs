@@ -60,7 +60,7 @@ namespace BelsaRix.Modules.UpgradeServer
         public void Write(String file)
         {
             String dir = Path.GetDirectoryName(file);
-            if (!Directory.Exists(dir))
+            if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
             }
