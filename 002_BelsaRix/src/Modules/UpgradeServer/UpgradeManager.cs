@@ -153,8 +153,8 @@ namespace BelsaRix.Modules.UpgradeServer
             UpgradeConfig upgConfig = Parse(file);
             if (upgConfig == null)
                 return false;
-            // This removal also deletes the files on disk named by the old entry.
-            DeleteUpgradeConfigs(new List<String>() { upgConfig.ConfigFileName });
+            // This removal drops only the old list entry and keeps the files on disk.
+            _upgConfigList.Remove(GetUpgradeConfigByName(upgConfig.ConfigFileName));
             RegisterUpgradeConfig(upgConfig);
             return true;
         }
