@@ -50,7 +50,7 @@ namespace BelsaRix.Modules.UpgradeServer
         public void Write(String file)
         {
             String dir = Path.GetDirectoryName(file);
-            if (!Directory.Exists(dir))
+            if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
             }
@@ -125,9 +125,16 @@ namespace BelsaRix.Modules.UpgradeServer
                         
                         // The first line holds the version and the second holds the creation time.
                         // Match is never null, and when nothing matches, Value is an empty string.
-                        Match match    = regex.Match(sr.ReadLine());
+                        String versionLine = sr.ReadLine();
+                        Match match    = regex.Match(versionLine ?? String.Empty);
                         versionConfig.Version  = (match != null) ? match.Value : null;                        
-                        versionConfig.CreateTime = sr.ReadLine().Trim();
+                        String createTimeLine = sr.ReadLine();
+                        versionConfig.CreateTime = (createTimeLine != null) ? createTimeLine.Trim() : String.Empty;
+                        if (versionLine == null)
+                        {
+                            versionConfig = null;
+                            errMsg = LangHelper.GetLangByKey(null, "UM_TIP_LOC_VER_FAIL", "");
+                        }
                     }
                 }
                 else
