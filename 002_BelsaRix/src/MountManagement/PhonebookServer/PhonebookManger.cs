@@ -150,6 +150,8 @@ namespace BelsaRix.MountManagement.PhonebookServer
         {
             if (CurrentComponentInfo == null)
                 CurrentComponentInfo = GetComponentByIdentify(SERVER_NAME);
+            if (CurrentComponentInfo == null)
+                return;
             CurrentComponentInfo.ComponentFullPath = ComponentRootDir + "/" + CurrentComponentInfo.ComponentDirName;
             //验证存在性
             CurrentComponentInfo.Existed = ComponentVerify(CurrentComponentInfo);

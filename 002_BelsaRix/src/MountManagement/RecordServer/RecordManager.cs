@@ -125,6 +125,8 @@ namespace BelsaRix.MountManagement.RecordServer
         {
             if (CurrentComponentInfo == null)
                 CurrentComponentInfo = GetComponentByIdentify(SERVERNAME);
+            if (CurrentComponentInfo == null)
+                return;
             // The full path must be set before ComponentVerify and before any config file path is
             // built from it.
             CurrentComponentInfo.ComponentFullPath =  ComponentRootDir+"/"+ CurrentComponentInfo.ComponentDirName;
