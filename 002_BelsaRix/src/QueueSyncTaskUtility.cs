@@ -158,9 +158,16 @@ namespace BelsaRix
                     if (this.msgQueue.TryDequeue(out dataItem))
                     {
                         // OnTaskDequeue must be assigned before the first Enqueue, because it is
-                        // called without a null check. An exception thrown from it is not caught
-                        // and ends the worker thread.
-                        this.OnTaskDequeue(dataItem);
+                        // called without a null check. An exception thrown from it is logged and
+                        // the worker thread goes on with the next item.
+                        try
+                        {
+                            this.OnTaskDequeue(dataItem);
+                        }
+                        catch (Exception ex)
+                        {
+                            NLogLogger.Instance.Error(ex);
+                        }
                     }
                 }
                 else
