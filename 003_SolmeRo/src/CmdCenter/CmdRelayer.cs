@@ -21,6 +21,7 @@ namespace SolmeRo.CmdCenter
         public static string CmdReceive(string message)
         {
             CmdList cmdList = CmdList.Read(message);
+            string response = null;
             if (cmdList != null)
             {
                 #region parse xml list and execute command
@@ -80,16 +81,16 @@ namespace SolmeRo.CmdCenter
                             }
                         }//method
 
-                        if (ret != null)
+                        if (ret != null && response == null)
                         {
-                            return ret.ToString();
+                            response = ret.ToString();
                         }
                     }
                 }//foreach
                 #endregion
             }
 
-            return "200";
+            return response ?? "200";
         }
 
         /// <summary>

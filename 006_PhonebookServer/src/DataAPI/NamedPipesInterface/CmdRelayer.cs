@@ -34,13 +34,15 @@ namespace PhonebookServer.DataAPI.NamedPipesInterface
             if (cmdList == null)
                 return FAILED;
 
+            string reply = null;
             foreach (Cmd item in cmdList)
             {
                 if (item.ClassName == null || item.MethodName == null)
                     continue;
-                return Execute(item);
+                string ret = Execute(item);
+                if (reply == null) reply = ret;
             }
-            return FAILED;
+            return reply ?? FAILED;
         }
 
         private static string Execute(Cmd item)
