@@ -61,11 +61,12 @@ namespace SolmeRo.Log
             {
                 foreach (var item in gsl.Items)
                 {
-                    if (str.IndexOf(item) >= 0)
+                    int idx = str.IndexOf(item);
+                    if (idx >= 0)
                     {
                         try
                         {
-                            string value = str.Substring(item.Length + 1);
+                            string value = str.Substring(idx + item.Length + 1);
                             value = value.Trim();
                             items.Add(item, value);
                         }
