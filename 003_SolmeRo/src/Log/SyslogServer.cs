@@ -103,7 +103,20 @@ namespace SolmeRo.Log
                 }
 
                 #region Enter a blocked state
-                data = udpListener.Receive(ref remoteEP);
+                try
+                {
+                    data = udpListener.Receive(ref remoteEP);
+                }
+                catch (SocketException)
+                {
+                    if (running) throw;
+                    break;
+                }
+                catch (ObjectDisposedException)
+                {
+                    if (running) throw;
+                    break;
+                }
                 int length = data.Length;
                 byte[] syslog = new byte[length];
                 Array.Copy(data, syslog, length);
@@ -208,6 +221,8 @@ namespace SolmeRo.Log
                 #region steal syslog from queue
                 lock (qLogs)
                 {
+                    if (qLogs.Count == 0)
+                        break;
                     syslog = qLogs.Dequeue();
                 }
                 #endregion
