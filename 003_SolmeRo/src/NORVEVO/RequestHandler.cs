@@ -444,8 +444,9 @@ namespace SolmeRo.NORVEVO
             if (requestRecord.ContainsKey("mac")) device.Mac = requestRecord["mac"].ToLower();
             if (requestRecord.ContainsKey("model")) device.Model = requestRecord["model"];
             if (requestRecord.ContainsKey("rip")) device.RouteIp = requestRecord["rip"];
-            // A non-numeric port or id throws out of the parser.
-            if (requestRecord.ContainsKey("rport")) device.RoutePort = int.Parse(requestRecord["rport"]);
+            // A non-numeric port or id rejects the request.
+            int parsed;
+            if (requestRecord.ContainsKey("rport")) { if (!int.TryParse(requestRecord["rport"], out parsed)) return null; device.RoutePort = parsed; }
             if (requestRecord.ContainsKey("version")) device.Version = requestRecord["version"];
             if (requestRecord.ContainsKey("vendor")) device.Vendor = requestRecord["vendor"];
             if (requestRecord.ContainsKey("displayname")) device.DisplayName = requestRecord["displayname"];
@@ -455,14 +456,15 @@ namespace SolmeRo.NORVEVO
             if (requestRecord.ContainsKey("room")) device.Position3 = requestRecord["room"];
             if (requestRecord.ContainsKey("srv1reg")) device.RegStateSrv1 = requestRecord["srv1reg"];
             if (requestRecord.ContainsKey("srv2reg")) device.RegStateSrv2 = requestRecord["srv2reg"];
-            if (requestRecord.ContainsKey("id")) device.Identity = int.Parse(requestRecord["id"]);
-            // Ip and Model are dereferenced without null checks, so a request lacking host or
-            // model throws here or below rather than returning null.
+            if (requestRecord.ContainsKey("id")) { if (!int.TryParse(requestRecord["id"], out parsed)) return null; device.Identity = parsed; }
+            // A request lacking host is rejected; Model is dereferenced without a null check, so
+            // a request lacking model throws below rather than returning null.
+            if (device.Ip == null) return null;
             if (device.Ip.Equals("0.0.0.0")) device.Ip = device.RouteIp;
 
             //配置丢失或格式错误，直接返回
             string mac = device.Mac;
-            if (mac.Length < 12) return null;
+            if (mac == null || mac.Length < 12) return null;
             else
             {
                 // Keeps the last 12 characters, e.g. "sip001122aabbcc" becomes "001122aabbcc".
@@ -495,6 +497,7 @@ namespace SolmeRo.NORVEVO
                 updateTimer.Stop();
                 updateTimer.Dispose();
             }
+            MiraLin.Utils.DeviceUtils.TransferEvent -= new MiraLin.Utils.DeviceUtils.TransferEventHandler(DeviceOwnerChange);
         }
     }
 }
