@@ -326,12 +326,11 @@ namespace SolmeRo.NORVEVO
             SIP_RequestSender sipReqSender = sipStack.CreateRequestSender(sipReq);
             sipReqSender.Completed += delegate(object o, EventArgs e)
             {
-                // The counter is decremented on the stack's completion thread without
-                // synchronization.
-                inProcNum--;
+                // The counter is decremented atomically on the stack's completion thread.
+                Interlocked.Decrement(ref inProcNum);
             };
             sipReqSender.Start();
-            inProcNum++;
+            Interlocked.Increment(ref inProcNum);
         }
 
         SIP_t_NameAddress GetSipUri(String addr, int port)
