@@ -92,6 +92,7 @@ namespace SolmeRo.Rtsp
                     lock (BmpQueue)
                     {
                         bmp = BmpQueue.Dequeue();
+                        bmp.Dispose();
                     }
                 }
                 #endregion
@@ -122,6 +123,7 @@ namespace SolmeRo.Rtsp
                             _allSockets.ToList().ForEach(s => s.Send(base64));
                         }
                         #endregion
+                        bmp.Dispose();
                     }
                 }
                 #endregion
