@@ -49,10 +49,10 @@ namespace SolmeRo.Utils
 
         public void Write(string file)
         {
-            // A bare file name gives an empty directory, and Directory.Exists returns false for
-            // it, so CreateDirectory throws.
+            // A bare file name gives an empty directory, which means the current directory, so
+            // no directory is created for it.
             string path = Path.GetDirectoryName(file);
-            if (!Directory.Exists(path))
+            if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
             }
