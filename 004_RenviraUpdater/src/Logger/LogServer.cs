@@ -68,11 +68,11 @@ namespace RenviraUpdater.Logger
                 if (_procThd == null)
                     _procThd = new Thread(new ThreadStart(HandleLog));
 
-                _procThd.Start();
-
                 Running = true;
+
+                _procThd.Start();
             }
-            catch { }
+            catch { Running = false; }
         }
 
         /// <summary>
