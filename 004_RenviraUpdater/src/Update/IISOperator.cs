@@ -100,6 +100,7 @@ namespace RenviraUpdater.Update
             }
             catch (Exception e)
             {
+                result = false;
                 Logger.Logger.Trace("UpdateLog", "[" + DateTime.Now.ToString() + "][IISOperator]stop web site fail, error: " + e.Message);
             }
 
@@ -181,6 +182,7 @@ namespace RenviraUpdater.Update
             }
             catch (Exception e)
             {
+                result = false;
                 Logger.Logger.Trace("UpdateLog", "[" + DateTime.Now.ToString() + "][Updater]stop application pool fail, error: " + e.Message);
             }
 
