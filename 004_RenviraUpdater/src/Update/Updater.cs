@@ -120,7 +120,7 @@ namespace RenviraUpdater.Update
             FileInfo fileInfo = new FileInfo(_updateFile);
             // The package path without its extension becomes the extraction folder, for example
             // "C:\p\pkg.zip" gives "C:\p\pkg".
-            _untarDir = _updateFile.Replace(fileInfo.Extension, "");
+            _untarDir = fileInfo.Extension == "" ? _updateFile + "_untar" : _updateFile.Substring(0, _updateFile.Length - fileInfo.Extension.Length);
 
             Logger.Logger.Trace("UpdateLog", "[" + DateTime.Now.ToString() + "][Updater]untar directory=" + _untarDir);
 
