@@ -75,7 +75,7 @@ namespace OverdueTracker.DataTransfer
         }
 
         //对每种类型的转储逻辑进行控制
-        public void SaveToFile(DataTable dataTable,string file)
+        public string SaveToFile(DataTable dataTable,string file)
         {
             string fileName = Path.GetFileName(file);
             int index = file.IndexOf(fileName);
@@ -85,6 +85,7 @@ namespace OverdueTracker.DataTransfer
             string saveFile = excelUtils.ExportExcel(dataTable, filePath, fileName);
             OverdueTracker.Logger.Logger.Trace("TransferLog", "saved overdue " + Type + " to file [" + saveFile + "]");
             OverdueTracker.Logger.Logger.Trace("TransferLog", "finished transfer for [" + Type + "].");
+            return saveFile;
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ namespace OverdueTracker.DataTransfer
     class AlertTransfer : ATransfer
     {
         private AlertProxy _alertProxy = null;
+        private bool _archiveSaved = false;
         public AlertTransfer(string today, string ownerId)
             : base(today, ownerId)
         {
@@ -32,7 +33,13 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "archiving overdue alert...");
                 // Order matters: the records are written to the archive before their ids are
                 // deleted.
+                _archiveSaved = false;
                 Archive(alertList);
+                if (!_archiveSaved)
+                {
+                    Logger.Logger.Trace("TransferLog", "archiving overdue alert failed, records kept");
+                    return;
+                }
 
                 List<string> creatTimeList = new List<string>();
                 foreach (AlertEntity alert in alertList)
@@ -56,7 +63,7 @@ namespace OverdueTracker.DataTransfer
 
             string file = GetArchiveFileName(AlertEntity.CollectionName);
 
-            SaveToFile(GetDataTable(alertList), file);
+            _archiveSaved = SaveToFile(GetDataTable(alertList), file) != null;
         }
 
         private DataTable GetDataTable(List<AlertEntity> alertList)

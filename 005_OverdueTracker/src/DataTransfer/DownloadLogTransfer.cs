@@ -32,7 +32,7 @@ namespace OverdueTracker.DataTransfer
                 //转储记录
                 Logger.Logger.Trace("TransferLog", "archiving overdue download log...");
                 // Order matters: the records are archived before their ids are deleted.
-                Archive(downloadLogList);
+                if (!Archive(downloadLogList)) return;
 
                 List<string> creatTimeList = new List<string>();
                 foreach (DownloadLogEntity downloadLog in downloadLogList)
@@ -49,14 +49,14 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "there are no download log suitable");
         }
 
-        private void Archive(List<DownloadLogEntity> logList)
+        private bool Archive(List<DownloadLogEntity> logList)
         {
             if (logList == null || logList.Count == 0)
-                return;
+                return false;
 
             string file = GetArchiveFileName(DownloadLogEntity.CollectionName);
 
-            SaveToFile(GetDataTable(logList), file);
+            return SaveToFile(GetDataTable(logList), file) != null;
         }
 
         private DataTable GetDataTable(List<DownloadLogEntity> logList)

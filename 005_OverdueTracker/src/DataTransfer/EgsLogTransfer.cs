@@ -63,7 +63,7 @@ namespace OverdueTracker.DataTransfer
 
                         // The delete below runs only after this call returns, so a failed save
                         // leaves the device's entries in the database.
-                        Archive(device.Mac, egsLogList);
+                        if (!Archive(device.Mac, egsLogList)) continue;
 
                         // Shared across devices, so it is cleared before each device's ids are
                         // collected.
@@ -83,15 +83,15 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "there are no devices suitable");
         }
 
-        private void Archive(string mac, List<EgsLogEntity> egsLogList)
+        private bool Archive(string mac, List<EgsLogEntity> egsLogList)
         {
             if (egsLogList == null
                 || egsLogList.Count == 0)
-                return;
+                return false;
 
             string path = GetArchiveFileName(EgsLogEntity.CollectionName, mac);
 
-            SaveToFile(GetDataTable(egsLogList), path);
+            return SaveToFile(GetDataTable(egsLogList), path) != null;
         }
 
         private DataTable GetDataTable(List<EgsLogEntity> egsLogList)

@@ -35,7 +35,7 @@ namespace OverdueTracker.DataTransfer
                 //转储记录
                 Logger.Logger.Trace("TransferLog", "archiving overdue log...");
                 // Order matters: the records are archived before their ids are deleted.
-                this.Archive(logList);
+                if (!this.Archive(logList)) return;
 
                 //删除记录
                 List<string> creatTimeList = new List<string>();
@@ -52,14 +52,14 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "there are no log suitable");
         }
 
-        private void Archive(List<LogEntity> logList)
+        private bool Archive(List<LogEntity> logList)
         {
             if (logList == null || logList.Count == 0)
-                return;
+                return false;
 
             string file = GetArchiveFileName(LogEntity.CollectionName);
 
-            SaveToFile(GetDataTable(logList), file);
+            return SaveToFile(GetDataTable(logList), file) != null;
         }
 
         private DataTable GetDataTable(List<LogEntity> logList)

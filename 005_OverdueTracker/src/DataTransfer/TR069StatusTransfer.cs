@@ -34,7 +34,7 @@ namespace OverdueTracker.DataTransfer
             if (overdueTaskStatusList != null && overdueTaskStatusList.Count > 0)
             {
                 Logger.Logger.Trace("TransferLog", "archiving overdue Tr069Status...");
-                Archive(overdueTaskStatusList);
+                if (!Archive(overdueTaskStatusList)) return;
                 List<string> keyList = new List<string>();
                 foreach (TR069StatusEntity e in overdueTaskStatusList)
                 {
@@ -48,12 +48,12 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "there are no Tr069Status suitable");
         }
 
-        private void Archive(List<TR069StatusEntity> statusList)
+        private bool Archive(List<TR069StatusEntity> statusList)
         {
             if (statusList == null || statusList.Count == 0)
-                return;
+                return false;
             string fileName = GetArchiveFileName(TR069StatusEntity.CollectionName, "");
-            SaveToFile(GetDataTable(statusList), fileName);
+            return SaveToFile(GetDataTable(statusList), fileName) != null;
         }
 
         private DataTable GetDataTable(List<TR069StatusEntity> statusList)

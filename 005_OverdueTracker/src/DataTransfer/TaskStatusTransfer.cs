@@ -36,7 +36,7 @@ namespace OverdueTracker.DataTransfer
             if (overdueTaskStatusList != null && overdueTaskStatusList.Count > 0)
             {
                 Logger.Logger.Trace("TransferLog", "archiving overdue TaskStatus...");
-                Archive(overdueTaskStatusList);
+                if (!Archive(overdueTaskStatusList)) return;
                 List<string> keyList = new List<string>();
                 foreach (TaskStatusEntity e in overdueTaskStatusList)
                 {
@@ -50,12 +50,12 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "there are no TaskStatus suitable");
         }
 
-        private void Archive(List<TaskStatusEntity> statusList)
+        private bool Archive(List<TaskStatusEntity> statusList)
         {
             if (statusList == null || statusList.Count == 0)
-                return;
+                return false;
             string fileName = GetArchiveFileName(TaskStatusEntity.CollectionName, "");
-            SaveToFile(GetDataTable(statusList), fileName);
+            return SaveToFile(GetDataTable(statusList), fileName) != null;
         }
 
         private DataTable GetDataTable(List<TaskStatusEntity> statusList)

@@ -64,7 +64,7 @@ namespace OverdueTracker.DataTransfer
                         // Archiving runs before the delete, so entries only leave the database
                         // after the file is written; if SaveToFile throws, this device's entries
                         // stay.
-                        Archive(device.Mac ,traceLogList);
+                        if (!Archive(device.Mac ,traceLogList)) continue;
 
                         // One id list is reused across devices, so it is cleared before each
                         // device.
@@ -88,15 +88,15 @@ namespace OverdueTracker.DataTransfer
         /// <summary>
         /// Writes one archive file per device, named from the collection name and the MAC.
         /// </summary>
-        private void Archive(string mac ,List<TraceLogEntity> traceLogList)
+        private bool Archive(string mac ,List<TraceLogEntity> traceLogList)
         {
             if (traceLogList == null
                 || traceLogList.Count == 0)
-                return;
+                return false;
 
             string path = GetArchiveFileName(TraceLogEntity.CollectionName, mac);
 
-            SaveToFile(GetDataTable(traceLogList), path);
+            return SaveToFile(GetDataTable(traceLogList), path) != null;
         }
 
         private DataTable GetDataTable(List<TraceLogEntity> traceLogList)
