@@ -74,9 +74,11 @@ namespace OverdueTracker.DataTransfer
                 && accountList.Count > 0)
             {
                 // For each account the log kinds run one after another; an exception in any one
-                // ends this thread's loop.
+                // skips the rest of that account and moves on to the next.
                 foreach (AccountEntity account in accountList)
                 {
+                  try
+                  {
                     EgsLogTransfer egsLogTransfer = new EgsLogTransfer(_dateUtils.Today ,account.IdString);
                     egsLogTransfer.StartTransfer();
 
@@ -97,6 +99,11 @@ namespace OverdueTracker.DataTransfer
 
                     TR069StatusTransfer tr069StatusTransfer = new TR069StatusTransfer(_dateUtils.Today, account.IdString);
                     tr069StatusTransfer.StartTransfer();
+                  }
+                  catch (System.Exception ex)
+                  {
+                    Logger.Logger.Trace("TransferLog", "transfer failed for account " + account.IdString + ": " + ex.Message);
+                  }
                 }
             }
         }
