@@ -84,6 +84,8 @@ namespace OverdueTracker.Utils
             watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess | NotifyFilters.FileName;
             // Only watch xls files.
             watcher.Filter = "*.xls";
+            // The sheet sits in the Resources subfolder.
+            watcher.IncludeSubdirectories = true;
 
             // Add event handlers.
             watcher.Changed += new FileSystemEventHandler(LangFileChanged);
