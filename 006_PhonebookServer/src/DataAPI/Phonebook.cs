@@ -87,8 +87,7 @@ namespace PhonebookServer.DataAPI
     {
         public SylaraIPPhoneDirectoryList()
         {
-            // Static field set again by every new list; Read uses it, so it stays null until a
-            // list has been built.
+            // Static field set again by every new list; Read uses it.
             serializer = new XmlSerializer(typeof(SylaraIPPhoneDirectoryList));
         }
 
@@ -144,6 +143,6 @@ namespace PhonebookServer.DataAPI
             return Encoding.UTF8.GetString(ms.ToArray());
         }
 
-        private static XmlSerializer serializer = null;
+        private static XmlSerializer serializer = new XmlSerializer(typeof(SylaraIPPhoneDirectoryList));
     }
 }
