@@ -74,8 +74,7 @@ namespace PhonebookServer.DataAPI
                         if (directory.DirectoryEntries != null || directory.SubDirectorys != null)//验证数据
                             {
                                 //获取自增值id
-                                DataTable dataTable = sh.Select("SELECT id FROM directory WHERE pid=" + directory.Pid + " AND title='"
-                                    + EscapeSql(directory.Title) + "' AND prompt='" + EscapeSql(directory.Prompt) + "' ORDER BY create_time DESC;");
+                                DataTable dataTable = sh.Select("SELECT last_insert_rowid() AS id;");
                                 // Stays 0 when the lookup finds nothing; in that case the contacts
                                 // and subdirectories of this directory are skipped without any
                                 // error.
@@ -85,8 +84,8 @@ namespace PhonebookServer.DataAPI
                                     foreach (DataRow dr in dataTable.Rows)
                                     {
                                         directoryId = int.Parse(dr["id"].ToString());
-                                        // Only the first row matters because the query already
-                                        // orders by create_time descending.
+                                        // The query returns the id of the row just inserted on
+                                        // this connection.
                                         break;
                                     }
                                 }
@@ -674,9 +673,9 @@ namespace PhonebookServer.DataAPI
                     cmd.Connection = conn;
                     SQLiteHelper sh = new SQLiteHelper(cmd);
 
-                    // "Latest" means the greatest create_time, so rows with equal timestamps make
-                    // the choice ambiguous.
-                    DataTable dataTable = sh.Select("SELECT * FROM directory ORDER BY create_time DESC LIMIT 0, 1;");
+                    // "Latest" means the greatest create_time; of rows with equal timestamps, the
+                    // greatest id.
+                    DataTable dataTable = sh.Select("SELECT * FROM directory ORDER BY create_time DESC, id DESC LIMIT 0, 1;");
 
                     if (dataTable.Rows.Count > 0)
                     {
@@ -709,7 +708,7 @@ namespace PhonebookServer.DataAPI
                     cmd.Connection = conn;
                     SQLiteHelper sh = new SQLiteHelper(cmd);
 
-                    DataTable dataTable = sh.Select("SELECT * FROM contacts ORDER BY create_time DESC LIMIT 0, 1;");
+                    DataTable dataTable = sh.Select("SELECT * FROM contacts ORDER BY create_time DESC, id DESC LIMIT 0, 1;");
 
                     if (dataTable.Rows.Count > 0)
                     {
