@@ -102,11 +102,10 @@ namespace PhonebookServer.Pages
                 var offset = changes[0].Offset;
                 if (changes[0].AddedLength > 0 || changes[0].RemovedLength > 0)
                 {
-                    double rsl = 0.0;
-                    // Empty or non-numeric text fails TryParse. Decimals and negatives such as
-                    // "-1" still parse, so the range is only capped at 65535, e.g. "70000" is
-                    // rejected.
-                    if (!double.TryParse(textbox.Text, out rsl) || rsl > 65535)
+                    int rsl = 0;
+                    // Empty, non-numeric or fractional text fails TryParse. Values outside
+                    // 0 to 65535, e.g. "-1" or "70000", are rejected.
+                    if (!int.TryParse(textbox.Text, out rsl) || rsl < 0 || rsl > 65535)
                     {
                         if (changes[0].AddedLength > 0)
                         {
