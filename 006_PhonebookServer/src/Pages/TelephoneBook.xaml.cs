@@ -170,7 +170,8 @@ namespace PhonebookServer.Pages
                 contact.Did = dir.Id;
                 list.Add(contact);
                 //新增
-                if (_handler.AddContacts(list)) LogInfoHandler.AddLog("MSG_ADD_CTT", contact.Name);
+                if (!_handler.AddContacts(list)) return false;
+                LogInfoHandler.AddLog("MSG_ADD_CTT", contact.Name);
                 //更新
                 contact = _handler.GetLastContact();
                 dirEntry = new List<DirectoryEntry>();
@@ -318,6 +319,7 @@ namespace PhonebookServer.Pages
                     if (contact != null) ids.Add(contact.Id);
                 }
                 var dir = GetCurrentDirectory();   
+                if (dir == null) return;
                 if (_handler.DeleteContacts(ids)) LogInfoHandler.AddLog("MSG_DEL_ALLCTT", dir.Prompt);
                 // Null is the "no entries" state, and the tree header shows it as a count of 0.
                 dir.DirectoryEntries = null;                
@@ -343,6 +345,7 @@ namespace PhonebookServer.Pages
                 }
                 if (_handler.DeleteContacts(ids)) LogInfoHandler.AddLog("MSG_DEL_CTT", ids.Count + "");
                 var dir = GetCurrentDirectory();
+                if (dir == null) return;
                 // The cached directory is rebuilt from the remaining rows so that the header count
                 // matches without reloading from the store.
                 dir.DirectoryEntries = _contacts.ToArray();               
@@ -888,8 +891,10 @@ namespace PhonebookServer.Pages
                 else if (colText.Equals(LangUtils.GetDynamicString("STR_PHONE")))
                 {
                     DirectoryEntry cont = cell.Row.DataItem as DirectoryEntry;
-                    // A phone number already 39 characters long accepts no more keys.
-                    if (cont.Telephone != null && cont.Telephone.Length >= 39)
+                    // A phone number already 39 characters long accepts no more keys but
+                    // Backspace, Delete and the arrow keys.
+                    if (cont.Telephone != null && cont.Telephone.Length >= 39
+                        && e.Key != Key.Back && e.Key != Key.Delete && (e.Key < Key.Left || e.Key > Key.Down))
                     {
                         e.Handled = true;
                         return;
@@ -898,9 +903,10 @@ namespace PhonebookServer.Pages
 
                 // Tab is let through so the user can leave the cell.
                 if (e.Key == Key.Tab) return;
-                // In the phone column only top-row and numpad digits pass. Every other key is
-                // swallowed.
-                if ((e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9))
+                // In the phone column only top-row and numpad digits, Backspace, Delete and the
+                // arrow keys pass. Every other key is swallowed.
+                if ((e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
+                    || e.Key == Key.Back || e.Key == Key.Delete || (e.Key >= Key.Left && e.Key <= Key.Down))
                 {
                     e.Handled = false;
                 }
