@@ -23,8 +23,8 @@ namespace Tests.OverdueTracker
             "../../../002_BelsaRix/ExtKits/OverdueTracker"));
         public readonly string Old = DateTime.Now.AddDays(-8).ToString("yyyy-MM-dd");
         public readonly string Recent = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
-        public readonly AccountEntity English, Chinese, Empty;
-        public readonly string EnglishMac, ChineseMac;
+        public readonly AccountEntity English, Chinese, Empty, Blocked;
+        public readonly string EnglishMac, ChineseMac, BlockedMac;
 
         public TransferRun()
         {
@@ -34,11 +34,16 @@ namespace Tests.OverdueTracker
             Empty = AddAccount("none" + tag, "en-US");
             EnglishMac = "0c11" + tag;
             ChineseMac = "0c12" + tag;
+            Blocked = AddAccount("blk" + tag, "en-US");
+            BlockedMac = "0c13" + tag;
             foreach (string day in new[] { Old, Recent })
             {
                 Store(English, EnglishMac, day);
                 Store(Chinese, ChineseMac, day);
+                Store(Blocked, BlockedMac, day);
             }
+            // a folder where the account's alert archive goes: that file cannot be written
+            Directory.CreateDirectory(Archive(AlertEntity.CollectionName, Blocked.IdString));
 
             AppDomain domain = AppDomain.CreateDomain("OverdueTracker", null, new AppDomainSetup { ApplicationBase = ServiceDir });
             try
@@ -88,9 +93,10 @@ namespace Tests.OverdueTracker
 
         public void Dispose()
         {
-            foreach (string name in new[] { English.IdString, Chinese.IdString, EnglishMac, ChineseMac })
+            foreach (string name in new[] { English.IdString, Chinese.IdString, Blocked.IdString, EnglishMac, ChineseMac, BlockedMac })
                 foreach (string file in Directory.GetFiles(ServiceDir, "*" + name + "_*.xls", SearchOption.AllDirectories))
                     File.Delete(file);
+            Directory.Delete(Archive(AlertEntity.CollectionName, Blocked.IdString));
         }
 
         /// <summary>Runs inside the service's AppDomain.</summary>
@@ -133,6 +139,12 @@ namespace Tests.OverdueTracker
                 Assert.Single(new DownloadLogProxy(owner).GetDownloadLogs());
                 Assert.Equal(_run.Recent + " 10:00:00", new TraceLogProxy(owner).GetLogsByMac(mac, _run.Recent).Single().CreateTime);
             }
+        }
+
+        [Fact]
+        public void RecordsWhoseArchiveCannotBeWrittenStayInTheStore()
+        {
+            Assert.Equal(2, new AlertProxy(_run.Blocked.IdString).GetAlertsByMacs(new List<string> { _run.BlockedMac }).Count);
         }
 
         [Fact]

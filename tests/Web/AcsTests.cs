@@ -399,6 +399,8 @@ namespace Tests.Web
                 method = Cpe.Method(delete);
                 Assert.Equal("DeleteObject", method.Item1);
                 Assert.Equal("InternetGatewayDevice.X_VENDOR_SPECIFIC.DoorPhone.Access.2.", delete.Descendants("ObjectName").Single().Value);
+                Assert.Single(delete.Descendants("ParameterKey"));
+                Assert.Empty(delete.Descendants("CommandKey"));
                 device.EndSession(device.Answer(method.Item2, "DeleteObjectResponse", "<Status>0</Status>"));
                 Assert.Empty(new DOCProxy().GetDOCByMac(device.Mac, true).AdminCardIdList);
             });

@@ -131,11 +131,13 @@ namespace Tests.Web
             Assert.Equal(address.Item2, genCards.GetCardByCardId("GI2" + tag).LocationIds);
             Assert.Equal("old", genCards.GetCardsByCardIds(new System.Collections.Generic.List<string> { "GX" + tag }).Single().Name);
 
-            byte[] admin = FillTemplate(Template(client, "DownloadAdminCardTpl"),
+            byte[] adminTemplate = Template(client, "DownloadAdminCardTpl");
+            byte[] admin = FillTemplate(adminTemplate,
                 new[] { "AI1" + tag, "1" + tag, "one", "D", "P", "Enable" },
                 new[] { "AI2" + tag, "2" + tag, "two", "D", "P", "Enable" },
                 new[] { "AI1" + tag, "3" + tag, "twice", "D", "P", "Enable" });
-            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", "file", "admin.xls", admin, "locationIds", locations).StatusCode);
+            Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", "file", "ADMIN_CARD_TEMP.xls", admin, "locationIds", locations).StatusCode);
+            Assert.Equal(adminTemplate, Template(client, "DownloadAdminCardTpl"));   // an upload named as the template leaves the template as it was
             var adminCards = new AdminCardProxy(_owner);
             Assert.Equal("2" + tag, adminCards.GetCardByCardId("AI2" + tag).CardIdx);
             Assert.Equal("twice", adminCards.GetCardByCardId("AI1" + tag).Name);   // of two rows with one card id the last stays

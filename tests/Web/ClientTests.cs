@@ -98,11 +98,15 @@ namespace Tests.Web
                 {
                     byte[] line = Encoding.ASCII.GetBytes("warning[PROVISION],powermanager | 22 | mac:0c:38:3e:aa:bb:cc,ip:127.0.0.1,getconfigID:Active.4,action:config");
                     byte[] shortLine = Encoding.ASCII.GetBytes("warning[PROVISION],powermanager | 22");
+                    byte[] spaced = Encoding.ASCII.GetBytes("warning[PROVISION],powermanager | 22 | mac:0c:38:3e:aa:bb:cd, ip:127.0.0.1, getconfigID:Active.5, action:config");
                     syslog.Send(shortLine, shortLine.Length, new IPEndPoint(IPAddress.Loopback, 514));
                     syslog.Send(line, line.Length, new IPEndPoint(IPAddress.Loopback, 514));
+                    syslog.Send(spaced, spaced.Length, new IPEndPoint(IPAddress.Loopback, 514));
                 }
                 LogEntity log = WaitFor(() => (new LogProxy(ownerId).GetLogs(0, null, null) ?? new List<LogEntity>()).FirstOrDefault(l => l.User == "0C-38-3E-AA-BB-CC"));
                 Assert.Equal("Config Id = Active.4", log.Remark);
+                // fields may have a space after each comma
+                Assert.Equal("Config Id = Active.5", WaitFor(() => (new LogProxy(ownerId).GetLogs(0, null, null) ?? new List<LogEntity>()).FirstOrDefault(l => l.User == "0C-38-3E-AA-BB-CD")).Remark);
             }
             finally
             {

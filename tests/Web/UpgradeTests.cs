@@ -31,6 +31,9 @@ namespace Tests.Web
                     string firmware = Array.Find(config.Split('\n'), l => l.StartsWith("Firmware=")).Substring("Firmware=".Length).Trim();
                     Assert.Contains("/en-US/File/Get?file=", firmware);
                     Assert.EndsWith("/x1-2.0.bin", firmware);
+                    // the configuration uploaded again, as it was stored, replaces its entry and keeps the files
+                    Assert.Equal(200, (int)JObject.Parse(Upload(client, "/en-US/Upgrade/UpgradeConfigUpload", "file", "acme_x1_hw2.txt", Encoding.ASCII.GetBytes(config.Replace(firmware, "x1-2.0.bin"))).Content.ReadAsStringAsync().Result)["StatusCode"]);
+                    Assert.Equal(config, device.GetStringAsync(_app.Url + "/en-US/Upgrade/Index/acme_x1_hw2.txt").Result);
                     Assert.Equal("FIRMWARE-IMAGE", device.GetStringAsync(_app.Url + new Uri(firmware).PathAndQuery).Result);
                 }
             }

@@ -80,6 +80,10 @@ namespace Tests.Web
             Assert.Equal(2, (int)agentPage["recordsTotal"]);
             Assert.Equal(new[] { ids[0], ids[1] }, agentPage["data"].Select(u => (string)u["IdString"]));
             Assert.Equal(new[] { ids[1] }, agent.Post("/en-US/User/GetUserByPage", "start", "0", "search", "pb" + tag)["data"].Select(u => (string)u["IdString"]));
+
+            // the search text is matched as typed, so brackets are no pattern
+            AddUser(client, "pd" + tag + " (3)", granted.Item2);
+            Assert.Equal(new[] { "pd" + tag + " (3)" }, client.Post("/en-US/User/GetUserByPage", "start", "0", "search", "d" + tag + " (3)")["data"].Select(u => (string)u["UserName"]));
         }
     }
 }
