@@ -302,9 +302,9 @@ namespace BelsaRix.Controllers
             {
                 long count = 0;
                 if (search == null || search.Trim().Length == 0)
-                    egsLogList = egsLogProxy.GetEgsLogsByDate(page, TimeUtil.Todayz, order, orderType, out count);
+                    egsLogList = egsLogProxy.GetEgsLogsByDate(page, TimeUtil.TodayStart, order, orderType, out count);
                 else
-                    egsLogList = egsLogProxy.SearchEgsLogsByDate(page, TimeUtil.Todayz, search, order, orderType, out count);
+                    egsLogList = egsLogProxy.SearchEgsLogsByDate(page, TimeUtil.TodayStart, search, order, orderType, out count);
                 if (egsLogList != null && egsLogList.Count > 0)
                 {
                     td.recordsFiltered = td.recordsTotal = count;

@@ -40,7 +40,7 @@ namespace BelsaRix.Utils
         /// <summary>
         /// Start of today, e.g. "2020-03-13 00:00:00".
         /// </summary>
-        public static string Todayz
+        public static string TodayStart
         {
             get { return TimeFormat(DateTime.Today); }
         }

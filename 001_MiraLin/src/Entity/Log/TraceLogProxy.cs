@@ -87,11 +87,9 @@ namespace MiraLin.Entity.Log
         {
             // Example: page 3 skips 300 records and returns records 301 to 400.
             int pager = page * 100;
-            string ssDate = startTime;
-            string sDate = endTime;
             // No sort order is set here, so the order of records within and across pages is not
             // fixed.
-            MongoCursor<TraceLogEntity> cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.GTE("CreateTime", ssDate), Query.LT("CreateTime", sDate))).SetLimit(100).SetSkip(pager);
+            MongoCursor<TraceLogEntity> cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.GTE("CreateTime", startTime), Query.LT("CreateTime", endTime))).SetLimit(100).SetSkip(pager);
             
             try
             {
@@ -137,13 +135,13 @@ namespace MiraLin.Entity.Log
         /// </summary>
         public List<TraceLogEntity> GetLogsByMac(string mac, string date)
         {
-            DateTime svrlastTime3 = DateTime.Parse(date);           //先换成时间
+            DateTime day = DateTime.Parse(date);           //先换成时间
             string Sdate = DateTime.Parse(date).ToString("yyyy-MM-dd HH:mm:ss");  //再换成字符串
-            string sslastTime1 = svrlastTime3.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
+            string nextDay = day.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
 
             // The string bounds only compare correctly because both sides use the same zero-padded
             // format.
-            MongoCursor<TraceLogEntity> cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.GTE("CreateTime", Sdate), Query.LT("CreateTime", sslastTime1))).SetSortOrder(SortBy.Descending("CreateTime"));
+            MongoCursor<TraceLogEntity> cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.GTE("CreateTime", Sdate), Query.LT("CreateTime", nextDay))).SetSortOrder(SortBy.Descending("CreateTime"));
             if (cursor != null && cursor.Count() > 0)
             {
                 List<TraceLogEntity> trlList = cursor.ToList();
@@ -159,11 +157,11 @@ namespace MiraLin.Entity.Log
         /// </summary>
         public List<TraceLogEntity> GetLogByTypes(string mac, string date, List<TraceLogType> typeList)
         {
-            DateTime svrlastTime3 = DateTime.Parse(date);           //先换成时间
+            DateTime day = DateTime.Parse(date);           //先换成时间
             string Sdate = DateTime.Parse(date).ToString("yyyy-MM-dd HH:mm:ss");  //再换成字符串
-            string sslastTime1 = svrlastTime3.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
+            string nextDay = day.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
             BsonArray array = new BsonArray(typeList);
-            MongoCursor<TraceLogEntity> cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.In("Type", array), Query.GTE("CreateTime", Sdate), Query.LT("CreateTime", sslastTime1))).SetSortOrder(SortBy.Descending("CreateTime"));
+            MongoCursor<TraceLogEntity> cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.In("Type", array), Query.GTE("CreateTime", Sdate), Query.LT("CreateTime", nextDay))).SetSortOrder(SortBy.Descending("CreateTime"));
             if (cursor != null && cursor.Count() > 0)
             {
                 List<TraceLogEntity> trlList = cursor.ToList();
@@ -182,9 +180,7 @@ namespace MiraLin.Entity.Log
             BsonArray array = new BsonArray(typeList);
             // Sorting newest first and taking the first record gives the latest record before
             // LessthanDate.
-            TraceLogEntity cursor = _repository.Find(Query.And(Query.EQ("Mac", mac), Query.In("Type", array), Query.LT("CreateTime", LessthanDate))).SetSortOrder(SortBy.Descending("CreateTime")).FirstOrDefault();
-            
-            return cursor;
+            return _repository.Find(Query.And(Query.EQ("Mac", mac), Query.In("Type", array), Query.LT("CreateTime", LessthanDate))).SetSortOrder(SortBy.Descending("CreateTime")).FirstOrDefault();
         }
 
 

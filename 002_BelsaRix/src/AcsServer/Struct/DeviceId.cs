@@ -68,17 +68,17 @@ namespace BelsaRix.AcsServer.Struct
         {
             XmlElement ele = soapMessageModel.CreateElement(DEVICEID);
 
-            XmlElement cei = soapMessageModel.CreateElement(MANUFACTURER);
-            cei.InnerText = Manufacturer;
-            ele.AppendChild(cei);
+            XmlElement manufacturerEle = soapMessageModel.CreateElement(MANUFACTURER);
+            manufacturerEle.InnerText = Manufacturer;
+            ele.AppendChild(manufacturerEle);
 
-            XmlElement uiq = soapMessageModel.CreateElement(OUI);
-            uiq.InnerText = Oui;
-            ele.AppendChild(uiq);
+            XmlElement ouiEle = soapMessageModel.CreateElement(OUI);
+            ouiEle.InnerText = Oui;
+            ele.AppendChild(ouiEle);
 
-            XmlElement see = soapMessageModel.CreateElement(PRODUCTCLASS);
-            see.InnerText = ProductClass;
-            ele.AppendChild(see);
+            XmlElement productClassEle = soapMessageModel.CreateElement(PRODUCTCLASS);
+            productClassEle.InnerText = ProductClass;
+            ele.AppendChild(productClassEle);
 
             XmlElement sn = soapMessageModel.CreateElement(SERIALNUMBER);
             sn.InnerText = SerialNubmer;
