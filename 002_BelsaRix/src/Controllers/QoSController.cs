@@ -158,7 +158,7 @@ namespace BelsaRix.Controllers
             //响应状态码默认设为500（即失败）
             ajaxResponse.StatusCode = 500;
 
-            string qosDay = formCol["qosDay"] as string;
+            string qosDay = formCol["qosDay"];
 
             CallQoSEntity callQos = qosDay == "DAILY" ?
                 QoSService.GetInstance().DayCallQoS : QoSService.GetInstance().AvgCallQoS;
@@ -186,9 +186,9 @@ namespace BelsaRix.Controllers
 
             int start = int.Parse(formCol["start"]);
             int page = start / 100;
-            string search = formCol["search"] as string;
-            string order = formCol["order"] as string;
-            string orderType = formCol["orderType"] as string;
+            string search = formCol["search"];
+            string order = formCol["order"];
+            string orderType = formCol["orderType"];
             string userId = (string)Session["UserId"];
 
             long totalCount = 0;

@@ -319,7 +319,7 @@ namespace BelsaRix.Controllers
             {
                 if (file != null && file.ContentLength > 0)
                 {
-                    string type = formCol["type"] as string;
+                    string type = formCol["type"];
 
                     if (type == null || type.Trim().Length == 0)
                         type = SYSTEM_TRANSFER_ONLINE;
@@ -360,7 +360,7 @@ namespace BelsaRix.Controllers
 
 
             //获取传入的迁移类型
-            string transferType = formCol["type"] as string;
+            string transferType = formCol["type"];
 
             if(transferType == SYSTEM_TRANSFER_OFFLINE)
             {
@@ -452,7 +452,7 @@ namespace BelsaRix.Controllers
             //响应状态码默认设为500（即失败）
             ajaxResponse.StatusCode = 500;
 
-            string srcSrvMark = formCol["srcSrvMark"] as string;
+            string srcSrvMark = formCol["srcSrvMark"];
 
             if (srcSrvMark != null && srcSrvMark.Trim().Length > 0)
             {

@@ -487,7 +487,7 @@ namespace BelsaRix.Core
             if (device != null)
             {
                 device.Model = model;
-                device.LastTiem = device.LastTiem = TimeUtil.CurrentTimeStamp;
+                device.LastTiem = TimeUtil.CurrentTimeStamp;
                 Uri.TryCreate(connReqUrl, UriKind.RelativeOrAbsolute, out Uri uri);
                 if (uri != null && uri.Host != "0.0.0.0" && device.Ip != uri.Host)
                 {

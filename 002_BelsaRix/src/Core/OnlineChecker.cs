@@ -134,7 +134,6 @@ namespace BelsaRix.Core
             if(deviceList == null || deviceList.Count == 0) return;
             //判定给予的时间范围
             long currentTime = TimeUtil.CurrentTimeStamp;
-            long rangeTime = currentTime - 300;
             //离线检测非因为最后接收时间判定离线均判定为离线
             var offlineDeviceList = deviceList.Where(item => currentTime > (item.LastTiem + 100))?.ToList<DeviceEntity>();
             if(offlineDeviceList == null) return;

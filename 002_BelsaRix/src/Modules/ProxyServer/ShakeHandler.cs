@@ -13,7 +13,7 @@ namespace BelsaRix.Modules.ProxyServer
         public string Host { get; set; }
         public int Port { get; set; }
         public int TryCount { get; set; }
-        public bool IsTimeout { get { return TryCount > 5; } }
+        public bool IsTimeout { get { return TryCount > ShakeHandler.MAX_TRY; } }
     }
 
     public class ShakeHandler

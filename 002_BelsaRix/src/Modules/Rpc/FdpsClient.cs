@@ -107,7 +107,7 @@ namespace BelsaRix.Modules.Rpc
                     System.IO.Stream stream = obj as System.IO.Stream;
                     FdpsResponse fdpsResp = new FdpsResponse();
 
-                    XmlRpcResponse xmlRpcResponse = (XmlRpcResponse)(new XmlRpcResponseDeserializer()).DeserializeResponse(stream, typeof(object));
+                    XmlRpcResponse xmlRpcResponse = new XmlRpcResponseDeserializer().DeserializeResponse(stream, typeof(object));
                     object[] retObjs = (object[])xmlRpcResponse?.retVal;
                     if (retObjs != null && retObjs.Length >= 2)
                     {
