@@ -1,4 +1,4 @@
-// Stand-in for LumiSoft.Net's general types that 003_SolmeRo uses with its SIP stack: the bind
+// Stand-in for LumiSoft.Net's general types that SolmeRo uses with its SIP stack: the bind
 // information of a listening socket, a line reader that leaves the stream just after the line it
 // read, and absolute URIs (sip/sips URIs are parsed into host and port).
 using System;

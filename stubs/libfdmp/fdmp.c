@@ -11,7 +11,7 @@
  * to fdmpInit, each on a short-lived thread of its own: the receive thread never runs managed
  * code, since Mono cannot exit while a thread it attached for a callback is still alive.
  * All calls return 0 on success and -1 on failure.
- * Built by 003_SolmeRo's project with gcc into libfdmp.so (SolmeRo.exe.config maps libfdmp.dll).
+ * Built by SolmeRo's project with gcc into libfdmp.so (SolmeRo.exe.config maps libfdmp.dll).
  */
 #include <arpa/inet.h>
 #include <netinet/in.h>

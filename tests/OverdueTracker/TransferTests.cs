@@ -15,12 +15,12 @@ namespace Tests.OverdueTracker
 {
     /// <summary>
     /// Runs one daily transfer of 005's TransferServer in an AppDomain based where the web app
-    /// installs the service (002_BelsaRix/ExtKits/OverdueTracker), as mono-service runs it.
+    /// installs the service (BelsaRix/ExtKits/OverdueTracker), as mono-service runs it.
     /// </summary>
     public class TransferRun : IDisposable
     {
         public static readonly string ServiceDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../002_BelsaRix/ExtKits/OverdueTracker"));
+            "../../../BelsaRix/ExtKits/OverdueTracker"));
         public readonly string Old = DateTime.Now.AddDays(-8).ToString("yyyy-MM-dd");
         public readonly string Recent = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
         public readonly AccountEntity English, Chinese, Empty, Blocked;

@@ -10,13 +10,13 @@ using Xunit;
 namespace Tests.Web
 {
     /// <summary>
-    /// The web app started as the README starts it (002_BelsaRix/host/start: nginx in front of
+    /// The web app started as the README starts it (BelsaRix/host/start: nginx in front of
     /// fastcgi-mono-server4) on its own ports, with the administrator created from the sign-in page.
     /// </summary>
     public class WebApp : IDisposable
     {
         public const string Admin = "admin", AdminPassword = "secret1", AdminEmail = "admin@example.com";
-        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../002_BelsaRix"));
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../BelsaRix"));
         public readonly string Url = "http://127.0.0.1:18080";
         private readonly string _run = Path.Combine(Path.GetTempPath(), "renvira-test-web-" + Guid.NewGuid().ToString("N"));
 

@@ -1,4 +1,4 @@
-// Stand-in for LumiSoft.Net's SIP method names and response texts (the ones 003_SolmeRo uses).
+// Stand-in for LumiSoft.Net's SIP method names and response texts (the ones SolmeRo uses).
 namespace LumiSoft.Net.SIP.Stack
 {
     public class SIP_Methods

@@ -1,5 +1,5 @@
 // Stand-in for LumiSoft.Net's SIP_Stack, on UDP only (RFC 3261 transport and transaction layers,
-// as far as 003_SolmeRo needs them). Start binds one socket per UDP BindInfo (address reuse and
+// as far as SolmeRo needs them). Start binds one socket per UDP BindInfo (address reuse and
 // broadcast on) and receives on it asynchronously (no thread blocks in a receive, so a Mono
 // process exits at once). A received request is raised as RequestReceived (on a pool thread)
 // with a server transaction whose responses go back to the address and port the request came
