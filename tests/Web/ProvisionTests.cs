@@ -50,7 +50,8 @@ namespace Tests.Web
             string[] temps = new[] { "t1", "t2" }.Select(n => (string)Message(client.Post("/en-US/Provision/AddProvisionTemp", "tempName", n + tag, "model", "SIP-T", "parameterList", Items("A.Volume", "5")))["IdString"]).ToArray();
             Assert.Equal(500, (int)client.Post("/en-US/Provision/AddProvisionTemp", "tempName", "t1" + tag, "model", "SIP-T", "parameterList", Items("A.Volume", "5"))["StatusCode"]);
             Assert.Equal(500, (int)client.Post("/en-US/Provision/AddProvisionTemp", "tempName", "t3" + tag, "parameterList", "[]")["StatusCode"]);
-            Assert.Equal(temps, Message(client.Post("/en-US/Provision/GetProvisionTemps")).Select(t => (string)t["IdString"]).Where(temps.Contains));
+            // listed newest first by CreateTime, to the second, so the two may come either way
+            Assert.Equal(temps.OrderBy(t => t), Message(client.Post("/en-US/Provision/GetProvisionTemps")).Select(t => (string)t["IdString"]).Where(temps.Contains).OrderBy(t => t));
 
             string[] macs = { "0c13" + tag.Substring(0, 6) + "01", "0c13" + tag.Substring(0, 6) + "02", "0c13" + tag.Substring(0, 6) + "03" };
             string[] provs = macs.Select(m => (string)Message(client.Post("/en-US/Provision/AddProvision", "mac", m, "provTempId", temps[0], "parameterList", Items("B.Name", m)))["IdString"]).ToArray();
