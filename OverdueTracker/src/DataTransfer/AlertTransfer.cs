@@ -13,7 +13,6 @@ namespace OverdueTracker.DataTransfer
     class AlertTransfer : ATransfer
     {
         private AlertProxy _alertProxy = null;
-        private bool _archiveSaved = false;
         public AlertTransfer(string today, string ownerId)
             : base(today, ownerId)
         {
@@ -33,9 +32,7 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "archiving overdue alert...");
                 // Order matters: the records are written to the archive before their ids are
                 // deleted.
-                _archiveSaved = false;
-                Archive(alertList);
-                if (!_archiveSaved)
+                if (!Archive(alertList))
                 {
                     Logger.Logger.Trace("TransferLog", "archiving overdue alert failed, records kept");
                     return;
@@ -56,14 +53,14 @@ namespace OverdueTracker.DataTransfer
                 Logger.Logger.Trace("TransferLog", "there are no alert suitable");
         }
 
-        private void Archive(List<AlertEntity> alertList)
+        private bool Archive(List<AlertEntity> alertList)
         {
             if (alertList == null || alertList.Count == 0)
-                return;
+                return false;
 
             string file = GetArchiveFileName(AlertEntity.CollectionName);
 
-            _archiveSaved = SaveToFile(GetDataTable(alertList), file) != null;
+            return SaveToFile(GetDataTable(alertList), file) != null;
         }
 
         private DataTable GetDataTable(List<AlertEntity> alertList)
