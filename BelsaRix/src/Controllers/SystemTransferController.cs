@@ -138,8 +138,7 @@ namespace BelsaRix.Controllers
                         if (!uploaded)
                         {
                             System.IO.File.Delete(servLogsFile);
-                            _transferHelper.SystemRecover();
-                            TransferServerAttribute.IsTransfering = false;
+                            AbandonTransfer(status);
                             return;
                         }
 
@@ -166,12 +165,7 @@ namespace BelsaRix.Controllers
                   }
                   catch (Exception)
                   {
-                    _transferStatusMgr.RemoveStatusByKey(status.Key);
-                    if (TransferServerAttribute.IsTransfering)
-                    {
-                        _transferHelper.SystemRecover();
-                        TransferServerAttribute.IsTransfering = false;
-                    }
+                    AbandonTransfer(status);
                   }
                 });
             }
@@ -249,12 +243,7 @@ namespace BelsaRix.Controllers
                   }
                   catch (Exception)
                   {
-                    _transferStatusMgr.RemoveStatusByKey(status.Key);
-                    if (TransferServerAttribute.IsTransfering)
-                    {
-                        _transferHelper.SystemRecover();
-                        TransferServerAttribute.IsTransfering = false;
-                    }
+                    AbandonTransfer(status);
                   }
                 });
             }
@@ -438,6 +427,19 @@ namespace BelsaRix.Controllers
             }
 
             Response.Write(ajaxResponse.String2Json());
+        }
+
+        /// <summary>
+        /// Ends a transfer that failed: its status goes, and a system closed for it is recovered.
+        /// </summary>
+        private void AbandonTransfer(ProcessStatus status)
+        {
+            _transferStatusMgr.RemoveStatusByKey(status.Key);
+            if (TransferServerAttribute.IsTransfering)
+            {
+                _transferHelper.SystemRecover();
+                TransferServerAttribute.IsTransfering = false;
+            }
         }
 
         /// <summary>
