@@ -443,7 +443,6 @@ namespace MiraLin.Entity.Device
                 List<DeviceEntity> devices = cursors.ToList();
                 // The binding filter is part of the query, so each page is read from matching
                 // devices only, and count is the total for the whole filter.
-                devices = devices.FindAll(item => item.Binded == binded);
                 count = (cursors1 as MongoCursor).Count();
                 return devices;
             }
