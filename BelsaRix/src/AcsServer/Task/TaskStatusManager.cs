@@ -95,13 +95,13 @@ namespace BelsaRix.AcsServer.Task
         }
         private void UpdateTaskStatus(string key, int faultCode, string faultString, string statusCode)
         {
-            if (TaskStatusExist(key))
+            TaskStatus status;
+            lock (_taskStatusList)
             {
-                TaskStatus status;
-                lock (_taskStatusList)
-                {
-                    status = _taskStatusList[key];
-                }
+                _taskStatusList.TryGetValue(key, out status);
+            }
+            if (status != null)
+            {
                 status.StatusCode = statusCode;
                 status.FaultCode = faultCode;
                 // The fault text is rebuilt through the translator on every update, including a 0
@@ -183,14 +183,11 @@ namespace BelsaRix.AcsServer.Task
         {
             // Expired tasks are purged first, so a timed-out key returns null.
             Clear();
-            if (TaskStatusExist(key))
+            lock (_taskStatusList)
             {
-                lock (_taskStatusList)
-                {
-                    return _taskStatusList[key];
-                }
+                TaskStatus status;
+                return _taskStatusList.TryGetValue(key, out status) ? status : null;
             }
-            else return null;
         }
         /// <summary>
         /// 添加最终状态信息
