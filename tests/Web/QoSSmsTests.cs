@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using MiraLin.Entity.Device;
+using MongoDB.Bson;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Tests.Web.LocationTests;
@@ -41,6 +44,11 @@ namespace Tests.Web
                 Assert.NotNull(stored);
                 Assert.Equal(200, (int)client.Post("/en-US/QoS/GetQoS", "qosDay", "DAILY")["StatusCode"]);
 
+                // another owner's report is left
+                var foreign = new CallQoSEntity { OwnerId = ObjectId.GenerateNewId().ToString(), Mac = "F" + mac };
+                new CallQoSProxy().AddCallQoSs(new List<CallQoSEntity> { foreign });
+                Assert.Equal(200, (int)client.Post("/en-US/QoS/DeleteQoSs", "qosIds[]", foreign.IdString)["StatusCode"]);
+                Assert.Single(new CallQoSProxy().GetCallQoSsByMac("F" + mac));
                 Assert.Equal(200, (int)client.Post("/en-US/QoS/DeleteQoSs", "qosIds[]", (string)stored["IdString"])["StatusCode"]);
                 Assert.DoesNotContain(mac, client.PostText("/en-US/QoS/GetQoSByPage", "start", "0"));
             }

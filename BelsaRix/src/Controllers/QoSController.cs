@@ -228,7 +228,7 @@ namespace BelsaRix.Controllers
             if (qosIds != null && qosIds.Length > 0)
             {
                 //执行删除操作
-                _callQoSProxy.DeleteCallQoSs(qosIds.ToList());
+                _callQoSProxy.DeleteCallQoSs(qosIds.ToList(), (string)Session["UserId"]);
 
                 //记录管理员操作
                 OperateRecorder.AddLog(

@@ -44,7 +44,7 @@ namespace MiraLin.Entity.Device
             _repository.Save(callQoS);
         }
 
-        public void DeleteCallQoSs(List<string> ids)
+        public void DeleteCallQoSs(List<string> ids, string ownerId)
         {
             List<ObjectId> oids = new List<ObjectId>();
             // Each id must be a valid ObjectId hex string; one bad id throws before anything is
@@ -54,7 +54,7 @@ namespace MiraLin.Entity.Device
                 oids.Add(new ObjectId(id));
             }
 
-            IMongoQuery query = Query<CallQoSEntity>.In(x => x.Id, oids);
+            IMongoQuery query = Query.And(Query<CallQoSEntity>.In(x => x.Id, oids), Query.EQ("OwnerId", ownerId));
             _repository.Collection.Remove(query);
         }
 
