@@ -116,7 +116,7 @@ namespace Tests.Web
         }
 
         /// <summary>Adds an ordinary account (password "secret7") on the server the client is signed in to.</summary>
-        private static string AddAccount(WebApp.Client client, string prefix)
+        internal static string AddAccount(WebApp.Client client, string prefix)
         {
             string name = prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
             client.Post("/en-US/AccMgmt/AddSubAccount", "account", new JObject { ["Username"] = name, ["Password"] = "secret7", ["Email"] = name + "@example.com", ["Priority"] = 8 }.ToString(), "roleId", "none");

@@ -122,6 +122,10 @@ namespace Tests.Web
             Assert.Equal(200, (int)client.Post("/en-US/Setting/AddMailConfig", "mailConfig", config)["StatusCode"]);
             try
             {
+                var clerk = _app.SignIn(SecondServerTests.AddAccount(client, "mail"), "secret7");
+                Assert.Equal(500, (int)clerk.Post("/en-US/Setting/GetMailConfig")["StatusCode"]);
+                Assert.Equal(500, (int)clerk.Post("/en-US/Setting/DeleteMailConfig")["StatusCode"]);
+                client = _app.SignIn();
                 client.Post("/en-US/Account/ForgetPassword", "Email", WebApp.AdminEmail);
                 Assert.NotNull(_app.Mail.WaitFor("ops" + tag + "@example.com"));
 

@@ -162,6 +162,14 @@ namespace BelsaRix.Controllers
 
 
         /// <summary>
+        /// The mail settings belong to the Services page, whose menu item goes down to SUPER_USER.
+        /// </summary>
+        private bool MayConfigureServices
+        {
+            get { return (MiraLin.Entity.Account.AccountPriority)Session["Priority"] <= MiraLin.Entity.Account.AccountPriority.SUPER_USER; }
+        }
+
+        /// <summary>
         /// 新建邮件绑定
         /// </summary>
         [HttpPost]
@@ -175,7 +183,7 @@ namespace BelsaRix.Controllers
             string data = formCol["mailConfig"];
             MailConfig param = JsonConvert.DeserializeObject<MailConfig>(data);
 
-            if (param != null)
+            if (param != null && MayConfigureServices)
             {
                 // 构造list
                 MailConfigList list = new MailConfigList() { param };
@@ -209,7 +217,7 @@ namespace BelsaRix.Controllers
             string data = formCol["mailConfig"];
             MailConfig param = JsonConvert.DeserializeObject<MailConfig>(data);
 
-            if (param != null)
+            if (param != null && MayConfigureServices)
             {
                 FileModel fileModel = new FileModel(null, "ServiceConfig");
                 string mailConfigPath = Path.Combine(fileModel.CurrentDir, "MailConfig.xml");
@@ -260,7 +268,7 @@ namespace BelsaRix.Controllers
             string mailConfigPath = Path.Combine(fileModel.CurrentDir, "MailConfig.xml");
 
             // 判断文件是否存在
-            if (System.IO.File.Exists(mailConfigPath))
+            if (MayConfigureServices && System.IO.File.Exists(mailConfigPath))
             {
                 // 删除文件
                 System.IO.File.Delete(mailConfigPath);
@@ -289,7 +297,7 @@ namespace BelsaRix.Controllers
             FileModel fileModel = new FileModel(null, "ServiceConfig");
             string mailConfigPath = Path.Combine(fileModel.CurrentDir, "MailConfig.xml");
 
-            if (System.IO.File.Exists(mailConfigPath))
+            if (MayConfigureServices && System.IO.File.Exists(mailConfigPath))
             {
                 MailConfigList readList = MailConfigList.Read(mailConfigPath);
                 // 获取配置
