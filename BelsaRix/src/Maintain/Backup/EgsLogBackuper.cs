@@ -4,12 +4,13 @@ using MongoDB.Driver;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace BelsaRix.Maintain.Backup
 {
     /// <summary>
-    /// Exports each of the owner's devices' overdue access logs to a separate Excel file per
-    /// device, then deletes overdue logs.
+    /// Exports the owner's overdue access logs to a separate Excel file per device MAC, then
+    /// deletes overdue logs.
     /// </summary>
     public class EgsLogBackuper : Backuper
     {
@@ -22,16 +23,16 @@ namespace BelsaRix.Maintain.Backup
         {
             //获取过期的EGS日志
             string matchDate = DateTime.Parse(OverdueTime).ToString("yyyy/MM/dd HH:mm:ss");
-            DeviceProxy deviceProxy = new DeviceProxy();
-            List<DeviceEntity> devList = deviceProxy.GetDevices(OwnerId);
-            if (devList != null && devList.Count > 0)
+            // Every MAC in the logs is archived, also one whose device has since been removed.
+            List<EgsLogEntity> logs = _egsLogProxy.GetLogs();
+            if (logs != null && logs.Count > 0)
             {
-                foreach(DeviceEntity dev in devList)
+                foreach(string mac in logs.Select(l => l.Mac).Distinct())
                 {
-                    List<EgsLogEntity> temps = GetBackupEgsLog(dev.Mac, matchDate);
+                    List<EgsLogEntity> temps = GetBackupEgsLog(mac, matchDate);
                     if (temps != null && temps.Count > 0)
                     {
-                        string archiveFile = GetArchiveFileName(EgsLogEntity.CollectionName,dev.Mac);
+                        string archiveFile = GetArchiveFileName(EgsLogEntity.CollectionName,mac);
                         SaveToFile(GetDataTable(temps), archiveFile);
                     }
                 }

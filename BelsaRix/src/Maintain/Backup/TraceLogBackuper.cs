@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 using MiraLin.Entity.Log;
 using MiraLin.Entity.Device;
@@ -17,16 +18,16 @@ namespace BelsaRix.Maintain.Backup
 
         public override void Backup()
         {
-            DeviceProxy deviceProxy = new DeviceProxy();
-            List<DeviceEntity> devList = deviceProxy.GetDevices(OwnerId);
-            if (devList != null && devList.Count > 0)
+            // Every MAC in the logs is archived, also one whose device has since been removed.
+            List<TraceLogEntity> logs = _traceLogProxy.GetLogs();
+            if (logs != null && logs.Count > 0)
             {
-                foreach (DeviceEntity dev in devList)
+                foreach (string mac in logs.Select(l => l.Mac).Distinct())
                 {
-                    List<TraceLogEntity> logList = GetBackupTraceLog(dev.Mac);
+                    List<TraceLogEntity> logList = GetBackupTraceLog(mac);
                     if (logList != null && logList.Count > 0)
                     {
-                        string archiveFileName = GetArchiveFileName(TraceLogEntity.CollectionName, dev.Mac);
+                        string archiveFileName = GetArchiveFileName(TraceLogEntity.CollectionName, mac);
                         SaveToFile(GetDataTable(logList), archiveFileName);
                     }
                 }
