@@ -189,10 +189,18 @@ namespace Tests.Web
                 Assert.Equal("PK", Encoding.ASCII.GetString(data, 0, 2));
                 Assert.Null(client.Http.GetAsync("/en-US/SystemTransfer/GetServerDataInZip?../Web.config").Result.Content.Headers.ContentDisposition);
 
-                Assert.Equal(200, (int)JObject.Parse(Upload(_other.Client, "/en-US/SystemTransfer/ReceiveTransferData", "file", "offline-data.zip", data, "type", "offline")
-                    .Content.ReadAsStringAsync().Result)["StatusCode"]);
+                // sent in ten parts, each headed "index_total" as SplitFile heads them
+                string[] backups = Directory.Exists(_other.Site("Backup")) ? Directory.GetDirectories(_other.Site("Backup")) : new string[0];
+                int size = data.Length / 10 + 1;
+                for (int i = 1; i <= 10; i++)
+                {
+                    byte[] part = new byte[8].Concat(data.Skip((i - 1) * size).Take(size)).ToArray();
+                    Encoding.UTF8.GetBytes(i + "_10").CopyTo(part, 0);
+                    Assert.Equal(200, (int)JObject.Parse(Upload(_other.Client, "/en-US/SystemTransfer/ReceiveTransferData", "file", "offline-data.zip_part_" + i + "_10", part, "type", "offline")
+                        .Content.ReadAsStringAsync().Result)["StatusCode"]);
+                }
                 Assert.Equal(200, (int)_other.Client.Post("/en-US/SystemTransfer/RecoverSystem", "type", "offline")["StatusCode"]);
-                Until(() => File.Exists(_other.Site("Backup/offline-data/SystemConfig.xml")), 90);
+                Until(() => Directory.Exists(_other.Site("Backup")) && Directory.GetDirectories(_other.Site("Backup")).Except(backups).Any(d => File.Exists(d + "/SystemConfig.xml")), 90);
                 WaitUntilUpgraded();
                 Assert.True(SignsIn(_other.Url, mine));
             }

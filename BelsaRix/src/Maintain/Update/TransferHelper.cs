@@ -488,7 +488,7 @@ namespace BelsaRix.Maintain.Update
         {
             if (subFiles == null || subFiles.Length == 0)
                 return null;
-            List<string> sortInfo = new List<string>();
+            List<string> sortInfo = new List<string>(new string[subFiles.Length]);
             byte[] head = new byte[HEADER_SIZE];
             foreach (string file in subFiles)
             {
@@ -496,14 +496,12 @@ namespace BelsaRix.Maintain.Update
                 {
                     inFile.Read(head, 0, HEADER_SIZE);
                     string splitInfo = System.Text.Encoding.UTF8.GetString(head);
-                    // The zero padding remains in the second token, and int.Parse accepts it only
-                    // if no padding is present, so the header must parse as written.
+                    // The zero padding remains in the second token; int.Parse ignores trailing
+                    // zero characters.
                     string[] tokens = splitInfo.Split(new char[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
                     if (!(tokens != null && tokens.Length == 2) || int.Parse(tokens[1]) != subFiles.Length)
                         return null;
-                    // Insert by index only works if parts arrive in an order where every earlier
-                    // index already exists; otherwise it throws.
-                    sortInfo.Insert(int.Parse(tokens[0]) - 1, file);
+                    sortInfo[int.Parse(tokens[0]) - 1] = file;
                 }
             }
             return sortInfo;
