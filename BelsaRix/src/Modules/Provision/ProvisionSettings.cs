@@ -74,12 +74,11 @@ namespace BelsaRix.Modules.Provision
 
                         spv.RequestId = apControl.GetRequestId(mac);
                         apControl.AddAcsRequestMethod(spv);
+
+                        // Marked dirty only once queued, so a check with no ACS session retries later.
+                        prov.IsDirty = true;
+                        proxy.UpdateProvision(prov);
                     }
-                    
-                    // The record is marked dirty even when no ACS session was found, so settings
-                    // are not retried on a later check.
-                    prov.IsDirty = true;
-                    proxy.UpdateProvision(prov);
                 }
             }
         }
