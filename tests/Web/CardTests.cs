@@ -135,12 +135,15 @@ namespace Tests.Web
             byte[] admin = FillTemplate(adminTemplate,
                 new[] { "AI1" + tag, "1" + tag, "one", "D", "P", "Enable" },
                 new[] { "AI2" + tag, "2" + tag, "two", "D", "P", "Enable" },
-                new[] { "AI1" + tag, "3" + tag, "twice", "D", "P", "Enable" });
+                new[] { "AI1" + tag, "3" + tag, "twice", "D", "P", "Enable" },
+                new[] { "", "4" + tag, "no id", "E1" + tag, "P", "Enable" },
+                new[] { "", "5" + tag, "no id", "E2" + tag, "P", "Enable" });
             Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", "file", "ADMIN_CARD_TEMP.xls", admin, "locationIds", locations).StatusCode);
             Assert.Equal(adminTemplate, Template(client, "DownloadAdminCardTpl"));   // an upload named as the template leaves the template as it was
             var adminCards = new AdminCardProxy(_owner);
             Assert.Equal("2" + tag, adminCards.GetCardByCardId("AI2" + tag).CardIdx);
             Assert.Equal("twice", adminCards.GetCardByCardId("AI1" + tag).Name);   // of two rows with one card id the last stays
+            Assert.All(new[] { "4", "5" }, idx => Assert.NotNull(adminCards.GetCardByCardIdx(idx + tag)));   // rows with no card id differ by department
             Assert.Equal(302, (int)Upload(client, "/en-US/Card/ImportAdminCards", "file", "admin.txt", admin, "locationIds", locations).StatusCode);
         }
 

@@ -96,10 +96,10 @@ namespace BelsaRix.Modules.CardManagement
                     var originCard = card as AdminCardEntity;
                     var compareCardEx = compareCard as AdminCardEntity;
 
-                    // Matching CardIds conflict, including two null CardIds. Both cards are
-                    // assumed to be the same entity type, because the cast to AdminCardEntity is
-                    // not checked.
-                    if (originCard.CardId == compareCardEx.CardId)
+                    // Matching CardIds conflict; a blank CardId is left to the Department check
+                    // below. Both cards are assumed to be the same entity type, because the cast
+                    // to AdminCardEntity is not checked.
+                    if (originCard.CardId != null && originCard.CardId.Trim().Length > 0 && originCard.CardId == compareCardEx.CardId)
                         return true;
 
                     // A card with no CardId is identified by its Department instead. An empty
@@ -119,7 +119,7 @@ namespace BelsaRix.Modules.CardManagement
                     var originCard = card as GenCardEntity;
                     var compareCardEx = compareCard as GenCardEntity;
 
-                    if (originCard.CardId == compareCardEx.CardId)
+                    if (originCard.CardId != null && originCard.CardId.Trim().Length > 0 && originCard.CardId == compareCardEx.CardId)
                         return true;
 
                     if (originCard.CardId == null || originCard.CardId.Trim().Length == 0)
