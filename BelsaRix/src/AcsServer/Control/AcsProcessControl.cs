@@ -18,6 +18,7 @@ namespace BelsaRix.AcsServer.Control
     {
         private LinkedList<AbstractMethod> requestMethodList = null; //CPE请求方法队列
         private Dictionary<String, AcsConfirmMethod> confirmMethodMap = null;   //请求队列中已确认的方法      primaryKey  acs:requestId cpe:methodId
+        private readonly object _confirmLock = new object();              //confirmMethodMap is used from request and reply threads
         private int _maxEnvelopes = 0;                                   //ACS可接收具有多条方法的信息最大数  acs从inform中获得
         private long _gRequestId = 0;                                    //ackRequest自增长编号，确保唯一
         private ResponseParse _responseParse = null;
@@ -80,6 +81,7 @@ namespace BelsaRix.AcsServer.Control
                 requestMethodList.Clear();
                 requestMethodList = null;
             }
+            lock (_confirmLock)
             if (confirmMethodMap != null)
             {
                 confirmMethodMap.Clear();
@@ -144,15 +146,14 @@ namespace BelsaRix.AcsServer.Control
         {
             if (method == null)
                 return;
-            // The queue is locked but the confirm map is not, so concurrent adds can race on the
-            // map.
             lock(requestMethodList)
             {
                 requestMethodList.AddFirst(method);
             }
             // Dictionary.Add throws on a duplicate RequestId after the method is already queued,
             // leaving it queued without a confirm entry.
-            confirmMethodMap.Add(method.RequestId, new AcsConfirmMethod(method, attachObj));
+            lock (_confirmLock)
+                confirmMethodMap.Add(method.RequestId, new AcsConfirmMethod(method, attachObj));
         }
 
         public void AddAcsRequestMethod(AbstractMethod method, Object attachObj)
@@ -167,7 +168,8 @@ namespace BelsaRix.AcsServer.Control
                 }
                 // A duplicate RequestId throws here and is swallowed, so the method is still
                 // queued but gets no confirm entry.
-                confirmMethodMap.Add(method.RequestId, new AcsConfirmMethod(method, attachObj));
+                lock (_confirmLock)
+                    confirmMethodMap.Add(method.RequestId, new AcsConfirmMethod(method, attachObj));
             }
             catch
             {
@@ -198,9 +200,12 @@ namespace BelsaRix.AcsServer.Control
             _lastTime = TimeUtil.CurrentTimeStamp;
             if (method == null)
                 return false;
-            if (confirmMethodMap != null && confirmMethodMap.ContainsKey(method.RequestId))
+            AcsConfirmMethod confirmMethod = null;
+            lock (_confirmLock)
+                if (confirmMethodMap != null)
+                    confirmMethodMap.TryGetValue(method.RequestId, out confirmMethod);
+            if (confirmMethod != null)
             {
-                AcsConfirmMethod confirmMethod = confirmMethodMap[method.RequestId];
                 confirmMethod.SetResponseMethod(method);
                 if (_responseParse != null)
                 {
@@ -210,7 +215,8 @@ namespace BelsaRix.AcsServer.Control
                 }
                 try
                 {
-                    confirmMethodMap.Remove(method.RequestId);
+                    lock (_confirmLock)
+                        confirmMethodMap.Remove(method.RequestId);
                 }
                 catch
                 {
@@ -241,7 +247,8 @@ namespace BelsaRix.AcsServer.Control
             else
             {
                 // Throws if Clear has already nulled the map.
-                return confirmMethodMap.Remove(requestId);
+                lock (_confirmLock)
+                    return confirmMethodMap.Remove(requestId);
             }
         }
 
