@@ -289,16 +289,12 @@ namespace Tests.Web
         public void PerformanceFiguresAreThisMachinesAndItsWatchedPrograms()
         {
             var client = _app.SignIn();
+            client.Post("/en-US/Home/GetPerformanceData");
             client.Http.GetAsync("/en-US/Home/StartDeviceOrientateService").Wait();
             try
             {
-                JObject figures = null;
-                // a collection started by the page's previous request may hold figures from before
-                Until(() =>
-                {
-                    figures = JObject.Parse((string)client.Post("/en-US/Home/GetPerformanceData")["Message"]);
-                    return figures["ProcessInfoList"].Any(p => ((string)p["ProcessName"]).EndsWith("/DeviceOrientator"));
-                });
+                // every request collects anew, so the first one after the start names the process
+                JObject figures = JObject.Parse((string)client.Post("/en-US/Home/GetPerformanceData")["Message"]);
                 JToken server = figures["ServerInfoList"];
                 Assert.Equal(new[] { "Cpu", "Memory", "/" }, server.Select(s => (string)s["PropertyName"]));
                 Assert.True((double)server[0]["UsageRate"] > 0);

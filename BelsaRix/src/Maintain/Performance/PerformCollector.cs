@@ -73,6 +73,7 @@ namespace BelsaRix.Maintain.Performance
         /// </summary>
         public PerformanceInfo GetPerformanceData()
         {
+            _taskFinished = false;
             StartCollectData();
             while (!_taskFinished)
             {
