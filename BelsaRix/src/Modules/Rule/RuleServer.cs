@@ -65,35 +65,40 @@ namespace BelsaRix.Modules.Rule
         {
             while(Running)
             {
-                List<RuleArgs> passiveRuleList = null; 
-                // Sync rules that are still valid run again every cycle until Finished marks them
-                // done.
-                var valRuleList = _ruleMgr.GetValidRules();
-
-                if (valRuleList != null && valRuleList.Count > 0)
+                // A failed cycle is logged and the next one still runs.
+                try
                 {
-                    if(valRuleList.Keys.Contains(ExecuteMode.Sync) && valRuleList[ExecuteMode.Sync].Count>0)
+                    List<RuleArgs> passiveRuleList = null; 
+                    // Sync rules that are still valid run again every cycle until Finished marks them
+                    // done.
+                    var valRuleList = _ruleMgr.GetValidRules();
+
+                    if (valRuleList != null && valRuleList.Count > 0)
                     {
-                        foreach(RuleArgs ruleArgs in valRuleList[ExecuteMode.Sync])
+                        if(valRuleList.Keys.Contains(ExecuteMode.Sync) && valRuleList[ExecuteMode.Sync].Count>0)
                         {
-                            Logger.Trace("RuleLog", "rule server handle rule, type=" + ruleArgs.RuleType, LogType.DEBUG);
-                            ExecuteRule(ruleArgs);
+                            foreach(RuleArgs ruleArgs in valRuleList[ExecuteMode.Sync])
+                            {
+                                Logger.Trace("RuleLog", "rule server handle rule, type=" + ruleArgs.RuleType, LogType.DEBUG);
+                                ExecuteRule(ruleArgs);
+                            }
+                        }
+                        if (valRuleList.Keys.Contains(ExecuteMode.Async) && valRuleList[ExecuteMode.Async].Count > 0)
+                        {
+                        
+                            passiveRuleList = valRuleList[ExecuteMode.Async];
                         }
                     }
-                    if (valRuleList.Keys.Contains(ExecuteMode.Async) && valRuleList[ExecuteMode.Async].Count > 0)
-                    {
-                        
-                        passiveRuleList = valRuleList[ExecuteMode.Async];
-                    }
+
+
+                    // Called even with null, so an empty cycle finishes and removes every passive
+                    // handler.
+                    _ruleMgr.UpdatePassiveRulePool(passiveRuleList);
                 }
-
-
-                // Called even with null, so an empty cycle finishes and removes every passive
-                // handler.
-                _ruleMgr.UpdatePassiveRulePool(passiveRuleList);
-
-
-                
+                catch (Exception ex)
+                {
+                    Logger.Trace("RuleLog", "rule server cycle failed: " + ex.Message, LogType.ERROR);
+                }
 
                 Thread.Sleep(SLEEP_TIME);
             }
