@@ -22,6 +22,9 @@ namespace MiraLin.Logger
         //  同步对象
         private static readonly object _syncRoot = new object();
 
+        //  写日志文件的同步对象
+        private static readonly object _recordRoot = new object();
+
         /// <summary>
         ///   Initializes a new instance of the <see cref="LogServer" /> class.
         /// </summary>
@@ -117,29 +120,34 @@ namespace MiraLin.Logger
         /// <param name="log"> The log. </param>
         public void Record(Log log)
         {
-            // File name is date, dash, owner, e.g. owner "dev" on a date printed as 3/5/2024 gives
-            // "352024-dev.txt".
-            var logPath = Logger.GetLogPath() + "/" + Logger.GetCurrentDate() + "-" + log.Owner + ".txt";
-            FileStream fs = null;
-            StreamWriter sw = null;
-            // 判断日志文件是否存在
-            if (File.Exists(logPath))
+            // Important entries are written on the caller's thread, so one file is opened by one
+            // writer at a time.
+            lock (_recordRoot)
             {
-                fs = new FileStream(logPath, FileMode.Append);
-                sw = new StreamWriter(fs);
-                sw.WriteLine("[" + log.CreateTime.ToString() + "]" + log.Content);
+                // File name is date, dash, owner, e.g. owner "dev" on a date printed as 3/5/2024 gives
+                // "352024-dev.txt".
+                var logPath = Logger.GetLogPath() + "/" + Logger.GetCurrentDate() + "-" + log.Owner + ".txt";
+                FileStream fs = null;
+                StreamWriter sw = null;
+                // 判断日志文件是否存在
+                if (File.Exists(logPath))
+                {
+                    fs = new FileStream(logPath, FileMode.Append);
+                    sw = new StreamWriter(fs);
+                    sw.WriteLine("[" + log.CreateTime.ToString() + "]" + log.Content);
+                }
+                else
+                {
+                    fs = new FileStream(logPath, FileMode.Create);
+                    sw = new StreamWriter(fs);
+                    sw.WriteLine("[" + log.CreateTime.ToString() + "]" + log.Content);
+                    sw.Flush();
+                }
+                // Closing the writer flushes it, which covers the append branch that has no explicit
+                // Flush.
+                sw.Close();
+                fs.Close();
             }
-            else
-            {
-                fs = new FileStream(logPath, FileMode.Create);
-                sw = new StreamWriter(fs);
-                sw.WriteLine("[" + log.CreateTime.ToString() + "]" + log.Content);
-                sw.Flush();
-            }
-            // Closing the writer flushes it, which covers the append branch that has no explicit
-            // Flush.
-            sw.Close();
-            fs.Close();
         }
         /// <summary>
         ///   Get or set running state.

@@ -87,8 +87,8 @@ namespace MiraLin.Logger
             var log = new Log();
             log.Owner = owner;
             log.Content = message;
-            // Important entries bypass the queue and are written synchronously, possibly
-            // concurrently with the background thread.
+            // Important entries bypass the queue and are written synchronously; Record takes
+            // turns with the background thread.
             if (important)
             {
                 LogServer.GetInstance().Record(log);
