@@ -55,6 +55,7 @@ namespace Tests.Web
             Assert.Equal(400, (int)Set(client, "UpdateRule", "", start, start, "0", ids[1])["StatusCode"]);
             Assert.Equal(400, (int)Set(client, "UpdateRule", RebootModel("M3"), start, start, "0", "000000000000000000000000")["StatusCode"]);
 
+            Assert.Equal(400, (int)client.Post("/en-US/Rule/DeleteRules")["StatusCode"]);   // none chosen
             Assert.Equal(200, (int)client.Post("/en-US/Rule/DeleteRules", "ruleIds[]", string.Join(",", ids))["StatusCode"]);
             Assert.All(ids, id => Assert.Null(new RuleProxy(_owner).GetRuleById(id)));
         }

@@ -150,7 +150,7 @@ namespace BelsaRix.Controllers
         public void DeleteSubAccounts(FormCollection formCol)
         {
             string parentId = Session["UserId"] as string;
-            string[] Ids = Request["accountIds[]"].Split(',').Where(accId => IsOwnSubAccount(accId, parentId)).ToArray();
+            string[] Ids = Request["accountIds[]"]?.Split(',').Where(accId => IsOwnSubAccount(accId, parentId)).ToArray();
             AjaxResponse ajaxResponse = new AjaxResponse();
             ajaxResponse.Controller = "AccMgmt";
             ajaxResponse.Action = "AccountManagement";

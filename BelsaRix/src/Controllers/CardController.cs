@@ -161,7 +161,7 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteAdminCard(FormCollection formCol)
         {
-            string[] ids = Request["ids[]"].Split(',');
+            string[] ids = Request["ids[]"]?.Split(',');
             AjaxResponse result = new AjaxResponse();
             result.Controller = "Card";
             result.Action = "AdminCard";
@@ -469,7 +469,7 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteGenCard(FormCollection formCol)
         {
-            string[] ids = Request["ids[]"].Split(',');
+            string[] ids = Request["ids[]"]?.Split(',');
             AjaxResponse result = new AjaxResponse();
             result.Controller = "Card";
             result.Action = "GenCard";
@@ -603,8 +603,8 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void AddCards2Egses(FormCollection formCol)
         {
-            string[] macs = Request["macs[]"].Split(',');
-            string[] cardIds = Request["cardIds[]"].Split(',');
+            string[] macs = Request["macs[]"]?.Split(',');
+            string[] cardIds = Request["cardIds[]"]?.Split(',');
             string cardType = formCol["cardType"];
             //Get current operator information
             string me = (string)Session["User"];
@@ -648,7 +648,7 @@ namespace BelsaRix.Controllers
 
             string cardType = formCol["cardType"];
             string mac = formCol["mac"];
-            string[] cardIds = Request["cardIds[]"].Split(',');
+            string[] cardIds = Request["cardIds[]"]?.Split(',');
 
             if (!(DeviceUtil.DeviceOnline(mac) || AcsUtil.DeviceAccessible(mac)))
             {
@@ -796,7 +796,7 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteCardRels(FormCollection formCol)
         {
-            string[] ids = Request["ids[]"].Split(',');
+            string[] ids = Request["ids[]"]?.Split(',');
             string me = (string)Session["User"];
             string accountId = (string)Session["UserId"];
             AjaxResponse result = new AjaxResponse();

@@ -128,7 +128,7 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteAudios()
         {
-            string[] audioIds = Request["audioIds[]"].Split(',');
+            string[] audioIds = Request["audioIds[]"]?.Split(',');
 
             AjaxResponse rs = new AjaxResponse();
             rs.StatusCode = (int)HttpCommSatus.BadRequest;

@@ -324,7 +324,7 @@ namespace BelsaRix.Controllers
             resp.Action = "Devices";
             resp.StatusCode = (int)HttpStatusCode.OK;
             resp.Message = LangHelper.GetLangByKey(null,"DV_MSG_DONE_OP");
-            string[] cpeIds = Request["cpeIds[]"].Split(',');
+            string[] cpeIds = Request["cpeIds[]"]?.Split(',');
             int deviceCount = 0;
             string macTemp = null;
             string addressDesc = null;
@@ -364,7 +364,7 @@ namespace BelsaRix.Controllers
         public void DeleteDevices()
         {
             string userId = (string)Session["UserId"];
-            string[] cpeIds = Request["cpeIds[]"].Split(',');
+            string[] cpeIds = Request["cpeIds[]"]?.Split(',');
             AjaxResponse resp = new AjaxResponse();
             resp.Controller = "Cpe";
             resp.Action = "Devices";
@@ -865,7 +865,7 @@ namespace BelsaRix.Controllers
         {
             TableData<DeviceEntity> data = new TableData<DeviceEntity>();
             List<DeviceEntity> records = null;
-            string[] macs = Request["macs[]"].Split(',');
+            string[] macs = Request["macs[]"]?.Split(',');
             if (macs != null && macs.Length > 0)
             {
                 records = new List<DeviceEntity>();

@@ -232,7 +232,7 @@ namespace BelsaRix.Controllers
         {
             // Throws if egsLogIds[] is missing. Split never returns an empty array, so the 400
             // branch below is never reached and an empty value sends one empty ID.
-            string[] ids = Request["egsLogIds[]"].Split(',');
+            string[] ids = Request["egsLogIds[]"]?.Split(',');
 
             AjaxResponse res = new AjaxResponse();
             res.Controller = "EgsLog";

@@ -112,7 +112,7 @@ namespace BelsaRix.Controllers
         public void DeleteFaults()
         {
             string ids = Request["faultIds[]"]; //ids =ID1,ID2,ID3,...
-            string[] idArray = ids.Split(','); // {ID1,ID2,ID3,...}
+            string[] idArray = ids?.Split(','); // {ID1,ID2,ID3,...}
             AjaxResponse response = new AjaxResponse();
             response.Controller = "Fault";
             response.Action = "Fault";
@@ -176,7 +176,7 @@ namespace BelsaRix.Controllers
         public void DeleteTranslates(FormCollection formCol)
         {
             string ids = Request["items[]"]; //ids =faultCode1,faultCode2,faultCode3,...
-            string[] idArray = ids.Split(','); // {id1,id2,id3,...}
+            string[] idArray = ids?.Split(','); // {id1,id2,id3,...}
             string errType = formCol["type"];
             AjaxResponse response = new AjaxResponse();
             response.Controller = "Home";

@@ -23,7 +23,7 @@ namespace BelsaRix.Controllers
         {
             // Throws if fdmpIds[] is missing. Split always returns at least one element, so the
             // 400 branch is only reached if that changes.
-            string[] ids = Request["fdmpIds[]"].Split(',');
+            string[] ids = Request["fdmpIds[]"]?.Split(',');
 
             Models.AjaxResponse res = new Models.AjaxResponse();
             // The reply names the Cpe Devices page because that page handles the result.
@@ -129,7 +129,7 @@ namespace BelsaRix.Controllers
         {
             // Throws if macs[] is missing. A missing or non-numeric type also throws, before any
             // device is contacted.
-            string[] macs = formCol["macs[]"].Split(',');
+            string[] macs = formCol["macs[]"]?.Split(',');
             int type = int.Parse(formCol["type"]);
 
             Models.AjaxResponse res = new Models.AjaxResponse();

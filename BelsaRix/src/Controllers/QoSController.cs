@@ -218,7 +218,7 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteQoSs()
         {
-            string[] qosIds = Request["qosIds[]"].Split(',');
+            string[] qosIds = Request["qosIds[]"]?.Split(',');
 
             //返回客户端的ajax响应对象
             AjaxResponse ajaxResponse = new AjaxResponse();

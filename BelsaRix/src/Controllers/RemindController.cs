@@ -160,7 +160,7 @@ namespace BelsaRix.Controllers
             ajaxRespon.StatusCode = 500;
 
             // 获取信息通知Id
-            string[] ids = formCol["ids[]"].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] ids = formCol["ids[]"]?.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
             // 是否传递过来需要删除的信息通知Id
             if (ids != null && ids.Length != 0)

@@ -54,7 +54,7 @@ namespace BelsaRix.Controllers
         public void DeleteRules()
         {
             string ruleIds = Request["ruleIds[]"]; //ids ="ID1,ID2,ID3,..."
-            string[] ruleIdArray =  ruleIds.Split(','); // {"ID1","ID2","ID3",...}
+            string[] ruleIdArray =  ruleIds?.Split(','); // {"ID1","ID2","ID3",...}
             AjaxResponse response = new AjaxResponse();
             response.Controller = "Rule";
             response.Action = "Rule";
