@@ -40,9 +40,7 @@ namespace BelsaRix.AcsServer.Model
                     XmlElement name = soapMessageModel.CreateElement(NAME);
                     name.InnerText = parameterInfoStruct.Name;
                     XmlElement writable = soapMessageModel.CreateElement(WRITABLE);
-                    // bool.ToString writes "True" or "False" with a capital letter, which the
-                    // parser below reads back as false.
-                    writable.InnerText = parameterInfoStruct.Writable.ToString();
+                    writable.InnerText = parameterInfoStruct.Writable ? "1" : "0";
                     info.AppendChild(name);
                     info.AppendChild(writable);
                     parameterList.AppendChild(info);
