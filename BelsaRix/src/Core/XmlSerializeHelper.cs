@@ -107,9 +107,9 @@ namespace BelsaRix.Core
             int len = NodePath.Length;
             //从文档获取第一个节点
             Node = FindNode(this.GetRoot(), NodePath[0]);
+            ReturnNode = Node;
 
-
-            for (int i = 1; i < len; ++i)
+            for (int i = 1; i < len && Node != null; ++i)
             {
                 Node = FindNode(Node, NodePath[i]);
                 ReturnNode = Node;
@@ -126,11 +126,11 @@ namespace BelsaRix.Core
         {
             string[] NodePath = XmlPath.Split('/');
             XmlNode Node = FNode;
-            XmlNode ReturnNode = null;
+            XmlNode ReturnNode = FNode;
 
             int len = NodePath.Length;
 
-            for (int i = 1; i < len; ++i)
+            for (int i = 1; i < len && Node != null; ++i)
             {
                 Node = FindNode(Node, NodePath[i]);
                 ReturnNode = Node;
@@ -162,11 +162,11 @@ namespace BelsaRix.Core
                 index++;
                 if (NodeName.Equals(xn.Name) == true)
                 {
-                    break;
+                    return index;
                 }
             }
 
-            return index;
+            return -1;
         }
         public string XML()
         {
@@ -182,7 +182,7 @@ namespace BelsaRix.Core
             XmlNode BrotherNode = null;
 
             BrotherNode = FindNode(FNode, Index);
-            return BrotherNode.ParentNode.InsertAfter(xe, BrotherNode);
+            return FNode.InsertAfter(xe, BrotherNode ?? FNode.LastChild);
 
         }
 
