@@ -230,8 +230,8 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteEgsLogs()
         {
-            // Throws if egsLogIds[] is missing. Split never returns an empty array, so the 400
-            // branch below is never reached and an empty value sends one empty ID.
+            // A missing egsLogIds[] gives the 400 branch below. Split never returns an empty
+            // array, so an empty value sends one empty ID.
             string[] ids = Request["egsLogIds[]"]?.Split(',');
 
             AjaxResponse res = new AjaxResponse();

@@ -21,8 +21,8 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void DeleteFdmps()
         {
-            // Throws if fdmpIds[] is missing. Split always returns at least one element, so the
-            // 400 branch is only reached if that changes.
+            // A missing fdmpIds[] gives the 400 branch. Split always returns at least one element,
+            // so an empty value sends one empty ID.
             string[] ids = Request["fdmpIds[]"]?.Split(',');
 
             Models.AjaxResponse res = new Models.AjaxResponse();
@@ -127,8 +127,7 @@ namespace BelsaRix.Controllers
         [HttpPost]
         public void FdmpLocate(FormCollection formCol)
         {
-            // Throws if macs[] is missing. A missing or non-numeric type also throws, before any
-            // device is contacted.
+            // A missing or non-numeric type throws, before any device is contacted.
             string[] macs = formCol["macs[]"]?.Split(',');
             int type = int.Parse(formCol["type"]);
 
