@@ -95,7 +95,7 @@ namespace BelsaRix.Modules.Rule
                     // handler.
                     _ruleMgr.UpdatePassiveRulePool(passiveRuleList);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     Logger.Trace("RuleLog", "rule server cycle failed: " + ex.Message, LogType.ERROR);
                 }
