@@ -7,17 +7,17 @@ namespace BelsaRix.Modules
     /// </summary>
     public class RepeatTimedTask
     {
-        private static TimedTask _task;
+        private static RepeatTimedTask _task;
         private System.Timers.Timer _timer;
         /// <summary>
-        /// Returns the shared TimedTask, not a RepeatTimedTask; the lazy creation has no locking.
+        /// Returns the shared RepeatTimedTask; the lazy creation has no locking.
         /// </summary>
-        public static TimedTask Instance {
+        public static RepeatTimedTask Instance {
             get
             {
                 if (_task == null)
                 {
-                    _task = new TimedTask();
+                    _task = new RepeatTimedTask();
                 }
                 return _task;
             }

@@ -56,9 +56,8 @@ namespace BelsaRix.Modules.Provision
             }
             else
             {
-                // Index 0 leaves "?" in the path, so a non-spliced update writes a name with a
-                // literal "?".
-                this.UpdateParameterValue(this.GetParameterName(key,0), value);
+                // A single value is the first profile's.
+                this.UpdateParameterValue(this.GetParameterName(key,1), value);
             }
 
             this._finished = true;
